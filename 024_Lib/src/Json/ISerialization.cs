@@ -1,0 +1,10 @@
+namespace Json
+{
+    /// <summary>
+    /// Redeclares ToString so that implementers return their serialized text.
+    /// </summary>
+    internal interface ISerialization
+    {
+        string ToString();
+    }
+}
