@@ -1,7 +1,6 @@
 using System.Security;
 using System.Security.Permissions;
 using System.Windows.Forms;
-using Lib.Interop;
 using Lib;
 using Lib.Notifications;
 

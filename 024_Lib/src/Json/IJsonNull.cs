@@ -1,0 +1,9 @@
+namespace Json
+{
+    /// <summary>
+    /// The JSON null value.
+    /// </summary>
+    public interface IJsonNull : IJsonType
+    {
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using Json;
+using Xunit;
+
+namespace Tests
+{
+    public class JsonTests
+    {
+        [Fact]
+        public void WriterAndParserRoundTripNestedValues()
+        {
+            var inner = new JsonArray { 1, 2.5, -3e-7, true, "ё\"\\\n" };
+            inner.Add(JsonNull.Null);
+            inner.Add(new JsonArray());
+            var obj = new JsonObject { { "имя", "Привет, мир" }, { "list", inner }, { "empty", new JsonObject() }, { "flag", false } };
+            obj.Add("none", JsonNull.Null);
+
+            var writer = new JsonWriter();
+            obj.Write(writer);
+            string text = writer.ToString();
+
+            JsonObject back = new JsonParser(new StringReader(text), false).ParseObject();
+            var again = new JsonWriter();
+            back.Write(again);
+            Assert.Equal(text, again.ToString());
+            Assert.Equal("Привет, мир", back["имя"].ToString());
+            Assert.Equal(-3e-7, ((JsonNumber)((JsonArray)back["list"])[2]).Value);
+            Assert.Equal("ё\"\\\n", ((JsonArray)back["list"])[4].ToString());
+            Assert.Equal(JsonTypeCode.Null, back["none"].JsonTypeCode);
+        }
+
+        [Fact]
+        public void IndentedWriterOutputParsesToTheSameObject()
+        {
+            var obj = new JsonObject { { "a", new JsonArray { 1, "x" } }, { "b", new JsonObject { { "c", true } } } };
+            var writer = new IndentedJsonWriter();
+            obj.Write(writer);
+            var back = new JsonParser(new StringReader(writer.ToString()), false).ParseObject();
+            Assert.Contains("\n", writer.ToString());
+            Assert.Equal(JsonConvert.Serialize(obj), JsonConvert.Serialize(back));
+        }
+
+        public class Schema
+        {
+            public string objectID;
+            public string method;
+            public int count;
+            public bool flag;
+            public string[] names;
+        }
+
+        [Fact]
+        public void ConvertRoundTripsPublicFields()
+        {
+            var schema = new Schema { objectID = "42", method = "Вызов", count = 7, flag = true, names = new[] { "a", "b" } };
+            var back = JsonConvert.Deserialize<Schema>(JsonConvert.Serialize(schema));
+            Assert.Equal("42", back.objectID);
+            Assert.Equal("Вызов", back.method);
+            Assert.Equal(7, back.count);
+            Assert.True(back.flag);
+            Assert.Equal(new[] { "a", "b" }, back.names);
+        }
+
+        [Theory]
+        [InlineData("{\"a\":}")]
+        [InlineData("{\"a\":1")]
+        [InlineData("{\"a\" 1}")]
+        [InlineData("{\"a\":\"x}")]
+        [InlineData("{\"a\":1} tail")]
+        [InlineData("[1,2]")]
+        public void MalformedTextIsRejected(string text)
+        {
+            Assert.ThrowsAny<FormatException>(() => new JsonParser(new StringReader(text), false).ParseObject());
+        }
+
+        [Fact]
+        public void MultipleRootReadsTheFirstValueOnly()
+        {
+            var parser = new JsonParser(new StringReader("{\"a\":1}{\"b\":2}"), true);
+            Assert.True(parser.ParseObject().ContainsKey("a"));
+        }
+    }
+}
