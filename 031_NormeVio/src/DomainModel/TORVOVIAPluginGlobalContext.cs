@@ -7,16 +7,15 @@ using NormeVio.DomainModel.Logic;
 using NormeVio.Common;
 using NormeVio.DomainModel.Contracts;
 using NormeVio.Presentation.Common;
-using NormeVio.Presentation.WindowsForm;
 using System.Threading;
-using NormeVio.Presentation.WindowsForm.Common;
 using NormeVio.DomainModel.Models;
 using System.IO;
+using LongPath = System.IO.LongPath;
+using Notifications = Lib.Notifications;
 using Json;
 using Lib;
 using NormeVio.DomainModel.Logic.InvokedMethods;
 using NormeVio.DomainModel.Logic.SyncTaskExecutors;
-using NormeVio.DomainModel.Logic.SyncTaskExecutors.SpeedControllers;
 using NormeVio.Screenshot;
 using QuadeBex;
 using SynchronizationContext = NormeVio.DomainModel.Models.SynchronizationContext;
@@ -264,7 +263,7 @@ namespace NormeVio.DomainModel
                 LogWriter.Instance.Write("Обнаружено подключение к сети. Запуск синхронизаций...", LogType.SyncDispatcher);
                 internetIsActive = true;
                 RunOrStopAllActiveSyncContexts(false);                
-                AddSystemMessage ("Появился доступ к Интернету. Синхронизации будут возобновлены...", "", Notifications.NotificationType.Error, "TorvoviaDisk: internet on");
+                AddSystemMessage ("Появился доступ к Интернету. Синхронизации будут возобновлены...", "", Notifications.NotificationType.SystemErrorMessage, "TorvoviaDisk: internet on");
             }
         }
 
@@ -279,7 +278,7 @@ namespace NormeVio.DomainModel
                 LogWriter.Instance.Write("Связь прервана. Останавливаем синхронизации...", LogType.SyncDispatcher);
                 internetIsActive = false;       
                 RunOrStopAllActiveSyncContexts(true);
-                AddSystemMessage ("Пропал доступ к Интернету. Синхронизации будут остановлены...", "", Notifications.NotificationType.Error, "TorvoviaDisk: internet off");
+                AddSystemMessage ("Пропал доступ к Интернету. Синхронизации будут остановлены...", "", Notifications.NotificationType.SystemErrorMessage, "TorvoviaDisk: internet off");
             }
         }
 
@@ -1149,7 +1148,7 @@ namespace NormeVio.DomainModel
                                 if (createScreenshotDir)
                                 {
                                     FilePathChecker.CreateSysFolder(SysFolder.ScreenshotsFolder, synchronizationContext.SyncPath);
-                                    FileInfo screenshotDir = LongPath.FileSystemInfo.GetFileInfo(FilePathChecker.GetAbsolutePath(SysFolder.ScreenshotsFolder, synchronizationContext.SyncPath));
+                                    LongPath.FileSystemInfo screenshotDir = LongPath.FileSystemInfo.GetFileInfo(FilePathChecker.GetAbsolutePath(SysFolder.ScreenshotsFolder, synchronizationContext.SyncPath));
                                     LSRTreeNode screenshotDirNode = synchronizationContext.AttachLocalFileObject(FilePathChecker.GetAbsolutePath(SysFolder.ScreenshotsFolder, synchronizationContext.SyncPath));
                                     LinkedNodes addFolderInRemoteSystemForPublicLink = new LinkedNodes { SyncTaskType = SyncTaskType.AddFolderInRemoteSystem };
                                     addFolderInRemoteSystemForPublicLink.Add(screenshotDirNode);
@@ -1375,7 +1374,7 @@ namespace NormeVio.DomainModel
             if (_deleteSystemMessage == null)
                 throw new ArgumentNullException("_deleteSystemMessage не должен быть null. Не произошла начальная инициализация");
 
-            var notification = new Notifications.NotificationID(new Lib.AccountID(), Notifications.NotificationType.Error, subType, string.Empty);
+            var notification = new Notifications.NotificationID(new Lib.AccountID(), Notifications.NotificationType.SystemErrorMessage, subType, string.Empty);
             _deleteSystemMessage.DynamicInvoke(notification);
         }
 
@@ -1640,9 +1639,9 @@ namespace NormeVio.DomainModel
                 TORVOVIADiskAccountInfo _account = GetAccountByTORVOVIADiskAccoutID(_info.TORVOVIADiskAccountID);
 
                 if (_account.FullNameIsValid())
-                    AddSystemMessage(_account.GetFullName() + " " + _info.UserFriendlyMessage, "", Notifications.NotificationType.Error, string.Format("TorvoviaDisk: crash sync {0}", _info.TORVOVIADiskAccountID));
+                    AddSystemMessage(_account.GetFullName() + " " + _info.UserFriendlyMessage, "", Notifications.NotificationType.SystemErrorMessage, string.Format("TorvoviaDisk: crash sync {0}", _info.TORVOVIADiskAccountID));
                 else
-                    AddSystemMessage(_account.GetDomainUserString() + " " + _info.UserFriendlyMessage, "", Notifications.NotificationType.Error, string.Format("TorvoviaDisk: crash sync {0}", _info.TORVOVIADiskAccountID));
+                    AddSystemMessage(_account.GetDomainUserString() + " " + _info.UserFriendlyMessage, "", Notifications.NotificationType.SystemErrorMessage, string.Format("TorvoviaDisk: crash sync {0}", _info.TORVOVIADiskAccountID));
             };
         }
 

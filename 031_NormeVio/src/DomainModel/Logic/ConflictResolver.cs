@@ -379,8 +379,8 @@ namespace NormeVio.DomainModel.Logic
                 someNode.AdditionalTasks.Add(new SyncTask
                 {
                     SyncTaskType = (isAddFolderOnLocal
-                                        ? SyncTaskType.CreateFolderInLocalSystem
-                                        : SyncTaskType.CreateFolderInRemoteSystem),
+                                        ? SyncTaskType.AddFolderInLocalSystem
+                                        : SyncTaskType.AddFolderInRemoteSystem),
                     Source = folderObjectCopy,
                     Destination = folderObjectCopy,
                     TryToHideEventsInMonitor = true
@@ -415,8 +415,8 @@ namespace NormeVio.DomainModel.Logic
                 someNode.AdditionalTasks.Add(new SyncTask
                 {
                     SyncTaskType = (isAddFolderOnLocal
-                                        ? SyncTaskType.CreateFolderInRemoteSystem
-                                        : SyncTaskType.CreateFolderInLocalSystem),
+                                        ? SyncTaskType.AddFolderInRemoteSystem
+                                        : SyncTaskType.AddFolderInLocalSystem),
                     Source = folderObjectCopy,
                     Destination = folderObjectCopy,
                     TryToHideEventsInMonitor = true

@@ -839,7 +839,7 @@ namespace NormeVio.DomainModel.Logic
         {
             // The provider for the side that raised the event is used. Both provider types must be
             // registered through Init, or the lookup throws.
-            ISyncProvider syncProvider = SyncProviders[nodeType == LSRNodeType.Local ? SyncProviderType.LocalFileSystemProvider : SyncProviderType.RemoteFileSystemProvider];
+            ISyncProvider syncProvider = SyncProviders[nodeType == LSRNodeType.Local ? SyncProviderType.Local : SyncProviderType.Remote];
             FileSystemObjectMetaData fileObjinfo = null;
 
             fileObjinfo = syncProvider.GetFileSystemObjectMetaDataByRelativePath(relativePath, false);

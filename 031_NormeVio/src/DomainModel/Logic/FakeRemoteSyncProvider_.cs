@@ -891,7 +891,7 @@ namespace NormeVio.DomainModel.Logic
         /// </summary>
         /// <param name="relativePath">Относительный путь к файлу</param>
         /// <returns>Информация о файле или null в случае ошибки</returns>
-        public FileSystemObjectMetaData GetFileSystemObjectMetaDataByRelativePath(string relativePath)
+        public FileSystemObjectMetaData GetFileSystemObjectMetaDataByRelativePath(string relativePath, bool fillAdditionalHashes = false)
         {
             // This method does not check IsInit, so the path is built from whatever SyncPath
             // currently holds.
@@ -930,6 +930,27 @@ namespace NormeVio.DomainModel.Logic
             }
 
             return metaData;
+        }
+
+        public FileSystemObjectMetaData GetRefreshedFileSystemObjectMetaData(FileSystemObjectMetaData prevValue)
+        {
+            return GetFileSystemObjectMetaDataByRelativePath(prevValue.RelativePath);
+        }
+
+        /// <summary>
+        /// The file read from the first byte of the range.
+        /// </summary>
+        public Stream GetStreamOfFile(FileSystemObjectMetaData fileInfo, Range rangeInfo)
+        {
+            return GetStreamOfFile(fileInfo, rangeInfo == null ? (long?)null : rangeInfo.StartIndex);
+        }
+
+        /// <summary>
+        /// No rights are kept on this side: every object has the default rights.
+        /// </summary>
+        public int UpdateAccessRights(string relativePath, int accessRightsAsInt)
+        {
+            return (int)Constants.DEFAULT_RIGHTS_VALUE;
         }
 
         /// <summary>

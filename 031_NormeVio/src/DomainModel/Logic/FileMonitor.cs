@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using LongPath = System.IO.LongPath;
 using NormeVio.Common;
 using NormeVio.DomainModel.Logic.Monitors;
 using NormeVio.DomainModel.Models;
@@ -104,7 +105,7 @@ namespace NormeVio.DomainModel.Logic
                 {
                     var eventArgs = new FileMonitorEventArgs()
                     {
-                        ActionType = isDirectory ? FileMonitorActionType.ReNameFolder : FileMonitorActionType.ReNameFile,
+                        ActionType = isDirectory ? FileMonitorActionType.RenameFolder : FileMonitorActionType.RenameFile,
                         NameBefore = FileHelper.GetNameOfFileOrFoderByPath(oldAbsPath),
                         NameAfter = FileHelper.GetNameOfFileOrFoderByPath(absPath),
                         RelativePathBefore = FileHelper.GetRelativePath(oldAbsPath, path, isDirectory),

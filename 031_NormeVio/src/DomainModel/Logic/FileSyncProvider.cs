@@ -1094,6 +1094,14 @@ namespace NormeVio.DomainModel.Logic
         }
 
         /// <summary>
+        /// The local file read from the first byte of the range; null as for the offset overload.
+        /// </summary>
+        public Stream GetStreamOfFile(FileSystemObjectMetaData fileInfo, Range rangeInfo)
+        {
+            return GetStreamOfFile(fileInfo, rangeInfo == null ? (long?)null : rangeInfo.StartIndex);
+        }
+
+        /// <summary>
         /// Получает состояние файла по его относительному пути
         /// </summary>
         /// <param name="relativePath">Относительный путь</param>

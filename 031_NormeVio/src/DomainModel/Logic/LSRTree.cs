@@ -820,10 +820,10 @@ namespace NormeVio.DomainModel.Logic
                 VisitAll(visitor);
 
                 // Sort result by the date.
-                var comparer = new CompareBySyncDate(cReverseDateOrder: true);
+                var comparer = new CompareBySyncDate(desc: true);
                 result.Sort(comparer);
 
-                // With cReverseDateOrder true, the last maxCount entries are kept. GetRange starts
+                // With desc true, the last maxCount entries are kept. GetRange starts
                 // at Count minus maxCount, e.g. 10 items and maxCount 3 keeps indexes 7 to 9.
                 result = maxCount.HasValue && result.Count > maxCount.Value ? new List<LastSyncObject>(result.GetRange(result.Count - (int)maxCount, (int)maxCount)) : new List<LastSyncObject>(result);
 

@@ -51,7 +51,7 @@ namespace NormeVio.DomainModel.Logic
                             var fileMetaData = new Models.FileSystemObjectMetaData(tempFileSystemInfo, syncPath, "");
                             // Read-only items get read access only. All others get the default
                             // rights value.
-                            fileMetaData.AccessRightType = (isReadOnly) ? (long)AccessRightType.AllowRead : Constants.DEFAULT_RIGHTS_VALUE;
+                            fileMetaData.AccessRightType = (isReadOnly) ? (long)AccessRightType.Read : Constants.DEFAULT_RIGHTS_VALUE;
 
                             //для файлов в кэше хранится информации по свойствам файлов, используем эту информацию, иначе говоря, 
                             //не будем считать данный контрольный сумм по файлу (он может быть довольно большим)

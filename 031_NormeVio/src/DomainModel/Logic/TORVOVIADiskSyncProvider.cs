@@ -4,7 +4,6 @@ using NormeVio.DomainModel.Models;
 using System.Collections.Generic;
 using NormeVio.DomainModel.Data;
 using Lib.Records;
-using Lib.Api;
 using Json;
 using NormeVio.Common;
 using System.IO;

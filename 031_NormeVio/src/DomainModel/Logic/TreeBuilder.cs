@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using NormeVio.DomainModel.Models;
-using NormeVio.DomainModel.Common;
 
 namespace NormeVio.DomainModel.Logic
 {
@@ -17,7 +16,7 @@ namespace NormeVio.DomainModel.Logic
 			// The empty-ID node made here is never stored, so ROOT stays null until BuildTree
 			// runs.
 			DictionaryOfAllNodes = new Dictionary<string, TreeNode>();
-			new TreeNode("");
+			new TreeNode("", null);
 		}
 
 		/// <summary>
@@ -41,7 +40,7 @@ namespace NormeVio.DomainModel.Logic
 			// The lookup is rebuilt every call; an empty or null list still resets it but returns
 			// null and leaves ROOT unchanged.
 			DictionaryOfAllNodes = new Dictionary<string, TreeNode>();
-			var tempRoot = new TreeNode(rootNodeId);
+			var tempRoot = new TreeNode(rootNodeId, null);
 			DictionaryOfAllNodes[rootNodeId] = tempRoot;
 			tempRoot.IsMainRoot = true;
 

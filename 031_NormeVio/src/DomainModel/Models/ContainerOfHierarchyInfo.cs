@@ -24,7 +24,7 @@ namespace NormeVio.DomainModel.Models
         private int _CountOfThreads = 0;
         private bool _NeedToShutDown = false;
 
-        private StatusOfMultiThreadedTasks _Status = StatusOfMultiThreadedTasks.Undefined;
+        private StatusOfMultiThreadedTasks _Status = StatusOfMultiThreadedTasks.Processing;
 
         public ContainerOfHierarchyInfo(int countOfThreads)
         {
@@ -53,7 +53,7 @@ namespace NormeVio.DomainModel.Models
                     StopAndRemoveThread(item);
                 }
             }
-            if (Status == StatusOfMultiThreadedTasks.Undefined)
+            if (Status == StatusOfMultiThreadedTasks.Processing)
                 Status = StatusOfMultiThreadedTasks.Successful;
         }
 
@@ -156,9 +156,9 @@ namespace NormeVio.DomainModel.Models
             }
             set
             {
-                // Only values at or above Undefined can be replaced; a lower status stays fixed.
+                // Only values at or above Processing can be replaced; a failure status stays fixed.
                 lock (LockObject)
-                    if (_Status >= StatusOfMultiThreadedTasks.Undefined)
+                    if (_Status >= StatusOfMultiThreadedTasks.Processing)
                         _Status = value;
             }
         }
@@ -172,7 +172,7 @@ namespace NormeVio.DomainModel.Models
         {
             lock (LockObject)
             {
-                var item = this.Folders.Find(c => c.Status == MultiThreadedTaskItemStatus.Undefined || c.Status == MultiThreadedTaskItemStatus.Processing);
+                var item = this.Folders.Find(c => c.Status == MultiThreadedTaskItemStatus.Ready || c.Status == MultiThreadedTaskItemStatus.Processing);
                 if (item != null)
                     return true;
                 return false;

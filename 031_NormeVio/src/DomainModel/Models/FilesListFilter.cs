@@ -131,7 +131,7 @@ namespace NormeVio.DomainModel.Models
 		/// <returns>Список папок.</returns>
 		public List<string> GetDefaultAllowedFolders(string syncPath)
 		{
-			string linkedFolderFilter = Common.FileHelper.GetCanonicalPathFromPathString(syncPath);
+			string linkedFolderFilter = NormeVio.Common.FileHelper.GetCanonicalPathFromPathString(syncPath);
 			return new List<string>()
 			{
 				linkedFolderFilter,
@@ -175,7 +175,7 @@ namespace NormeVio.DomainModel.Models
 		public List<string> GetDefaultSkippedFolders(string syncPath)
 		{
 			string torvoviaDiskFolderFilter =
-				Common.FileHelper.GetCanonicalPathFromPathString(syncPath) +
+				NormeVio.Common.FileHelper.GetCanonicalPathFromPathString(syncPath) +
 				".TORVOVIADisk" +
 				'\\';
 

@@ -5,9 +5,6 @@ using System.Diagnostics.Contracts;
 
 using NormeVio.DomainModel.Logic;
 using NormeVio.Common;
-using ConsoleApplication1;
-using NormeVio.GUI;
-using NormeVio.DataAccess;
 
 namespace NormeVio.DomainModel.Models
 {

@@ -11,7 +11,6 @@ using NormeVio.DomainModel.Data;
 using NormeVio.DomainModel.Logic;
 using NormeVio.DomainModel.Logic.Common;
 using NormeVio.DomainModel.Logic.SyncTaskExecutors;
-using NormeVio.Common.CustomEventArgs;
 using NormeVio.DomainModel.Models.Common;
 using FileSystemInfo = System.IO.LongPath.FileSystemInfo;
 
@@ -794,7 +793,7 @@ namespace NormeVio.DomainModel.Models
                 string accountId = _accountSettings.TORVOVIADiskAccountID();
                 foreach (ErrorMessage errorMessage in errorMessages)
                 {
-                    TORVOVIAPluginGlobalContext.Instance.AddSystemMessage(errorMessage.Message, errorMessage.URI, Lib.Notifications.NotificationType.ERROR, "Error_" + errorMessage.GetHashCode());
+                    TORVOVIAPluginGlobalContext.Instance.AddSystemMessage(errorMessage.Message, errorMessage.URI, Lib.Notifications.NotificationType.SystemErrorMessage, "Error_" + errorMessage.GetHashCode());
                 }
             }
         }
@@ -1488,10 +1487,10 @@ namespace NormeVio.DomainModel.Models
 
                     //если задача не повлекла изменение дерева, значит мы в праве считать, что нет изменений и не нужно перечитывать дерево
                     
-                    if (syncTask.LinkedNodes.SyncTaskType == SyncTaskType.None || 
+                    if (syncTask.LinkedNodes.SyncTaskType == SyncTaskType.SpecifyFile || 
                         syncTask.LinkedNodes.SyncTaskType == SyncTaskType.SpecifyLocalFolder)
                     {
-                        // A None task stops the assigning loop after this one. A
+                        // A SpecifyFile task stops the assigning loop after this one. A
                         // SpecifyLocalFolder task leaves the loop running. Both reset the
                         // tree-read time, so the 600-second periodic reinit is put off.
                         continueTasksAssigning = syncTask.LinkedNodes.SyncTaskType != SyncTaskType.SpecifyLocalFolder ? false : continueTasksAssigning;

@@ -183,9 +183,8 @@ namespace NormeVio.Presentation.Presenters
                     }
                     if ((remoteProvider != null) && remoteProvider.IsInit && (remoteProvider.RemoteController != null)) {
                         try {
-                            // The load uses one thread and zero retries, so the dialog shows a
-                            // failure quickly instead of waiting.
-                            hierarchyInfoContainer = remoteProvider.RemoteController.GetAllHierarchyInfo(threadsCount: 1, numberOfAttempts: 0);
+                            // The folder tree for the dialog is loaded with one thread.
+                            hierarchyInfoContainer = remoteProvider.RemoteController.GetAllHierarchyInfo(countThread: 1);
                             hierarchyInfoContainer.StartAllThreads();
                             hierarchyInfoContainer.WaitThreads();
                         } catch (System.Threading.ThreadAbortException) {

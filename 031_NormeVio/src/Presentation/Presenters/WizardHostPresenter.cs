@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using NormeVio.Common;
-using NormeVio.Common.Logging;
 using NormeVio.Common.Views;
 using NormeVio.Presentation.Common;
-using NormeVio.Presentation.Services;
 
 namespace NormeVio.Presentation.Presenters
 {
@@ -13,6 +11,14 @@ namespace NormeVio.Presentation.Presenters
     /// </summary>
     public class WizardHostPresenter : BasePresenter<IWizardHost, int, TORVOVIADiskAccountInfo>
     {
+        /// <summary>
+        /// The pages a wizard opened from the launcher starts on; equal to their PageType values.
+        /// </summary>
+        public enum StartedWizardMsg
+        {
+            ChangeSyncPath = (int)PageType.SetDownloadDir,
+            CustomSyncPath = (int)PageType.SynchronizedFolder
+        }
 
         private const string NEXT_BUTTON_LABEL = "Далее";
         private const string SAVE_BUTTON_LABEL = "Сохранить";

@@ -5,7 +5,6 @@ using NormeVio.DomainModel.Data;
 using NormeVio.DomainModel.Logic.SyncTaskExecutors;
 using NormeVio.DomainModel.Models;
 using System.Windows.Forms;
-using NormeVio.DomainModel.Logic.Downloader;
 
 namespace NormeVio.DomainModel.Logic.InvokedMethods
 {

@@ -23,7 +23,7 @@ namespace NormeVio.DomainModel.Logic.Monitors
             _StompClient.Opened += stompListener_OnOpen;
             _StompClient.Closed += stompListener_OnClose;
 
-            if (_StompClient.State == SocketState.Close)
+            if (_StompClient.State == SocketState.SocketClosed)
             {
                 if (_StompClient.IsUnauthorized)
                 {

@@ -59,8 +59,8 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
 
                     // A local-to-remote addition uploads to the cloud; any other direction creates
                     // the file locally.
-                    outputNodes.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.CloudDocsAddFile
-                                                                              : SyncTaskType.LocalAddFile;
+                    outputNodes.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.AddFileInRemoteSystem
+                                                                              : SyncTaskType.AddFileInLocalSystem;
 
                     priority = GetPriority();
                     strategy = GetStrategy();

@@ -37,7 +37,7 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
             }
             if (node != null)
             {
-                List<LSRTreeNode> currentHierarchyNodes = tree.FindLinkedNodesByRelativePath(node.NodeID);
+                List<LinkedNodes> currentHierarchyNodes = tree.FindLinkedNodesByRelativePath(node.NodeID);
 
                 // Unlike the folder finder, there is no grabbed-node check here; the only
                 // condition is an empty linked hierarchy.
@@ -45,9 +45,9 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
                 {
                     result = new LinkedNodes();
                     result.Add(node);
-                    // Local-to-remote becomes RemoteAddFileSync, any other direction
-                    // LocalAddFileTask.
-                    result.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.RemoteAddFileSync : SyncTaskType.LocalAddFileTask;
+                    // Local-to-remote becomes AddFileInRemoteSystem, any other direction
+                    // AddFileInLocalSystem.
+                    result.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.AddFileInRemoteSystem : SyncTaskType.AddFileInLocalSystem;
                     priority = this.GetPriority();
                     strategy = this.GetStrategy();
                     return result;

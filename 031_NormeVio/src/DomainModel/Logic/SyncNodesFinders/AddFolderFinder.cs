@@ -51,11 +51,11 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
             {
                 linkedNodesToSync = new LinkedNodes();
                 linkedNodesToSync.Add(nodeToSync);
-                // The task type is inverted relative to the action direction: local-to-remote maps
-                // to AddFolderFromServer, otherwise AddFolderFromClient.
+                // Local-to-remote adds the folder in the remote system, any other direction in
+                // the local one.
                 linkedNodesToSync.SyncTaskType = nodeToSync.IsActionFromLocalToRemote
-                    ? SyncTaskType.AddFolderFromServer
-                    : SyncTaskType.AddFolderFromClient;
+                    ? SyncTaskType.AddFolderInRemoteSystem
+                    : SyncTaskType.AddFolderInLocalSystem;
 
                 // The ref outputs are set only on success; on a null return the caller's priority
                 // and strategy stay unchanged.

@@ -42,8 +42,8 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
                     // Local deletes are propagated to the remote store; remote deletes remove the
                     // local file.
                     linkedNodes.SyncTaskType = nodeToDeleteFile.IsActionFromLocalToRemote
-                                                   ? SyncTaskType.UploadDeleteFile
-                                                   : SyncTaskType.DeleteFile;
+                                                   ? SyncTaskType.DeleteFileInRemoteSystem
+                                                   : SyncTaskType.DeleteFileInLocalSystem;
 
                     priority = GetPriority();
                     strategy = GetStrategy();

@@ -49,8 +49,8 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
 
                     // The direction of the change picks the side to act on: a local deletion
                     // removes the cloud folder, and a remote deletion removes the local one.
-                    outputNodes.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.CloudDocsDeleteFolder
-                                                                              : SyncTaskType.LocalDeleteFolder;
+                    outputNodes.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.DeleteFolderInRemoteSystem
+                                                                              : SyncTaskType.DeleteFolderInLocalSystem;
 
                     // strategy and priority are written only on success; on null they keep the
                     // caller's values.

@@ -54,8 +54,8 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
                     // Direction decides the task type: local changes upload, remote changes update
                     // the local file.
                     linkedNodes.SyncTaskType = nodeToUpdateFile.IsActionFromLocalToRemote
-                                                   ? SyncTaskType.UploadUpdatedFile
-                                                   : SyncTaskType.UpdateFile;
+                                                   ? SyncTaskType.UploadFileFromLocalIntoRemoteSystem
+                                                   : SyncTaskType.UploadFileFromRemoteIntoLocalSystem;
 
                     priority = GetPriority();
                     strategy = GetStrategy();

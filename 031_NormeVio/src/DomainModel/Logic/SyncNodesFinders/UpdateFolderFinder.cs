@@ -22,7 +22,7 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
             return new SingleNodeSyncStrategy();
         }
 
-        public LinkedNodes FindSyncNodes(Common.TORVOVIADiskAccountInfo accountSettings, LSRTree tree, ref Contracts.BaseSyncStrategy strategy, ref int priority, List<String> nodeIDsOfHighPriorityTasks)
+        public LinkedNodes FindSyncNodes(NormeVio.Common.TORVOVIADiskAccountInfo accountSettings, LSRTree tree, ref Contracts.BaseSyncStrategy strategy, ref int priority, List<String> nodeIDsOfHighPriorityTasks)
         {
             LinkedNodes result = null;
             LSRTreeNode node = null;
@@ -40,7 +40,7 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
             }
             if (node != null)
             {
-                List<LSRTreeNode> currentHierarchyNodes = tree.FindLinkedNodesByRelativePath(node.NodeID);
+                List<LinkedNodes> currentHierarchyNodes = tree.FindLinkedNodesByRelativePath(node.NodeID);
 
                 // The task is returned only when the path has no linked hierarchy nodes and the
                 // node is not grabbed by another executor; otherwise null, and strategy and
@@ -52,7 +52,7 @@ namespace NormeVio.DomainModel.Logic.SyncNodesFinders
                     result.Add(node);
                     // Direction chooses the task type: local-to-remote becomes a remote update,
                     // anything else a local one.
-                    result.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.RemoteUpdateFolderSync : SyncTaskType.LocalUpdateFolderSync;
+                    result.SyncTaskType = node.IsActionFromLocalToRemote ? SyncTaskType.UploadFolderFromLocalIntoRemoteSystem : SyncTaskType.UploadFolderFromRemoteIntoLocalSystem;
                     priority = this.GetPriority();
                     strategy = this.GetStrategy();
                     return result;

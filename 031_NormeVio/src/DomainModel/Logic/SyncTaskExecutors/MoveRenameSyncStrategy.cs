@@ -1,5 +1,4 @@
 using NormeVio.Common;
-using NormeVio.DomainModel.Common;
 using NormeVio.DomainModel.Contracts;
 using NormeVio.DomainModel.Models;
 using NormeVio.DomainModel.Models.Common;

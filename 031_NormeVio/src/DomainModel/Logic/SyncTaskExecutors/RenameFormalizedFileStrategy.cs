@@ -1,6 +1,5 @@
 using System;
 using NormeVio.Common;
-using NormeVio.DomainModel.Common;
 using NormeVio.DomainModel.Contracts;
 using NormeVio.DomainModel.Models;
 using NormeVio.DomainModel.Models.Common;

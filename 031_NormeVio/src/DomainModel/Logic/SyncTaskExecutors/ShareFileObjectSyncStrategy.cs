@@ -3,8 +3,6 @@ using System.Linq;
 using NormeVio.Common;
 using NormeVio.DomainModel.Contracts;
 using NormeVio.DomainModel.Data;
-using NormeVio.DomainModel.Logic.TORVOVIAPlugin;
-using NormeVio.DomainModel.Logic.TORVOVIAPlugin.LocalDatabaseActions;
 using NormeVio.DomainModel.Models;
 
 namespace NormeVio.DomainModel.Logic.SyncTaskExecutors

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NormeVio.DomainModel.Contracts;
-using NormeVio.DomainModel.Logic.DataModelSyncronization.Observers.ListenerObserver;
 using NormeVio.DomainModel.Logic.SyncNodesFinders;
 using NormeVio.DomainModel.Models;
 using NormeVio.Common;
-using NormeVio.DomainModel.Logic.SyncStrategies;
 using System.Threading;
 
 namespace NormeVio.DomainModel.Logic.SyncTaskExecutors
@@ -172,11 +170,12 @@ namespace NormeVio.DomainModel.Logic.SyncTaskExecutors
         public List<ISyncTaskExecutor> GetBusySyncTaskExecutors(int? minPriority = null)
         {
             List<ISyncTaskExecutor> executors = GetAllSyncTaskExecutors();
-            // Busy means the executor holds a task and its status is executing, waiting, or None.
+            // Busy means the executor holds a task and its status is executing, waiting, or
+            // waiting to run.
             // With minPriority set, only priorities strictly above it are included.
             List<ISyncTaskExecutor> busyExecutors = executors.FindAll(i => (i.GetStatus() == SyncTaskStatus.RunningExecuteTask ||
                                                              i.GetStatus() == SyncTaskStatus.RunningWaitTask ||
-                                                             i.GetStatus() == SyncTaskStatus.None) &&
+                                                             i.GetStatus() == SyncTaskStatus.WaitForRun) &&
                                                             i.IsTaskExist() &&
                                                             (!minPriority.HasValue || i.GetPriority() > minPriority.Value));
             return busyExecutors ?? new List<ISyncTaskExecutor>();

@@ -1,6 +1,5 @@
 using NormeVio.DomainModel.Models;
 using NormeVio.Common;
-using NormeVio.DomainModel.Repositories.WCFRepositories;
 
 namespace NormeVio.DomainModel.Logic.SyncTaskExecutors
 {
