@@ -136,8 +136,8 @@ namespace Launcher {
 					bool isOldLauncherVersion;
 					Program.UpdateService.HasNewVersionToUpdate(out isReadyToInstall, out isOldLauncherVersion);
 					var result = new JsonObject();
-					result["IsOldLauncher"] = isOldLauncherVersion;
-					result["IsUpdateDownloaded"] = isReadyToInstall;
+					result["IsOldLauncher"] = (JsonBoolean)isOldLauncherVersion;
+					result["IsUpdateDownloaded"] = (JsonBoolean)isReadyToInstall;
 					return JsonConvert.Serialize(result, false);
 				} catch (Exception ex) {
 					Log.WriteError("Ошибка при обработке запроса об обновлениях: " + ex);

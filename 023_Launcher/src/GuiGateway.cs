@@ -1321,7 +1321,7 @@ namespace Launcher
 
                         Record rec = new Record();
                         rec.Add("@Индекс", i);
-                        rec.Add("Отпечаток", ci.Id, StringFieldType.Namber);
+                        rec.Add("Отпечаток", ci.Id, StringFieldType.FieldString);
                         string cert_data = Program.CryptoManager.GetCertDataAsBase64(ci.ContainerName);
                         if (cert_data == null)
                         {
@@ -1329,7 +1329,7 @@ namespace Launcher
                             break;
                         }
 
-                        rec.Add("Файл", cert_data, StringFieldType.Base64Byte);
+                        rec.Add("Файл", cert_data, StringFieldType.FieldBinary);
                         rs.AddRecord(rec);
                     }
                     if (rs.RecordsCount == 0)

@@ -105,7 +105,7 @@ namespace Launcher
                 else
                 {
                     Log.WriteError(string.Format("Для: {0}. Не создан слушатель, порт: {1}. SelfCheck report: {2}", methodNameForLog, port, selfCheckFailedReport));
-                    Program.NotificationManager.AddSystemNotification(selfCheckFailedReport, "https://support.example/help/port/", NotificationType.Warning, string.Format("CreateListeners: {0} port is not available fail", port));
+                    Program.NotificationManager.AddSystemNotification(selfCheckFailedReport, "https://support.example/help/port/", NotificationType.SystemErrorMessage, string.Format("CreateListeners: {0} port is not available fail", port));
                 }
             }
             catch (System.Exception exception)

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
-using NormeVio.Utility;
 using System.ComponentModel;
 using Launcher.Forms;
 using Lib.Notifications;
@@ -26,14 +25,12 @@ using NormeVio.Common;
 using NormeVio.Presentation.Common;
 using NormeVio;
 
-using Utility.Win32;
 using NormeVio.Screenshot;
 using Application = System.Windows.Forms.Application;
 using System.Net.Security;
 
 using Launcher.Forms.NormeVioForms;
 using System.Runtime.Remoting;
-using Utils = Launcher.Core.Utils;
 
 namespace Launcher
 {
@@ -425,7 +422,7 @@ namespace Launcher
                 String oldVersion = (String)e.UserState;
                 if (false == String.IsNullOrEmpty(oldVersion))
                 {
-                    NotificationManager.AddSystemNotification(oldVersion, null, e.Cancelled ? NotificationType.Warning : NotificationType.Message, "UpdateService: update complete");
+                    NotificationManager.AddSystemNotification(oldVersion, null, e.Cancelled ? NotificationType.SystemErrorMessage : NotificationType.SystemInfoMessage, "UpdateService: update complete");
                 }
             };
             
@@ -453,7 +450,7 @@ namespace Launcher
                         String.Format("{0} обновлён до версии {1}",
                             Application.ProductName, Application.ProductVersion),
                         "https://help.vendor.example/help/start/teh_terms/plugin/",
-                        NotificationType.Message,
+                        NotificationType.SystemInfoMessage,
                         "UpdateService: program updated");
                 }
                 else
@@ -462,7 +459,7 @@ namespace Launcher
                         String.Format("Установлен {0} версии {1}",
                             Application.ProductName, Application.ProductVersion),
                         "https://help.vendor.example/help/start/teh_terms/plugin/",
-                        Lib.Notifications.NotificationType.Message,
+                        Lib.Notifications.NotificationType.SystemInfoMessage,
                         "UpdateService: program installed");
                 }
             }
@@ -492,7 +489,7 @@ namespace Launcher
                          NotificationManager.AddSystemNotification(
                              message,
                              string.Empty,
-                             NotificationType.Warning,
+                             NotificationType.SystemErrorMessage,
                              "LauncherService: port capture fail");
                          // The mutex is released twice, so the port capture is handed back when
                          // the ports stay busy. Removing one call changes how many times the mutex
@@ -614,7 +611,7 @@ namespace Launcher
                 NotificationManager.AddSystemNotification(
                     message,
                     "https://help.vendor.example/help/start/teh_terms/plugin/",
-                    NotificationType.Warning,
+                    NotificationType.SystemErrorMessage,
                     "CheckRightsToReadWrite: access fail");
 
                 Log.WriteError("Запрет на чтение/запись:" + ex);
@@ -822,27 +819,27 @@ namespace Launcher
             {
                 var action = (AccountAction)Enum.Parse(typeof(AccountAction), ((JsonString)eventInfo["Action"]).Value);
                 var @namespace = (AuthType)Enum.Parse(typeof(AuthType), ((JsonString)eventInfo["LoginType"]).Value);
-                // The "added" message is shown only for standard-login accounts. The disk client
-                // is still told about every added, updated or migrated account.
-                if (action == AccountAction.Добавлен && @namespace == AuthType.Стандартная)
+                // The "added" message is shown only for accounts signed in by password. The disk
+                // client is still told about every added, re-authorized or loaded account.
+                if (action == AccountAction.AccountCreated && @namespace == AuthType.Password)
                     NotificationManager.AddSystemNotification(
                         String.Format("Добавлено подключение пользователя {0} к сайту {1}",
                             ((JsonString)eventInfo["Username"]).Value, ((JsonString)eventInfo["Domain"]).Value),
-                        String.Empty, NotificationType.Message, "AccountManager: user " + AccountID.Parse(((JsonString)eventInfo["AccountID"]).Value).ToString());
+                        String.Empty, NotificationType.SystemInfoMessage, "AccountManager: user " + AccountID.Parse(((JsonString)eventInfo["AccountID"]).Value).ToString());
 
                 switch (action)
                 {
-                    case AccountAction.Добавлен:
-                    case AccountAction.Обновлен:
-                    case AccountAction.Мигрирован:
+                    case AccountAction.AccountCreated:
+                    case AccountAction.AccountSidUpdated:
+                    case AccountAction.AccountLoaded:
                         // A missing key or a value of another JSON type throws here, so the whole
                         // handler stops and only the log shows it.
                         NormeVio.DomainModel.TORVOVIAPluginGlobalContext.Instance.AccountUpdated(((JsonString)eventInfo["Uuid"]).Value, ((JsonString)eventInfo["Sid"]).Value, ((JsonString)eventInfo["Domain"]).Value, ((JsonString)eventInfo["Surname"]).Value, ((JsonString)eventInfo["Name"]).Value, ((JsonString)eventInfo["Fathername"]).Value, ((JsonBoolean)eventInfo["IsPersonalCabinet"]).Value);
                         break;
                 }
 
-                // Extra services start only on add or update, not on migrate.
-                if (action == AccountAction.Добавлен || action == AccountAction.Обновлен)
+                // Extra services start only on add or re-authorization, not on load.
+                if (action == AccountAction.AccountCreated || action == AccountAction.AccountSidUpdated)
                 {
                     _RunTensorServices(eventInfo);
                 }
@@ -883,12 +880,12 @@ namespace Launcher
                 {
                     NotificationManager.AddSystemNotification(String.Format("Удалено подключение пользователя {0} к сайту {1}",
                         ((JsonString)eventInfo["Username"]).Value, uuid.Domain),
-                        String.Empty, NotificationType.Message, "AccountManager: user " + uuid.ToString());
+                        String.Empty, NotificationType.SystemInfoMessage, "AccountManager: user " + uuid.ToString());
                 }
                 else //удаление машинным способом
                 {
                     var id = new NotificationID(global::Launcher.NotificationManager.SystemNotificationAccount,
-                        NotificationType.Message, "AccountManager: user " + uuid.ToString(), string.Empty);
+                        NotificationType.SystemInfoMessage, "AccountManager: user " + uuid.ToString(), string.Empty);
                     NotificationManager.CallMarkNotificationRead(id);
                 }
 
@@ -910,13 +907,13 @@ namespace Launcher
                 // still produce a notification.
                 switch (resultCode)
                 {
-                    case AddAccountResults.AuthError:
+                    case AddAccountResults.AddedWithReauthProblem:
                         problemMessage += "Потеряна связь с серверами уведомлений. Новые уведомления могут не загружаться.";
                         break;
-                    case AddAccountResults.IPBlocked:
+                    case AddAccountResults.AddedButAccessDeniedByIP:
                         problemMessage += "Доступ к серверам запрещен. IP-адрес заблокирован.";
                         break;
-                    case AddAccountResults.UserBlocked:
+                    case AddAccountResults.AddedButUserBanned:
                         problemMessage += "Доступ к серверам запрещен. Пользователь заблокирован.";
                         break;
                     default:

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 
 using Lib;
-using Lib.ExtentionMethods;
 
 using Json;
 using plugin = Plugin;
@@ -119,7 +118,7 @@ namespace Launcher
                     return;
                 }
 
-                instance.PROXY_MODE = ProxyMode.MANUAL.ToString();
+                instance.PROXY_MODE = ProxyMode.Manual.ToString();
                 instance.PROXY_ADDRESS = address;
                 instance.PROXY_PORT = port;
                 // Null credentials are stored as empty strings so the serialized file never holds
@@ -240,7 +239,7 @@ namespace Launcher
                 VERSION_NAME = @"TorvoviaPlugin_version.txt";
                 UPDATE_DOWNLOADED_INSTALLER_MINIINFO = "";
                 HUNGUP_METHOD_TIMEOUT = 30;
-                PROXY_MODE = ProxyMode.AUTOMATIC.ToString();
+                PROXY_MODE = ProxyMode.Auto.ToString();
                 PROXY_ADDRESS = string.Empty;
                 PROXY_PORT = 8080;
                 PROXY_LOGIN = string.Empty;
@@ -284,7 +283,7 @@ namespace Launcher
                     var fromJsonTypeCode = fromType.Value.JsonTypeCode;
 
                     if (toJsonTypeCode == fromJsonTypeCode
-                        && toJsonTypeCode == JsonTypeCode.OBJECT
+                        && toJsonTypeCode == JsonTypeCode.Object
                     )
                     {
                         _Merge((JsonObject)to[fromType.Key], (JsonObject)fromType.Value);

@@ -226,7 +226,7 @@ namespace Launcher
                 Log.WriteDebug(_Label + ": still opened " + _AllConnetions.Count + " connections");
 
                 // The count is read without the lock, so it is only a log figure.
-                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.CONNECTION_CLOSED, _AllConnetions.Count, "Подключение закрыто...");
+                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.LauncherOnClose, _AllConnetions.Count, "Подключение закрыто...");
             }
             catch (Exception ex)
             {
@@ -256,7 +256,7 @@ namespace Launcher
                 }
                 Log.WriteDebug(_Label + " now opened " + _AllConnetions.Count + " connections");
 
-                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.CONNECTION_OPEN, _AllConnetions.Count, "Добавлено подключение...");
+                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.LauncherOnOpen, _AllConnetions.Count, "Добавлено подключение...");
 
                 // Releases any OnMessage call that is waiting for this socket to open; the event
                 // is manual-reset, so every later wait returns at once.
@@ -288,14 +288,14 @@ namespace Launcher
                         _AllConnetions.Add(socket.ConnectionInfo.Id, new Connection(socket));
                     }
                 }
-                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.MESSAGE_INCOME, _AllConnetions.Count, "Принято \"" + message + "\"...");
+                Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.LauncherOnMsg, _AllConnetions.Count, "Принято \"" + message + "\"...");
                 // Blocks Fleck's thread for up to 10 s until OnOpen signals; on timeout the
                 // message is logged and dropped, not queued.
                 if (_AllConnetions[socket.ConnectionInfo.Id].IsOpenSocket.WaitOne(PLUGIN_LOADING_TIMEOUT_MS, false))
                 {
                     if (Message != null)
                         Message(socket.ConnectionInfo.Id, message, Id());
-                    Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.MESSAGE_INCOME, _AllConnetions.Count, "Передано на обработку \"" + message + "\".");
+                    Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.LauncherOnMsg, _AllConnetions.Count, "Передано на обработку \"" + message + "\".");
                 }
                 else
                     Log.WriteError(_Label + ": сокет " + socket.ConnectionInfo.Id + " не был открыт за время ожидания");
@@ -330,7 +330,7 @@ namespace Launcher
         protected void OnError(IWebSocketConnection socket, Exception ex)
         {
             Log.WriteError(socket.ConnectionInfo.Id + " " + ex);
-            Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.EXCEPTION, _AllConnetions.Count, "Исключение \"" + ex.ToString() + "\"...");
+            Log.WriteMemoryProfile(socket.ConnectionInfo.Id.ToString(), LauncherEventType.LauncherOnError, _AllConnetions.Count, "Исключение \"" + ex.ToString() + "\"...");
             try
             {
                 if (Error != null)

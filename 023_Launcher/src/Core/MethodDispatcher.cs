@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading;
 using Lib;
 using Plugin;
-using Plugin.Web;
 
 namespace Launcher.Core
 {
@@ -194,7 +193,7 @@ namespace Launcher.Core
                 {
                     ManualResetEvent e = _Threads[t].Active;
                     //берем первый попавшийся поток с параметрами не TORVOVIA
-                    if (e.WaitOne(0) && _Threads[t].Parameters.Info.OwnerInfo.Type == ExtensionOwnerType.EXTERNAL)
+                    if (e.WaitOne(0) && _Threads[t].Parameters.Info.OwnerInfo.Type == ExtensionOwnerType.OwnerTypeSocket)
                     {
                         return true;
                     }
@@ -206,7 +205,7 @@ namespace Launcher.Core
                 foreach (MethodParameters p in _Parameters)
                 {
                     //берем первый попавшийся параметр с не TORVOVIA
-                    if (p.Info.OwnerInfo.Type == ExtensionOwnerType.EXTERNAL)
+                    if (p.Info.OwnerInfo.Type == ExtensionOwnerType.OwnerTypeSocket)
                     {
                         return true;
                     }
@@ -471,7 +470,7 @@ namespace Launcher.Core
                         {
                             //reset time label to null
                             AntiSuspendBot.ClearTimeLabel();
-                            if (parameters.Info.OwnerInfo.Type == ExtensionOwnerType.EXTERNAL)
+                            if (parameters.Info.OwnerInfo.Type == ExtensionOwnerType.OwnerTypeSocket)
                             {
                                 // Records when the last external call ended. BusyExternal returns
                                 // this time.

@@ -10,7 +10,6 @@ using Json;
 using Lib;
 using Lib.IPC;
 using Plugin;
-using Plugin.Web;
 
 namespace Launcher.Core
 {
@@ -502,7 +501,7 @@ namespace Launcher.Core
         private void _SendAnswer(RequestInfo requestInfo, Object answer)
         {
             // Only external owners get answers serialized with type metadata.
-            if (requestInfo.OwnerInfo.Type == ExtensionOwnerType.EXTERNAL)
+            if (requestInfo.OwnerInfo.Type == ExtensionOwnerType.OwnerTypeSocket)
             {
                 _Send(requestInfo, JsonConvert.SerializeWithMetaInf(new { type = "answer", queryId = requestInfo.QueryID, answer = answer }, false));
             }

@@ -186,9 +186,9 @@ namespace Launcher.Forms
 
                 switch (accountAction)
                 {
-                    case AccountAction.AddAccount:
-                    case AccountAction.UpdateAccount:
-                    case AccountAction.UpdateSID:
+                    case AccountAction.AccountCreated:
+                    case AccountAction.AccountOptionsUpdated:
+                    case AccountAction.AccountSidUpdated:
                         _EmitAccountActionSucceeded(eventInfo);
                         break;
                 }
@@ -262,34 +262,35 @@ namespace Launcher.Forms
 
                 switch (accountErrorExceptionType)
                 {
-                    case AccountErrorExceptionType.BadLoginPassword:
+                    case AccountErrorExceptionType.BLResponseBadLoginPassword:
                         errorInfo = ERROR_BAD_LOGIN_PASSPHRASE;
                         break;
-                    case AccountErrorExceptionType.CannotLoadCertificate:
+                    case AccountErrorExceptionType.CertificateLoadException:
                         errorInfo = ERROR_LOAD_CERTIFICATE;
                         break;
-                    case AccountErrorExceptionType.InvalidCertificate:
+                    case AccountErrorExceptionType.BLResponseBadCertificate:
                         errorInfo = ERROR_INVALID_CERTIFICATE;
                         break;
-                    case AccountErrorExceptionType.IpBlocked:
+                    case AccountErrorExceptionType.WebException500AccessDeniedByIP:
                         errorInfo = "Доступ запрещен. Текущий IP-адрес заблокирован.";
                         break;
-                    case AccountErrorExceptionType.UserBlocked:
+                    case AccountErrorExceptionType.WebException500UserBanned:
                         errorInfo = "Доступ запрещен. Текущий пользователь заблокирован.";
                         break;
-                    case AccountErrorExceptionType.WebException:
+                    case AccountErrorExceptionType.BLWebException:
                         errorInfo = ERROR_WEB_EXCEPTION;
                         break;
-                    case AccountErrorExceptionType.BadURL:
+                    case AccountErrorExceptionType.BadUrl:
                         errorInfo = ERROR_BAD_URL;
                         break;
-                    case AccountErrorExceptionType.AuthError:
+                    case AccountErrorExceptionType.NoCredentials:
+                    case AccountErrorExceptionType.BLResponseBadUak:
                         errorInfo = ERROR_AUTH;
                         break;
-                    case AccountErrorExceptionType.InitializeAccountError:
+                    case AccountErrorExceptionType.InitializeError:
                         errorInfo = ERROR_INITIALIZE_ACCOUNT;
                         break;
-                    case AccountErrorExceptionType.UpdateAccountOptionsError:
+                    case AccountErrorExceptionType.UpdateOptionsFailed:
                         errorInfo = ERROR_UPD_OPTIONS_FAILED;
                         break;
                     default:
@@ -309,7 +310,7 @@ namespace Launcher.Forms
 
         /// <summary>
         /// Returns null for actions with no success reply; for those it sends an
-        /// InitializeAccountError to the page instead.
+        /// InitializeError to the page instead.
         /// </summary>
         private JsonObject _BuildJsonForGUIOnSucceed(AccountAction accountAction, string guiQueryID)
         {
@@ -318,13 +319,13 @@ namespace Launcher.Forms
 
             switch (accountAction)
             {
-                case AccountAction.UpdateAccount:
-                case AccountAction.UpdateSID:
+                case AccountAction.AccountOptionsUpdated:
+                case AccountAction.AccountSidUpdated:
                     jsonForGui.Add("isAccountUpdated", true);
                     // Update replies carry the "already added" text, with isAccountUpdated true.
                     jsonForGui.Add("textForGUIIfAccountUpdated", ACCOUNT_ALREADY_EXIST);
                     break;
-                case AccountAction.AddAccount:
+                case AccountAction.AccountCreated:
                     jsonForGui.Add("isAccountUpdated", false);
                     jsonForGui.Add("textForGUIIfAccountUpdated", "Аккаунт добавлен");
                     break;
@@ -335,7 +336,7 @@ namespace Launcher.Forms
                     jsonForGui = null;
 
                     var jsonForEmit = new JsonObject();
-                    jsonForEmit.Add("AccountErrorExceptionType", AccountErrorExceptionType.InitializeAccountError.ToString());
+                    jsonForEmit.Add("AccountErrorExceptionType", AccountErrorExceptionType.InitializeError.ToString());
                     jsonForEmit.Add("GuiQueryID", guiQueryID);
 
                     EmitAccountActionError(jsonForEmit);

@@ -232,8 +232,10 @@ namespace Launcher.Forms
 
                 switch (action)
                 {
-                    case(AccountAction.AccountCreate) :
-                    case(AccountAction.AccountUpdate) :
+                    case(AccountAction.AccountCreated) :
+                    case(AccountAction.AccountLoaded) :
+                    case(AccountAction.AccountSidUpdated) :
+                    case(AccountAction.AccountOptionsUpdated) :
                         _EmitAccountUpdated(AccountID.Parse(((Json.JsonString)eventInfo["AccountID"]).Value));
                         break;
                     case(AccountAction.AccountRemove) :

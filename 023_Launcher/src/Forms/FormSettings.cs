@@ -142,7 +142,7 @@ namespace Launcher.Forms
     #endregion
     
     /// <summary>
-    /// Only the four listed actions notify the page; any other parsed value is ignored.
+    /// Only the listed actions notify the page; any other parsed value is ignored.
     /// </summary>
     internal void AccountUpdated(JsonObject eventInfo)
     {
@@ -152,8 +152,10 @@ namespace Launcher.Forms
         var action = (AccountAction)Enum.Parse(typeof(AccountAction), (eventInfo["Action"] as JsonString).Value);
         switch (action)
         {
-          case AccountAction.Added:
-          case AccountAction.Updated:
+          case AccountAction.AccountCreated:
+          case AccountAction.AccountLoaded:
+          case AccountAction.AccountSidUpdated:
+          case AccountAction.AccountOptionsUpdated:
           case AccountAction.SyncFolderChanged:
           case AccountAction.ValidationRequired:
           {

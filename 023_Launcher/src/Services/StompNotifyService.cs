@@ -1,7 +1,6 @@
 using Json;
 using Lib;
 using Lib.Notifications;
-using Launcher.Localization;
 using Plugin;
 using System;
 using System.IO;
@@ -40,33 +39,32 @@ namespace Launcher.Services
             NotificationDeleted += terminator;
 
             // Доставка сообщений с конкретным типом контента
-            _RegistrateEventType("Notification.Message.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.Mail);
+            _RegistrateEventType("Notification.Message.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationMessage);
             // Older-format handlers act only when the server version is below 3.7.3.150. Their
             // channel name also supplies the NotificationType through the dictionary.
-            _RegistrateEventType("Notification.Message.Edited", _StompClient_OnNotification, Lib.Notifications.NotificationType.Mail);
-            _RegistrateEventType("Notification.Message.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.Mail);
-            _RegistrateEventType("Notification.Message.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.Mail);
+            _RegistrateEventType("Notification.Message.Edited", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationMessage);
+            _RegistrateEventType("Notification.Message.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.NotificationMessage);
+            _RegistrateEventType("Notification.Message.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.NotificationMessage);
 
-            _RegistrateEventType("Notification.News.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.News);
-            _RegistrateEventType("Notification.News.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.News);
-            _RegistrateEventType("Notification.News.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.News);
+            _RegistrateEventType("Notification.News.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationNews);
+            _RegistrateEventType("Notification.News.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.NotificationNews);
+            _RegistrateEventType("Notification.News.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.NotificationNews);
 
-            _RegistrateEventType("Notification.Task.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.Task);
-            _RegistrateEventType("Notification.Task.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.Task);
-            _RegistrateEventType("Notification.Task.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.Task);
+            _RegistrateEventType("Notification.Task.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationTask);
+            _RegistrateEventType("Notification.Task.Read", _StompClient_OnNotificationRead, Lib.Notifications.NotificationType.NotificationTask);
+            _RegistrateEventType("Notification.Task.Deleted", _StompClient_OnNotificationDelete, Lib.Notifications.NotificationType.NotificationTask);
 
-            _RegistrateEventType("Notification.CalendarEvent.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.CalendarEvent);
+            _RegistrateEventType("Notification.CalendarEvent.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationCalendarEvent);
 
-            _RegistrateEventType("Notification.Doc.Approved", _StompClient_OnNotification, Lib.Notifications.NotificationType.Agreement);
-            _RegistrateEventType("Notification.Doc.Rejected", _StompClient_OnNotification, Lib.Notifications.NotificationType.AgreementRejected);
+            _RegistrateEventType("Notification.Doc.Approved", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationDocApproved);
+            _RegistrateEventType("Notification.Doc.Rejected", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationDocRejected);
 
-            // Tender events map to NotificationType.Tether as the code stands.
-            _RegistrateEventType("Notification.Tender.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.Tether);
-            _RegistrateEventType("Notification.Meeting.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.Meeting);
+            _RegistrateEventType("Notification.Tender.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationTenderNew);
+            _RegistrateEventType("Notification.Meeting.New", _StompClient_OnNotification, Lib.Notifications.NotificationType.NotificationMeetingNew);
 
             // Нотификация может послужить основание на что то 
             _RegistrateEventType("NotificationCenter.New", _StompClient_OnNotificationNC);
-            // These two names are registered with no type, so their dictionary type is Unknown.
+            // These two names are registered with no type, so their dictionary type is Undefined.
             // Their handlers take the type from the message itself.
             _RegistrateEventType("NotificationCenter.Delete", _StompClient_OnNotificationDeleteNC);
 
@@ -87,8 +85,8 @@ namespace Launcher.Services
         }
 
         /// <summary>
-        /// Only Added and Changed lead to a subscription. Any other action is logged and ignored,
-        /// and no unsubscribe happens here. A missing or bad AccountID stops the method before the
+        /// Only a created, loaded or re-authorized account (one with a new SID) leads to a
+        /// subscription. Any other action is ignored, and no unsubscribe happens here. A missing or bad AccountID stops the method before the
         /// second try block, because that block's log message needs accountId.
         /// </summary>
         internal void AccountUpdated(JsonObject eventInfo)
@@ -109,7 +107,7 @@ namespace Launcher.Services
                 // below logs it as a connection failure.
                 AccountAction action = (AccountAction)Enum.Parse(typeof(AccountAction), ((JsonString)eventInfo["Action"]).Value);
 
-                if (action == AccountAction.Added || action == AccountAction.Changed) {
+                if (action == AccountAction.AccountCreated || action == AccountAction.AccountLoaded || action == AccountAction.AccountSidUpdated) {
                     string sid = ((JsonString)eventInfo["Sid"]).Value;
                     _SubscribeToEvents(accountId, sid);
                 }
@@ -124,7 +122,7 @@ namespace Launcher.Services
         /// subscription, so lookups must lower-case it too. A name that is already registered still
         /// adds another dispatcher subscriber.
         /// </summary>
-        private void _RegistrateEventType(string eventName, AcceptEventHandler eventHandler, Lib.Notifications.NotificationType notificationType = Lib.Notifications.NotificationType.Unknown)
+        private void _RegistrateEventType(string eventName, AcceptEventHandler eventHandler, Lib.Notifications.NotificationType notificationType = Lib.Notifications.NotificationType.Undefined)
         {
             string en = eventName.ToLower();
 
@@ -178,7 +176,7 @@ namespace Launcher.Services
         }
 
         /// <summary>
-        /// An unregistered channel gives Unknown instead of throwing. The lookup ignores letter
+        /// An unregistered channel gives Undefined instead of throwing. The lookup ignores letter
         /// case.
         /// </summary>
         private Lib.Notifications.NotificationType _GetNotificationType(string channel)
@@ -189,7 +187,7 @@ namespace Launcher.Services
                 return _Dic_EventType_NotificationType[cn];
             }
             else {
-                return Lib.Notifications.NotificationType.Unknown;
+                return Lib.Notifications.NotificationType.Undefined;
             }
         }
 
@@ -268,13 +266,13 @@ namespace Launcher.Services
                     // keeps whatever Link the Notification starts with.
                     switch (notification.ID.NotificationType)
                     {
-                        case NotificationType.Mail:
+                        case NotificationType.NotificationMessage:
                             notification.Link = baseurl + "/contacts.html";
                             break;
-                        case NotificationType.Task:
+                        case NotificationType.NotificationTask:
                             notification.Link = baseurl + "/mydoc.html";
                             break;
-                        case NotificationType.News:
+                        case NotificationType.NotificationNews:
                             notification.Link = baseurl + "/#";
                             break;
                     }
@@ -313,7 +311,7 @@ namespace Launcher.Services
 
                     notification.Sender = sender;
 
-                    if (nid.NotificationType == NotificationType.Mail || nid.NotificationType == NotificationType.Task)
+                    if (nid.NotificationType == NotificationType.NotificationMessage || nid.NotificationType == NotificationType.NotificationTask)
                     {
                         var account_t = Program.AccountManager.GetAccount(accountId);
                         // With no sender UUID, the avatar is looked up by Face. With a UUID, it is
@@ -382,7 +380,7 @@ namespace Launcher.Services
                     }
                 }
 
-                if (nid.NotificationType == NotificationType.News && paramsObj.ContainsKey("News"))
+                if (nid.NotificationType == NotificationType.NotificationNews && paramsObj.ContainsKey("News"))
                 {
                     JsonObject news = (JsonObject)paramsObj["News"];
                     if (news.ContainsKey("Avatar"))

@@ -337,7 +337,7 @@ namespace Launcher.Services {
             } catch(Exception ex) {
                 Log.WriteError("Install update: " + ex);
                 string message = "Не удалось установить загруженное на компьютер обновление нотификатора.";
-                Program.NotificationManager.AddSystemNotification(message, "https://help.example/plugin/setup/", NotificationType.Warning, "UpdateService: install update fail");
+                Program.NotificationManager.AddSystemNotification(message, "https://help.example/plugin/setup/", NotificationType.SystemErrorMessage, "UpdateService: install update fail");
             }
             return false;
         }
@@ -437,7 +437,7 @@ namespace Launcher.Services {
                 } else {
                     UpdatePlugins();
                 }
-                NotificationID notificationNumber = new NotificationID(NotificationManager.SystemNotificationAccount, NotificationType.Warning, "UpdateService: download update fail");
+                NotificationID notificationNumber = new NotificationID(NotificationManager.SystemNotificationAccount, NotificationType.SystemErrorMessage, "UpdateService: download update fail");
                 Program.NotificationManager.CallMarkNotificationRead(notificationNumber);
             } catch(Exception ex) {
                 Log.WriteError("UpdateService error: " + ex);
@@ -456,7 +456,7 @@ namespace Launcher.Services {
         /// Метод, создающий соответствующее системное сообщение в случае неверного способа проверки наличия обновлений
         /// </summary>
         private static void _ShowCantCheckUpdateSystemMessage(Object sender, DownloadFailHandlerEventArgs e) {
-            Program.NotificationManager.AddSystemNotification(String.Format("Не удалось проверить наличие обновлений {0}. Не удалось подключиться к сервису update.example ({1}). Проверьте настройки сети.", Application.ProductName, e.ResponseServerAddress), "https://help.example/plugin/setup/", NotificationType.Warning, "UpdateService: download update fail");
+            Program.NotificationManager.AddSystemNotification(String.Format("Не удалось проверить наличие обновлений {0}. Не удалось подключиться к сервису update.example ({1}). Проверьте настройки сети.", Application.ProductName, e.ResponseServerAddress), "https://help.example/plugin/setup/", NotificationType.SystemErrorMessage, "UpdateService: download update fail");
         }
 
         private Version _GetDownloadedInstallerFileVersion() {

@@ -14,6 +14,16 @@ namespace Lib
 
         AccountSidUpdated = 2,
 
-        AccountOptionsUpdated = 3
+        AccountOptionsUpdated = 3,
+
+        AccountRemove = 4,
+
+        AccountRemoveWithRestart = 5,
+
+        GetSIDForVersion = 6,
+
+        SyncFolderChanged = 7,
+
+        ValidationRequired = 8
     }
 }

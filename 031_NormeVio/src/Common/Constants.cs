@@ -56,4 +56,15 @@ namespace NormeVio.Common
         /// </summary>
         public const int Uploaded = (int)Views.TypeStatePublicLink.Close;
     }
+
+    /// <summary>
+    /// States of an operation reported to its window.
+    /// </summary>
+    public enum OperationStatus
+    {
+        /// <summary>
+        /// A newer operation took the place of this one; its window closes.
+        /// </summary>
+        Expired = Views.TypeStatePublicLink.Close
+    }
 }

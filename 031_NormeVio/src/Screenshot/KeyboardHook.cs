@@ -84,7 +84,7 @@ namespace NormeVio.Screenshot
             {
                 // Creates the invisible window that owns the hotkeys. WM_HOTKEY arrives only while
                 // the creating thread pumps messages.
-                this.CreateHandle(new CreateParams());
+                this.CreateHandle(new CreateParams { Caption = string.Empty });
             }
 
             ~Window()

@@ -78,6 +78,61 @@ namespace Lib.Notifications
         /// <summary>
         /// Новое совещение.
         /// </summary>
-        NotificationMeetingNew = 14
+        NotificationMeetingNew = 14,
+
+        /// <summary>
+        /// Простое уведомление.
+        /// </summary>
+        NotificationSimple = 15,
+
+        /// <summary>
+        /// Уведомление с отметкой конфиденциальности.
+        /// </summary>
+        NotificationSensitivity = 16,
+
+        /// <summary>
+        /// Уведомление по переписке.
+        /// </summary>
+        NotificationConversation = 17,
+
+        /// <summary>
+        /// Поздравление.
+        /// </summary>
+        NotificationGreeting = 18,
+
+        /// <summary>
+        /// День рождения.
+        /// </summary>
+        NotificationBirthday = 19,
+
+        /// <summary>
+        /// Почтовое сообщение.
+        /// </summary>
+        NotificationMailMessage = 20,
+
+        /// <summary>
+        /// Служебное сообщение. Служебные сообщения и реклама не привязаны к учетной записи.
+        /// </summary>
+        ServiceMessage = 21,
+
+        /// <summary>
+        /// Реклама.
+        /// </summary>
+        ServiceAd = 22,
+
+        /// <summary>
+        /// Сообщение разработчиков. Типы после ServiceAd хранят отметку о прочтении в опциях учетной записи.
+        /// </summary>
+        DeveloperServiceMessage = 23,
+
+        /// <summary>
+        /// Сообщение биллинга.
+        /// </summary>
+        BillingServiceMessage = 24,
+
+        /// <summary>
+        /// Сообщение онлайн-сервиса.
+        /// </summary>
+        TorvoviaOnlineServiceMessage = 25
     }
 }
