@@ -48,6 +48,7 @@ namespace Tests
             public int count;
             public bool flag;
             public string[] names;
+            public object[] types;
         }
 
         [Fact]
@@ -60,6 +61,9 @@ namespace Tests
             Assert.Equal(7, back.count);
             Assert.True(back.flag);
             Assert.Equal(new[] { "a", "b" }, back.names);
+            // A null travels as JSON null and comes back as null, not as the text "null".
+            Assert.Null(JsonConvert.Deserialize<Schema>(JsonConvert.Serialize(new Schema())).method);
+            Assert.Null(back.types);
         }
 
         [Theory]

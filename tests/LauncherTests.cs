@@ -142,5 +142,55 @@ namespace Tests
                 Assert.EndsWith("\0", answer);
             }
         }
+
+        [Fact]
+        public void PageGetsCallsAndReleasesAPlugin()
+        {
+            using (var page = new Page())
+            {
+                string id = ((JsonObject)page.Call("", "getPlugin", "MachineNameGetter", "1.0.0.0", new JsonObject()))["objectID"].ToString();
+                Assert.Equal(Environment.MachineName, Uri.UnescapeDataString(page.Call(id, "getMachineName").ToString()));
+                Assert.Equal(File.ReadAllText(Path.Combine(LauncherFixture.Out, "hasfirstrun")), page.Call(id, "getInstallId").ToString());
+                page.Call("", "releasePlugin", id);
+                Assert.Equal("EXTENSION_MISSED_ERROR", ((JsonObject)page.Call(id, "getMachineName"))["errorType"].ToString());
+            }
+        }
+
+        [Fact]
+        public void UnknownMethodAndUnknownPluginAnswerTheirErrors()
+        {
+            using (var page = new Page())
+            {
+                string id = ((JsonObject)page.Call("", "getPlugin", "MachineNameGetter", "1.0.0.0", new JsonObject()))["objectID"].ToString();
+                Assert.Equal("METHOD_NOT_FOUND", ((JsonObject)page.Call(id, "noSuchMethod"))["errorType"].ToString());
+                Assert.Equal("METHOD_NOT_FOUND", ((JsonObject)page.Call("", "noSuchCoreMethod"))["errorType"].ToString());
+                Assert.Equal("PLUGIN_NOT_FOUND", ((JsonObject)page.Call("", "getPlugin", "NoSuchPlugin", "1.0.0.0", new JsonObject()))["errorType"].ToString());
+            }
+        }
+
+        [Fact]
+        public void NamedPipeCarriesTheSameCallsFromAnotherProcess()
+        {
+            string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csx");
+            File.WriteAllText(script, @"
+var c = new NamedPipe.NamedPipesClient();
+var r = c.Send(Json.JsonConvert.Serialize(new Json.JsonObject { { ""method"", ""getPlugin"" }, { ""type"", ""call"" }, { ""queryID"", ""1"" },
+    { ""objectID"", """" }, { ""Params"", new Json.JsonArray { ""MachineNameGetter"", ""1.0.0.0"" } } }), 60000);
+var id = System.Text.RegularExpressions.Regex.Match(r, ""\""objectID\"":\""([^\""]+)"").Groups[1].Value;
+System.Console.WriteLine(c.Send(Json.JsonConvert.Serialize(new Json.JsonObject { { ""method"", ""getMachineName"" }, { ""type"", ""call"" },
+    { ""queryID"", ""2"" }, { ""objectID"", id }, { ""Params"", new Json.JsonArray() } }), 60000));
+");
+            var client = Process.Start(new ProcessStartInfo("csharp", "-r:NamedPipe.dll -r:Lib.dll " + script)
+            {
+                WorkingDirectory = LauncherFixture.Out,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            string output = client.StandardOutput.ReadToEnd();
+            client.WaitForExit();
+            var reply = new JsonParser(new StringReader(output.Trim()), false).ParseObject();
+            Assert.Equal("2", reply["queryId"].ToString());
+            Assert.Equal(Environment.MachineName, Uri.UnescapeDataString(reply["answer"].ToString()));
+        }
     }
 }

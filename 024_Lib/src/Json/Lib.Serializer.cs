@@ -261,8 +261,11 @@ namespace Json {
       /// <param name="source">Json объект, который надо десериализовать</param>
       /// <returns>Десериализованный объект</returns>
       private object Deserialize (Type type, JsonNull source) {
-         // A JSON null is not turned into a CLR null here; the result depends on what
-         // JsonNull.ToString returns and what the target type accepts.
+         // A JSON null gives a CLR null for a reference type; a value type still goes through
+         // JsonNull.ToString and what the type accepts.
+         if (!type.IsValueType) {
+            return null;
+         }
          return Convert.ChangeType (source.ToString (), type);
       }
 
