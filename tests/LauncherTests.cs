@@ -55,6 +55,7 @@ namespace Tests
         {
             if (!_Process.HasExited)
                 _Process.Kill();
+            _Process.WaitForExit(10000);
         }
     }
 

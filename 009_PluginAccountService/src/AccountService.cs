@@ -16,7 +16,7 @@ using Plugin.AccountService.Support;
 
 namespace Plugin.AccountService
 {
-    public class AccountService : Lib.ISBISService
+    public class AccountService : Plugin.ISBISService
     {
 		public class AccountServiceSettings
 		{
@@ -194,7 +194,7 @@ namespace Plugin.AccountService
 
 				AccountID accountID = new AccountID(new Sid(sid), url);
 				ExtendedAccountInfo info = null;
-				if (_Accounts.TryGetValue(accountID, out info) && info.Credentials.AuthType == AuthType.Undefined)
+				if (_Accounts.TryGetValue(accountID, out info) && info.Credentials.AuthType == AuthType.BySid)
 				{
 					_RemoveAccount(accountID, true);
 				}
@@ -240,18 +240,18 @@ namespace Plugin.AccountService
 
 								Guid guid = Guid.NewGuid();
 								Log.WriteDebug("Аккаунт: " + acc.AccountID + ", id запроса: " + guid);
-								AddAccountResults addAccountResult = _AddAccount(acc, AccountAction.Loaded, guid.ToString());
+								AddAccountResults addAccountResult = _AddAccount(acc, AccountAction.AccountLoaded, guid.ToString());
 								Log.WriteDebug("Результат добавления: " + addAccountResult + " для запроса " + guid);
 								switch (addAccountResult)
 								{
-									case AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries:
+									case AddAccountResults.AddedWithReauthProblem:
 										_NotifyAboutBadSIDAndStillReauth(acc.AccountID);
 										break;
-									case AddAccountResults.AccessDeniedByIP:
-										_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AccessDeniedByIP);
+									case AddAccountResults.AddedButAccessDeniedByIP:
+										_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AddedButAccessDeniedByIP);
 										break;
-									case AddAccountResults.UserBanned:
-										_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.UserBanned);
+									case AddAccountResults.AddedButUserBanned:
+										_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AddedButUserBanned);
 										break;
 								}
 							}
@@ -378,7 +378,7 @@ namespace Plugin.AccountService
 				case AuthType.Certificate:
 					data.Add("ContainerName", info.Credentials.CertificateInfo.GetContainerName());
 					break;
-				case AuthType.Undefined:
+				case AuthType.BySid:
 					break;
 			}
 
@@ -457,7 +457,7 @@ namespace Plugin.AccountService
 				{
 					if (!_Accounts.TryGetValue(accountID, out info))
 					{
-						_RaiseAccountErrorEvent(AccountErrorExceptionType.CriticalError, guiQueryID);
+						_RaiseAccountErrorEvent(AccountErrorExceptionType.UpdateOptionsFailed, guiQueryID);
 						return false;
 					}
 
@@ -468,14 +468,14 @@ namespace Plugin.AccountService
 
 					SaveSettings();
 				}
-				_RaiseAccountUpdatedEvent(AccountAction.Updated, info, guiQueryID);
+				_RaiseAccountUpdatedEvent(AccountAction.AccountOptionsUpdated, info, guiQueryID);
 
 				return true;
 			}
 			catch (Exception ex)
 			{
 				Log.WriteError("Ошибка: " + ex);
-				_RaiseAccountErrorEvent(AccountErrorExceptionType.CriticalError, guiQueryID);
+				_RaiseAccountErrorEvent(AccountErrorExceptionType.UpdateOptionsFailed, guiQueryID);
 			}
 			return false;
 		}
@@ -532,7 +532,7 @@ namespace Plugin.AccountService
 
 						if (existingAccount.IsInitialized)
 						{
-							_RaiseAccountUpdatedEvent(AccountAction.Reauthorized, existingAccount, guiQueryID);
+							_RaiseAccountUpdatedEvent(AccountAction.AccountSidUpdated, existingAccount, guiQueryID);
 						}
 
 						// часто при обновлениях меняются СИДы, возможно и sid был from the browser. Проверим UAK,если его нет или нет прав на чг, то попробуем получить.
@@ -546,7 +546,7 @@ namespace Plugin.AccountService
 
 					if (existingAccount.IsInitialized)
 					{
-						_RaiseAccountUpdatedEvent(AccountAction.Updated, existingAccount, guiQueryID);
+						_RaiseAccountUpdatedEvent(AccountAction.AccountOptionsUpdated, existingAccount, guiQueryID);
 					}
 					return AddAccountResults.Updated;
 				}
@@ -566,16 +566,16 @@ namespace Plugin.AccountService
 						return AddAccountResults.Added;
 					case AddNewAccountResults.NoUAK:
 						_RaiseAccountUpdatedEvent(accountAction, account, guiQueryID);
-						return AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries;
+						return AddAccountResults.AddedWithReauthProblem;
 					case AddNewAccountResults.NoNewSIDAfterAllTries:
 						_RaiseAccountUpdatedEvent(accountAction, account, guiQueryID);
-						return AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries;
+						return AddAccountResults.AddedWithReauthProblem;
 					case AddNewAccountResults.AccessDeniedByIP:
 						_RaiseAccountUpdatedEvent(accountAction, account, guiQueryID);
-						return AddAccountResults.AccessDeniedByIP;
+						return AddAccountResults.AddedButAccessDeniedByIP;
 					case AddNewAccountResults.UserBanned:
 						_RaiseAccountUpdatedEvent(accountAction, account, guiQueryID);
-						return AddAccountResults.UserBanned;
+						return AddAccountResults.AddedButUserBanned;
 					default:
 						return AddAccountResults.Invalid;
 				}
@@ -629,18 +629,18 @@ namespace Plugin.AccountService
 						var acc = (ExtendedAccountInfo)state;
 						Guid guid = Guid.NewGuid();
 						Log.WriteDebug("Поступили данные для добавления: " + accountID + ", id запроса: " + guid);
-						AddAccountResults addAccountResult = _AddAccount(acc, AccountAction.Authorized, guid.ToString());
+						AddAccountResults addAccountResult = _AddAccount(acc, AccountAction.AccountCreated, guid.ToString());
 						Log.WriteDebug("Результат добавления: " + addAccountResult + ", id запроса: " + guid);
 						switch (addAccountResult)
 						{
-							case AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries:
+							case AddAccountResults.AddedWithReauthProblem:
 								_NotifyAboutBadSIDAndStillReauth(acc.AccountID);
 								break;
-							case AddAccountResults.AccessDeniedByIP:
-								_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AccessDeniedByIP);
+							case AddAccountResults.AddedButAccessDeniedByIP:
+								_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AddedButAccessDeniedByIP);
 								break;
-							case AddAccountResults.UserBanned:
-								_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.UserBanned);
+							case AddAccountResults.AddedButUserBanned:
+								_RaiseProblemWithAuthSystemEvent(acc.AccountID, AddAccountResults.AddedButUserBanned);
 								break;
 						}
 					}
@@ -872,7 +872,7 @@ namespace Plugin.AccountService
                         catch (Exception e)
                         {
                             Log.WriteError("Исключение: " + e);
-                            _RaiseAccountErrorEvent(AccountErrorExceptionType.UnexpectedError, guiQueryID);
+                            _RaiseAccountErrorEvent(AccountErrorExceptionType.OtherException, guiQueryID);
                             return;
                         }
 
@@ -882,7 +882,7 @@ namespace Plugin.AccountService
 
                         var newAccount = new ExtendedAccountInfo(newAccountID, tmpCrededentials, accountOptions);
 
-                        AddAccountResults addAccountResult = _AddAccount(newAccount, AccountAction.Authorized, guiQueryID);
+                        AddAccountResults addAccountResult = _AddAccount(newAccount, AccountAction.AccountCreated, guiQueryID);
                         Log.WriteDebug("Результат добавления: " + addAccountResult);
                         _InterpretateAddAccountResultForAuthBy(addAccountResult, newAccountID, guiQueryID);
                     }
@@ -923,7 +923,7 @@ namespace Plugin.AccountService
 							catch (Exception e)
 							{
 								Log.WriteError("Исключение: " + e);
-								_RaiseAccountErrorEvent(AccountErrorExceptionType.UnexpectedError, guiQueryID);
+								_RaiseAccountErrorEvent(AccountErrorExceptionType.OtherException, guiQueryID);
 								return;
 							}
 
@@ -933,7 +933,7 @@ namespace Plugin.AccountService
 
 							var newAccount = new ExtendedAccountInfo(newAccountID, tmpCrededentials, accountOptions);
 
-							AddAccountResults addAccountResult = _AddAccount(newAccount, AccountAction.Authorized, guiQueryID);
+							AddAccountResults addAccountResult = _AddAccount(newAccount, AccountAction.AccountCreated, guiQueryID);
 							Log.WriteDebug("Результат добавления: " + addAccountResult);
 							_InterpretateAddAccountResultForAuthBy(addAccountResult, newAccountID, guiQueryID);
 						}
@@ -1290,12 +1290,12 @@ namespace Plugin.AccountService
 
 			if (String.IsNullOrEmpty(url))
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.InvalidURL, "Url не должен быть пуст");
+				throw new AccountErrorException(AccountErrorExceptionType.BadUrl, "Url не должен быть пуст");
 			}
 
 			if (String.IsNullOrEmpty(login) || String.IsNullOrEmpty(password))
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.InvalidPasswordLogin, "Логин и пароль не должны быть пусты");
+				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadLoginPassword, "Логин и пароль не должны быть пусты");
 			}
 
 			try
@@ -1304,7 +1304,7 @@ namespace Plugin.AccountService
 			}
 			catch (Exception e)
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.InvalidURL, String.Format("Неверный url = \"{0}\"", url), e);
+				throw new AccountErrorException(AccountErrorExceptionType.BadUrl, String.Format("Неверный url = \"{0}\"", url), e);
 			}
 
 			try
@@ -1324,11 +1324,11 @@ namespace Plugin.AccountService
 						continue;
 					return new Sid(rec.GetString("Значение"));
 				}
-				throw new AccountErrorException(AccountErrorExceptionType.UnexpectedError, "Ошибка при аутентификации по паролю: в ответе не найден  SID.");
+				throw new AccountErrorException(AccountErrorExceptionType.OtherException, "Ошибка при аутентификации по паролю: в ответе не найден  SID.");
 			}
 			catch (BLObjectException blo)
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.InvalidPasswordLogin, "Метод бизнес логики аутентификации по паролю вернул ошибку: " + blo.BlErrorMessage);
+				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadLoginPassword, "Метод бизнес логики аутентификации по паролю вернул ошибку: " + blo.BlErrorMessage);
 			}
 			catch (AccountErrorException e)
 			{
@@ -1342,7 +1342,7 @@ namespace Plugin.AccountService
 			}
 			catch (Exception baex)
 			{
-				var ex = new AccountErrorException(AccountErrorExceptionType.UnexpectedError, "Ошибка при выполнении аутентификации по паролю.", baex);
+				var ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Ошибка при выполнении аутентификации по паролю.", baex);
 				throw ex;
 			}
 		}
@@ -1368,7 +1368,7 @@ namespace Plugin.AccountService
 
 				if (sCert == null)
                 {
-					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.CertificateNotFoundOnRegisteredTypes,	"Ошибка получения сертификата при обращении к модулю криптографии.");
+					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.CertificateLoadException,	"Ошибка получения сертификата при обращении к модулю криптографии.");
 					Log.WriteError("ошибка аутентификации по сертификату: " + ex.ToString());
 					throw ex;
 				}
@@ -1387,11 +1387,11 @@ namespace Plugin.AccountService
 				}
 				catch (BLObjectException blo)
 				{
-					throw new AccountErrorException(AccountErrorExceptionType.InvalidCert, "Метод бизнес логики аутентификации по сертификату вернул ошибку: " + blo.BlErrorMessage);
+					throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadCertificate, "Метод бизнес логики аутентификации по сертификату вернул ошибку: " + blo.BlErrorMessage);
 				}
 				catch (Exception baex)
 				{
-					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.UnexpectedError, "Не обработанная ошибка  при выполнении аутентификации по сертификату.", baex);
+					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Не обработанная ошибка  при выполнении аутентификации по сертификату.", baex);
 					Log.WriteError("ошибка аутентификации по сертификату: " + ex.ToString());
 					throw ex;
 				}
@@ -1418,17 +1418,17 @@ namespace Plugin.AccountService
 			ReasonsFor500WebException reasonFor500BLResponse = AccountHelpers.GetReasonFor500BLResponse(wex);
 			switch (reasonFor500BLResponse)
 			{
-				case ReasonsFor500WebException.BlockedIP:
+				case ReasonsFor500WebException.AccessDeniedByIP:
 					errorMessage = "Доступ запрещен. Текущий IP-адрес заблокирован.";
-					ex = new AccountErrorException(AccountErrorExceptionType.AccessDeniedByIP, errorMessage, wex);
+					ex = new AccountErrorException(AccountErrorExceptionType.WebException500AccessDeniedByIP, errorMessage, wex);
 					break;
 				case ReasonsFor500WebException.UserBanned:
 					errorMessage = "Доступ запрещен. Текущий пользователь заблокирован.";
-					ex = new AccountErrorException(AccountErrorExceptionType.UserBanned, errorMessage, wex);
+					ex = new AccountErrorException(AccountErrorExceptionType.WebException500UserBanned, errorMessage, wex);
 					break;
 				default:
 					errorMessage = "Ошибка веб-запроса при выполнении аутентификации по паролю/сертификату.";
-					ex = new AccountErrorException(AccountErrorExceptionType.BlAuthService, errorMessage, wex);
+					ex = new AccountErrorException(AccountErrorExceptionType.BLWebException, errorMessage, wex);
 					break;
 			}
 			return ex;
@@ -1460,7 +1460,7 @@ namespace Plugin.AccountService
 					continue;
 				return rec.GetString("Значение");
 			}
-			throw new AccountErrorException(AccountErrorExceptionType.UnexpectedError,
+			throw new AccountErrorException(AccountErrorExceptionType.OtherException,
 											"Ошибка при аутентификации по сертификату: в ответе не найден  SID.");
 
 		}
@@ -1588,7 +1588,7 @@ namespace Plugin.AccountService
 					case AuthType.Password:
 						if (!credentialsJson.ContainsKey("psw"))
 						{
-							var error = new AccountErrorException(AccountErrorExceptionType.IncorrectAnswerFromServer,
+							var error = new AccountErrorException(AccountErrorExceptionType.InitializeError,
 																  "В файле настроек отсутствуют данные для авторизации по логину/паролю");
 							Log.WriteError(error.ToString());
 							throw error;
@@ -1600,7 +1600,7 @@ namespace Plugin.AccountService
 					case AuthType.Certificate:
 						if (!credentialsJson.ContainsKey("crt"))
 						{
-							var error = new AccountErrorException(AccountErrorExceptionType.IncorrectAnswerFromServer,
+							var error = new AccountErrorException(AccountErrorExceptionType.InitializeError,
 																  "В файле настроек отсутствуют данные для авторизации по сертификату");
 							Log.WriteError(error.ToString());
 							throw error;
@@ -1609,10 +1609,10 @@ namespace Plugin.AccountService
 						var containerName = _Base64ToUnicodeString(((JsonString)crtChildKey["containerName"]).Value);
 
 						return new AccountCredentials(uak, new Sid(sid), new CertificateCredentials(containerName));
-					case AuthType.Undefined:
+					case AuthType.BySid:
 						return new AccountCredentials(uak, new Sid(sid));
 					default:
-						var errorUndefind = new AccountErrorException(AccountErrorExceptionType.IncorrectAnswerFromServer,
+						var errorUndefind = new AccountErrorException(AccountErrorExceptionType.InitializeError,
 																  "Ошибка загрузки настроек. Неподдерживаемый тип авторизационных данных");
 						Log.WriteError(errorUndefind.ToString());
 						throw errorUndefind;	
@@ -1659,19 +1659,19 @@ namespace Plugin.AccountService
 			{
 				case AddAccountResults.Added:
 					break;
-				case AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries:
+				case AddAccountResults.AddedWithReauthProblem:
 					_NotifyAboutBadSIDAndStillReauth(accountID);
 					break;
-				case AddAccountResults.AccessDeniedByIP:
-					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AccessDeniedByIP);
+				case AddAccountResults.AddedButAccessDeniedByIP:
+					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButAccessDeniedByIP);
 					break;
-				case AddAccountResults.UserBanned:
-					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.UserBanned);
+				case AddAccountResults.AddedButUserBanned:
+					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButUserBanned);
 					break;
 				case AddAccountResults.Updated:
 					break;
 				default:
-					_RaiseAccountErrorEvent(AccountErrorExceptionType.CachedErrorAdd, guiQueryID);
+					_RaiseAccountErrorEvent(AccountErrorExceptionType.InitializeError, guiQueryID);
 					break;
 			}
 		}
@@ -1831,7 +1831,7 @@ namespace Plugin.AccountService
 					Log.WriteError("Ошибка получения UAK. accountID: " + accountID + ", исключение: " + wex  +", причина: " + reasonFor500BLResponse);
 					switch (reasonFor500BLResponse)
 					{
-						case ReasonsFor500WebException.BlockedIP:
+						case ReasonsFor500WebException.AccessDeniedByIP:
 						case ReasonsFor500WebException.UserBanned:
 						case ReasonsFor500WebException.HostWithDynamicBalancer:
 							return false;
@@ -2012,7 +2012,7 @@ namespace Plugin.AccountService
 					SaveSettings();
 					Log.WriteDebug("Переавторизован аккаунт " + accountID + ".");
 
-					_RaiseAccountUpdatedEvent(AccountAction.Reauthorized, _Accounts[accountID]);
+					_RaiseAccountUpdatedEvent(AccountAction.AccountSidUpdated, _Accounts[accountID]);
 					break;
 				case ReauthResults.GotNewSIDFromBrowser:
 					break;
@@ -2026,11 +2026,11 @@ namespace Plugin.AccountService
 					break;
 				case ReauthResults.ErrorAccessDeniedByIP:
 					Log.WriteError("IP-адрес заблокирован для аккаунта " + accountID);
-					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AccessDeniedByIP);
+					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButAccessDeniedByIP);
 					break;
 				case ReauthResults.ErrorUserBanned:
 					Log.WriteError("Пользователь заблокирован для аккаунта " + accountID);
-					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.UserBanned);
+					_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButUserBanned);
 					break;
 				case ReauthResults.ErrorNoNewSIDAfterAllTries:
 					Log.WriteError("SID не получен за 3 попытки для аккаунта " + accountID);
@@ -2179,7 +2179,7 @@ namespace Plugin.AccountService
 					Log.WriteError("Для аккаунта " + accountID + " произошло исключение типа: " + aaex.ExceptionType);
 					switch (aaex.ExceptionType)
 					{
-						case AccountErrorExceptionType.UakInvalid:
+						case AccountErrorExceptionType.BLResponseBadUak:
 							lock (_Accounts)
 							{
 								_Accounts[accountID].Credentials.SetUak(null);
@@ -2188,13 +2188,13 @@ namespace Plugin.AccountService
                             
 							Log.WriteError("У аккаунта " + accountID + " удален невалидный UAK");
 							return ReauthResults.ErrorNoUAK;
-						case AccountErrorExceptionType.UserBanned:
+						case AccountErrorExceptionType.WebException500UserBanned:
 							lock (_Accounts)
 							{
 								_Accounts[accountID].IsProblemWithReauth = true;
 							}
                             return ReauthResults.ErrorUserBanned;
-						case AccountErrorExceptionType.AccessDeniedByIP:
+						case AccountErrorExceptionType.WebException500AccessDeniedByIP:
 							lock (_Accounts)
 							{
 								_Accounts[accountID].IsProblemWithReauth = true;
@@ -2255,7 +2255,7 @@ namespace Plugin.AccountService
 					}
 				}
 				// Сообщаем клиенту, что sid недействителен
-				_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.NoNewSIDAfterAllUnsuccessfulTries);
+				_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedWithReauthProblem);
 
 				// Запускаем медленную переавторизацию.
 				Log.WriteDebug("Стартовала медленная переавторизация для " + accountID);
@@ -2268,7 +2268,7 @@ namespace Plugin.AccountService
 						SaveSettings();
 						Log.WriteDebug("Переавторизован аккаунт " + accountID + ".");
 
-						_RaiseAccountUpdatedEvent(AccountAction.Reauthorized, _Accounts[accountID]);
+						_RaiseAccountUpdatedEvent(AccountAction.AccountSidUpdated, _Accounts[accountID]);
 						break;
 					case ReauthResults.GotNewSIDFromBrowser:
 						// получаем UAK
@@ -2280,11 +2280,11 @@ namespace Plugin.AccountService
 						break;
 
 					case ReauthResults.ErrorAccessDeniedByIP:
-						_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AccessDeniedByIP);
+						_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButAccessDeniedByIP);
 						break;
 
 					case ReauthResults.ErrorUserBanned:
-						_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.UserBanned);
+						_RaiseProblemWithAuthSystemEvent(accountID, AddAccountResults.AddedButUserBanned);
 						break;
 
 					default:
@@ -2322,7 +2322,7 @@ namespace Plugin.AccountService
 			}
 			catch (BLObjectException blo)
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.UakInvalid, blo.Message);//удаляем только UAK
+				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadUak, blo.Message);//удаляем только UAK
 
 			}
 			catch (WebException wex)
@@ -2332,25 +2332,25 @@ namespace Plugin.AccountService
 				switch (reasonFor500BLResponse)
 				{
 					// UAK невалиден
-					case ReasonsFor500WebException.AccessDenied:
-						AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.UakInvalid,
+					case ReasonsFor500WebException.BadUAK:
+						AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.BLResponseBadUak,
 							"Ошибка (500) запроса при выполнении аутентификации по UAK.", wex);
 						throw ex;
 					// пользователь заблокирован
 					case ReasonsFor500WebException.UserBanned:
-						ex = new AccountErrorException(AccountErrorExceptionType.UserBanned,
+						ex = new AccountErrorException(AccountErrorExceptionType.WebException500UserBanned,
 							"Ошибка (500) запроса при выполнении аутентификации по UAK.", wex);
 						throw ex;
 
-					case ReasonsFor500WebException.BlockedIP:
-						ex = new AccountErrorException(AccountErrorExceptionType.AccessDeniedByIP,
+					case ReasonsFor500WebException.AccessDeniedByIP:
+						ex = new AccountErrorException(AccountErrorExceptionType.WebException500AccessDeniedByIP,
 							"Ошибка (500) запроса при выполнении аутентификации по UAK.", wex);
 						throw ex;
 
 					// возможно ошибки может вернуть не оригинальный сервер, в ответе на ошибочный запрос
 					case ReasonsFor500WebException.HostWithDynamicBalancer:
 					// ошибку мы не распознали - пробрасываем выше
-					case ReasonsFor500WebException.ReasonNotRecognized:
+					case ReasonsFor500WebException.NoErrorGUIDDetected:
 					default:
 						throw;
 				}

@@ -22,7 +22,7 @@ namespace Plugin.AccountService.Support
             _Uak = Helpers.StringToSecureString(uak);
             Sid = sid;
 
-            AuthType = AuthType.UAK;
+            AuthType = AuthType.BySid;
         }
 
         public AccountCredentials(string uak, Sid sid, PasswordCredentials pswInfo)
@@ -30,7 +30,7 @@ namespace Plugin.AccountService.Support
             _Uak = Helpers.StringToSecureString(uak);
             Sid = sid;
 
-            AuthType = AuthType.Psw;
+            AuthType = AuthType.Password;
             PasswordInfo = pswInfo;
         }
 

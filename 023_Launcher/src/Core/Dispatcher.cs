@@ -424,6 +424,9 @@ namespace Launcher.Core
                     _Extensions.Add(new DispatcherExtension(extension, caller, new RequestInfo(owner)));
                 }
                 Log.WriteInfo((extension.MetaInfo.Mode == ExtensionExecuteMode.Service ? "Service " : "Module ") + extension + "|" + caller.Id.ToString().Substring(0, 8) + " loaded");
+                // Сервис инициализируется (ISBISService.Init), когда он уже в списке и может звать ядро.
+                if (extension.MetaInfo.Mode == ExtensionExecuteMode.Service)
+                    caller.StartMethod(new RequestInfo(_CoreOwner, Guid.NewGuid().ToString()), caller.Id, "Init", new object[0], null);
                 return caller.Id.ToString();
             }
         }
@@ -596,7 +599,8 @@ namespace Launcher.Core
 
         /// <summary>
         /// Событие объекта objId получают обработчики программы и подписанные расширения (методом
-        /// AcceptEvent), а страницы - указанные в targets или, без них, все владельцы объекта.
+        /// AcceptEvent), а страницы - указанные в targets или держащие указанные там объекты
+        /// (подписчики StompService), без targets - все владельцы объекта.
         /// </summary>
         public void RaiseEvent(string objId, string eventType, JsonObject eventInfo, List<string> targets)
         {
@@ -641,6 +645,9 @@ namespace Launcher.Core
                 targets = source == null ? new List<string>()
                     : source.Owners.Values.Where(o => o.Type == ExtensionOwnerType.OwnerTypeSocket).Select(o => o.OwnerID).ToList();
             }
+            targets = targets.SelectMany(t => _GetExtensions().Where(e => e.Caller.Id.ToString() == t)
+                .Select(e => e.Owners.Values.Where(o => o.Type == ExtensionOwnerType.OwnerTypeSocket).Select(o => o.OwnerID))
+                .DefaultIfEmpty(new[] { t }).First()).Distinct().ToList();
             if (targets.Count == 0)
                 return;
             // Сериализация с метаинформацией дописывает поля в объект, поэтому пишется копия.

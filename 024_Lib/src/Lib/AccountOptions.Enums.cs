@@ -34,5 +34,9 @@ namespace Lib
         /// Account is added but business logic returned 500 exception. Access was denied by IP.
         /// </summary>
         AddedButAccessDeniedByIP = 5,
+        /// <summary>
+        /// Account is not added: its fields could not be obtained, so it was removed from the list.
+        /// </summary>
+        Invalid = 6,
     }
 }

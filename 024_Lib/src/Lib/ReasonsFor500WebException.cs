@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace Lib
 {
     /// <summary>
-    /// Only the first member has an explicit value; the rest follow on as 1 to 4, so inserting a
+    /// Only the first member has an explicit value; the rest follow on as 1 to 5, so inserting a
     /// member shifts every later value.
     /// </summary>
     public enum ReasonsFor500WebException
@@ -38,6 +38,12 @@ namespace Lib
         /// в ответ на который компоненты могут повторить аутентификацию по паролю/сертификату и 
         /// попробовать еще раз вызвать метод апи.
         /// </summary>
-        UserUnauthorized
+        UserUnauthorized,
+
+        /// <summary>
+        /// Ответ с ошибкой мог прийти не от оригинального сервера, а от узла с динамической
+        /// балансировкой.
+        /// </summary>
+        HostWithDynamicBalancer
     }
 }

@@ -121,6 +121,19 @@ namespace AuthServer
             return status;
         }
 
+        /// <summary>
+        /// The hash of the session's user, the STOMP channel that 034's StompClient subscribes to
+        /// (GET /!hash/); null without a known session.
+        /// </summary>
+        public string UserHash(string sid)
+        {
+            lock (_Sessions)
+            {
+                User user;
+                return sid != null && _Sessions.TryGetValue(sid, out user) ? user.Uuid : null;
+            }
+        }
+
         private IJsonType _Answer(string method, JsonObject args, User user)
         {
             switch (method)

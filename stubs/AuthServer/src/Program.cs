@@ -109,6 +109,12 @@ namespace AuthServer
             {
                 status = _Service.Call(Encoding.UTF8.GetString(body), _GetSid(headers), out answer);
             }
+            else if (requestLine[0] == "GET" && path == "/!hash/")
+            {
+                string hash = _Service.UserHash(_GetSid(headers));
+                status = hash == null ? 401 : 200;
+                answer = hash == null ? "{}" : "{\"result\":{\"user\":\"" + hash + "\"}}";
+            }
 
             byte[] data = Encoding.UTF8.GetBytes(answer);
             _Write(stream, string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {2}\r\n\r\n",

@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Json;
+using Lib;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The sign-in stand-in (out/AuthServer.exe) with two users, for the tests of AccountService.
+    /// </summary>
+    public class AuthServerFixture : IDisposable
+    {
+        public const string Domain = "torvovia.test";
+        private readonly Process _Process;
+
+        public AuthServerFixture()
+        {
+            _Process = Process.Start(new ProcessStartInfo("mono", "AuthServer.exe tester1:secret1 tester2:secret2")
+            {
+                WorkingDirectory = LauncherFixture.Out,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
+            _Process.OutputDataReceived += (s, e) => { };
+            _Process.ErrorDataReceived += (s, e) => { };
+            _Process.BeginOutputReadLine();
+            _Process.BeginErrorReadLine();
+            for (int i = 0; i < 60 && !Listens(); i++)
+                Thread.Sleep(500);
+        }
+
+        private static bool Listens()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.2", 443))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_Process.HasExited)
+                _Process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// A page holding AccountService: calls with ParamsType (its methods are overloaded) and the
+    /// events the service sends to the page.
+    /// </summary>
+    public class AccountPage : IDisposable
+    {
+        private readonly ClientWebSocket _Socket = new ClientWebSocket();
+        private readonly List<JsonObject> _Events = new List<JsonObject>();
+        private int _Query;
+        private readonly string _ServiceId;
+
+        public AccountPage()
+        {
+            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
+            _ServiceId = ((JsonObject)Call("", "getPlugin", "AccountService", "1.0.0.0", new JsonObject()))["objectID"].ToString();
+        }
+
+        public IJsonType Call(string method, params object[] parameters)
+        {
+            return Call(_ServiceId, method, parameters);
+        }
+
+        private IJsonType Call(string objectId, string method, params object[] parameters)
+        {
+            string queryId = "q" + (++_Query);
+            var values = new JsonArray();
+            var types = new JsonArray();
+            foreach (object parameter in parameters)
+            {
+                values.Add(parameter is string ? new JsonString((string)parameter) : (IJsonType)parameter);
+                types.Add(Helpers.GetParameterType(parameter));
+            }
+            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", values }, { "ParamsType", types } };
+            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            while (true)
+            {
+                JsonObject reply = Receive();
+                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
+                    return reply["answer"];
+            }
+        }
+
+        /// <summary>
+        /// The eventInfo of the first event of this type whose field, unescaped, has the value;
+        /// waits for it.
+        /// </summary>
+        public JsonObject WaitEvent(string eventType, string field, string value)
+        {
+            while (true)
+            {
+                foreach (JsonObject message in _Events)
+                {
+                    var info = (JsonObject)message["eventInfo"];
+                    if (message["eventType"].ToString() == eventType && info.ContainsKey(field) && Uri.UnescapeDataString(info[field].ToString()) == value)
+                        return info;
+                }
+                Receive();
+            }
+        }
+
+        private JsonObject Receive()
+        {
+            var buffer = new byte[65536];
+            var text = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                var receive = _Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                Assert.True(receive.Wait(60000), "no message from the launcher");
+                result = receive.Result;
+                text.Write(buffer, 0, result.Count);
+            } while (!result.EndOfMessage);
+            var message = new JsonParser(new StringReader(Encoding.UTF8.GetString(text.ToArray())), false).ParseObject();
+            if (message.ContainsKey("eventType"))
+                _Events.Add(message);
+            return message;
+        }
+
+        public void Dispose()
+        {
+            _Socket.Dispose();
+        }
+    }
+
+    [Collection("Launcher")]
+    public class AccountServiceTests : IClassFixture<AuthServerFixture>
+    {
+        private static string Id(int userId)
+        {
+            return new AccountID((uint)userId, AuthServerFixture.Domain).ToString();
+        }
+
+        private static JsonObject[] Accounts(AccountPage page)
+        {
+            return ((JsonArray)((JsonObject)page.Call("GetAccounts"))["array"]).Cast<JsonObject>().ToArray();
+        }
+
+        private static string Field(JsonObject info, string field)
+        {
+            return Uri.UnescapeDataString(info[field].ToString());
+        }
+
+        [Fact]
+        public void PageSignsInByPasswordAndGetsTheAccountWithItsSid()
+        {
+            using (var page = new AccountPage())
+            {
+                page.Call("RemoveAccount", Id(1));
+                page.Call("AutentificateByPassword", AuthServerFixture.Domain, "tester1", "secret1", new JsonObject(), "signin-1");
+                JsonObject updated = page.WaitEvent("account_updated", "GuiQueryID", "signin-1");
+                Assert.Equal("AccountCreated", Field(updated, "Action"));
+                Assert.Equal("Password", Field(updated, "LoginType"));
+                Assert.Equal(Id(1), Field(updated, "AccountID"));
+
+                JsonObject account = Accounts(page).Single(a => Field(a, "AccountID") == Id(1));
+                Assert.Equal(1u, Sid.GetUid(Field(account, "Sid")));
+                Assert.Equal("tester1", Field(account, "Login"));
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordAnswersTheSignInError()
+        {
+            using (var page = new AccountPage())
+            {
+                page.Call("AutentificateByPassword", AuthServerFixture.Domain, "tester1", "wrong", new JsonObject(), "signin-wrong");
+                JsonObject error = page.WaitEvent("account_error", "GuiQueryID", "signin-wrong");
+                Assert.Equal(AccountErrorExceptionType.BLResponseBadLoginPassword.ToString(), Field(error, "AccountErrorExceptionType"));
+            }
+        }
+
+        [Fact]
+        public void RemoveAccountRemovesTheAccount()
+        {
+            using (var page = new AccountPage())
+            {
+                page.Call("AutentificateByPassword", AuthServerFixture.Domain, "tester2", "secret2", new JsonObject(), "signin-2");
+                page.WaitEvent("account_updated", "GuiQueryID", "signin-2");
+                Assert.Contains(Accounts(page), a => Field(a, "AccountID") == Id(2));
+
+                page.Call("RemoveAccount", Id(2));
+                page.WaitEvent("account_removed", "AccountID", Id(2));
+                Assert.DoesNotContain(Accounts(page), a => Field(a, "AccountID") == Id(2));
+            }
+        }
+
+        /// <summary>
+        /// A password account is saved with its sign-in type and login and read back as a password
+        /// account (the stored credentials of SaveSettings, as _LoadSettings parses them).
+        /// </summary>
+        [Fact]
+        public void SavedPasswordCredentialsReadBackAsPassword()
+        {
+            Assembly plugin = Assembly.LoadFrom(Directory.GetFiles(Path.Combine(LauncherFixture.Out, "extensions"), "AccountService.dll", SearchOption.AllDirectories).Single());
+            Type credentialsType = plugin.GetType("Plugin.AccountService.Support.AccountCredentials");
+            Type passwordType = plugin.GetType("Plugin.AccountService.Support.PasswordCredentials");
+            Type serviceType = plugin.GetType("Plugin.AccountService.AccountService");
+            object service = Activator.CreateInstance(serviceType, new JsonObject());
+            object credentials = Activator.CreateInstance(credentialsType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                new object[] { "uak", new Sid("00000001-00000001-x"), Activator.CreateInstance(passwordType, "tester1") }, null);
+
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            string xid = (string)serviceType.GetMethod("_EncryptSerializeCredentials", Private).Invoke(service, new[] { credentials });
+            object loaded = serviceType.GetMethod("_DecryptDeserializeCredentials", Private).Invoke(service, new object[] { xid });
+
+            Assert.Equal(AuthType.Password, credentialsType.GetProperty("AuthType").GetValue(loaded));
+            object login = credentialsType.GetProperty("PasswordInfo").GetValue(loaded);
+            Assert.Equal("tester1", passwordType.GetMethod("GetLogin").Invoke(login, null));
+        }
+    }
+}
