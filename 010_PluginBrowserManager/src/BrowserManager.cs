@@ -36,7 +36,7 @@ namespace Plugin.BrowserManager
                 if (!string.IsNullOrEmpty(userAgent))
                     browserName = ParseUserAgent(userAgent);
 
-                // A null browserName throws here, and the catch turns that into Undefined.
+                // A null browserName throws here, and the catch turns that into UNKNOWN.
                 switch (browserName.ToLower())
                 {
                     case "internet explorer":
@@ -46,37 +46,37 @@ namespace Plugin.BrowserManager
                     case "iexplore":
                     case "ie.http":
                     case "ieframe":
-                        return SupportedBrowsersTypes.InternetExplorer;
+                        return SupportedBrowsersTypes.EXPLORER;
                     case "mozilla firefox":
                     case "firefox":
                     case "mozilla":
                     case "firefoxurl":
-                        return SupportedBrowsersTypes.MozillaFirefox;
+                        return SupportedBrowsersTypes.FIREFOX;
                     case "google chrome":
                     case "google":
                     case "chrome":
                     case "chromehtml":
-                        return SupportedBrowsersTypes.GoogleChrome;
+                        return SupportedBrowsersTypes.CHROME;
                     case "opera stable":
                     case "opera":
                     case "operastable":
-                        return SupportedBrowsersTypes.Opera;
+                        return SupportedBrowsersTypes.OPERA;
                     case "yandex":
                     case "yabrowser":
                     case "yandexhtml":
-                        return SupportedBrowsersTypes.Yandex;
+                        return SupportedBrowsersTypes.YANDEX;
                     case "амиго":
                     case "amigo":
                     case "amigohtml":
                     // "chromium" is deliberately grouped with Amigo, not Chrome.
                     case "chromium":
-                        return SupportedBrowsersTypes.Amigo;
+                        return SupportedBrowsersTypes.CHROMIUM;
                     case "edge":
                     case "microsoft-edge":
                     case "microsoftedge":
-                        return SupportedBrowsersTypes.Edge;
+                        return SupportedBrowsersTypes.EDGE;
                     default:
-                        return SupportedBrowsersTypes.Undefined;
+                        return SupportedBrowsersTypes.UNKNOWN;
                 }
             }
             catch (Exception ex)
@@ -84,7 +84,7 @@ namespace Plugin.BrowserManager
                 Log.WriteError(ex.ToString());
             }
 
-            return SupportedBrowsersTypes.Undefined;
+            return SupportedBrowsersTypes.UNKNOWN;
         }
 
         
@@ -170,10 +170,9 @@ namespace Plugin.BrowserManager
                                 defaultBrowserPath = progIdValue.ToString().ToLower();
                                 // Quotes are removed and everything after the last ".exe" is cut.
                                 // For example "\"c:\b\x.exe\" -- \"%1\"" becomes "c:\b\x.exe".
-                                // With no ".exe" present, LastIndexOf gives -1, so only the first
-                                // three characters are kept.
+                                // With no ".exe" present, the command is kept whole.
                                 defaultBrowserPath = defaultBrowserPath.Replace("\"", "");
-                                if (!defaultBrowserPath.EndsWith(".exe"))
+                                if (!defaultBrowserPath.EndsWith(".exe") && defaultBrowserPath.Contains(".exe"))
                                     defaultBrowserPath = defaultBrowserPath.Substring(0, defaultBrowserPath.LastIndexOf(".exe") + 4);
                             }
                         }
@@ -201,7 +200,7 @@ namespace Plugin.BrowserManager
                             if (packageId.ToLower().Contains(searchAppKey.ToLower()))
                             {
                                 BrowserInfo bi = new BrowserInfo();
-                                bi.Type = SupportedBrowsersTypes.Edge;
+                                bi.Type = SupportedBrowsersTypes.EDGE;
                                 bi.FullName = "Microsoft Edge";
                                 bi.Path = "microsoft-edge:";
 
@@ -262,7 +261,7 @@ namespace Plugin.BrowserManager
                             isDefault = true;
                     }
                     // Browsers of unknown type are listed only when they are the default.
-                    if (browser.Type == SupportedBrowsersTypes.Undefined && !isDefault)
+                    if (browser.Type == SupportedBrowsersTypes.UNKNOWN && !isDefault)
                         continue;
 
                     browser.IsDefault = isDefault;
@@ -520,7 +519,7 @@ namespace Plugin.BrowserManager
                                 // Edge is started through the application activation COM object
                                 // with its app model id, not through a path, because its entry's
                                 // Path is the "microsoft-edge:" scheme.
-                                if (op_browserType == SupportedBrowsersTypes.Edge)
+                                if (op_browserType == SupportedBrowsersTypes.EDGE)
                                 {
 
                                     string productModelID = "Microsoft.MicrosoftEdge_8wekyb3d8bbwe!MicrosoftEdge";
@@ -614,18 +613,18 @@ namespace Plugin.BrowserManager
                         Log.WriteError(string.Format("WebException. Причина {0} для AccountId = {1}, exception = {2}", reasonsFor500WebException, accountId, ex));
                         switch (reasonsFor500WebException)
                         {
-                            case ReasonsFor500WebException.ErrGettingExternalIp:
+                            case ReasonsFor500WebException.AccessDeniedByIP:
                                 string message = "Доступ к серверам запрещен. IP-адрес заблокирован.";
                                 this.CallCoreMethod("addAccountMessageNotification", accountId, message);
                                 break;
-                            case ReasonsFor500WebException.ErrGettingPersonID:
+                            case ReasonsFor500WebException.UserBanned:
                                 message = "Доступ к серверам запрещен. Пользователь заблокирован.";
                                 this.CallCoreMethod("addAccountMessageNotification", accountId, message);
                                 break;
-                            case ReasonsFor500WebException.ErrGettingSid:
+                            case ReasonsFor500WebException.UserUnauthorized:
                                 this.CallExtensionMethod(accountServiceExtention, "ReauthorizeAccountAsyncWithoutDelay", accountId);
                                 break;
-                            case ReasonsFor500WebException.None:
+                            case ReasonsFor500WebException.NoErrorGUIDDetected:
                                 break;
                             default:
                                 break;
@@ -666,7 +665,7 @@ namespace Plugin.BrowserManager
             string uAgent = userAgent.ToLower();
             // Chrome is tested first and excludes the others because Opera, Yandex, Amigo and Edge
             // user-agent strings also contain "chrome". An unmatched string returns empty, which
-            // maps to Undefined.
+            // maps to UNKNOWN.
             if (uAgent.IndexOf("chrome") >= 0 && uAgent.IndexOf("opr") < 0 && uAgent.IndexOf("yabrowser") < 0 && uAgent.IndexOf("amigo") < 0 && uAgent.IndexOf("edge") < 0)
                 result = "chrome";
             else if (uAgent.IndexOf("msie") >= 0 || (uAgent.IndexOf("trident") >= 0 && uAgent.IndexOf("opera") < 0))

@@ -302,7 +302,8 @@ namespace Plugin.Scanner
         {
             using(Mutex usesScanMutex = new Mutex(false, USES_SCAN_MUTEX_NAME))
             {
-                if (usesScanMutex.WaitOne(1) && !String.IsNullOrEmpty(selScannerName) && !ScanAlreadyRunning())
+                bool owned = usesScanMutex.WaitOne(1);
+                if (owned && !String.IsNullOrEmpty(selScannerName) && !ScanAlreadyRunning())
                 {
                     if(EZTwain.OpenSource(selScannerName))
                     {
@@ -348,6 +349,8 @@ namespace Plugin.Scanner
                 }
                 else
                 {
+                    if (owned)
+                        usesScanMutex.ReleaseMutex();
                     if(proxyWindow != null)
                     {
                         BringToFront();
