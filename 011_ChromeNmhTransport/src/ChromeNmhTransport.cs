@@ -264,19 +264,19 @@ namespace ChromeNmhTransport
                             ws.Error += WsErrorCallback;
                             ws.MessageReceived += WsMessageReceivedCallback;
 
-                            // The session is added after Open, so a callback that fires before
-                            // AddToSessionList finds no session and is ignored.
-                            ws.Open();
-
+                            // The session is added before Open, so a callback that fires at once
+                            // finds it.
                             AddToSessionList(obj.tab_id, obj.id, ws);
+
+                            ws.Open();
 
                             Log.Write(Log.INFO_LEVEL.INF, "(connect) [tab_id={0}, id={1}] open session", obj.tab_id, obj.id);
                         }
                         catch (Exception e)
                         {
                             Log.Write(Log.INFO_LEVEL.ERR, "(connect) [tab_id={0}, id={1}] exception: {2}", obj.tab_id, obj.id, e.ToString());
-                            // If the constructor or Open throws, the session was never added, so
-                            // nothing has to be removed here.
+                            // If Open throws, the session added for it is removed.
+                            RemoveSession(GetSession(obj.tab_id, obj.id));
                             Send(obj.tab_id, obj.id, "error", "connection fail");
                         }
                     }
@@ -335,9 +335,10 @@ namespace ChromeNmhTransport
             Stream stdin = Console.OpenStandardInput();
             byte[] bytes = new byte[4];
             // The 4-byte header is read as little-endian only on a little-endian machine, matching
-            // how Send writes it. One Read call may return fewer than 4 bytes, leaving the rest of
-            // the header in the stream.
-            stdin.Read(bytes, 0, bytes.Length);
+            // how Send writes it. Reads until the 4 bytes are in or standard input is closed.
+            int got = 0, count;
+            while (got < bytes.Length && (count = stdin.Read(bytes, got, bytes.Length - got)) > 0)
+                got += count;
             int length = BitConverter.ToInt32(bytes, 0);
 
             MemoryStream data = new MemoryStream();
