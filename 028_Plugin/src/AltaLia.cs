@@ -4,12 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using Aids;
 using Json;
 
 namespace Plugin
 {
-    [ISBISPluginAttributes(ThreadingMode.SingleThreaded, InstanceMode.SingleInstance)]
+    [ISBISPluginAttributes(ThreadingMode.SingleThreadApartment, InstanceMode.SingleInstance)]
     public class AltaLia : ISBISPlugin
     {
         #region PInvoke
