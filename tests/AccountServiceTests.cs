@@ -22,9 +22,14 @@ namespace Tests
         public const string Domain = "torvovia.test";
         private readonly Process _Process;
 
-        public AuthServerFixture()
+        public AuthServerFixture() : this("tester1:secret1 tester2:secret2")
         {
-            _Process = Process.Start(new ProcessStartInfo("mono", "AuthServer.exe tester1:secret1 tester2:secret2")
+        }
+
+        /// <summary>The stand-in started with these users and certificates.</summary>
+        internal AuthServerFixture(string arguments)
+        {
+            _Process = Process.Start(new ProcessStartInfo("mono", "AuthServer.exe " + arguments)
             {
                 WorkingDirectory = LauncherFixture.Out,
                 UseShellExecute = false,

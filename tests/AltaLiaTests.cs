@@ -96,7 +96,7 @@ namespace Tests
             return ((JsonBoolean)Call(method, parameters)).Value;
         }
 
-        private IJsonType CallOn(string objectId, string method, params object[] parameters)
+        public IJsonType CallOn(string objectId, string method, params object[] parameters)
         {
             string queryId = "q" + (++_Query);
             var values = new JsonArray();

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Json;
 using Lib.Records;
@@ -11,9 +13,11 @@ using Lib.Records;
 namespace AuthServer
 {
     /// <summary>
-    /// Users come from the command line (login:password; user ID = position, from 1). A sign-in by
-    /// password or by unique key gives a fresh SID; the other methods find the user by the "sid"
-    /// cookie and answer 401 without a known one. Refusals are JSON-RPC errors in a 200 answer,
+    /// Users come from the command line (login:password; user ID = position, from 1), and their
+    /// certificates (cert:path=login, PEM or DER). A sign-in by password or by unique key gives a
+    /// fresh SID, a sign-in by certificate a fresh SID enveloped (CMS EnvelopedData) for that
+    /// certificate; the other methods find the user by the "sid" cookie and answer 401 without a
+    /// known one. Refusals are JSON-RPC errors in a 200 answer,
     /// which NetHelper.CallBLObject turns into BLObjectException.
     /// </summary>
     internal class AuthService
@@ -47,11 +51,17 @@ namespace AuthServer
 
         private readonly Dictionary<string, User> _Users = new Dictionary<string, User>();
         private readonly Dictionary<string, User> _Sessions = new Dictionary<string, User>();
+        /// <summary>Users by the base64 of their certificate's DER.</summary>
+        private readonly Dictionary<string, User> _Certificates = new Dictionary<string, User>();
 
         public AuthService(string[] logins)
         {
             foreach (string arg in logins)
             {
+                if (arg.StartsWith("cert:"))
+                {
+                    continue;
+                }
                 int colon = arg.IndexOf(':');
                 if (colon <= 0)
                 {
@@ -65,6 +75,20 @@ namespace AuthServer
                     Id = (uint)_Users.Count + 1,
                     Uuid = new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(login))).ToString()
                 });
+            }
+            foreach (string arg in logins)
+            {
+                int equals = arg.LastIndexOf('=');
+                User user;
+                if (!arg.StartsWith("cert:"))
+                {
+                    continue;
+                }
+                if (equals < 0 || !_Users.TryGetValue(arg.Substring(equals + 1), out user))
+                {
+                    throw new ArgumentException("cert:path=login of a given login:password expected: " + arg);
+                }
+                _Certificates.Add(Convert.ToBase64String(new X509Certificate2(arg.Substring(5, equals - 5)).RawData), user);
             }
         }
 
@@ -157,15 +181,38 @@ namespace AuthServer
                     return bySid.ToJson();
 
                 case "САП.АутентифицироватьсяПоСертификату":
-                    throw new RpcError("Сертификат не зарегистрирован ни у одного пользователя");
+                    User byCertificate;
+                    string certificate = _String(args, "Сертификат");
+                    if (certificate == null || !_Certificates.TryGetValue(Convert.ToBase64String(Convert.FromBase64String(certificate)), out byCertificate))
+                    {
+                        throw new RpcError("Сертификат не зарегистрирован ни у одного пользователя");
+                    }
+                    // Mono's EnvelopedCms wraps id-data content in an OCTET STRING before encrypting;
+                    // for another content type (here id-ct-anyContentType) it encrypts the content octets of the DER value given,
+                    // so the decrypted bytes are the SID itself (shorter than 128 bytes).
+                    byte[] sid = Encoding.UTF8.GetBytes(_NewSid(byCertificate));
+                    var content = new byte[sid.Length + 2];
+                    content[0] = 4;
+                    content[1] = (byte)sid.Length;
+                    sid.CopyTo(content, 2);
+                    var envelope = new EnvelopedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.0"), content));
+                    envelope.Encrypt(new CmsRecipient(new X509Certificate2(Convert.FromBase64String(certificate))));
+                    var sessionParameters = new RecordSet();
+                    var sessionParameter = new Record();
+                    sessionParameter.Add("Параметр", "ИдСессии");
+                    sessionParameter.Add("Значение", Convert.ToBase64String(envelope.Encode()));
+                    sessionParameters.AddRecord(sessionParameter);
+                    return sessionParameters.ToJson();
 
                 case "САП.ПроверитьСертификатыДляАутентификацииПолный":
                     var checkedCertificates = new RecordSet();
-                    foreach (Record certificate in RecordSet.FromJson(args["Отпечатки"]).GetRecordList())
+                    foreach (Record checkedCertificate in RecordSet.FromJson(args["Отпечатки"]).GetRecordList())
                     {
                         var answer = new Record();
-                        answer.Add("@Индекс", certificate.GetInteger("@Индекс"));
-                        answer.Add("МожноВойти", false);
+                        Field file;
+                        answer.Add("@Индекс", checkedCertificate.GetInteger("@Индекс"));
+                        answer.Add("МожноВойти", checkedCertificate.TryGetValue("Файл", out file) && file is FieldBinary && ((FieldBinary)file).Value != null
+                            && _Certificates.ContainsKey(Convert.ToBase64String(((FieldBinary)file).Value)));
                         checkedCertificates.AddRecord(answer);
                     }
                     return checkedCertificates.ToJson();

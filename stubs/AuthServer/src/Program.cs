@@ -1,6 +1,6 @@
 // Stand-in for the sites' sign-in service, written for this project: HTTPS (TcpListener + SslStream
 // with out/stubs/server.pfx) on the address that stubs/certs/hosts.txt gives torvovia.test, port 443.
-// Usage: mono out/AuthServer.exe login:password [login:password ...]
+// Usage: mono out/AuthServer.exe login:password [login:password ...] [cert:path=login ...]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,14 +29,14 @@ namespace AuthServer
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("Usage: AuthServer.exe login:password [login:password ...]");
+                Console.Error.WriteLine("Usage: AuthServer.exe login:password [login:password ...] [cert:path=login ...]");
                 return 2;
             }
             _Service = new AuthService(args);
             _Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "server.pfx"), "stubs");
             var listener = new TcpListener(Address, Port);
             listener.Start();
-            Console.WriteLine("AuthServer listening on https://{0}:{1}/ with {2} user(s)", Address, Port, args.Length);
+            Console.WriteLine("AuthServer listening on https://{0}:{1}/ with {2} user(s)", Address, Port, Array.FindAll(args, a => !a.StartsWith("cert:")).Length);
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
