@@ -80,6 +80,7 @@ namespace Launcher
                     && n.ID.BLObjectID == notification.ID.BLObjectID);
                 _Store(notification);
             }
+            Log.WriteDebug("Уведомление " + notification.ID + (edited ? " исправлено" : " добавлено"));
 
             if (edited)
             {
@@ -336,6 +337,7 @@ namespace Launcher
                 {
                     return false;
                 }
+                Log.WriteDebug("Уведомление " + notificationID + " снято (прочитано или удалено)");
                 int badge;
                 if (_Badges.TryGetValue(_BadgeKey(notificationID), out badge) && badge > 0)
                 {
