@@ -29,38 +29,12 @@ namespace Tests
         /// <summary>The stand-in started with these users and certificates.</summary>
         internal AuthServerFixture(string arguments)
         {
-            _Process = Process.Start(new ProcessStartInfo("mono", "AuthServer.exe " + arguments)
-            {
-                WorkingDirectory = LauncherFixture.Out,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            _Process.OutputDataReceived += (s, e) => { };
-            _Process.ErrorDataReceived += (s, e) => { };
-            _Process.BeginOutputReadLine();
-            _Process.BeginErrorReadLine();
-            for (int i = 0; i < 60 && !Listens(); i++)
-                Thread.Sleep(500);
-        }
-
-        private static bool Listens()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.2", 443))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
+            _Process = StandIns.Start("AuthServer.exe " + arguments, "127.0.0.2");
         }
 
         public void Dispose()
         {
-            if (!_Process.HasExited)
-                _Process.Kill();
+            StandIns.Stop(_Process);
         }
     }
 

@@ -20,38 +20,12 @@ namespace Tests
 
         public TspServerFixture()
         {
-            _Process = Process.Start(new ProcessStartInfo("mono", "TspServer.exe")
-            {
-                WorkingDirectory = LauncherFixture.Out,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            _Process.OutputDataReceived += (s, e) => { };
-            _Process.ErrorDataReceived += (s, e) => { };
-            _Process.BeginOutputReadLine();
-            _Process.BeginErrorReadLine();
-            for (int i = 0; i < 60 && !Listens(); i++)
-                Thread.Sleep(500);
-        }
-
-        private static bool Listens()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.28", 443))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
+            _Process = StandIns.Start("TspServer.exe", "127.0.0.28");
         }
 
         public void Dispose()
         {
-            if (!_Process.HasExited)
-                _Process.Kill();
+            StandIns.Stop(_Process);
         }
     }
 

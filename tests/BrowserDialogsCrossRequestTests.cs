@@ -42,19 +42,7 @@ namespace Tests
                 command.SetValue(null, Chrome);
             }
 
-            _Site = Process.Start(new ProcessStartInfo("mono", "CrossRequestSite.exe")
-            {
-                WorkingDirectory = LauncherFixture.Out,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            _Site.OutputDataReceived += (s, e) => { };
-            _Site.ErrorDataReceived += (s, e) => { };
-            _Site.BeginOutputReadLine();
-            _Site.BeginErrorReadLine();
-            for (int i = 0; i < 60 && !Listens(); i++)
-                Thread.Sleep(500);
+            _Site = StandIns.Start("CrossRequestSite.exe", "127.0.0.8");
         }
 
         private string _Browser(string key, string name)
@@ -81,23 +69,9 @@ namespace Tests
             return File.ReadAllLines(browser + ".args");
         }
 
-        private static bool Listens()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.8", 443))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         public void Dispose()
         {
-            if (!_Site.HasExited)
-                _Site.Kill();
+            StandIns.Stop(_Site);
             Registry.CurrentUser.DeleteSubKeyTree(Clients + "LauncherTestFirefox", false);
             Registry.CurrentUser.DeleteSubKeyTree(Clients + "LauncherTestChrome", false);
             using (RegistryKey command = Registry.ClassesRoot.CreateSubKey(HttpCommand))

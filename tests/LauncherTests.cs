@@ -34,15 +34,15 @@ namespace Tests
             _Process.ErrorDataReceived += (s, e) => { };
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
-            for (int i = 0; i < 120 && !Listens(8181); i++)
+            for (int i = 0; i < 120 && !Listens("127.0.0.1", 8181); i++)
                 Thread.Sleep(500);
         }
 
-        private static bool Listens(int port)
+        public static bool Listens(string address, int port)
         {
             try
             {
-                using (new TcpClient("127.0.0.1", port))
+                using (new TcpClient(address, port))
                     return true;
             }
             catch (SocketException)
@@ -56,6 +56,39 @@ namespace Tests
             if (!_Process.HasExited)
                 _Process.Kill();
             _Process.WaitForExit(10000);
+        }
+    }
+
+    /// <summary>
+    /// The stand-in servers the tests start from the output folder.
+    /// </summary>
+    public static class StandIns
+    {
+        /// <summary>
+        /// Starts `mono arguments` in out/ and waits until it listens on the address.
+        /// </summary>
+        public static Process Start(string arguments, string address, int port = 443)
+        {
+            var process = Process.Start(new ProcessStartInfo("mono", arguments)
+            {
+                WorkingDirectory = LauncherFixture.Out,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (int i = 0; i < 60 && !LauncherFixture.Listens(address, port); i++)
+                Thread.Sleep(500);
+            return process;
+        }
+
+        public static void Stop(Process process)
+        {
+            if (!process.HasExited)
+                process.Kill();
         }
     }
 

@@ -29,40 +29,9 @@ namespace Tests
         {
             _Processes = new[]
             {
-                Start("AuthServer.exe other1:- other2:- stomper:secret", "127.0.0.2"),
-                Start("StompServer.exe --refuse " + RefusedSid, "127.0.0.3"),
+                StandIns.Start("AuthServer.exe other1:- other2:- stomper:secret", "127.0.0.2"),
+                StandIns.Start("StompServer.exe --refuse " + RefusedSid, "127.0.0.3"),
             };
-        }
-
-        private static Process Start(string arguments, string address)
-        {
-            var process = Process.Start(new ProcessStartInfo("mono", arguments)
-            {
-                WorkingDirectory = LauncherFixture.Out,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            for (int i = 0; i < 60 && !Listens(address); i++)
-                Thread.Sleep(500);
-            return process;
-        }
-
-        private static bool Listens(string address)
-        {
-            try
-            {
-                using (new TcpClient(address, 443))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
 
         /// <summary>The user hash of the session, the channel of its STOMP subscription.</summary>
@@ -96,8 +65,7 @@ namespace Tests
         public void Dispose()
         {
             foreach (Process process in _Processes)
-                if (!process.HasExited)
-                    process.Kill();
+                StandIns.Stop(process);
         }
     }
 
@@ -251,7 +219,9 @@ namespace Tests
             for (int i = 0; i < 30 && !written.Contains(text); i++)
             {
                 Thread.Sleep(1000);
-                written = File.ReadAllText(LogFile).Substring(from);
+                // A new day starts a new log file, shorter than where the old one was read from.
+                string log = File.ReadAllText(LogFile);
+                written = log.Length >= from ? log.Substring(from) : log;
             }
             return written;
         }
