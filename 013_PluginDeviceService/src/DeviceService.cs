@@ -229,7 +229,7 @@ namespace Plugin.DeviceService
 
 				// An absent Action counts as a subscription. Any action other than New or Change
 				// is ignored.
-				if (action.HasValue && action != AccountAction.New && action != AccountAction.Change)
+				if (action.HasValue && action != AccountAction.AccountCreated && action != AccountAction.AccountSidUpdated)
 					return;
 
 				TORVOVIAObject stompService = null;

@@ -1,9 +1,6 @@
 using System;
 using Lib;
-using Lib.BrowserObject;
-using Plugin.SBISdeviceServiceAPI.Exceptions;
 using Plugin.DeviceService.DevicesImpl.Kkm;
-using Plugin.DeviceService.TORVOVIAPluginProject;
 using Json;
 
 namespace Plugin.DeviceService

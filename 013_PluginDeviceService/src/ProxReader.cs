@@ -1,7 +1,4 @@
 using System;
-using Lib.BrowserApi;
-using Lib.BrowserObject;
-using Plugin.SBISdeviceServiceAPI.Exceptions;
 using Plugin.DeviceService.DevicesImpl;
 using Json;
 

@@ -44,8 +44,8 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
 
 			// Default CreateParams give a hidden top-level window, which receives broadcast
 			// WM_DEVICECHANGE messages. This window and the timer need a message loop on the
-			// creating thread.
-			CreateHandle(new CreateParams());
+			// creating thread. The caption is empty rather than null, which Mono refuses.
+			CreateHandle(new CreateParams() { Caption = "" });
 		}
 
         ~SystemDevicesChanged()

@@ -404,7 +404,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
       // receipt.
       if (InOut.ContainsKey("egaisData"))
       {
-        InOut["print_session_and_logic_number"] = true;
+        InOut["print_session_and_logic_number"] = (JsonBoolean)true;
       }
 
       var errorCode = PrintBill(data, isReturn, discount, discountType, cash, paymentMethod, addInfo);
@@ -534,7 +534,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         string curStr;
         // Integer items become uppercase hex without padding, e.g. 10 gives "A", not "0A"; string
         // items are only upper-cased and appended as is.
-        if (item.JsonTypeCode == JsonTypeCode.Integer)
+        if (item.JsonTypeCode == JsonTypeCode.Number)
         {
           var curInt = (int)((JsonNumber)item).Value;
           curStr = curInt.ToString("X");
@@ -1042,7 +1042,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
       }
       // Indexer assignment overwrites any earlier error_description instead of failing on a
       // duplicate key.
-      _InOut["error_description"] = desc;
+      _InOut["error_description"] = new JsonString(desc);
     }
 
     protected abstract string GetErrorDescription(int errCode);

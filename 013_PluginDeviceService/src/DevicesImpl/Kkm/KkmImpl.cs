@@ -129,7 +129,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 int err_off = kkm.SwitchOff();
                 if (err_off != 0)
                 {
-                    kkm.InOut["result"] = (JsonString)("error");
+                    kkm.InOut["result"] = new JsonString("error");
                     kkm.SetErrorDescription(err_off);
                     res = kkm.InOut;
                 }

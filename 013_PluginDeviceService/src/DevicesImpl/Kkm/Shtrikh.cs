@@ -3,11 +3,8 @@ using System;
 using System.Collections.Generic;
 using DrvFRLib;
 using Plugin.DeviceService.DevicesImpl;
-using Plugin.DeviceService.Utils;
 using System.Runtime.InteropServices;
-using Plugin.Devices.Kkm;
 using System.Globalization;
-using Lib.Ver;
 
 namespace Plugin.DeviceService.DevicesImpl.Kkm
 {
@@ -33,7 +30,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         {
             try
             {
-                Type type = Type.GetTypeFromCLSID(new Guid("E187099F-8C5C-4723-8866-D8DBB6353ADE"));
+                // A .NET class named by the driver's ProgId stands in for the COM object where
+                // there is no COM (Mono); otherwise the driver is created by CLSID.
+                Type type = Type.GetType("AddIn.DrvFR, DrvFR") ?? Type.GetTypeFromCLSID(new Guid("E187099F-8C5C-4723-8866-D8DBB6353ADE"));
                 // The driver is created by CLSID. A driver that cannot be cast to the DrvFR class
                 // raises InvalidCastException and is reported as unsupported.
                 DrvFR1 = (DrvFR)Activator.CreateInstance(type);

@@ -151,9 +151,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 // otherwise the lookup throws.
                 if (virtualReceipt["lastOper"].ToString() == "sale")
                 {
-                    if (!total.ContainsKey("sumForGet"))
+                    if (!virtualReceipt.ContainsKey("sumForGet"))
                     {
-                        total.Add("sumForGet", (double)sum);
+                        virtualReceipt.Add("sumForGet", (double)sum);
                     }
                     else
                     {
@@ -163,9 +163,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 }
                 else
                 {
-                    if (!total.ContainsKey("sumForGet"))
+                    if (!virtualReceipt.ContainsKey("sumForGet"))
                     {
-                        total.Add("sumForGet", (double)sum);
+                        virtualReceipt.Add("sumForGet", (double)sum);
                     }
                     else
                     {
