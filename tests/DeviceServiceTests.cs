@@ -1,0 +1,98 @@
+using System;
+using Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// DeviceService's fiscal registers (its sub-plugin Kkm) through the launcher: a receipt on the
+    /// Virtual driver, on VikiPrint over the PiritLib stand-in and on Shtrikh over the DrvFR
+    /// stand-in, and the register's error for a check closed when none is open.
+    /// </summary>
+    [Collection("Launcher")]
+    public class DeviceServiceTests
+    {
+        /// <summary>Two positions, 2 × 50 and 1 × 30, paid with 200 in cash.</summary>
+        private const string Bill = "\"kkm_command\":\"PrintBill\",\"com_port\":1,\"isSale\":true,\"discount\":0,\"discountType\":0,\"cash\":200,\"paymentMethod\":0,\"addInfo\":[],"
+            + "\"data\":[{\"FullName\":\"Bread\",\"Count\":2,\"Price\":50},{\"FullName\":\"Milk\",\"Count\":1,\"Price\":30}]";
+
+        private static string Kkm(EventPage page)
+        {
+            return ((JsonObject)page.Call(page.GetPlugin("DeviceService"), "GetSubPlugin", "Kkm"))["objectID"].ToString();
+        }
+
+        private static JsonObject Run(EventPage page, string kkm, string driver, string command)
+        {
+            var answer = (JsonObject)page.Call(kkm, "Run", JsonConvert.Deserialize<JsonObject>("{\"Driver\":\"" + driver + "\"," + command + "}"));
+            Assert.NotNull(answer);
+            return answer;
+        }
+
+        private static double Number(JsonObject json, string key)
+        {
+            return ((JsonNumber)json[key]).Value;
+        }
+
+        private static double Sum(EventPage page, string kkm, string driver)
+        {
+            JsonObject answer = Run(page, kkm, driver, "\"kkm_command\":\"GetSum\",\"com_port\":1");
+            Assert.Equal("success", answer["result"].ToString());
+            return Number(answer, "sum");
+        }
+
+        [Fact]
+        public void ReceiptOnVirtualCarriesItsPositionsAndTotals()
+        {
+            using (var page = new EventPage())
+            {
+                string kkm = Kkm(page);
+                JsonObject receipt = (JsonObject)Run(page, kkm, "Virtual", Bill)["virtualReceipt"];
+                JsonArray positions = (JsonArray)receipt["positions"];
+                Assert.Equal(100, Number((JsonObject)positions[0], "sum"));
+                Assert.Equal(30, Number((JsonObject)positions[1], "sum"));
+                Assert.Equal(70, Number((JsonObject)receipt["total"], "change"));
+                Assert.Equal("success", Run(page, kkm, "Virtual", "\"kkm_command\":\"PrintReport\",\"com_port\":1,\"report_type\":2")["result"].ToString());
+                Assert.Equal(130, Sum(page, kkm, "Virtual"));
+            }
+        }
+
+        [Fact]
+        public void ReceiptOnVikiPrintAddsItsTotalToTheDrawer()
+        {
+            using (var page = new EventPage())
+            {
+                string kkm = Kkm(page);
+                double before = Sum(page, kkm, "VikiPrint");
+                JsonObject receipt = Run(page, kkm, "VikiPrint", Bill);
+                Assert.Equal("success", receipt["result"].ToString());
+                Assert.True(receipt.ContainsKey("check_number"));
+                Assert.Equal("success", Run(page, kkm, "VikiPrint", "\"kkm_command\":\"PrintReport\",\"com_port\":1,\"report_type\":2")["result"].ToString());
+                Assert.Equal(before + 130, Sum(page, kkm, "VikiPrint"));
+            }
+        }
+
+        [Fact]
+        public void ReceiptOnShtrikhThroughItsDriver()
+        {
+            using (var page = new EventPage())
+            {
+                string kkm = Kkm(page);
+                Assert.Equal("0012345678", Uri.UnescapeDataString(Run(page, kkm, "Shtrikh", "\"kkm_command\":\"GetSerialNumber\",\"com_port\":1")["serial"].ToString()));
+                double before = Sum(page, kkm, "Shtrikh");
+                Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
+                Assert.Equal(before + 130, Sum(page, kkm, "Shtrikh"));
+            }
+        }
+
+        [Fact]
+        public void CheckClosedWithNoneOpenAnswersTheRegistersError()
+        {
+            using (var page = new EventPage())
+            {
+                JsonObject answer = Run(page, Kkm(page), "VikiPrint", "\"kkm_command\":\"CloseCheck\",\"com_port\":1,\"paymentMethod\":0,\"cash\":200,\"sum\":130,\"discount\":0,\"discountType\":0,\"addInfo\":[]");
+                Assert.Equal("error", answer["result"].ToString());
+                Assert.Equal("Функция невыполнима при данном статусе ККТ", Uri.UnescapeDataString(answer["error_description"].ToString()));
+            }
+        }
+    }
+}
