@@ -109,7 +109,7 @@ namespace Plugin.EGAIS
 		{
 			if(xml == null || xml == "") throw new ArgumentException("XML text cannot be empty!");
 
-			_xml = System.Xml.XmlReader.Create (xml);
+			_xml = System.Xml.XmlReader.Create (new System.IO.StringReader (xml));
 			if (_xml.IsEmptyElement)
 				throw new InvalidOperationException ("Invalid xml");
 

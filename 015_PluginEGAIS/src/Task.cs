@@ -99,9 +99,9 @@ namespace Plugin.EGAIS {
             // module root whatever path the task URL has.
             string host = "http://" + _url.Host + ":" + _url.Port;
             string answer = HttpRequest.Get(host);
-            // With no match Match returns an empty string, and the check fails unless FSRAR is
-            // also empty; a null answer from Get makes Regex.Match throw.
-            UTMFSRAR = System.Text.RegularExpressions.Regex.Match(answer, _regex).ToString();
+            // With no match, or no answer from Get, UTMFSRAR is an empty string, and the check
+            // fails unless FSRAR is also empty.
+            UTMFSRAR = System.Text.RegularExpressions.Regex.Match(answer ?? "", _regex).ToString();
             return UTMFSRAR == FSRAR;
         }
         /// <summary>

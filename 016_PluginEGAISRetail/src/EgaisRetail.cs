@@ -33,7 +33,7 @@ namespace Plugin.EGAISRetail
   /// <summary>
   /// Плагин алкогольной декларации
   /// </summary>
-  public class EgaisRetail : Lib.ISBISPlugin
+  public class EgaisRetail : ISBISPlugin
   {
     private readonly string _cloud;
     private readonly string _session;
