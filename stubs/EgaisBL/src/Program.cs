@@ -292,7 +292,7 @@ namespace EgaisBL
 
         private static string _Text(JsonObject o, string name)
         {
-            return o.ContainsKey(name) && o[name] is JsonString ? ((JsonString)o[name]).Value : null;
+            return o.ContainsKey(name) && o[name] is JsonString ? ((JsonString)o[name]).Value : "";
         }
 
         /// <summary>The warehouse's UTM and the cheque of the positions.</summary>
