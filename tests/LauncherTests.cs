@@ -20,6 +20,9 @@ namespace Tests
 
         public LauncherFixture()
         {
+            // The launcher of another collection, just killed, is to be gone before this one starts.
+            for (int i = 0; i < 60 && Process.GetProcessesByName("Launcher").Length > 0; i++)
+                Thread.Sleep(500);
             var start = new ProcessStartInfo(Path.Combine(Out, "Launcher"), "Launcher.exe")
             {
                 WorkingDirectory = Out,

@@ -24,9 +24,6 @@ namespace Tests
 
         public UpdateFixture()
         {
-            // The launcher of another collection, just killed, is to be gone before this one starts.
-            for (int i = 0; i < 60 && Process.GetProcessesByName("Launcher").Length > 0; i++)
-                Thread.Sleep(500);
             Directory.CreateDirectory(Folder);
             File.WriteAllText(_AdminLimits, "{\"EnabledExtensions\":[\"MachineNameGetter\"],\"ExtensionManagementEnabled\":true,\"TorvoviaPluginAdministrationSettings\":[]}");
             _Server = Process.Start(new ProcessStartInfo("mono", Path.Combine(LauncherFixture.Out, "UpdateServer.exe") + " " + Folder)
