@@ -61,3 +61,133 @@ namespace ExtSystems
         SMTO_ERRORONEXIT = 0x20
     }        
 }
+
+namespace ExtSystems
+{
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// A rule of Checker1C: the window it looks for and what it does with it. The path names a
+    /// top-level window class, optionally "|" and a text its caption contains, then "->" and the
+    /// class of each child window down to the one the action acts on.
+    /// </summary>
+    public class CheckerAction
+    {
+        const uint WM_KEYDOWN = 0x0100;
+        const uint WM_KEYUP = 0x0101;
+        const uint BM_CLICK = 0x00F5;
+        const int VK_ESCAPE = 0x1B;
+
+        public int Priority { get; private set; }
+        public string PathForCheckedWindow { get; private set; }
+        public ActionType ActionType { get; private set; }
+        JsonObject additionalParams = new JsonObject();
+
+        public CheckerAction(int priority, string pathForCheckedWindow, ActionType actionType)
+        {
+            Priority = priority;
+            PathForCheckedWindow = pathForCheckedWindow;
+            ActionType = actionType;
+        }
+
+        /// <summary>
+        /// From a rule as a page registers it: Path, ActionTypeID, optional Priority and
+        /// AdditionalParams (the fields GetAllKnownActions lists).
+        /// </summary>
+        public CheckerAction(JsonObject actionObject)
+            : this(actionObject.ContainsKey("Priority") ? (int)((JsonNumber)actionObject["Priority"]).Value : 0,
+                   actionObject["Path"].ToString(),
+                   (ActionType)(int)((JsonNumber)actionObject["ActionTypeID"]).Value)
+        {
+            if (actionObject.ContainsKey("AdditionalParams"))
+                additionalParams = (JsonObject)actionObject["AdditionalParams"];
+        }
+
+        public static bool IsValidJSON(JsonObject actionObject)
+        {
+            return actionObject != null
+                && actionObject.ContainsKey("Path") && actionObject["Path"] is JsonString && actionObject["Path"].ToString() != ""
+                && actionObject.ContainsKey("ActionTypeID") && actionObject["ActionTypeID"] is JsonNumber
+                && Enum.IsDefined(typeof(ActionType), (int)((JsonNumber)actionObject["ActionTypeID"]).Value)
+                && (int)((JsonNumber)actionObject["ActionTypeID"]).Value != (int)ActionType.Unknown
+                && (!actionObject.ContainsKey("Priority") || actionObject["Priority"] is JsonNumber)
+                && (!actionObject.ContainsKey("AdditionalParams") || actionObject["AdditionalParams"] is JsonObject);
+        }
+
+        public string AdditionalParamsAsString()
+        {
+            return JsonConvert.Serialize(additionalParams, false);
+        }
+
+        /// <summary>
+        /// True when the top-level window hWnd leads down the path, and a ShowOnTopOnce rule has
+        /// not yet raised a window of that process.
+        /// </summary>
+        public bool IsActionAllowed(IntPtr hWnd, Dictionary<uint, ProcessMetaData> processes)
+        {
+            if (FindTarget(hWnd) == IntPtr.Zero)
+                return false;
+            if (ActionType == ActionType.ShowOnTopOnce)
+            {
+                uint pid = WindowsHelper.GetProcessId(hWnd);
+                return !(processes.ContainsKey(pid) && processes[pid].AlreadyDisplayedOnTop);
+            }
+            return true;
+        }
+
+        public void ExecuteAction(IntPtr hWnd, Dictionary<uint, ProcessMetaData> processes)
+        {
+            IntPtr target = FindTarget(hWnd);
+            uint pid = WindowsHelper.GetProcessId(hWnd);
+            if (!processes.ContainsKey(pid))
+                processes[pid] = new ProcessMetaData(pid);
+            ProcessMetaData data = processes[pid];
+            data.LastRefreshDate = DateTime.UtcNow;
+
+            const SetWindowPosFlags keep = SetWindowPosFlags.SWP_NOMOVE | SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_SHOWWINDOW;
+            switch (ActionType)
+            {
+                case ActionType.ShowOnTopOnce:
+                    WindowsHelper.SetWindowPos(target, new IntPtr((int)SpecialWindowHandles.HWND_TOPMOST), 0, 0, 0, 0, keep);
+                    WindowsHelper.SetWindowPos(target, new IntPtr((int)SpecialWindowHandles.HWND_NOTOPMOST), 0, 0, 0, 0, keep);
+                    data.AlreadyDisplayedOnTop = true;
+                    break;
+                case ActionType.ShowOnTopAlways:
+                    WindowsHelper.SetWindowPos(target, new IntPtr((int)SpecialWindowHandles.HWND_TOPMOST), 0, 0, 0, 0, keep);
+                    break;
+                case ActionType.PressESC:
+                    WindowsHelper.PostMessage(target, WM_KEYDOWN, new IntPtr(VK_ESCAPE), IntPtr.Zero);
+                    WindowsHelper.PostMessage(target, WM_KEYUP, new IntPtr(VK_ESCAPE), IntPtr.Zero);
+                    break;
+                case ActionType.PressButton:
+                    WindowsHelper.PostMessage(target, BM_CLICK, IntPtr.Zero, IntPtr.Zero);
+                    break;
+            }
+        }
+
+        IntPtr FindTarget(IntPtr hWnd)
+        {
+            string[] path = PathForCheckedWindow.Split(new string[] { "->" }, StringSplitOptions.None);
+            string[] top = path[0].Split('|');
+            if (WindowsHelper.GetClassName(hWnd) != top[0])
+                return IntPtr.Zero;
+            if (top.Length > 1 && WindowsHelper.GetWindowText(hWnd).IndexOf(top[1]) < 0)
+                return IntPtr.Zero;
+            IntPtr current = hWnd;
+            for (int i = 1; i < path.Length && current != IntPtr.Zero; i++)
+                current = WindowsHelper.FindWindowEx(current, IntPtr.Zero, path[i], null);
+            return current;
+        }
+    }
+
+    /// <summary>
+    /// Orders rules by Priority, the lowest number first.
+    /// </summary>
+    public class CheckerActionComparer : IComparer<CheckerAction>
+    {
+        public int Compare(CheckerAction x, CheckerAction y)
+        {
+            return x.Priority.CompareTo(y.Priority);
+        }
+    }
+}
