@@ -1,6 +1,7 @@
 namespace Plugin {
     using Json = global::Json;
     using Lib;
+    using Records = Lib.Records;
     using System;
     
     

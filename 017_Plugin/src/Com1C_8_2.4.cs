@@ -1,7 +1,5 @@
 using System;
-using CommonClasses;
 using System.Data.SqlClient;
-using CommonClasses.Interface;
 using Json;
 using System.Data.OleDb;
 using System.Xml.Serialization;

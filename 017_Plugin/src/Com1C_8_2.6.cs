@@ -2,9 +2,6 @@ using System;
 using System.Linq;
 using System.Globalization;
 
-using Core;
-using Core.Classes;
-using Core.Exceptions;
 using Json;
 
 #region Документация
@@ -392,9 +389,9 @@ namespace Plugin
             // otherwise an empty string is returned.
             if (context["СуммаВключаетНДС"].ToString() == "True")
             {
-                double ТаблДок_Кол_во = (JsonNumber)this.сбисВычислитьПредКоличествоУТ11(context);
-                double ТаблДок_Сумма = (JsonNumber)this.сбисВычислитьПредСуммуУТ11(context);
-                double ТаблДок_СуммаНДС = (JsonNumber)this.сбисВычислитьПредСуммуНДСУТ11(context);
+                double ТаблДок_Кол_во = (double)(JsonNumber)this.сбисВычислитьПредКоличествоУТ11(context);
+                double ТаблДок_Сумма = (double)(JsonNumber)this.сбисВычислитьПредСуммуУТ11(context);
+                double ТаблДок_СуммаНДС = (double)(JsonNumber)this.сбисВычислитьПредСуммуНДСУТ11(context);
                 // Net price = (sum - VAT) / quantity. Example: 118 - 18 over 2 gives 50. A zero
                 // quantity returns the net sum itself to avoid dividing by zero.
                 double цена = ТаблДок_Кол_во == 0 ? (ТаблДок_Сумма - ТаблДок_СуммаНДС):(ТаблДок_Сумма - ТаблДок_СуммаНДС)/ТаблДок_Кол_во;
@@ -623,7 +620,7 @@ namespace Plugin
                 }
 
                 // Stops at the first VAT-bearing row. The inner break leaves only the row loop.
-                if (result)
+                if ((bool)result)
                 {
                     break;
                 }

@@ -30,7 +30,7 @@ namespace Plugin {
 
                 // An array or empty string from calcTablDoc means no table was built, so there is
                 // no row to pick.
-                if (calcRelatedTabl is JsonArray || (calcRelatedTabl is JsonString && (JsonString)calcRelatedTabl == "")) {
+                if (calcRelatedTabl is JsonArray || (calcRelatedTabl is JsonString && ((JsonString)calcRelatedTabl).Value == "")) {
                     return (JsonString)"";
                 }
 

@@ -408,7 +408,7 @@ namespace Plugin
  
                 foreach (JsonString pathProgramFiles in folderList)
                 {
-                    DirectoryInfo dir = new DirectoryInfo(pathProgramFiles);
+                    DirectoryInfo dir = new DirectoryInfo(pathProgramFiles.Value);
                     if (dir.Exists)
                     {
                         String[] comcntrArray = Directory.GetFiles(dir.ToString(), @"comcntr.dll", SearchOption.AllDirectories);

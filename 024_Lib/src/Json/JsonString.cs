@@ -115,5 +115,13 @@ namespace Json
       {
          return null;
       }
+
+      /// <summary>
+      /// A string converts to a JSON string holding it (null to an empty one).
+      /// </summary>
+      public static implicit operator JsonString (string value)
+      {
+         return new JsonString (value);
+      }
    }
 }
