@@ -305,6 +305,8 @@ namespace Launcher.Core
                     return Program.InstallID;
                 case "isFirstCheckUpdateCompleted":
                     return Program.UpdateService.IsFirstCheckCompleted;
+                case "invokeTORVOVIADiskMethod":
+                    return NormeVio.DomainModel.TORVOVIAPluginGlobalContext.Instance.InvokeMethod(parameters[0].ToString(), (JsonObject)parameters[1]);
                 default:
                     throw new TorvoviaException("Обращение к несуществующему методу ядра " + method, "METHOD_NOT_FOUND");
             }

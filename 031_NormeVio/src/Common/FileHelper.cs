@@ -25,13 +25,13 @@ namespace NormeVio.Common
         private static readonly char[] Separators = { '\\', '/' };
 
         /// <summary>
-        /// The path with a trailing backslash: "C:\Disk" gives "C:\Disk\".
+        /// The path with a trailing separator: "C:\Disk" gives "C:\Disk\", "/home/disk" gives "/home/disk/".
         /// </summary>
         public static string GetCanonicalPathFromPathString(string path)
         {
             if (string.IsNullOrEmpty(path))
                 return path;
-            return path.EndsWith("\\") || path.EndsWith("/") ? path : path + "\\";
+            return path.EndsWith("\\") || path.EndsWith("/") ? path : path + (path.Contains("/") ? "/" : "\\");
         }
 
         /// <summary>
@@ -57,6 +57,7 @@ namespace NormeVio.Common
             else
                 return absolutePath;
 
+            result = result.Replace('/', '\\');
             if (isDirectory && result.Length > 0 && !result.EndsWith("\\"))
                 result += "\\";
             return result;

@@ -259,6 +259,10 @@ namespace AuthServer
                 case "NotificationCenter.MarkRead":
                     return JsonNull.Null;
             }
+            if (Disk.IsDiskMethod(method))
+            {
+                return Program.Disk.Answer(method, args, user.Uuid);
+            }
             throw new RpcError("Метод не найден: " + method);
         }
 

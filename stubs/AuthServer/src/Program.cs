@@ -1,6 +1,6 @@
 // Stand-in for the sites' sign-in service, written for this project: HTTPS (TcpListener + SslStream
 // with out/stubs/server.pfx) on the address that stubs/certs/hosts.txt gives torvovia.test, port 443.
-// Usage: mono out/AuthServer.exe login:password [login:password ...] [cert:path=login ...]
+// Usage: mono out/AuthServer.exe login:password [login:password ...] [cert:path=login ...] [--disk folder]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,15 +24,18 @@ namespace AuthServer
 
         private static X509Certificate2 _Certificate;
         private static AuthService _Service;
+        internal static Disk Disk;
 
         private static int Main(string[] args)
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("Usage: AuthServer.exe login:password [login:password ...] [cert:path=login ...]");
+                Console.Error.WriteLine("Usage: AuthServer.exe login:password [login:password ...] [cert:path=login ...] [--disk folder]");
                 return 2;
             }
-            _Service = new AuthService(args);
+            int disk = Array.IndexOf(args, "--disk");
+            Disk = new Disk(disk >= 0 ? args[disk + 1] : null);
+            _Service = new AuthService(Array.FindAll(args, a => disk < 0 || (a != "--disk" && a != args[disk + 1])));
             _Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "server.pfx"), "stubs");
             var listener = new TcpListener(Address, Port);
             listener.Start();
@@ -105,9 +108,15 @@ namespace AuthServer
             string path = requestLine.Length > 1 ? requestLine[1].Split('?')[0] : "";
             int status = 404;
             string answer = "{}";
-            if (requestLine[0] == "POST" && (path == "/auth/service/torvovia-rpc-service300.dll" || path == "/service/torvovia-rpc-service300.dll"))
+            if (requestLine[0] == "POST" && (path == "/auth/service/torvovia-rpc-service300.dll" || path == "/service/torvovia-rpc-service300.dll"
+                || path == "/disk/api/v1/service/" || path == "/sbisbuffer/service/torvovia-rpc-service300.dll"))
             {
                 status = _Service.Call(Encoding.UTF8.GetString(body), _GetSid(headers), out answer);
+            }
+            else if (path.StartsWith("/disk/api/v1/") || path.StartsWith("/!disk/"))
+            {
+                Disk.Serve(stream, requestLine[0], requestLine[1], headers, body, _Service.UserHash(headers.TryGetValue("X-TORVOVIASessionID", out value) ? value : _GetSid(headers)));
+                return !(headers.TryGetValue("Connection", out value) && value.Equals("close", StringComparison.OrdinalIgnoreCase));
             }
             else if (requestLine[0] == "GET" && path == "/!hash/")
             {

@@ -155,7 +155,7 @@ namespace NormeVio.DomainModel.Models
             // Strips the canonical root by plain substring replace, so the root text must match
             // the entry's full name exactly in case and form; every occurrence is removed, not
             // only a leading one.
-            RelativePath = fileSystemInfo.FullName.Replace(FileHelper.GetCanonicalPathFromPathString(rootFolder), "");
+            RelativePath = fileSystemInfo.FullName.Replace(FileHelper.GetCanonicalPathFromPathString(rootFolder), "").Replace('/', '\\');
             // Assumes RelativePath is non-empty; an entry equal to the root would leave an empty
             // string and the index lookup would throw.
             if (fileSystemInfo.isFolder && RelativePath[RelativePath.Length - 1] != '\\')
