@@ -164,7 +164,7 @@ namespace AuthServer
                             var right = new Record();
                             right.Add("FileId", id);
                             right.Add("attachId", id);
-                            right.Add("Rights", 0);
+                            right.Add("Rights", 3);
                             right.Add("canEdit", true);
                             rights.AddRecord(right);
                         }

@@ -71,6 +71,11 @@ namespace NormeVio.DomainModel.Logic
 
         public bool AbsolutePathIsAllowed(string absolutePath)
         {
+            // The lists hold the sync path followed by backslash-separated parts; a path under the
+            // sync path is put in that form (on Linux the system gives '/' between its parts).
+            string relativePath = FileHelper.GetRelativePath(absolutePath, SyncPath, false);
+            if (relativePath != absolutePath)
+                absolutePath = relativePath.GetAbsolutePath(SyncPath);
             absolutePath = absolutePath.EndsWith(@"\") ? absolutePath : absolutePath + @"\";
             bool isAllowed = false;
             if (BlackList != null && BlackList.IsMatch(absolutePath))

@@ -883,9 +883,8 @@ namespace NormeVio.DomainModel.Models
         {
             if (monitor != null && e != null)
             {
-                // Any sender other than the Local monitor counts as the remote side, and its event
-                // is tagged Sync, not Remote.
-                e.NodeType = FileMonitors[FileMonitorType.Local] == monitor ? LSRNodeType.Local : LSRNodeType.Sync;
+                // Any sender other than the Local monitor counts as the remote side.
+                e.NodeType = FileMonitors[FileMonitorType.Local] == monitor ? LSRNodeType.Local : LSRNodeType.Remote;
             }
         }
 
