@@ -123,6 +123,8 @@ namespace Tests
                 StandIns.Stop(server);
             if (_SavedSettings != null)
                 File.WriteAllText(_Settings, _SavedSettings);
+            foreach (string folder in new[] { SyncPath, _Tree })
+                Directory.Delete(folder, true);
         }
     }
 
