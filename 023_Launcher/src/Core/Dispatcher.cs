@@ -276,7 +276,15 @@ namespace Launcher.Core
                 }
                 catch (Exception ex)
                 {
-                    _SendError(requestInfo, ex);
+                    try
+                    {
+                        _SendError(requestInfo, ex);
+                    }
+                    catch (Exception sendEx)
+                    {
+                        // Владелец запроса уже выгружен: ответ отдать некому.
+                        Log.WriteError(sendEx.ToString());
+                    }
                 }
             });
         }
