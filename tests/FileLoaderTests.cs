@@ -1,0 +1,241 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The file stand-in (out/FileServer.exe, files.example): the site's file methods, the chunk
+    /// storage and the disk API, keeping what it receives.
+    /// </summary>
+    public class FileServerFixture : IDisposable
+    {
+        private readonly Process _Process;
+
+        public FileServerFixture()
+        {
+            _Process = StandIns.Start("FileServer.exe", "127.0.0.11");
+        }
+
+        public void Dispose()
+        {
+            StandIns.Stop(_Process);
+        }
+    }
+
+    /// <summary>
+    /// FileLoader's uploads and downloads through the launcher, as a page passes them the stand-in's
+    /// URLs and a session.
+    /// </summary>
+    [Collection("Launcher")]
+    public class FileLoaderTests : IClassFixture<FileServerFixture>, IDisposable
+    {
+        private const string Rpc = "https://files.example/service/torvovia-rpc-service300.dll";
+        private const string Sid = "00000001-00000001-files";
+        private const string SaveDialogTitle = "Выберите путь сохранения файла";
+        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "fileloader-" + Guid.NewGuid().ToString("N"));
+
+        public FileLoaderTests()
+        {
+            Directory.CreateDirectory(_Dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_Dir, true);
+        }
+
+        private static string Text(IJsonType value)
+        {
+            return Uri.UnescapeDataString(value.ToString());
+        }
+
+        private string Temp(string name, byte[] data)
+        {
+            string path = Path.Combine(_Dir, name);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        private static JsonObject Upload(IJsonType fileName, string newFileName)
+        {
+            return new JsonObject
+            {
+                { "targetURL", Rpc }, { "method", "Файл.Загрузить" }, { "XSBISSessionID", Sid }, { "fileName", fileName },
+                { "newFileName", newFileName }, { "fileParams", new JsonObject() }, { "requestParams", new JsonObject() }
+            };
+        }
+
+        /// <summary>ИдО of the object that the upload's answer names.</summary>
+        private static string ObjectId(IJsonType answer)
+        {
+            return ((JsonObject)JsonConvert.Deserialize<JsonObject>(Text(answer))["result"])["ИдО"].ToString();
+        }
+
+        private static byte[] Get(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Headers.Add("Cookie", "sid=" + Sid);
+            using (var response = request.GetResponse())
+            using (var data = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(data);
+                return data.ToArray();
+            }
+        }
+
+        /// <summary>The bytes of a site object, by the GET of ReadFile that downloadFileAndDecrypt makes.</summary>
+        private static byte[] ReadFile(string id)
+        {
+            string query = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"ИдО\":\"" + id + "\"}"));
+            return Get(Rpc + "?method=Файл.ReadFile&params=" + Uri.EscapeDataString(query) + "&id=0");
+        }
+
+        [Fact]
+        public void UploadFileAndUploadZipFileLeaveTheFilesOnTheServer()
+        {
+            byte[] text = Encoding.UTF8.GetBytes("первый файл\n"), binary = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            string a = Temp("a.txt", text), b = Temp("b.bin", binary);
+            using (var page = new PluginPage())
+            {
+                string id = page.GetPlugin("FileLoader");
+                Assert.Equal(text, ReadFile(ObjectId(page.Call(id, "uploadFile", Upload(new JsonString(a), "")))));
+
+                byte[] zip = ReadFile(ObjectId(page.Call(id, "uploadZipFile", Upload(new JsonArray { a, b }, "both.zip"))));
+                using (var archive = new ZipArchive(new MemoryStream(zip)))
+                {
+                    Assert.Equal(new[] { "a.txt", "b.bin" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+                    var entry = new MemoryStream();
+                    archive.GetEntry("b.bin").Open().CopyTo(entry);
+                    Assert.Equal(binary, entry.ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void BigFileGoesUpInChunksAndComesBackWhole()
+        {
+            var data = new byte[25 * 1024 * 1024 + 12345];
+            new Random(11).NextBytes(data);
+            string big = Temp("big.bin", data);
+            using (var page = new PluginPage())
+            {
+                string id = page.GetPlugin("FileLoader");
+                var request = new JsonObject { { "targetURL", "files.example" }, { "fileName", big }, { "XSBISSessionID", Sid } };
+                string guid = Text(page.Call(id, "uploadToBigFileStorage", JsonConvert.Serialize(request)));
+
+                JsonObject done = page.WaitEvent("uploadToBigFileStorageEvent", 120000);
+                Assert.NotNull(done);
+                JsonArray info = (JsonArray)((JsonObject)((JsonObject)done["eventInfo"])["data"])["array"];
+                Assert.Equal(guid, Text(info[2]));
+                string url = Text(info[1]);
+                Assert.StartsWith("https://files.example/cstorage/", url);
+                Assert.Equal(data, Get(url));
+                Assert.Equal("[]", Text(page.Call(id, "uploadToBigFileStorageInfo")));
+            }
+        }
+
+        [Fact]
+        public void DownloadFileAndDecryptSavesTheFileTheServerHoldsEncrypted()
+        {
+            string container = "fileloader-test-" + Guid.NewGuid().ToString("N");
+            byte[] original = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("содержимое отчёта\n", 100)));
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (Stream entry = archive.CreateEntry("report.txt").Open())
+                entry.Write(original, 0, original.Length);
+            string saved = Path.Combine(_Dir, "saved.txt");
+            using (var crypto = new CryptoPage())
+            using (var page = new PluginPage())
+            {
+                try
+                {
+                    string cert = crypto.NewContainer(container, "Получатель");
+                    string encrypted = crypto.Text("EncryptData", Convert.ToBase64String(zip.ToArray()), new JsonArray { CryptoPage.Ref(cert) });
+                    string id = page.GetPlugin("FileLoader");
+                    string objectId = ObjectId(page.Call(id, "uploadFile", Upload(new JsonString(Temp("report.enc", Convert.FromBase64String(encrypted))), "report.txt")));
+
+                    Task save = Task.Run(() => SaveAs(saved));
+                    var request = new JsonObject
+                    {
+                        { "downloadID", container }, { "targetUrl", "https://files.example/" }, { "objectName", "Файл" }, { "objectID", objectId },
+                        { "XSBISSessionID", Sid }, { "rootFolder", _Dir }, { "certContainerName", container }
+                    };
+                    Assert.Equal("true", page.Call(id, "downloadFileAndDecrypt", request).ToString());
+                    save.Wait();
+
+                    JsonObject done = page.WaitEvent("downloadFileAndDecryptCompleteEvent", 60000);
+                    Assert.NotNull(done);
+                    Assert.Equal(saved, Text(((JsonArray)((JsonObject)((JsonObject)done["eventInfo"])["data"])["array"])[1]));
+                    Assert.Equal(original, File.ReadAllBytes(saved));
+                }
+                finally
+                {
+                    crypto.Call("DestroyContainer", container);
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloadOfAnObjectTheSiteLacksAnswersTheDownloadError()
+        {
+            using (var page = new PluginPage())
+            {
+                string id = page.GetPlugin("FileLoader");
+                var request = new JsonObject
+                {
+                    { "downloadID", Guid.NewGuid().ToString() }, { "targetUrl", "https://files.example/" }, { "objectName", "Файл" }, { "objectID", "no-such" },
+                    { "XSBISSessionID", Sid }, { "rootFolder", _Dir }, { "certContainerName", "any" }
+                };
+                var answer = (JsonObject)page.Call(id, "downloadFileAndDecrypt", request);
+                Assert.Equal("FILE_DOWNLOAD_EXCEPTION", answer["errorType"].ToString());
+            }
+        }
+
+        [Fact]
+        public void FileInfoOfAMissingFileAnswersAnError()
+        {
+            using (var page = new PluginPage())
+            {
+                string id = page.GetPlugin("FileLoader");
+                Assert.True(((JsonObject)page.Call(id, "getFileInfo", Path.Combine(_Dir, "missing.txt"))).ContainsKey("errorType"));
+            }
+        }
+
+        /// <summary>Waits for the save dialog and answers it with this path.</summary>
+        private static void SaveAs(string path)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                string dialog = Xdotool("search --name .").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                    .FirstOrDefault(w => Xdotool("getwindowname " + w) == SaveDialogTitle);
+                if (dialog != null)
+                {
+                    Xdotool("windowfocus --sync " + dialog);
+                    Xdotool("key ctrl+a");
+                    Xdotool("type --delay 30 " + path);
+                    Xdotool("key Return");
+                    return;
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("no save dialog");
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = xdotool.StandardOutput.ReadToEnd();
+            xdotool.WaitForExit();
+            return output.Trim();
+        }
+    }
+}
