@@ -74,6 +74,13 @@ namespace Tests
             };
         }
 
+        /// <summary>The data of a pluginsCallbackEvents event.</summary>
+        private static JsonArray EventData(JsonObject message)
+        {
+            JsonObject call = JsonConvert.Deserialize<JsonObject>(((JsonObject)message["eventInfo"])["Answer"].ToString());
+            return (JsonArray)((JsonObject)((JsonObject)call["data"])["data"])["array"];
+        }
+
         /// <summary>ИдО of the object that the upload's answer names.</summary>
         private static string ObjectId(IJsonType answer)
         {
@@ -134,7 +141,7 @@ namespace Tests
 
                 JsonObject done = page.WaitEvent("uploadToBigFileStorageEvent", 120000);
                 Assert.NotNull(done);
-                JsonArray info = (JsonArray)((JsonObject)((JsonObject)done["eventInfo"])["data"])["array"];
+                JsonArray info = EventData(done);
                 Assert.Equal(guid, Text(info[2]));
                 string url = Text(info[1]);
                 Assert.StartsWith("https://files.example/cstorage/", url);
@@ -169,12 +176,12 @@ namespace Tests
                         { "downloadID", container }, { "targetUrl", "https://files.example/" }, { "objectName", "Файл" }, { "objectID", objectId },
                         { "XSBISSessionID", Sid }, { "rootFolder", _Dir }, { "certContainerName", container }
                     };
-                    Assert.Equal("true", page.Call(id, "downloadFileAndDecrypt", request).ToString());
+                    Assert.True(((JsonBoolean)page.Call(id, "downloadFileAndDecrypt", request)).Value);
                     save.Wait();
 
                     JsonObject done = page.WaitEvent("downloadFileAndDecryptCompleteEvent", 60000);
                     Assert.NotNull(done);
-                    Assert.Equal(saved, Text(((JsonArray)((JsonObject)((JsonObject)done["eventInfo"])["data"])["array"])[1]));
+                    Assert.Equal(saved, Text(EventData(done)[1]));
                     Assert.Equal(original, File.ReadAllBytes(saved));
                 }
                 finally

@@ -186,7 +186,7 @@ namespace FileServer
             if (request.Query.ContainsKey("manifest"))
             {
                 var whole = new MemoryStream();
-                foreach (JsonObject chunk in JsonConvert.Deserialize<JsonArray>(Encoding.UTF8.GetString(request.Body)))
+                foreach (JsonObject chunk in new JsonParser(new StringReader(Encoding.UTF8.GetString(request.Body)), false).ParseArray())
                 {
                     byte[] data;
                     if (!_Blobs.TryGetValue("/cstorage/v1/AUTH_files" + chunk["path"], out data) || _Md5(data) != chunk["etag"].ToString()

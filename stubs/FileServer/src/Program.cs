@@ -88,6 +88,9 @@ namespace FileServer
                 catch (IOException)
                 {
                 }
+                catch (AggregateException e) when (e.InnerException is IOException)
+                {
+                }
                 catch (Exception e)
                 {
                     Console.Error.WriteLine("FileServer: " + e);
