@@ -383,7 +383,7 @@ namespace Plugin
 		public void getMultiReportInformation(string[] paths)
 		{
 			foreach (string path in paths)
-				callJS("pluginsCallbackEvents", GET_REPORT_INFORMATION_EVENT_NAME, path, _getReportInformation(path));
+				callJS("pluginsCallbackEvents", GET_REPORT_INFORMATION_EVENT_NAME, new object[] { path, _getReportInformation(path) });
 		}
 
 		JsonObject _getReportInformation(string path)
