@@ -108,7 +108,7 @@ namespace RaltaTo
                     try
                     {
                         StompService = GetExtension("StompService", "1.0.0.0", new JsonObject());
-                        CallExtensionMethod(StompService, "Unsubscribe", sd.AccId, sd.Sid_, ev, ((ISBISObject)this).objectID);
+                        CallExtensionMethod(StompService, "Unsubscribe", sd.AccId, ev, ((ISBISObject)this).objectID);
                         Lst.Remove(aiSid);
                         string msg = "Account \"" + sd.AccId + "\" are unsubscribed. Event name \"" + ev + "\"";
                         Log.WriteDebug(msg);
