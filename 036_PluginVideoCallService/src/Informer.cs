@@ -40,14 +40,14 @@ namespace Plugin.VideoCallService
         }
         private Dictionary<String, FormStat> forms = new Dictionary<string,FormStat>();
         /// <summary>
-        /// Elapsed is attached in the constructor, but Start is never called in the code shown, so
-        /// this cleanup does not run on its own.
+        /// Started in the constructor; each tick counts down every entry's timeout.
         /// </summary>
         private System.Timers.Timer cleaningTimer = new System.Timers.Timer(1000);
 
         private Informer()
         {
             cleaningTimer.Elapsed += new ElapsedEventHandler(CleaningTimerElapsed);
+            cleaningTimer.Start();
         }
 
         private void CleaningTimerElapsed(object sender, ElapsedEventArgs e)

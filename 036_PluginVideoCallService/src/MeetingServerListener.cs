@@ -14,7 +14,7 @@ namespace Plugin.VideoCallService
     /// Класс подписывается на события плагина ws 
     /// и обрабатывает их.
     /// </summary>
-    public class MeetingServerListener : global::ISBISPlugin
+    public class MeetingServerListener : global::Plugin.ISBISPlugin
     {
         /// <summary>
         /// Тип закрытия

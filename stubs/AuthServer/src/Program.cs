@@ -115,6 +115,10 @@ namespace AuthServer
                 status = hash == null ? 401 : 200;
                 answer = hash == null ? "{}" : "{\"result\":{\"user\":\"" + hash + "\"}}";
             }
+            else if (path == "/webrtc/message" || path == "/webrtc/report")
+            {
+                status = WebRtc.Serve(requestLine[0], path, body, out answer);
+            }
 
             byte[] data = Encoding.UTF8.GetBytes(answer);
             _Write(stream, string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {2}\r\n\r\n",
