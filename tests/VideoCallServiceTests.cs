@@ -36,8 +36,18 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (Process process in _Processes)
-                StandIns.Stop(process);
+            // The account signed in here goes first, so that StompService drops its connection
+            // rather than reconnecting it (with the next tests' accounts) once the stand-in stops.
+            try
+            {
+                using (var page = new EventPage())
+                    page.Call(page.GetPlugin("AccountService"), "RemoveAccount", new AccountID(4, StompServersFixture.Domain).ToString());
+            }
+            finally
+            {
+                foreach (Process process in _Processes)
+                    StandIns.Stop(process);
+            }
         }
     }
 
