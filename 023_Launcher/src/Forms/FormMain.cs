@@ -597,7 +597,7 @@ namespace Launcher.Forms
                     Invoke(new EventHandler(delegate(object state, EventArgs e) {
                         var items = (List<ToolStripMenuItem>)state;
                         contextMenuStrip1.Items.AddRange(items.ToArray());
-                    }), menuItems);
+                    }), menuItems, EventArgs.Empty);
                 }
             }
             catch (Exception e)
