@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HttpServ;
 using Json;
 
 namespace Plugin
@@ -203,7 +202,7 @@ namespace Plugin
     ///     
     /// }
     /// </summary>
-    public class FormDescr : DictJSONObject { }
+    public class FormDescr : DictJsonObject { }
 
 
     /// <summary>

@@ -74,7 +74,7 @@ namespace Plugin
         /// <param name="requestParams">параметры запросы - выглядит так: URL+"?"+key+"="+value+"&"+key2+"="+value2+...</param>
         /// <param name="requestDataString">тело запроса</param>
         /// <returns>ответ 1с: в виде json</returns>
-        public JsonObject Request1CJson(bool requestPost, string requestUrl, JsonObject requestParams, string requestDataString)
+        public JsonObject Request1CJson(bool requestPost, string requestUrl, JsonObject requestParams, string requestDataString = null)
         {
             string response = this.Request1C(requestPost, requestUrl, requestParams, requestDataString);
             try
@@ -93,12 +93,10 @@ namespace Plugin
             }
             catch (Exception e)
             {
-                // The format has one placeholder, so only requestUrl is shown and the exception
-                // message is dropped.
-                throw new Exception(String.Format("Request1CJson(convert to json) -> {0}.", requestUrl, e.Message));
+                throw new Exception(String.Format("Request1CJson(convert to json) {0} -> {1}.", requestUrl, e.Message));
             }
         }
-        public string Request1C(bool requestPost, string requestUrl, JsonObject requestParams, string requestDataString)
+        public string Request1C(bool requestPost, string requestUrl, JsonObject requestParams = null, string requestDataString = null)
         {
             try
             {

@@ -903,7 +903,7 @@ namespace Plugin
 
 
                         // добавить значения в рекорд
-                        itemRecord.Add(param[1].ToString(), val, StringFieldType.STRING);
+                        itemRecord.Add(param[1].ToString(), val, StringFieldType.FieldString);
                     }
 
                     // Сформировать описание в Record
@@ -922,8 +922,8 @@ namespace Plugin
 
                     Record rec = new Record();
                     // попробовать получить наиболее полное описание 
-                    rec.Add("Идентификатор", itemRecord.GetString("Идентификатор"), StringFieldType.STRING);
-                    rec.Add("Название", namePagination, StringFieldType.STRING);
+                    rec.Add("Идентификатор", itemRecord.GetString("Идентификатор"), StringFieldType.FieldString);
+                    rec.Add("Название", namePagination, StringFieldType.FieldString);
                     dataRelatedDocuments.AddRecord(rec);
                     
                     // Если есть вложенные документы, получить реестр - нет - добавить к текущей записи
@@ -1004,8 +1004,8 @@ namespace Plugin
                     if (nameForUid.ContainsKey(type))
                     {
                         Record  attach = new Record();
-                        attach.Add("Идентификатор", Uid.get(type, value), StringFieldType.STRING);
-                        attach.Add("Название", nameDoc, StringFieldType.STRING);
+                        attach.Add("Идентификатор", Uid.get(type, value), StringFieldType.FieldString);
+                        attach.Add("Название", nameDoc, StringFieldType.FieldString);
                         result.AddRecord(attach);
                     }
                 }
