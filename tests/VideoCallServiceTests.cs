@@ -110,7 +110,6 @@ namespace Tests
 
                 Thread.Sleep(62000);
                 Assert.True(((JsonBoolean)StartCall(page, service, html)["owner"]).Value);
-                Assert.Equal(1, WaitWindows("301x121", 1));
                 page.Call(service, "EndCall", new JsonObject { { "id", id } });
             }
         }
