@@ -8,7 +8,8 @@ namespace Tests
 {
     /// <summary>
     /// DeviceService's scanners and card reader through the launcher, each fed by its stand-in: keys
-    /// typed into the launcher's X display for the keyboard scanner.
+    /// typed into the launcher's X display for the keyboard scanner, a socat pty pair behind the
+    /// SerialPort stand-in for the RS-232 scanner, a card file of the Z-reader stand-in.
     /// </summary>
     [Collection("Launcher")]
     public class DeviceScannersTests
@@ -31,6 +32,15 @@ namespace Tests
                 return null;
             JsonObject call = new JsonParser(new StringReader(EventPage.Field(info, "Answer")), false).ParseObject();
             return (JsonObject)((JsonArray)((JsonObject)((JsonObject)call["data"])["data"])["array"])[0];
+        }
+
+        /// <summary>The card number of the next card event of this name.</summary>
+        private static string Card(EventPage page, string name)
+        {
+            JsonObject info = page.WaitEvent(name, "ChannelName", "pluginsCallbackEvents", 10000);
+            Assert.NotNull(info);
+            JsonObject call = new JsonParser(new StringReader(EventPage.Field(info, "Answer")), false).ParseObject();
+            return ((JsonArray)((JsonObject)((JsonObject)call["data"])["data"])["array"])[1].ToString();
         }
 
         private static void Shell(string command)
@@ -58,6 +68,49 @@ namespace Tests
                 {
                     page.Call(scanner, "RemoveAll");
                 }
+            }
+        }
+    
+        [Fact]
+        public void RS232ScannerSendsTheLineItsPortReceives()
+        {
+            string folder = "/tmp/serial";
+            Directory.CreateDirectory(folder);
+            using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + folder + "/COM13 pty,raw,echo=0,link=" + folder + "/scanner13"))
+            using (var page = new EventPage())
+            {
+                try
+                {
+                    for (int i = 0; i < 50 && !File.Exists(folder + "/scanner13"); i++)
+                        System.Threading.Thread.Sleep(100);
+                    string scanner = Sub(page, "RS232Scanner");
+                    Assert.True(Result(page.Call(scanner, "AddDevice", JsonConvert.Deserialize<JsonObject>("{\"com_port\":\"COM13\"}"))));
+                    File.WriteAllText(folder + "/scanner13", "4601234567890\r\n");
+                    JsonObject scan = Event(page, "onBarcodeScan");
+                    Assert.Equal("4601234567890", scan["barcode"].ToString());
+                    Assert.Equal("COM13", scan["com_port"].ToString());
+                    page.Call(scanner, "RemoveDevice", JsonConvert.Deserialize<JsonObject>("{\"com_port\":\"COM13\"}"));
+                }
+                finally
+                {
+                    socat.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void CardOnAndOffTheReaderComesAsInsertedAndRemoved()
+        {
+            string reader = "/tmp/zreader/COM13";
+            Directory.CreateDirectory(reader);
+            using (var page = new EventPage())
+            {
+                string prox = Sub(page, "ProxReader");
+                Assert.Equal("success", ((JsonObject)page.Call(prox, "Subscribe", "COM13"))["result"].ToString());
+                File.WriteAllText(reader + "/card", "7,12345");
+                Assert.Equal("007,12345", Card(page, "onCardInserted"));
+                File.Delete(reader + "/card");
+                Assert.Equal("007,12345", Card(page, "onCardRemoved"));
             }
         }
     }
