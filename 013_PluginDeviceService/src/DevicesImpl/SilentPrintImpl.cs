@@ -46,7 +46,9 @@ namespace Plugin.DeviceService.DevicesImpl
                 {
                     PrinterSettings.StringCollection installedPrinters = PrinterSettings.InstalledPrinters;
                     string[] array = new string[installedPrinters.Count];
-                    installedPrinters.CopyTo(array, 0);
+                    // Mono 6.8's PrinterSettings.StringCollection.CopyTo(string[], int) throws NotImplementedException;
+                    // its ICollection.CopyTo copies the same names.
+                    ((System.Collections.ICollection)installedPrinters).CopyTo(array, 0);
                     return array;
                 }
                 catch (Exception exception)
