@@ -116,6 +116,24 @@ namespace Launcher
 
 
 
+        /// <summary>
+        /// Записывает папку лаунчера (HKCU Software\Example Vendor\Torvovia Launcher, Path), по которой его запускает GaldeRa.
+        /// </summary>
+        public static void SetInstallPath()
+        {
+            try
+            {
+                using (RegistryKey rk = Registry.CurrentUser.CreateSubKey("Software\\Example Vendor\\" + ApplicationName))
+                {
+                    rk.SetValue("Path", Application.StartupPath);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteError(ex.ToString());
+            }
+        }
+
         public static void SetAutoRun(bool auto_run)
         {
             try

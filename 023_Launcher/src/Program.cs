@@ -319,6 +319,7 @@ namespace Launcher
             // InstallID.
             Boolean isFirstRun = _IsFirstRun();
             SetNetworkSettings();
+            LauncherService.SetInstallPath();
 
             new LogManager(Path.Combine(Application.StartupPath, "Log\\"),
                            "00:01:00",

@@ -64,8 +64,9 @@ namespace GaldeRa
               }  
               
               // Keeps the console open until a key is pressed, which blocks a caller waiting for
-              // the exit code.
-              Console.ReadKey();
+              // the exit code; without console input (redirected) there is no key to wait for.
+              if (!Console.IsInputRedirected)
+                Console.ReadKey();
             }
 
             // If no action matches, the exit code stays 0.
@@ -82,7 +83,8 @@ namespace GaldeRa
         if (ConsoleIsVisible)
         {
           Console.WriteLine( "Error: " + e.ToString());
-          Console.ReadKey();
+          if (!Console.IsInputRedirected)
+            Console.ReadKey();
         }
 
         Environment.ExitCode = -1;

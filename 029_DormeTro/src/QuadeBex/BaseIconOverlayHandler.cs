@@ -56,10 +56,12 @@ namespace QuadeBex
                 string common = SharedMemoryHelper.ReadSharedMemory(SharedMemoryHelper.CommonFileMapName, Marshal.PtrToStringUni);
                 if (common == null)
                     return (int)HRESULT.S_FALSE;
+                // The disk client makes its relative paths with backslashes (FileHelper.GetRelativePath).
+                path = path.Replace('/', '\\');
                 foreach (string entry in common.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string[] parts = entry.Split('|');
-                    string syncPath = parts[0].TrimEnd('\\');
+                    string syncPath = parts[0].Replace('/', '\\').TrimEnd('\\');
                     if (parts.Length != 2 || !IsInFolder(path, syncPath))
                         continue;
                     string relativePath = path.Substring(syncPath.Length);

@@ -101,6 +101,8 @@ namespace Launcher.Forms.NormeVioForms
                     SelectedPath = path;
                 };
             Objects = jsonArray;
+            // Until the page picks a folder the objects go to the opened folder, the root of its tree.
+            SelectedPath = pathOpenFolder;
 		}
 
         /// <summary>
