@@ -25,6 +25,12 @@ namespace QuadeBex
         /// </summary>
         public const string UserFileMapNameTemplate = "TORVOVIADiskFileMap_{0}";
 
+        /// <summary>
+        /// The size a map is created with, the capacity the disk client gives the common map, so
+        /// that later and longer writes through the same handle fit.
+        /// </summary>
+        private const uint Capacity = 10485760;
+
         private const uint PAGE_READWRITE = 0x04;
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
@@ -51,7 +57,7 @@ namespace QuadeBex
         {
             if (fileHandler == IntPtr.Zero)
             {
-                fileHandler = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE, 0, (uint)bytes.Length, name);
+                fileHandler = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE, 0, Capacity, name);
                 if (fileHandler == IntPtr.Zero)
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }
