@@ -113,5 +113,32 @@ namespace Tests
                 Assert.Equal("007,12345", Card(page, "onCardRemoved"));
             }
         }
+
+        [Fact]
+        public void HidScannerSendsTheCodeOfItsReport()
+        {
+            // The device's path is a plain file here: its one report is read, then the end of the
+            // file stops the reader, as a device gone would.
+            string device = "/tmp/hid/0c2e_0b61";
+            Directory.CreateDirectory(device);
+            byte[] report = new byte[64];
+            System.Text.Encoding.ASCII.GetBytes("\0\0]E04601234567890").CopyTo(report, 0);
+            File.WriteAllBytes(device + "/report", report);
+            try
+            {
+                using (var page = new EventPage())
+                {
+                    string scanner = Sub(page, "BarcodeScanner");
+                    JsonObject ids = JsonConvert.Deserialize<JsonObject>("{\"vid\":3118,\"pid\":2913}");
+                    Assert.True(Result(page.Call(scanner, "AddDevice", ids)));
+                    Assert.Equal("4601234567890", Event(page, "onBarcodeScan")["barcode"].ToString());
+                    Assert.True(Result(page.Call(scanner, "RemoveDevice", ids)));
+                }
+            }
+            finally
+            {
+                Directory.Delete(device, true);
+            }
+        }
     }
 }

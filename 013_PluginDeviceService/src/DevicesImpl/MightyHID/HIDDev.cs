@@ -63,7 +63,7 @@ namespace Plugin.DeviceService.DevicesImpl.MightyHID
                 SafeFileHandle handle = new SafeFileHandle(this.handle, false);
                 // A 0x20-byte buffer with isAsync true, matching the overlapped flag passed to
                 // CreateFile.
-                this._fileStream = new FileStream(handle, FileAccess.ReadWrite, 0x20, true);
+                this._fileStream = new FileStream(dev.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0x20, true);
             }
             catch
             {
