@@ -130,13 +130,13 @@ namespace NormeVio.Presentation.Presenters
 
 
         /// <summary>
-        /// Renders the icon onto a premultiplied 64-bit bitmap so its alpha survives the PNG
-        /// encoding.
+        /// Renders the icon onto a premultiplied 32-bit bitmap (libgdiplus has no 64-bit one) so
+        /// its alpha survives the PNG encoding.
         /// </summary>
         private static Image ProcessGetImage(Icon icon)
         {
 
-            Bitmap bitmap = new Bitmap(icon.Width, icon.Height, PixelFormat.Format64bppPArgb);
+            Bitmap bitmap = new Bitmap(icon.Width, icon.Height, PixelFormat.Format32bppPArgb);
             using (Graphics gr = Graphics.FromImage(bitmap))
             {
                 gr.DrawIcon(icon, new Rectangle(0, 0, icon.Width, icon.Height));
