@@ -61,6 +61,13 @@ namespace Launcher.Core
                 SyncRequestAssistant.PutEvent(requestInfo.QueryID, evnt);
                 //отправляем запрос
                 _IPCClient.Post("ExtensionRequest", Json.JsonConvert.Serialize(requestInfo, false), Json.JsonConvert.Serialize(requestData, false));
+                // Из финализатора выгружаемого расширения (освобождение вложенных плагинов) ответ
+                // прийти не может: расширения уже нет среди загруженных.
+                if (AppDomain.CurrentDomain.IsFinalizingForUnload())
+                {
+                    SyncRequestAssistant.RemoveRecord(requestInfo.QueryID);
+                    return null;
+                }
                 //ждем ответ
                 if (evnt.WaitOne(60000))
                 {
