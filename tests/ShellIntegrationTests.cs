@@ -7,16 +7,12 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>A disk fixture of its own: the big file the overlay test leaves uploading is not to hold up the sync tests.</summary>
-    [CollectionDefinition("Shell")]
-    public class ShellCollection : ICollectionFixture<DiskFixture> { }
-
     /// <summary>
     /// The shell integration with the launcher of the disk fixture: the overlays that the example
     /// Explorer host (stubs/ExplorerHost) shows for the sync folder, and "Send to" through GaldeRa
     /// and the named pipe.
     /// </summary>
-    [Collection("Shell")]
+    [Collection("Disk")]
     public class ShellIntegrationTests
     {
         private readonly DiskFixture _Disk;
