@@ -65,7 +65,7 @@ namespace Tests
             }
             string uploading = Path.Combine(_Disk.SyncPath, "big.bin");
             using (var file = File.Create(uploading))
-                file.SetLength(200 << 20);
+                file.SetLength(40 << 20);
             Assert.True(DiskFixture.Wait(() => Overlay(uploading) == "sync.ico"), "big.bin is not shown as being synced");
         }
 
