@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Microsoft.Win32;
+using QuadeBex;
 using Xunit;
 
 namespace Tests
@@ -23,7 +25,7 @@ namespace Tests
         }
 
         /// <summary>`mono out/program arguments` with MONO_IOMAP=all; its standard output.</summary>
-        private static string Run(string program, string arguments)
+        internal static string Run(string program, string arguments)
         {
             var start = new ProcessStartInfo("mono", program + " " + arguments)
             {
@@ -104,6 +106,32 @@ namespace Tests
         {
             return Xdotool("search --name .").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Where(w => Xdotool("getwindowname " + w) == title).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// `NormeMex /i` and `/u`: the handlers and icons in DefaultPath and the overlay keys in Mono's
+    /// registry, with the Windows-only steps said to be skipped.
+    /// </summary>
+    public class ShellInstallTests
+    {
+        private const string CompleteKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\CompleteIconOverlayHandler";
+
+        [Fact]
+        public void NormeMexInstallsAndRemovesTheHandlers()
+        {
+            string output = ShellIntegrationTests.Run("NormeMex.exe", "/i");
+            Assert.Contains("Skipped on this machine: Regasm \"" + Path.Combine(BaseIconOverlayHandler.DefaultPath, "TelnoLia.dll"), output);
+            Assert.True(File.Exists(Path.Combine(BaseIconOverlayHandler.DefaultPath, "TelnoLia.dll")));
+            using (var icon = new System.Drawing.Icon(Path.Combine(BaseIconOverlayHandler.DefaultPath, "complete.ico")))
+                Assert.Equal(16, icon.Width);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CompleteKey))
+                Assert.Equal("{38015934-0143-4129-9397-035240e71954}", key.GetValue(""));
+
+            output = ShellIntegrationTests.Run("NormeMex.exe", "/u");
+            Assert.Contains("Skipped on this machine: the context menu handler", output);
+            Assert.False(Directory.Exists(BaseIconOverlayHandler.DefaultPath));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(CompleteKey));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.Win32;
 
 namespace QuadeBex
 {
@@ -31,6 +32,31 @@ namespace QuadeBex
         /// The sync folders, as ";path;" entries.
         /// </summary>
         public static readonly string PathToFileWithSyncFolders = Path.Combine(DefaultPath, "SyncFolders.txt");
+
+        /// <summary>
+        /// Explorer finds the overlay handlers under this key of HKLM: one subkey per handler,
+        /// whose default value is the handler's class GUID.
+        /// </summary>
+        private const string OverlayIdentifiersKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers";
+
+        /// <summary>
+        /// Regasm calls this for each handler class it registers; this base one shows nothing and
+        /// gets no key.
+        /// </summary>
+        [ComRegisterFunction]
+        public static void RegisterOverlay(Type type)
+        {
+            if (type == typeof(BaseIconOverlayHandler))
+                return;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(OverlayIdentifiersKey + "\\" + type.Name))
+                key.SetValue(string.Empty, type.GUID.ToString("B"));
+        }
+
+        [ComUnregisterFunction]
+        public static void UnregisterOverlay(Type type)
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(OverlayIdentifiersKey + "\\" + type.Name, false);
+        }
 
         public virtual string OverlayIconFilePath
         {

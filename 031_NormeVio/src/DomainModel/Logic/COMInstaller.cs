@@ -59,11 +59,25 @@ namespace NormeVio.DomainModel.Logic
         }
 
         /// <summary>
+        /// Regasm, regsvr32, the context menu DLL and Explorer are Windows-only: elsewhere (Mono on
+        /// Linux) the step is skipped and says so.
+        /// </summary>
+        private static bool IsSkipped(string step)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return false;
+            Console.WriteLine("Skipped on this machine: " + step);
+            return true;
+        }
+
+        /// <summary>
         /// Only Explorer processes in the current session are killed, so other logged-on users keep
         /// their shells.
         /// </summary>
         public static void RestartExplorer()
         {
+            if (IsSkipped("the Explorer restart"))
+                return;
             int currentSessionID = Process.GetCurrentProcess().SessionId;
 
             List<Process> processes = new List<Process>(Process.GetProcessesByName("explorer"));
@@ -378,6 +392,15 @@ namespace NormeVio.DomainModel.Logic
 
                 // A nonzero Regasm exit code counts as failure.
                 ProcessStartInfo pInfo = GetHiddenProcess(string.Format(RegAsmTemplate, runTimeDirectory), string.Format(needToInstall ? RegistrationAssemblyTemplate : UnRegistrationAssemblyTemplate, assemblySystemPath));
+                if (IsSkipped("Regasm " + pInfo.Arguments))
+                {
+                    // The overlay keys that Regasm's call of the registration function would write.
+                    if (needToInstall)
+                        BaseIconOverlayHandler.RegisterOverlay(classInAssembly.GetType());
+                    else
+                        BaseIconOverlayHandler.UnregisterOverlay(classInAssembly.GetType());
+                    return true;
+                }
                 using (Process proc = Process.Start(pInfo))
                 {
                     proc.WaitForExit();
@@ -415,6 +438,8 @@ namespace NormeVio.DomainModel.Logic
                 string sourceFile = string.Format(@"{0}ATLShellExtContextMenuHandlerBinary//{1}//{2}",
                     FileHelper.GetCanonicalPathFromPathString(Directory.GetCurrentDirectory()), is64bitOS ? "x64" : "x86", "ATLShellExtContextMenuHandler.dll");
                 string destinationFile = System.IO.Path.Combine(BaseIconOverlayHandler.DefaultPath, "ATLShellExtContextMenuHandler.dll");
+                if (IsSkipped(string.Format("the context menu handler {0} and regsvr32 /{1}", destinationFile, needToInstall ? "i" : "u")))
+                    return true;
 
                 if (!File.Exists(destinationFile))
                 {
