@@ -310,10 +310,6 @@ namespace AuthServer
             var extra = new Dictionary<string, string>();
             byte[] data = null;
             string value;
-            if (headers.TryGetValue("Transfer-Encoding", out value) && value.Equals("chunked", StringComparison.OrdinalIgnoreCase))
-            {
-                body = _ReadChunked(stream);
-            }
             if (headers.TryGetValue("Content-Encoding", out value) && value == "gzip")
             {
                 using (var gzip = new GZipStream(new MemoryStream(body), CompressionMode.Decompress))
@@ -440,37 +436,6 @@ namespace AuthServer
             stream.Write(headBytes, 0, headBytes.Length);
             stream.Write(data, 0, data.Length);
             stream.Flush();
-        }
-
-        private static byte[] _ReadChunked(Stream stream)
-        {
-            var body = new MemoryStream();
-            while (true)
-            {
-                var line = new StringBuilder();
-                int b;
-                while ((b = stream.ReadByte()) >= 0 && b != '\n')
-                {
-                    if (b != '\r')
-                    {
-                        line.Append((char)b);
-                    }
-                }
-                int size = Convert.ToInt32(line.ToString().Split(';')[0].Trim(), 16);
-                var chunk = new byte[size + 2];
-                for (int read = 0, n; read < chunk.Length; read += n)
-                {
-                    if ((n = stream.Read(chunk, read, chunk.Length - read)) == 0)
-                    {
-                        throw new IOException("chunked body cut short");
-                    }
-                }
-                if (size == 0)
-                {
-                    return body.ToArray();
-                }
-                body.Write(chunk, 0, size);
-            }
         }
 
         /// <summary>sbisdisk.file-event on the user's channel (POST /publish of the STOMP stand-in), as TORVOVIADiskMonitor reads it.</summary>

@@ -26,11 +26,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
+using HttpStandIn;
 using Json;
 using Lib.Records;
 
@@ -41,7 +40,6 @@ namespace EgaisBL
         /// <summary>egais-bl.test in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.16");
         private const int Port = 80;
-        private const int MaxHeadBytes = 65536;
 
         private static string _Folder;
         private static string _Sid;
@@ -56,75 +54,21 @@ namespace EgaisBL
             }
             _Folder = Path.GetFullPath(args[0]);
             _Sid = args[1];
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("EgaisBL listening on http://{0}:{1}/ over {2}", Address, Port, _Folder);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Serve("EgaisBL", Address, Port, false, false, string.Format("EgaisBL listening on http://{0}:{1}/ over {2}", Address, Port, _Folder), _Serve);
+            return 0;
         }
 
         /// <summary>One request per connection.</summary>
-        private static void _Serve(TcpClient client)
+        private static void _Serve(Request request)
         {
-            using (client)
+            int status = 404;
+            string answer = "";
+            if (request.Method == "POST")
             {
-                try
-                {
-                    NetworkStream stream = client.GetStream();
-                    string head = _ReadHead(stream);
-                    if (head == null)
-                    {
-                        return;
-                    }
-                    string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None);
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    for (int i = 1; i < lines.Length; i++)
-                    {
-                        int colon = lines[i].IndexOf(':');
-                        if (colon > 0)
-                        {
-                            headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
-                        }
-                    }
-                    string value;
-                    if (headers.TryGetValue("Expect", out value) && value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-                    {
-                        _Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-                    }
-                    var body = new byte[headers.TryGetValue("Content-Length", out value) ? int.Parse(value) : 0];
-                    for (int read = 0, n; read < body.Length; read += n)
-                    {
-                        if ((n = stream.Read(body, read, body.Length - read)) == 0)
-                        {
-                            return;
-                        }
-                    }
-
-                    int status = 404;
-                    string answer = "";
-                    if (lines[0].StartsWith("POST "))
-                    {
-                        status = _GetSid(headers) == _Sid ? 200 : 401;
-                        answer = _Call(Encoding.UTF8.GetString(body), status == 200);
-                    }
-                    byte[] data = Encoding.UTF8.GetBytes(answer);
-                    _Write(stream, Encoding.ASCII.GetBytes(string.Format(
-                        "HTTP/1.1 {0} {1}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {2}\r\nConnection: close\r\n\r\n",
-                        status, status == 200 ? "OK" : status == 401 ? "Unauthorized" : "Not Found", data.Length)));
-                    _Write(stream, data);
-                    stream.Flush();
-                }
-                catch (IOException)
-                {
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("EgaisBL: " + e);
-                }
+                status = request.Sid == _Sid ? 200 : 401;
+                answer = _Call(Encoding.UTF8.GetString(request.Body), status == 200);
             }
+            request.Respond(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(answer));
         }
 
         /// <summary>Answers one JSON-RPC request: a result, or an error in the answer.</summary>
@@ -338,50 +282,6 @@ namespace EgaisBL
         private static string _Attribute(JsonObject o, string name)
         {
             return SecurityElement.Escape(o.ContainsKey(name) ? o[name].ToString() : "");
-        }
-
-        /// <summary>The "sid" cookie, as NetHelper.CallBLObject sends it.</summary>
-        private static string _GetSid(Dictionary<string, string> headers)
-        {
-            string cookies;
-            if (headers.TryGetValue("Cookie", out cookies))
-            {
-                foreach (string cookie in cookies.Split(';'))
-                {
-                    string c = cookie.Trim();
-                    if (c.StartsWith("sid="))
-                    {
-                        return c.Substring(4);
-                    }
-                }
-            }
-            return null;
-        }
-
-        /// <summary>The request line and headers up to the empty line; null if the client closed first.</summary>
-        private static string _ReadHead(Stream stream)
-        {
-            var head = new MemoryStream();
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
-            {
-                head.WriteByte((byte)b);
-                long n = head.Length;
-                if (n >= 4 && head.GetBuffer()[n - 4] == '\r' && head.GetBuffer()[n - 3] == '\n' && head.GetBuffer()[n - 2] == '\r' && b == '\n')
-                {
-                    return Encoding.ASCII.GetString(head.GetBuffer(), 0, (int)n - 4);
-                }
-                if (n > MaxHeadBytes)
-                {
-                    break;
-                }
-            }
-            return null;
-        }
-
-        private static void _Write(Stream stream, byte[] data)
-        {
-            stream.Write(data, 0, data.Length);
         }
     }
 }

@@ -20,6 +20,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using HttpStandIn;
 using Json;
 
 namespace FileServer
@@ -49,7 +50,7 @@ namespace FileServer
 
         public Response Answer(Request request)
         {
-            if (string.IsNullOrEmpty(_Sid(request)))
+            if (string.IsNullOrEmpty(request.Sid ?? request.Header("X-TORVOVIASessionID")))
                 return Error(401, "Нет сессии");
             string url = "https://" + request.Header("Host");
             lock (_Lock)
@@ -75,16 +76,6 @@ namespace FileServer
         public static Response Error(int status, string message)
         {
             return new Response(status, JsonConvert.Serialize(new JsonObject { { "error", status.ToString() }, { "message", message }, { "details", "" } }));
-        }
-
-        private static string _Sid(Request request)
-        {
-            foreach (string cookie in (request.Header("Cookie") ?? "").Split(';'))
-            {
-                if (cookie.Trim().StartsWith("sid="))
-                    return cookie.Trim().Substring(4);
-            }
-            return request.Header("X-TORVOVIASessionID");
         }
 
         private Response _Rpc(Request request)

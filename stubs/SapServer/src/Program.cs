@@ -13,8 +13,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
+using HttpStandIn;
 
 namespace SapServer
 {
@@ -52,14 +52,8 @@ namespace SapServer
             }
             _Functions = new Functions(Path.GetFullPath(folder));
             int port = 3300 + int.Parse(systemNumber);
-            var listener = new TcpListener(Address, port);
-            listener.Start();
-            Console.WriteLine("SapServer: system {0}, client {1}, gateway {2}:{3} over {4}", _SystemId, _Client, Address, port, folder);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Listen(Address, port, string.Format("SapServer: system {0}, client {1}, gateway {2}:{3} over {4}", _SystemId, _Client, Address, port, folder), _Serve);
+            return 0;
         }
 
         /// <summary>One call per connection.</summary>

@@ -10,13 +10,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using HttpStandIn;
 
 namespace StompServer
 {
@@ -25,7 +23,6 @@ namespace StompServer
         /// <summary>stomp-torvovia.test in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.3");
         private const int Port = 443;
-        private const int IdleTimeoutMs = 60000;
         /// <summary>SockJS sends a heartbeat frame after this long without another frame.</summary>
         private const int HeartbeatMs = 25000;
         /// <summary>
@@ -35,7 +32,6 @@ namespace StompServer
         /// </summary>
         private const int WebSocketHeartbeatMs = 1000;
 
-        private static X509Certificate2 _Certificate;
         private static bool _WebSocket = true;
         private static readonly HashSet<string> _Refused = new HashSet<string>();
 
@@ -57,122 +53,63 @@ namespace StompServer
                     return 2;
                 }
             }
-            _Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "server.pfx"), "stubs");
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("StompServer listening on https://{0}:{1}/", Address, Port);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            // WebSocket4Net 0.15.1 offers TLS 1.0 only (SockJSSocket leaves its security options as they are).
+            Server.Serve("StompServer", Address, Port, true, true, string.Format("StompServer listening on https://{0}:{1}/", Address, Port),
+                request => request.KeepAlive = _ServeRequest(request), SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12);
+            return 0;
         }
 
-        /// <summary>One connection: TLS, then requests one after another until one takes the connection over.</summary>
-        private static void _Serve(TcpClient client)
+        /// <summary>Answers one request; false when the connection is to be closed.</summary>
+        private static bool _ServeRequest(Request request)
         {
-            using (client)
-            using (var ssl = new SslStream(client.GetStream()))
-            {
-                try
-                {
-                    client.ReceiveTimeout = IdleTimeoutMs;
-                    // WebSocket4Net 0.15.1 offers TLS 1.0 only (SockJSSocket leaves its security options as they are).
-                    ssl.AuthenticateAsServer(_Certificate, false, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
-                    while (_ServeRequest(client, ssl))
-                    {
-                    }
-                }
-                catch (IOException)
-                {
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("StompServer: " + e);
-                }
-            }
-        }
-
-        /// <summary>Reads one request and answers it; false when the connection is to be closed.</summary>
-        private static bool _ServeRequest(TcpClient client, Stream stream)
-        {
-            string head = _ReadHead(stream);
-            if (head == null)
-            {
-                return false;
-            }
-            string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None);
-            string[] requestLine = lines[0].Split(' ');
-            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 1; i < lines.Length; i++)
-            {
-                int colon = lines[i].IndexOf(':');
-                if (colon > 0)
-                {
-                    headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
-                }
-            }
-            string value;
-            if (headers.TryGetValue("Expect", out value) && value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-            {
-                _Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
-            }
-            var body = new byte[headers.TryGetValue("Content-Length", out value) ? int.Parse(value) : 0];
-            for (int read = 0, n; read < body.Length; read += n)
-            {
-                if ((n = stream.Read(body, read, body.Length - read)) == 0)
-                {
-                    return false;
-                }
-            }
-
-            string target = requestLine.Length > 1 ? requestLine[1] : "";
-            string path = target.Split('?')[0];
-            Dictionary<string, string> query = _Query(target);
+            Stream stream = request.Stream;
+            string path = request.Path;
+            Dictionary<string, string> query = _Query(request.Target);
             string[] parts = path.Trim('/').Split('/');
-            string sid = _GetSid(headers);
+            // The "sid" cookie (HTTP transports, /stomp/info) or the "sid" header (WebSocket).
+            string sid = request.Sid ?? request.Header("sid");
             bool refused = sid != null && _Refused.Contains(sid);
 
             if (path == "/stomp/info")
             {
-                return refused ? _Answer(stream, 401, "")
-                    : _Answer(stream, 200, "{\"websocket\":" + (_WebSocket ? "true" : "false") + ",\"cookie_needed\":false,\"origins\":[\"*:*\"],\"entropy\":" + new Random().Next() + "}");
+                return refused ? _Answer(request, 401, "")
+                    : _Answer(request, 200, "{\"websocket\":" + (_WebSocket ? "true" : "false") + ",\"cookie_needed\":false,\"origins\":[\"*:*\"],\"entropy\":" + new Random().Next() + "}");
             }
-            if (path == "/publish" && requestLine[0] == "POST" && query.ContainsKey("channel") && query.ContainsKey("event-type"))
+            if (path == "/publish" && request.Method == "POST" && query.ContainsKey("channel") && query.ContainsKey("event-type"))
             {
-                int delivered = Session.Publish(query["channel"], query["event-type"], Encoding.UTF8.GetString(body));
-                return _Answer(stream, 200, "{\"delivered\":" + delivered + "}");
+                int delivered = Session.Publish(query["channel"], query["event-type"], Encoding.UTF8.GetString(request.Body));
+                return _Answer(request, 200, "{\"delivered\":" + delivered + "}");
             }
             // /stomp/<server>/<session>/<transport>
             if (parts.Length != 4 || parts[0] != "stomp")
             {
-                return _Answer(stream, 404, "");
+                return _Answer(request, 404, "");
             }
             if (refused)
             {
-                return _Answer(stream, 401, "");
+                return _Answer(request, 401, "");
             }
             switch (parts[3])
             {
                 case "websocket":
-                    if (!_WebSocket || !headers.ContainsKey("Sec-WebSocket-Key"))
+                    if (!_WebSocket || request.Header("Sec-WebSocket-Key") == null)
                     {
-                        return _Answer(stream, 404, "");
+                        return _Answer(request, 404, "");
                     }
-                    client.ReceiveTimeout = 0;
-                    _WebSocketSession(stream, headers["Sec-WebSocket-Key"], parts[2]);
+                    request.Client.ReceiveTimeout = 0;
+                    _WebSocketSession(stream, request.Header("Sec-WebSocket-Key"), parts[2]);
                     return false;
                 case "xhr_streaming":
-                    _Write(stream, "HTTP/1.1 200 OK\r\nContent-Type: application/javascript; charset=UTF-8\r\nTransfer-Encoding: chunked\r\n\r\n");
+                    Server.Write(stream, "HTTP/1.1 200 OK\r\nContent-Type: application/javascript; charset=UTF-8\r\nTransfer-Encoding: chunked\r\n\r\n");
                     Session streaming = Session.Open(parts[2]);
                     try
                     {
                         while (true)
                         {
                             byte[] chunk = Encoding.UTF8.GetBytes(streaming.Take(HeartbeatMs) + "\n");
-                            _Write(stream, chunk.Length.ToString("x") + "\r\n");
+                            Server.Write(stream, chunk.Length.ToString("x") + "\r\n");
                             stream.Write(chunk, 0, chunk.Length);
-                            _Write(stream, "\r\n");
+                            Server.Write(stream, "\r\n");
                             stream.Flush();
                         }
                     }
@@ -181,17 +118,17 @@ namespace StompServer
                         streaming.Close();
                     }
                 case "xhr":
-                    return _Answer(stream, 200, Session.Open(parts[2]).Take(HeartbeatMs) + "\n");
+                    return _Answer(request, 200, Session.Open(parts[2]).Take(HeartbeatMs) + "\n");
                 case "xhr_send":
                     Session session = Session.Find(parts[2]);
                     if (session == null)
                     {
-                        return _Answer(stream, 404, "");
+                        return _Answer(request, 404, "");
                     }
-                    session.Receive(Encoding.UTF8.GetString(body));
-                    return _Answer(stream, 204, null);
+                    session.Receive(Encoding.UTF8.GetString(request.Body));
+                    return _Answer(request, 204, null);
             }
-            return _Answer(stream, 404, "");
+            return _Answer(request, 404, "");
         }
 
         /// <summary>
@@ -202,7 +139,7 @@ namespace StompServer
         private static void _WebSocketSession(Stream stream, string key, string id)
         {
             string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            _Write(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+            Server.Write(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
             Session session = Session.Open(id);
             var reader = new Thread(() =>
             {
@@ -332,32 +269,10 @@ namespace StompServer
         }
 
         /// <summary>A complete answer; null body means none at all (204).</summary>
-        private static bool _Answer(Stream stream, int status, string body)
+        private static bool _Answer(Request request, int status, string body)
         {
-            byte[] data = Encoding.UTF8.GetBytes(body ?? "");
-            string reason = status == 200 ? "OK" : status == 204 ? "No Content" : status == 401 ? "Unauthorized" : "Not Found";
-            _Write(stream, string.Format("HTTP/1.1 {0} {1}\r\n{2}\r\n", status, reason,
-                body == null ? "" : "Content-Type: application/json; charset=UTF-8\r\nContent-Length: " + data.Length + "\r\n"));
-            stream.Write(data, 0, data.Length);
-            stream.Flush();
+            request.Respond(status, body == null ? null : "application/json; charset=UTF-8", body == null ? null : Encoding.UTF8.GetBytes(body));
             return true;
-        }
-
-        /// <summary>The request line and headers up to the empty line; null if the client closed first.</summary>
-        private static string _ReadHead(Stream stream)
-        {
-            var head = new MemoryStream();
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
-            {
-                head.WriteByte((byte)b);
-                long n = head.Length;
-                if (n >= 4 && head.GetBuffer()[n - 4] == '\r' && head.GetBuffer()[n - 3] == '\n' && head.GetBuffer()[n - 2] == '\r' && b == '\n')
-                {
-                    return Encoding.ASCII.GetString(head.GetBuffer(), 0, (int)n - 4);
-                }
-            }
-            return null;
         }
 
         private static Dictionary<string, string> _Query(string target)
@@ -376,30 +291,6 @@ namespace StompServer
                 }
             }
             return query;
-        }
-
-        /// <summary>The "sid" cookie (HTTP transports, /stomp/info) or the "sid" header (WebSocket).</summary>
-        private static string _GetSid(Dictionary<string, string> headers)
-        {
-            string value;
-            if (headers.TryGetValue("Cookie", out value))
-            {
-                foreach (string cookie in value.Split(';'))
-                {
-                    string c = cookie.Trim();
-                    if (c.StartsWith("sid="))
-                    {
-                        return c.Substring(4);
-                    }
-                }
-            }
-            return headers.TryGetValue("sid", out value) ? value : null;
-        }
-
-        private static void _Write(Stream stream, string text)
-        {
-            byte[] data = Encoding.ASCII.GetBytes(text);
-            stream.Write(data, 0, data.Length);
         }
     }
 }

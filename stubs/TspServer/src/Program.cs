@@ -8,12 +8,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
+using HttpStandIn;
 
 namespace TspServer
 {
@@ -22,25 +18,16 @@ namespace TspServer
         /// <summary>tsp-service.example in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.28");
         private const int Port = 443;
-        private const int MaxHeadBytes = 65536;
         private const int MaxQueryBytes = 65536;
 
         private static readonly string Dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "tsa");
         private static readonly object _Sync = new object();
-        private static X509Certificate2 _Certificate;
 
         private static int Main(string[] args)
         {
-            _Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "server.pfx"), "stubs");
             _MakeTsa();
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("TspServer listening on https://{0}:{1}/ with the TSA in {2}", Address, Port, Dir);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Serve("TspServer", Address, Port, true, false, string.Format("TspServer listening on https://{0}:{1}/ with the TSA in {2}", Address, Port, Dir), _ServeRequest);
+            return 0;
         }
 
         /// <summary>The TSA's key, self-signed certificate (critical extended key usage timeStamping), serial file and openssl configuration.</summary>
@@ -98,104 +85,22 @@ namespace TspServer
             }
         }
 
-        private static void _Serve(TcpClient client)
-        {
-            using (client)
-            using (var ssl = new SslStream(client.GetStream()))
-            {
-                try
-                {
-                    client.ReceiveTimeout = 60000;
-                    ssl.AuthenticateAsServer(_Certificate, false, SslProtocols.Tls12, false);
-                    _ServeRequest(ssl);
-                }
-                catch (IOException)
-                {
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("TspServer: " + e);
-                }
-            }
-        }
-
         /// <summary>One POST of a timestamp query, answered with the timestamp reply; the connection then closes.</summary>
-        private static void _ServeRequest(Stream stream)
+        private static void _ServeRequest(Request request)
         {
-            string head = _ReadHead(stream);
-            if (head == null)
+            if (request.Method != "POST" || request.Body.Length <= 0 || request.Body.Length > MaxQueryBytes)
             {
+                request.Respond(400, "text/plain", Encoding.UTF8.GetBytes("A timestamp query (application/timestamp-query) is POSTed here.\n"));
                 return;
-            }
-            int length = 0;
-            bool expectContinue = false;
-            foreach (string line in head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int colon = line.IndexOf(':');
-                string name = colon > 0 ? line.Substring(0, colon).Trim().ToLowerInvariant() : "";
-                string value = colon > 0 ? line.Substring(colon + 1).Trim() : "";
-                if (name == "content-length")
-                {
-                    int.TryParse(value, out length);
-                }
-                else if (name == "expect" && value.ToLowerInvariant() == "100-continue")
-                {
-                    expectContinue = true;
-                }
-            }
-            if (!head.StartsWith("POST ") || length <= 0 || length > MaxQueryBytes)
-            {
-                _Answer(stream, "400 Bad Request", "text/plain", Encoding.UTF8.GetBytes("A timestamp query (application/timestamp-query) is POSTed here.\n"));
-                return;
-            }
-            if (expectContinue)
-            {
-                byte[] go = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
-                stream.Write(go, 0, go.Length);
-            }
-            var query = new byte[length];
-            for (int read = 0, n; read < length; read += n)
-            {
-                if ((n = stream.Read(query, read, length - read)) <= 0)
-                {
-                    return;
-                }
             }
             byte[] reply;
             lock (_Sync)
             {
                 // The serial file is read and written by each reply.
-                reply = _OpenSsl("ts -reply -config tsa.cnf -queryfile /dev/stdin -out /dev/stdout", query);
+                reply = _OpenSsl("ts -reply -config tsa.cnf -queryfile /dev/stdin -out /dev/stdout", request.Body);
             }
-            Console.WriteLine("timestamp query of {0} bytes -> reply of {1} bytes", length, reply.Length);
-            _Answer(stream, "200 OK", "application/timestamp-reply", reply);
-        }
-
-        private static string _ReadHead(Stream stream)
-        {
-            var head = new StringBuilder();
-            while (head.Length < MaxHeadBytes)
-            {
-                int b = stream.ReadByte();
-                if (b < 0)
-                {
-                    return null;
-                }
-                head.Append((char)b);
-                if (head.Length >= 4 && head.ToString(head.Length - 4, 4) == "\r\n\r\n")
-                {
-                    return head.ToString();
-                }
-            }
-            return null;
-        }
-
-        private static void _Answer(Stream stream, string status, string contentType, byte[] body)
-        {
-            byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0}\r\nContent-Type: {1}\r\nContent-Length: {2}\r\nConnection: close\r\n\r\n", status, contentType, body.Length));
-            stream.Write(head, 0, head.Length);
-            stream.Write(body, 0, body.Length);
-            stream.Flush();
+            Console.WriteLine("timestamp query of {0} bytes -> reply of {1} bytes", request.Body.Length, reply.Length);
+            request.Respond(200, "application/timestamp-reply", reply);
         }
     }
 }

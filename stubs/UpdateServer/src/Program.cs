@@ -12,9 +12,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
+using HttpStandIn;
 using Json;
 
 namespace UpdateServer
@@ -24,7 +23,6 @@ namespace UpdateServer
         /// <summary>update.example in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.24");
         private const int Port = 80;
-        private const int MaxHeadBytes = 65536;
         private const string VersionName = "TorvoviaPlugin_version.txt";
         private const string ProgramName = "TorvoviaPluginUpdate.exe";
         private const string PluginsListName = "PluginsAll_version.json";
@@ -39,50 +37,17 @@ namespace UpdateServer
                 return 2;
             }
             _Folder = Path.GetFullPath(args[0]);
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("UpdateServer listening on http://{0}:{1}/ over {2}", Address, Port, _Folder);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Serve("UpdateServer", Address, Port, false, false, string.Format("UpdateServer listening on http://{0}:{1}/ over {2}", Address, Port, _Folder), _Serve);
+            return 0;
         }
 
         /// <summary>One request per connection.</summary>
-        private static void _Serve(TcpClient client)
+        private static void _Serve(Request request)
         {
-            using (client)
-            {
-                try
-                {
-                    NetworkStream stream = client.GetStream();
-                    string head = _ReadHead(stream);
-                    if (head == null)
-                    {
-                        return;
-                    }
-                    string[] requestLine = head.Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
-                    Console.WriteLine(string.Join(" ", requestLine));
-                    string path = requestLine.Length > 1 ? Uri.UnescapeDataString(requestLine[1].Split('?')[0]) : "";
-                    byte[] data = requestLine[0] == "GET" ? _Answer(path.Substring(path.LastIndexOf('/') + 1)) : null;
-                    _Write(stream, data == null
-                        ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
-                        : string.Format("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n", data.Length));
-                    if (data != null)
-                    {
-                        stream.Write(data, 0, data.Length);
-                    }
-                    stream.Flush();
-                }
-                catch (IOException)
-                {
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("UpdateServer: " + e);
-                }
-            }
+            Console.WriteLine(request.RequestLine);
+            string path = Uri.UnescapeDataString(request.Path);
+            byte[] data = request.Method == "GET" ? _Answer(path.Substring(path.LastIndexOf('/') + 1)) : null;
+            request.Respond(data == null ? 404 : 200, data == null ? null : "application/octet-stream", data ?? new byte[0]);
         }
 
         /// <summary>The content for the file name the request ends with; null when there is none.</summary>
@@ -130,33 +95,6 @@ namespace UpdateServer
                 list.Add(item);
             }
             return list;
-        }
-
-        /// <summary>The request line and headers up to the empty line; null if the client closed first.</summary>
-        private static string _ReadHead(Stream stream)
-        {
-            var head = new MemoryStream();
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
-            {
-                head.WriteByte((byte)b);
-                long n = head.Length;
-                if (n >= 4 && head.GetBuffer()[n - 4] == '\r' && head.GetBuffer()[n - 3] == '\n' && head.GetBuffer()[n - 2] == '\r' && b == '\n')
-                {
-                    return Encoding.ASCII.GetString(head.GetBuffer(), 0, (int)n - 4);
-                }
-                if (n > MaxHeadBytes)
-                {
-                    break;
-                }
-            }
-            return null;
-        }
-
-        private static void _Write(Stream stream, string text)
-        {
-            byte[] data = Encoding.ASCII.GetBytes(text);
-            stream.Write(data, 0, data.Length);
         }
     }
 }

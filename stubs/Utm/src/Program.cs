@@ -18,12 +18,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Xml;
+using HttpStandIn;
 
 namespace Utm
 {
@@ -32,7 +31,6 @@ namespace Utm
         /// <summary>utm.test in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.116");
         private const int Port = 8080;
-        private const int MaxHeadBytes = 65536;
 
         private static string _Fsrar;
         private static string _Folder;
@@ -48,79 +46,23 @@ namespace Utm
             _Fsrar = args[0];
             _Folder = Path.GetFullPath(args[1]);
             Directory.CreateDirectory(_Folder);
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("Utm FSRAR-RSA-{0} listening on http://{1}:{2}/ over {3}", _Fsrar, Address, Port, _Folder);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Serve("Utm", Address, Port, false, false, string.Format("Utm FSRAR-RSA-{0} listening on http://{1}:{2}/ over {3}", _Fsrar, Address, Port, _Folder), _Serve);
+            return 0;
         }
 
         /// <summary>One request per connection.</summary>
-        private static void _Serve(TcpClient client)
+        private static void _Serve(Request request)
         {
-            using (client)
+            Console.WriteLine(request.RequestLine);
+            string path = Uri.UnescapeDataString(request.Path).TrimEnd('/');
+            string host = request.Header("Host") ?? Address + ":" + Port;
+            int status;
+            string answer;
+            lock (_Sync)
             {
-                try
-                {
-                    NetworkStream stream = client.GetStream();
-                    string head = _ReadHead(stream);
-                    if (head == null)
-                    {
-                        return;
-                    }
-                    string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None);
-                    string[] requestLine = lines[0].Split(' ');
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    for (int i = 1; i < lines.Length; i++)
-                    {
-                        int colon = lines[i].IndexOf(':');
-                        if (colon > 0)
-                        {
-                            headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
-                        }
-                    }
-                    Console.WriteLine(lines[0]);
-                    string value;
-                    if (headers.TryGetValue("Expect", out value) && value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-                    {
-                        _Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-                    }
-                    var body = new byte[headers.TryGetValue("Content-Length", out value) ? int.Parse(value) : 0];
-                    for (int read = 0, n; read < body.Length; read += n)
-                    {
-                        if ((n = stream.Read(body, read, body.Length - read)) == 0)
-                        {
-                            return;
-                        }
-                    }
-
-                    string path = Uri.UnescapeDataString(requestLine[1].Split('?')[0]).TrimEnd('/');
-                    string host = headers.TryGetValue("Host", out value) ? value : Address + ":" + Port;
-                    int status;
-                    string answer;
-                    lock (_Sync)
-                    {
-                        status = _Answer(requestLine[0], path, host, headers, body, out answer);
-                    }
-                    byte[] data = Encoding.UTF8.GetBytes(answer);
-                    _Write(stream, Encoding.ASCII.GetBytes(string.Format(
-                        "HTTP/1.1 {0} {1}\r\nContent-Type: {2}; charset=utf-8\r\nContent-Length: {3}\r\nConnection: close\r\n\r\n",
-                        status, status == 200 ? "OK" : status == 400 ? "Bad Request" : "Not Found",
-                        path == "" ? "text/html" : "application/xml", data.Length)));
-                    _Write(stream, data);
-                    stream.Flush();
-                }
-                catch (IOException)
-                {
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("Utm: " + e);
-                }
+                status = _Answer(request.Method, path, host, request.Headers, request.Body, out answer);
             }
+            request.Respond(status, (path == "" ? "text/html" : "application/xml") + "; charset=utf-8", Encoding.UTF8.GetBytes(answer));
         }
 
         /// <summary>The answer to one request and its status.</summary>
@@ -264,32 +206,6 @@ namespace Utm
             {
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(xml))).Replace("-", "");
             }
-        }
-
-        /// <summary>The request line and headers up to the empty line; null if the client closed first.</summary>
-        private static string _ReadHead(Stream stream)
-        {
-            var head = new MemoryStream();
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
-            {
-                head.WriteByte((byte)b);
-                long n = head.Length;
-                if (n >= 4 && head.GetBuffer()[n - 4] == '\r' && head.GetBuffer()[n - 3] == '\n' && head.GetBuffer()[n - 2] == '\r' && b == '\n')
-                {
-                    return Encoding.ASCII.GetString(head.GetBuffer(), 0, (int)n - 4);
-                }
-                if (n > MaxHeadBytes)
-                {
-                    break;
-                }
-            }
-            return null;
-        }
-
-        private static void _Write(Stream stream, byte[] data)
-        {
-            stream.Write(data, 0, data.Length);
         }
     }
 }

@@ -7,11 +7,9 @@
 // Usage: mono out/Web1CServer.exe LOGIN:PASSWORD ...
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
+using HttpStandIn;
 
 namespace Web1CServer
 {
@@ -20,7 +18,6 @@ namespace Web1CServer
         /// <summary>web1c.test in stubs/certs/hosts.txt.</summary>
         private static readonly IPAddress Address = IPAddress.Parse("127.0.0.19");
         private const int Port = 80;
-        private const int MaxHeadBytes = 65536;
 
         private static Infobase _Infobase;
 
@@ -32,127 +29,35 @@ namespace Web1CServer
                 return 2;
             }
             _Infobase = new Infobase(args);
-            var listener = new TcpListener(Address, Port);
-            listener.Start();
-            Console.WriteLine("Web1CServer listening on http://{0}:{1}/", Address, Port);
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => _Serve(client)) { IsBackground = true }.Start();
-            }
+            Server.Serve("Web1CServer", Address, Port, false, false, string.Format("Web1CServer listening on http://{0}:{1}/", Address, Port), _Serve);
+            return 0;
         }
 
         /// <summary>One request per connection.</summary>
-        private static void _Serve(TcpClient client)
+        private static void _Serve(HttpStandIn.Request http)
         {
-            using (client)
+            Console.WriteLine("{0} {1}", http.Method, http.Target);
+            // The query's values stay as the client put them in, unencoded (base64 credentials keep their '+').
+            var request = new Request { Method = http.Method, Target = http.Target, Path = Uri.UnescapeDataString(http.Path), Body = Encoding.UTF8.GetString(http.Body), Query = http.Query };
+            foreach (string pair in (http.Header("Cookie") ?? "").Split(';'))
             {
-                try
+                int eq = pair.IndexOf('=');
+                if (eq > 0)
                 {
-                    NetworkStream stream = client.GetStream();
-                    var request = _Read(stream);
-                    if (request == null)
-                    {
-                        return;
-                    }
-                    Console.WriteLine("{0} {1}", request.Method, request.Target);
-                    Answer answer;
-                    try
-                    {
-                        answer = _Infobase.Handle(request);
-                    }
-                    catch (Exception e)
-                    {
-                        answer = Answer.Error(500, e.Message, e.InnerException == null ? null : e.InnerException.Message);
-                    }
-                    byte[] body = Encoding.UTF8.GetBytes(answer.Body);
-                    var head = new StringBuilder();
-                    head.AppendFormat("HTTP/1.1 {0} {1}\r\n", answer.Status, answer.Status == 200 ? "OK" : "Error");
-                    head.AppendFormat("Content-Type: {0}; charset=utf-8\r\n", answer.ContentType);
-                    if (answer.Cookie != null)
-                    {
-                        head.AppendFormat("Set-Cookie: {0}; Path=/\r\n", answer.Cookie);
-                    }
-                    head.AppendFormat("Content-Length: {0}\r\nConnection: close\r\n\r\n", body.Length);
-                    byte[] headBytes = Encoding.ASCII.GetBytes(head.ToString());
-                    stream.Write(headBytes, 0, headBytes.Length);
-                    stream.Write(body, 0, body.Length);
-                    stream.Flush();
-                }
-                catch (IOException)
-                {
+                    request.Cookies[pair.Substring(0, eq).Trim()] = pair.Substring(eq + 1).Trim();
                 }
             }
-        }
-
-        private static Request _Read(NetworkStream stream)
-        {
-            var head = new MemoryStream();
-            int b;
-            while (!_EndsWithBlankLine(head) && head.Length < MaxHeadBytes && (b = stream.ReadByte()) >= 0)
+            Answer answer;
+            try
             {
-                head.WriteByte((byte)b);
+                answer = _Infobase.Handle(request);
             }
-            if (!_EndsWithBlankLine(head))
+            catch (Exception e)
             {
-                return null;
+                answer = Answer.Error(500, e.Message, e.InnerException == null ? null : e.InnerException.Message);
             }
-            string[] lines = Encoding.UTF8.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            string[] requestLine = lines[0].Split(' ');
-            var request = new Request { Method = requestLine[0], Target = requestLine[1] };
-            int length = 0;
-            for (int i = 1; i < lines.Length; i++)
-            {
-                int colon = lines[i].IndexOf(':');
-                if (colon < 0)
-                {
-                    continue;
-                }
-                string name = lines[i].Substring(0, colon).Trim().ToLowerInvariant();
-                string value = lines[i].Substring(colon + 1).Trim();
-                if (name == "content-length")
-                {
-                    length = int.Parse(value);
-                }
-                else if (name == "cookie")
-                {
-                    foreach (string pair in value.Split(';'))
-                    {
-                        int eq = pair.IndexOf('=');
-                        if (eq > 0)
-                        {
-                            request.Cookies[pair.Substring(0, eq).Trim()] = pair.Substring(eq + 1).Trim();
-                        }
-                    }
-                }
-            }
-            var body = new byte[length];
-            for (int read = 0, n; read < length && (n = stream.Read(body, read, length - read)) > 0; read += n)
-            {
-            }
-            request.Body = Encoding.UTF8.GetString(body);
-            int question = request.Target.IndexOf('?');
-            request.Path = Uri.UnescapeDataString(question < 0 ? request.Target : request.Target.Substring(0, question));
-            if (question >= 0)
-            {
-                // The client puts the values in unencoded (base64 credentials keep their '+').
-                foreach (string pair in request.Target.Substring(question + 1).Split('&'))
-                {
-                    int eq = pair.IndexOf('=');
-                    if (eq > 0)
-                    {
-                        request.Query[pair.Substring(0, eq)] = Uri.UnescapeDataString(pair.Substring(eq + 1));
-                    }
-                }
-            }
-            return request;
-        }
-
-        private static bool _EndsWithBlankLine(MemoryStream head)
-        {
-            byte[] buffer = head.GetBuffer();
-            long n = head.Length;
-            return n >= 4 && buffer[n - 4] == '\r' && buffer[n - 3] == '\n' && buffer[n - 2] == '\r' && buffer[n - 1] == '\n';
+            http.Respond(answer.Status + " " + (answer.Status == 200 ? "OK" : "Error"), answer.ContentType + "; charset=utf-8", Encoding.UTF8.GetBytes(answer.Body),
+                answer.Cookie == null ? new string[0] : new[] { "Set-Cookie: " + answer.Cookie + "; Path=/" });
         }
     }
 
@@ -162,7 +67,7 @@ namespace Web1CServer
         public string Target;
         public string Path;
         public string Body;
-        public readonly Dictionary<string, string> Query = new Dictionary<string, string>();
+        public Dictionary<string, string> Query;
         public readonly Dictionary<string, string> Cookies = new Dictionary<string, string>();
     }
 
