@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using Json;
 using Lib;
 using Xunit;
@@ -42,83 +38,10 @@ namespace Tests
     /// A page holding AccountService: calls with ParamsType (its methods are overloaded) and the
     /// events the service sends to the page.
     /// </summary>
-    public class AccountPage : IDisposable
+    public class AccountPage : HoldingPage
     {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private readonly List<JsonObject> _Events = new List<JsonObject>();
-        private int _Query;
-        private readonly string _ServiceId;
-
-        public AccountPage()
+        public AccountPage() : base(true, "AccountService", "1.0.0.0", new JsonObject())
         {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-            _ServiceId = ((JsonObject)Call("", "getPlugin", "AccountService", "1.0.0.0", new JsonObject()))["objectID"].ToString();
-        }
-
-        public IJsonType Call(string method, params object[] parameters)
-        {
-            return Call(_ServiceId, method, parameters);
-        }
-
-        private IJsonType Call(string objectId, string method, params object[] parameters)
-        {
-            string queryId = "q" + (++_Query);
-            var values = new JsonArray();
-            var types = new JsonArray();
-            foreach (object parameter in parameters)
-            {
-                values.Add(parameter is string ? new JsonString((string)parameter) : (IJsonType)parameter);
-                types.Add(Helpers.GetParameterType(parameter));
-            }
-            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", values }, { "ParamsType", types } };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                JsonObject reply = Receive();
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
-                    return reply["answer"];
-            }
-        }
-
-        /// <summary>
-        /// The eventInfo of the first event of this type whose field, unescaped, has the value;
-        /// waits for it.
-        /// </summary>
-        public JsonObject WaitEvent(string eventType, string field, string value)
-        {
-            while (true)
-            {
-                foreach (JsonObject message in _Events)
-                {
-                    var info = (JsonObject)message["eventInfo"];
-                    if (message["eventType"].ToString() == eventType && info.ContainsKey(field) && Uri.UnescapeDataString(info[field].ToString()) == value)
-                        return info;
-                }
-                Receive();
-            }
-        }
-
-        private JsonObject Receive()
-        {
-            var buffer = new byte[65536];
-            var text = new MemoryStream();
-            WebSocketReceiveResult result;
-            do
-            {
-                var receive = _Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                Assert.True(receive.Wait(60000), "no message from the launcher");
-                result = receive.Result;
-                text.Write(buffer, 0, result.Count);
-            } while (!result.EndOfMessage);
-            var message = new JsonParser(new StringReader(Encoding.UTF8.GetString(text.ToArray())), false).ParseObject();
-            if (message.ContainsKey("eventType"))
-                _Events.Add(message);
-            return message;
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
         }
     }
 

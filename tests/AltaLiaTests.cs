@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Text;
-using System.Threading;
 using Json;
 using Xunit;
 
@@ -33,16 +30,10 @@ namespace Tests
     /// A page holding AltaLia 3.7.1.0, the version its callers ask for: calls without ParamsType
     /// (AltaLia's methods are not overloaded), objects passed by their objectID.
     /// </summary>
-    public class CryptoPage : IDisposable
+    public class CryptoPage : HoldingPage
     {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private int _Query;
-        private readonly string _PluginId;
-
-        public CryptoPage()
+        public CryptoPage() : base(false, "AltaLia", "3.7.1.0", new JsonObject())
         {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-            _PluginId = Id(CallOn("", "getPlugin", "AltaLia", "3.7.1.0", new JsonObject()));
         }
 
         public static string Id(IJsonType answer)
@@ -53,54 +44,6 @@ namespace Tests
         public static JsonObject Ref(string id)
         {
             return new JsonObject { { "objectID", id } };
-        }
-
-        public IJsonType Call(string method, params object[] parameters)
-        {
-            return CallOn(_PluginId, method, parameters);
-        }
-
-        public string Text(string method, params object[] parameters)
-        {
-            return Uri.UnescapeDataString(Call(method, parameters).ToString());
-        }
-
-        public bool Bool(string method, params object[] parameters)
-        {
-            return ((JsonBoolean)Call(method, parameters)).Value;
-        }
-
-        public IJsonType CallOn(string objectId, string method, params object[] parameters)
-        {
-            string queryId = "q" + (++_Query);
-            var values = new JsonArray();
-            foreach (object parameter in parameters)
-            {
-                if (parameter is string)
-                    values.Add((string)parameter);
-                else if (parameter is int)
-                    values.Add((int)parameter);
-                else
-                    values.Add((IJsonType)parameter);
-            }
-            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", values } };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                var buffer = new byte[65536];
-                var text = new MemoryStream();
-                WebSocketReceiveResult result;
-                do
-                {
-                    var receive = _Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(receive.Wait(60000), "no reply from the launcher");
-                    result = receive.Result;
-                    text.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                var reply = new JsonParser(new StringReader(Encoding.UTF8.GetString(text.ToArray())), false).ParseObject();
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
-                    return reply["answer"];
-            }
         }
 
         /// <summary>
@@ -115,11 +58,6 @@ namespace Tests
             string cert = Id(Call("NewCertificate"));
             Call("LoadCertificateFromContainer", container, Ref(cert), 0);
             return cert;
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
         }
     }
 

@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Json;
 using Lib;
 using Microsoft.Win32;
@@ -85,97 +82,6 @@ namespace Tests
         }
     }
 
-    /// <summary>
-    /// A page that holds plug-ins: calls with ParamsType (Dialogs' openFileDialog is overloaded),
-    /// and the events that its plug-ins send it.
-    /// </summary>
-    public class PluginPage : IDisposable
-    {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private readonly Queue<JsonObject> _Events = new Queue<JsonObject>();
-        private int _Query;
-
-        public PluginPage()
-        {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-        }
-
-        public string GetPlugin(string name)
-        {
-            return ((JsonObject)Call("", "getPlugin", name, "1.0.0.0", new JsonObject()))["objectID"].ToString();
-        }
-
-        public IJsonType Call(string objectId, string method, params object[] parameters)
-        {
-            string queryId = "q" + (++_Query);
-            var types = new JsonArray();
-            foreach (object parameter in parameters)
-                types.Add(Helpers.GetParameterType(parameter));
-            var values = new JsonParser(new StringReader(JsonConvert.Serialize(parameters)), false).ParseArray();
-            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", values }, { "ParamsType", types } };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                JsonObject reply = _Receive(60000);
-                Assert.NotNull(reply);
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
-                    return reply["answer"];
-            }
-        }
-
-        /// <summary>
-        /// The next event of this type within the time, or null.
-        /// </summary>
-        public JsonObject WaitEvent(string eventType, int milliseconds)
-        {
-            var until = DateTime.Now.AddMilliseconds(milliseconds);
-            while (true)
-            {
-                while (_Events.Count > 0)
-                {
-                    JsonObject message = _Events.Dequeue();
-                    if (message["eventType"].ToString() == eventType)
-                        return message;
-                }
-                int left = (int)(until - DateTime.Now).TotalMilliseconds;
-                if (left <= 0 || _Receive(left) == null)
-                    return null;
-            }
-        }
-
-        private Task<WebSocketReceiveResult> _Pending;
-        private readonly byte[] _Buffer = new byte[65536];
-        private readonly MemoryStream _Text = new MemoryStream();
-
-        private JsonObject _Receive(int milliseconds)
-        {
-            var until = DateTime.Now.AddMilliseconds(milliseconds);
-            while (true)
-            {
-                if (_Pending == null)
-                    _Pending = _Socket.ReceiveAsync(new ArraySegment<byte>(_Buffer), CancellationToken.None);
-                int left = (int)(until - DateTime.Now).TotalMilliseconds;
-                if (left <= 0 || !_Pending.Wait(left))
-                    return null;
-                WebSocketReceiveResult result = _Pending.Result;
-                _Pending = null;
-                _Text.Write(_Buffer, 0, result.Count);
-                if (!result.EndOfMessage)
-                    continue;
-                var message = new JsonParser(new StringReader(Encoding.UTF8.GetString(_Text.ToArray())), false).ParseObject();
-                _Text.SetLength(0);
-                if (message.ContainsKey("eventType"))
-                    _Events.Enqueue(message);
-                return message;
-            }
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
-        }
-    }
-
     [Collection("Launcher")]
     public class BrowserDialogsCrossRequestTests : IClassFixture<BrowsersAndSiteFixture>, IClassFixture<AuthServerFixture>
     {
@@ -192,7 +98,7 @@ namespace Tests
             return Uri.UnescapeDataString(value.ToString());
         }
 
-        private static JsonObject[] Browsers(PluginPage page, string id)
+        private static JsonObject[] Browsers(Page page, string id)
         {
             return ((JsonArray)((JsonObject)page.Call(id, "GetBrowserList"))["array"]).Cast<JsonObject>().ToArray();
         }
@@ -200,7 +106,7 @@ namespace Tests
         [Fact]
         public void BrowserManagerListsTheBrowsersOfTheRegistry()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("BrowserManager");
                 JsonObject firefox = Browsers(page, id).Single(b => Text(b["Path"]) == _Fixture.Firefox);
@@ -215,7 +121,7 @@ namespace Tests
         [InlineData("Mozilla/5.0 (Windows NT 10.0; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0.0.0 Safari/537.36 OPR/106.0.0.0", SupportedBrowsersTypes.OPERA)]
         public void BrowserManagerClassifiesAUserAgent(string userAgent, SupportedBrowsersTypes type)
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("BrowserManager");
                 Assert.Equal(type.ToString(), Text(page.Call(id, "GetSupportedBrowserType", "", userAgent)));
@@ -229,7 +135,7 @@ namespace Tests
         [Fact]
         public void DefaultBrowserIsTheOneThatTheHttpCommandNames()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("BrowserManager");
                 Assert.Equal(_Fixture.Chrome, Text(((JsonObject)page.Call(id, "GetDefaultBrowser"))["Path"]));
@@ -242,7 +148,7 @@ namespace Tests
         /// An account of the sign-in stand-in whose browser is of this type (Options.BrowserType, in
         /// lower case as AccountService stores it); the page holds AccountService.
         /// </summary>
-        private static AccountID SignIn(PluginPage page, string browserType)
+        private static AccountID SignIn(Page page, string browserType)
         {
             var account = new AccountID(1, AuthServerFixture.Domain);
             string service = page.GetPlugin("AccountService");
@@ -258,7 +164,7 @@ namespace Tests
         [Fact]
         public void OpenUrlByAccountStartsTheAccountsBrowser()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 AccountID account = SignIn(page, "firefox");
                 string id = page.GetPlugin("BrowserManager");
@@ -272,7 +178,7 @@ namespace Tests
         [Fact]
         public void OpenAccountOpensTheSiteWithATicket()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 AccountID account = SignIn(page, "chrome");
                 string id = page.GetPlugin("BrowserManager");
@@ -284,7 +190,7 @@ namespace Tests
         [Fact]
         public void CrossRequestSendsAGetAndAPostToTheSite()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("CrossRequest");
                 foreach (string method in new[] { "GET", "POST" })
@@ -313,7 +219,7 @@ namespace Tests
         [InlineData("https://test-oper-app4.example.com/")]
         public void CrossRequestRefusesADomainOffItsWhitelist(string url)
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("CrossRequest");
                 var request = new JsonObject { { "URL", url }, { "Метод", "GET" }, { "Заголовки", "" }, { "Cookie", "" }, { "Данные", "" } };
@@ -322,29 +228,11 @@ namespace Tests
             }
         }
 
-        private static string Xdotool(string arguments)
-        {
-            var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = xdotool.StandardOutput.ReadToEnd();
-            xdotool.WaitForExit();
-            return output.Trim();
-        }
-
-        /// <summary>
-        /// The windows with this title (xdotool's search reads WM_NAME, which Mono writes in UTF-8
-        /// as Latin-1, so the titles are compared here).
-        /// </summary>
-        private static string[] Windows(string title)
-        {
-            return Xdotool("search --name .").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Where(w => Xdotool("getwindowname " + w) == title).ToArray();
-        }
-
         private static string WaitDialog()
         {
             for (int i = 0; i < 60; i++)
             {
-                string[] dialogs = Windows(DialogTitle);
+                string[] dialogs = Desktop.Windows(DialogTitle);
                 if (dialogs.Length > 0)
                     return dialogs.Single();
                 Thread.Sleep(500);
@@ -354,8 +242,8 @@ namespace Tests
 
         private static void Keys(string dialog, string keys)
         {
-            Xdotool("windowfocus --sync " + dialog);
-            Xdotool(keys);
+            Desktop.Xdotool("windowfocus --sync " + dialog);
+            Desktop.Xdotool(keys);
         }
 
         private static JsonArray Result(JsonObject message)
@@ -369,12 +257,12 @@ namespace Tests
         {
             string file = Path.Combine(Path.GetTempPath(), "chosen-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(file, "");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("Dialogs");
                 string guid = Text(page.Call(id, "openFileDialog", false));
                 Keys(WaitDialog(), "type --delay 30 " + file);
-                Xdotool("key Return");
+                Desktop.Xdotool("key Return");
 
                 JsonArray result = Result(page.WaitEvent("openFileDialogResult", 30000));
                 Assert.Equal(guid, Text(result[0]));
@@ -386,13 +274,13 @@ namespace Tests
         [Fact]
         public void CancelledDialogSendsNoResult()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("Dialogs");
                 page.Call(id, "openFileDialog", new[] { "txt" }, false);
                 Keys(WaitDialog(), "key Escape");
                 Assert.Null(page.WaitEvent("openFileDialogResult", 5000));
-                Assert.Empty(Windows(DialogTitle));
+                Assert.Empty(Desktop.Windows(DialogTitle));
             }
         }
 
@@ -403,17 +291,17 @@ namespace Tests
         [Fact]
         public void SecondDialogRaisesTheOpenOne()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("Dialogs");
                 string first = Text(page.Call(id, "openFileDialog", false));
                 string dialog = WaitDialog();
                 page.Call(id, "openFileDialog", true);
                 Thread.Sleep(2000);
-                Assert.Equal(new[] { dialog }, Windows(DialogTitle));
+                Assert.Equal(new[] { dialog }, Desktop.Windows(DialogTitle));
 
                 Keys(dialog, "type --delay 30 " + LauncherFixture.Out + "/Lib.dll");
-                Xdotool("key Return");
+                Desktop.Xdotool("key Return");
                 Assert.Equal(first, Text(Result(page.WaitEvent("openFileDialogResult", 30000))[0]));
             }
         }

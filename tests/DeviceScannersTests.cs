@@ -14,7 +14,7 @@ namespace Tests
     [Collection("Launcher")]
     public class DeviceScannersTests
     {
-        private static string Sub(EventPage page, string name)
+        private static string Sub(Page page, string name)
         {
             return ((JsonObject)page.Call(page.GetPlugin("DeviceService"), "GetSubPlugin", name))["objectID"].ToString();
         }
@@ -25,43 +25,35 @@ namespace Tests
         }
 
         /// <summary>The data object of the next event of this name; null if none comes within ten seconds.</summary>
-        private static JsonObject Event(EventPage page, string name)
+        private static JsonObject Event(Page page, string name)
         {
             JsonObject info = page.WaitEvent(name, "ChannelName", "pluginsCallbackEvents", 10000);
             if (info == null)
                 return null;
-            JsonObject call = new JsonParser(new StringReader(EventPage.Field(info, "Answer")), false).ParseObject();
+            JsonObject call = new JsonParser(new StringReader(Page.Field(info, "Answer")), false).ParseObject();
             return (JsonObject)((JsonArray)((JsonObject)((JsonObject)call["data"])["data"])["array"])[0];
         }
 
         /// <summary>The card number of the next card event of this name.</summary>
-        private static string Card(EventPage page, string name)
+        private static string Card(Page page, string name)
         {
             JsonObject info = page.WaitEvent(name, "ChannelName", "pluginsCallbackEvents", 10000);
             Assert.NotNull(info);
-            JsonObject call = new JsonParser(new StringReader(EventPage.Field(info, "Answer")), false).ParseObject();
+            JsonObject call = new JsonParser(new StringReader(Page.Field(info, "Answer")), false).ParseObject();
             return ((JsonArray)((JsonObject)((JsonObject)call["data"])["data"])["array"])[1].ToString();
-        }
-
-        private static void Shell(string command)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-            }
         }
 
         [Fact]
         public void KeyboardScannerSendsTheCodeTypedAfterItsPrefix()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string scanner = Sub(page, "KeyboardScanner");
                 Assert.True(Result(page.Call(scanner, "AddDevice", JsonConvert.Deserialize<JsonObject>("{\"prefix\":[113],\"suffix\":[13],\"timeout\":1000}"))));
                 Assert.True(Result(page.Call(scanner, "StartAll")));
                 try
                 {
-                    Shell("xdotool key F2; xdotool type Ab-123; xdotool key Return");
+                    StandIns.Run("sh", "-c \"xdotool key F2; xdotool type Ab-123; xdotool key Return\"");
                     Assert.Equal("Ab-123", Event(page, "onBarcodeScan")["barcode"].ToString());
                 }
                 finally
@@ -77,7 +69,7 @@ namespace Tests
             string folder = "/tmp/serial";
             Directory.CreateDirectory(folder);
             using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + folder + "/COM13 pty,raw,echo=0,link=" + folder + "/scanner13"))
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 try
                 {
@@ -103,7 +95,7 @@ namespace Tests
         {
             string reader = "/tmp/zreader/COM13";
             Directory.CreateDirectory(reader);
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string prox = Sub(page, "ProxReader");
                 Assert.Equal("success", ((JsonObject)page.Call(prox, "Subscribe", "COM13"))["result"].ToString());
@@ -126,7 +118,7 @@ namespace Tests
             File.WriteAllBytes(device + "/report", report);
             try
             {
-                using (var page = new EventPage())
+                using (var page = new Page())
                 {
                     string scanner = Sub(page, "BarcodeScanner");
                     JsonObject ids = JsonConvert.Deserialize<JsonObject>("{\"vid\":3118,\"pid\":2913}");

@@ -16,12 +16,12 @@ namespace Tests
         private const string Bill = "\"kkm_command\":\"PrintBill\",\"com_port\":1,\"isSale\":true,\"discount\":0,\"discountType\":0,\"cash\":200,\"paymentMethod\":0,\"addInfo\":[],"
             + "\"data\":[{\"FullName\":\"Bread\",\"Count\":2,\"Price\":50},{\"FullName\":\"Milk\",\"Count\":1,\"Price\":30}]";
 
-        private static string Kkm(EventPage page)
+        private static string Kkm(Page page)
         {
             return ((JsonObject)page.Call(page.GetPlugin("DeviceService"), "GetSubPlugin", "Kkm"))["objectID"].ToString();
         }
 
-        private static JsonObject Run(EventPage page, string kkm, string driver, string command)
+        private static JsonObject Run(Page page, string kkm, string driver, string command)
         {
             var answer = (JsonObject)page.Call(kkm, "Run", JsonConvert.Deserialize<JsonObject>("{\"Driver\":\"" + driver + "\"," + command + "}"));
             Assert.NotNull(answer);
@@ -33,7 +33,7 @@ namespace Tests
             return ((JsonNumber)json[key]).Value;
         }
 
-        private static double Sum(EventPage page, string kkm, string driver)
+        private static double Sum(Page page, string kkm, string driver)
         {
             JsonObject answer = Run(page, kkm, driver, "\"kkm_command\":\"GetSum\",\"com_port\":1");
             Assert.Equal("success", answer["result"].ToString());
@@ -43,7 +43,7 @@ namespace Tests
         [Fact]
         public void ReceiptOnVirtualCarriesItsPositionsAndTotals()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string kkm = Kkm(page);
                 JsonObject receipt = (JsonObject)Run(page, kkm, "Virtual", Bill)["virtualReceipt"];
@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void ReceiptOnVikiPrintAddsItsTotalToTheDrawer()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string kkm = Kkm(page);
                 double before = Sum(page, kkm, "VikiPrint");
@@ -74,7 +74,7 @@ namespace Tests
         [Fact]
         public void ReceiptOnShtrikhThroughItsDriver()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string kkm = Kkm(page);
                 Assert.Equal("0012345678", Uri.UnescapeDataString(Run(page, kkm, "Shtrikh", "\"kkm_command\":\"GetSerialNumber\",\"com_port\":1")["serial"].ToString()));
@@ -87,7 +87,7 @@ namespace Tests
         [Fact]
         public void CheckClosedWithNoneOpenAnswersTheRegistersError()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 JsonObject answer = Run(page, Kkm(page), "VikiPrint", "\"kkm_command\":\"CloseCheck\",\"com_port\":1,\"paymentMethod\":0,\"cash\":200,\"sum\":130,\"discount\":0,\"discountType\":0,\"addInfo\":[]");
                 Assert.Equal("error", answer["result"].ToString());

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using NormeVio.Common;
@@ -62,15 +61,7 @@ namespace Tests
         [InlineData("GaldeRa.exe", "'/i'")]
         public void HelperProgramsPrintTheirUsage(string program, string expected)
         {
-            var process = Process.Start(new ProcessStartInfo("mono", Path.Combine(Path.GetDirectoryName(typeof(FileHelper).Assembly.Location), program))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardInput = true,
-            });
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string output = StandIns.Run("mono", Path.Combine(Path.GetDirectoryName(typeof(FileHelper).Assembly.Location), program));
             Assert.Contains(expected, output);
         }
     }

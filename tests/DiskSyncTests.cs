@@ -33,8 +33,7 @@ namespace Tests
 
         public DiskFixture()
         {
-            for (int i = 0; i < 60 && Process.GetProcessesByName("Launcher").Length > 0; i++)
-                Thread.Sleep(500);
+            LauncherFixture.WaitForPreviousLauncher();
             _SavedSettings = File.Exists(_Settings) ? File.ReadAllText(_Settings) : null;
             _Servers = new[]
             {
@@ -46,11 +45,11 @@ namespace Tests
             File.WriteAllText(Path.Combine(SyncPath, "Sub", "b.txt"), "second file");
 
             _Launcher = new LauncherFixture();
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string accounts = page.GetPlugin("AccountService");
                 page.Call(accounts, "AutentificateByPassword", Domain, "disker", "secret", new JsonObject(), "disk-signin");
-                Sid = EventPage.Field(page.WaitEvent("account_updated", "GuiQueryID", "disk-signin"), "Sid");
+                Sid = Page.Field(page.WaitEvent("account_updated", "GuiQueryID", "disk-signin"), "Sid");
                 var account = new JsonObject { { "UUID", StompServersFixture.UserHash(Sid) }, { "Domain", Domain }, { "SyncPath", SyncPath }, { "IsPaused", false }, { "IsPersonalCabinet", false }, { "NotUsed", false } };
                 page.Call("", "setGlobalSettings", new JsonObject { { "SBISDISKSETTINGS", new JsonArray { account } } });
             }

@@ -74,16 +74,16 @@ namespace Tests
             _StandIns = standIns;
         }
 
-        private static string Egais(PluginPage page)
+        private static string Egais(Page page)
         {
-            return ((JsonObject)page.Call("", "getPlugin", "Egais", "1.0.0.0", new JsonObject {
-                { "accountID", "1" }, { "url", "http://egais-bl.test" }, { "sid", EgaisStandInsFixture.Sid } }))["objectID"].ToString();
+            return page.GetPlugin("Egais", "1.0.0.0", new JsonObject {
+                { "accountID", "1" }, { "url", "http://egais-bl.test" }, { "sid", EgaisStandInsFixture.Sid } });
         }
 
-        private static string EgaisRetail(PluginPage page)
+        private static string EgaisRetail(Page page)
         {
-            return ((JsonObject)page.Call("", "getPlugin", "EgaisRetail", "1.0.0.0", new JsonObject {
-                { "cloud", "http://egais-bl.test/service/torvovia-rpc-service300.dll" }, { "session", EgaisStandInsFixture.Sid } }))["objectID"].ToString();
+            return page.GetPlugin("EgaisRetail", "1.0.0.0", new JsonObject {
+                { "cloud", "http://egais-bl.test/service/torvovia-rpc-service300.dll" }, { "session", EgaisStandInsFixture.Sid } });
         }
 
         private const string Warehouse = "\"Warehouses\":{\"7\":{\"Host\":\"http://utm.test\",\"Port\":8080,\"FSRAR\":\"" + EgaisStandInsFixture.Fsrar + "\",\"INN\":\"7700000001\",\"KPP\":\"770001001\",\"Name\":\"Shop\",\"Address\":\"Moscow\"}}";
@@ -102,7 +102,7 @@ namespace Tests
         public void ProcessOutcomingDocumentsSendsTheDocumentsAndReportsTheReplies()
         {
             _StandIns.Reset("{\"OutDocs\":[" + EgaisStandInsFixture.OutTask(1, "WayBill_v3", WayBill) + "," + EgaisStandInsFixture.OutTask(2, "WayBillAct_v3", Act) + "]}");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = Egais(page);
                 page.Call(id, "ProcessOutcomingDocuments", new List<int> { 1 });
@@ -125,7 +125,7 @@ namespace Tests
         public void ADocumentIsNotSentWhenTheUtmDoesNotAnswer()
         {
             _StandIns.Reset("{\"OutDocs\":[" + EgaisStandInsFixture.OutTask(1, "WayBill_v3", WayBill, 8081) + "]}");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 page.Call(Egais(page), "ProcessOutcomingDocuments", new List<int> { 1 });
                 string sent = Assert.Single(_StandIns.Calls("OutDocs.DocSent"));
@@ -138,7 +138,7 @@ namespace Tests
         public void ChequeToUtmPostsTheChequeBLBuilt()
         {
             _StandIns.Reset("{" + Warehouse + "}");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string answer = Uri.UnescapeDataString(page.Call(EgaisRetail(page), "ChequeToUtm", ChequeHead("7"), Positions()).ToString());
                 Assert.Contains("<url>https://check.egais.ru?id=", answer);
@@ -153,7 +153,7 @@ namespace Tests
         public void ChequeToUtmAnswersTheBLErrorAsChequeBLError()
         {
             _StandIns.Reset("{" + Warehouse + "}");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 var answer = (JsonObject)page.Call(EgaisRetail(page), "ChequeToUtm", ChequeHead("8"), Positions());
                 Assert.Equal("CHEQUE_BL_ERROR", answer["errorType"].ToString());

@@ -20,7 +20,7 @@ namespace Tests
         /// <summary>
         /// A connection of ExtCom1C of that type, pointed at a fresh infobase, with the ini.
         /// </summary>
-        static string Connect(EventPage page, string type)
+        static string Connect(Page page, string type)
         {
             string service = page.GetPlugin("ExtCom1C");
             var param = new JsonObject { { "id", Guid.NewGuid().ToString() }, { "type", type } };
@@ -39,7 +39,7 @@ namespace Tests
         [Fact]
         public void LoginOpensTheInfobase()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S82");
                 Assert.Equal("object", ((JsonObject)page.Call(connection, "login", "Администратор", "admin"))["type"].ToString());
@@ -50,7 +50,7 @@ namespace Tests
         [Fact]
         public void LoginWithAWrongPasswordAnswersTheError()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S83");
                 var error = (JsonObject)page.Call(connection, "login", "Администратор", "wrong");
@@ -64,7 +64,7 @@ namespace Tests
         [Fact]
         public void GetListDocumentReturnsTheDocumentsOfTheOrganisation()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S83");
                 page.Call(connection, "login", "Администратор", "admin");
@@ -79,7 +79,7 @@ namespace Tests
         [Fact]
         public void GetListDocumentOfAnUnknownOrganisationIsEmpty()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S83");
                 page.Call(connection, "login", "Администратор", "admin");
@@ -91,7 +91,7 @@ namespace Tests
         [Fact]
         public void SetDocumentCreatesTheDocument()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S83");
                 page.Call(connection, "login", "Администратор", "admin");
@@ -106,7 +106,7 @@ namespace Tests
         [Fact]
         public void SetDocumentWithAnUnknownCounterpartyReportsIt()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "IntEngineCom1S83");
                 page.Call(connection, "login", "Администратор", "admin");

@@ -41,7 +41,7 @@ namespace Tests
         }
 
         /// <summary>A new connection of ExtSap to sap.example with the system ID, not yet logged in.</summary>
-        private static string Connect(EventPage page, string systemId)
+        private static string Connect(Page page, string systemId)
         {
             string service = page.GetPlugin("ExtSap");
             string connection = ((JsonObject)page.Call(service, "getConnection", new JsonObject { { "id", Guid.NewGuid().ToString() } }))["objectID"].ToString();
@@ -53,7 +53,7 @@ namespace Tests
         }
 
         /// <summary>Page of PageSize 2 of the December documents of the ini SapInvoice.</summary>
-        private static JsonObject List(EventPage page, string connection, int number)
+        private static JsonObject List(Page page, string connection, int number)
         {
             var filter = new JsonObject { { "ДатаНачала", "2026-12-01T00:00:00" }, { "ДатаКонца", "2026-12-31T00:00:00" } };
             return (JsonObject)Unescaped(page.Call(connection, "getListDocument", "SapInvoice", new JsonObject { { "Страница", number }, { "РазмерСтраницы", 2 }, { "filter", filter } }));
@@ -84,7 +84,7 @@ namespace Tests
         [Fact]
         public void ListDocumentGivesTheDocumentsOfTheDatesPageByPage()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "TRV");
                 page.Call(connection, "login", "sapuser", "secret");
@@ -105,7 +105,7 @@ namespace Tests
         [Fact]
         public void DocumentComesWithItsAttachmentsDecodedFromHex()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "TRV");
                 page.Call(connection, "login", "sapuser", "secret");
@@ -126,7 +126,7 @@ namespace Tests
         [Fact]
         public void AddParamStoresTheIniAsRowsInSap()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "TRV");
                 page.Call(connection, "login", "sapuser", "secret");
@@ -141,7 +141,7 @@ namespace Tests
         [Fact]
         public void LoginToAnUnknownSystemAnswersTheLogonError()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 var answer = (JsonObject)page.Call(Connect(page, "XYZ"), "login", "sapuser", "secret");
                 Assert.Equal("error", answer["type"].ToString());
@@ -152,7 +152,7 @@ namespace Tests
         [Fact]
         public void DocumentMissingInSapAnswersItsStatus()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string connection = Connect(page, "TRV");
                 page.Call(connection, "login", "sapuser", "secret");

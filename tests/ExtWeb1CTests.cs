@@ -1,10 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
-using System.Threading;
 using Json;
 using Xunit;
 
@@ -26,51 +22,6 @@ namespace Tests
         public void Dispose()
         {
             StandIns.Stop(_Process);
-        }
-    }
-
-    /// <summary>
-    /// A page calling methods by name only (no ParamsType), as the connection's methods take parameters.
-    /// </summary>
-    public class Web1CPage : IDisposable
-    {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private int _Query;
-
-        public Web1CPage()
-        {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-        }
-
-        public IJsonType Call(string objectId, string method, params object[] parameters)
-        {
-            string queryId = "q" + (++_Query);
-            var array = new JsonArray();
-            foreach (object parameter in parameters)
-                array.Add(parameter is string ? new JsonString((string)parameter) : (IJsonType)parameter);
-            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", array } };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                var buffer = new byte[65536];
-                var text = new MemoryStream();
-                WebSocketReceiveResult result;
-                do
-                {
-                    var receive = _Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(receive.Wait(60000), "no reply from the launcher");
-                    result = receive.Result;
-                    text.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                var reply = new JsonParser(new StringReader(Encoding.UTF8.GetString(text.ToArray())), false).ParseObject();
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
-                    return reply["answer"];
-            }
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
         }
     }
 
@@ -101,7 +52,11 @@ namespace Tests
                     {""Имя"": ""Количество"", ""Значение"": ""[Строка].Количество""}]}}}}");
         }
 
-        private static string Connect(Web1CPage page, string id)
+        /// <summary>
+        /// A connection on a page that calls methods by name only (new Page(false), no ParamsType), as
+        /// the connection's methods take parameters.
+        /// </summary>
+        private static string Connect(Page page, string id)
         {
             var service = (JsonObject)page.Call("", "getPlugin", "ExtWeb1C", "1.0.0.0", new JsonObject());
             Assert.True(service.ContainsKey("objectID"), JsonConvert.Serialize(service));
@@ -119,7 +74,7 @@ namespace Tests
         [Fact]
         public void LoginSignsInAndAWrongPasswordAnswersTheServersText()
         {
-            using (var page = new Web1CPage())
+            using (var page = new Page(false))
             {
                 string refused = Connect(page, "wrong-" + Guid.NewGuid());
                 var error = (JsonObject)page.Call(refused, "login", "Администратор", "wrong");
@@ -136,7 +91,7 @@ namespace Tests
         [Fact]
         public void ListGivesThePeriodsDocumentsAndADocumentItsTable()
         {
-            using (var page = new Web1CPage())
+            using (var page = new Page(false))
             {
                 string connection = Connect(page, "list-" + Guid.NewGuid());
                 page.Call(connection, "login", "Администратор", "secret");

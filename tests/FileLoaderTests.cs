@@ -111,7 +111,7 @@ namespace Tests
         {
             byte[] text = Encoding.UTF8.GetBytes("первый файл\n"), binary = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
             string a = Temp("a.txt", text), b = Temp("b.bin", binary);
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileLoader");
                 Assert.Equal(text, ReadFile(ObjectId(page.Call(id, "uploadFile", Upload(new JsonString(a), "")))));
@@ -133,7 +133,7 @@ namespace Tests
             var data = new byte[25 * 1024 * 1024 + 12345];
             new Random(11).NextBytes(data);
             string big = Temp("big.bin", data);
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileLoader");
                 var request = new JsonObject { { "targetURL", "files.example" }, { "fileName", big }, { "XSBISSessionID", Sid } };
@@ -161,7 +161,7 @@ namespace Tests
                 entry.Write(original, 0, original.Length);
             string saved = Path.Combine(_Dir, "saved.txt");
             using (var crypto = new CryptoPage())
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 try
                 {
@@ -194,7 +194,7 @@ namespace Tests
         [Fact]
         public void DownloadOfAnObjectTheSiteLacksAnswersTheDownloadError()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileLoader");
                 var request = new JsonObject
@@ -210,7 +210,7 @@ namespace Tests
         [Fact]
         public void FileInfoOfAMissingFileAnswersAnError()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileLoader");
                 Assert.True(((JsonObject)page.Call(id, "getFileInfo", Path.Combine(_Dir, "missing.txt"))).ContainsKey("errorType"));
@@ -222,27 +222,18 @@ namespace Tests
         {
             for (int i = 0; i < 60; i++)
             {
-                string dialog = Xdotool("search --name .").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                    .FirstOrDefault(w => Xdotool("getwindowname " + w) == SaveDialogTitle);
+                string dialog = Desktop.Windows(SaveDialogTitle).FirstOrDefault();
                 if (dialog != null)
                 {
-                    Xdotool("windowfocus --sync " + dialog);
-                    Xdotool("key ctrl+a");
-                    Xdotool("type --delay 30 " + path);
-                    Xdotool("key Return");
+                    Desktop.Xdotool("windowfocus --sync " + dialog);
+                    Desktop.Xdotool("key ctrl+a");
+                    Desktop.Xdotool("type --delay 30 " + path);
+                    Desktop.Xdotool("key Return");
                     return;
                 }
                 Thread.Sleep(500);
             }
             throw new TimeoutException("no save dialog");
-        }
-
-        private static string Xdotool(string arguments)
-        {
-            var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = xdotool.StandardOutput.ReadToEnd();
-            xdotool.WaitForExit();
-            return output.Trim();
         }
     }
 }

@@ -53,9 +53,7 @@ static class GatewayHost
 
         public GatewayFixture()
         {
-            // The launcher of another collection, just killed, is to be gone before this one starts.
-            for (int i = 0; i < 60 && Process.GetProcessesByName("Launcher").Length > 0; i++)
-                Thread.Sleep(500);
+            LauncherFixture.WaitForPreviousLauncher();
             string log = Path.Combine(LauncherFixture.Out, "Log");
             string[] state = { "settings.json", "hasfirstrun", "AccountService_settings.json" };
             foreach (string dir in Directory.GetDirectories(LauncherFixture.Out, "*", SearchOption.AllDirectories).Where(d => !d.StartsWith(log)))
@@ -63,7 +61,7 @@ static class GatewayHost
             foreach (string file in Directory.GetFiles(LauncherFixture.Out, "*", SearchOption.AllDirectories).Where(f => !f.StartsWith(log) && !state.Contains(Path.GetFileName(f))))
                 File.Copy(file, file.Replace(LauncherFixture.Out, Folder));
             File.WriteAllText(Path.Combine(Folder, "GatewayHost.cs"), HostSource);
-            Process.Start(new ProcessStartInfo("mcs", "-r:System.Windows.Forms.dll -out:GatewayHost.exe GatewayHost.cs") { WorkingDirectory = Folder, UseShellExecute = false }).WaitForExit();
+            StandIns.Run("mcs", "-r:System.Windows.Forms.dll -out:" + Path.Combine(Folder, "GatewayHost.exe") + " " + Path.Combine(Folder, "GatewayHost.cs"));
 
             var start = new ProcessStartInfo("mono", "GatewayHost.exe")
             {

@@ -31,7 +31,7 @@ namespace Tests
         [Fact]
         public void ReportInformationGivesThePayersAndNothingForAMissingFile()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("ReportReader");
                 IJsonType a = page.Call(id, "getReportInformation", Path.Combine(_Dir, "a.report"));
@@ -48,7 +48,7 @@ namespace Tests
         [Fact]
         public void MultiReportInformationSendsAnEventOfPathAndInformationPerFile()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("ReportReader");
                 page.Call(id, "getMultiReportInformation", (object)new[] { Path.Combine(_Dir, "b.report"), Path.Combine(_Dir, "missing.report") });
@@ -123,7 +123,7 @@ namespace Tests
         [Fact]
         public void IconListGivesPngIconsOfTheRegisteredExtensionsOnly()
         {
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileEditor");
                 string list = Uri.UnescapeDataString(page.Call(id, "GetIconList", "fe20txt, FE20ODT, fe20none").ToString());
@@ -142,7 +142,7 @@ namespace Tests
         public void DownloadWritesTheSiteFileAndAMissingOneLeavesNoFile()
         {
             string local = Path.Combine(Path.GetTempPath(), "download-" + Guid.NewGuid().ToString("N") + ".bin");
-            using (var page = new PluginPage())
+            using (var page = new Page())
             {
                 string id = page.GetPlugin("FileEditor");
                 page.Call(id, "Download", Site, "", "Файл.Прочитать", "{\"Имя\":\"doc.bin\"}", local);

@@ -3,11 +3,8 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.WebSockets;
 using System.Text;
-using System.Threading;
 using Json;
-using Lib;
 using Xunit;
 
 namespace Tests
@@ -16,66 +13,10 @@ namespace Tests
     /// A page holding its own Scanner plug-in: calls with ParamsType, answers with their strings
     /// unescaped.
     /// </summary>
-    public class ScannerPage : IDisposable
+    public class ScannerPage : HoldingPage
     {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private int _Query;
-        private readonly string _ScannerId;
-
-        public ScannerPage(JsonObject parameters)
+        public ScannerPage(JsonObject parameters) : base(true, "Scanner", "1.0.0.0", parameters)
         {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-            _ScannerId = ((JsonObject)Call("", "getPlugin", "Scanner", "1.0.0.0", parameters))["objectID"].ToString();
-        }
-
-        public IJsonType Call(string method, params object[] parameters)
-        {
-            return Call(_ScannerId, method, parameters);
-        }
-
-        public string Text(string method, params object[] parameters)
-        {
-            return Uri.UnescapeDataString(Call(method, parameters).ToString());
-        }
-
-        public bool Bool(string method, params object[] parameters)
-        {
-            return ((JsonBoolean)Call(method, parameters)).Value;
-        }
-
-        private IJsonType Call(string objectId, string method, params object[] parameters)
-        {
-            string queryId = "q" + (++_Query);
-            var values = new JsonArray();
-            var types = new JsonArray();
-            foreach (object parameter in parameters)
-            {
-                values.Add(parameter is string ? new JsonString((string)parameter) : (IJsonType)parameter);
-                types.Add(Helpers.GetParameterType(parameter));
-            }
-            var request = new JsonObject { { "method", method }, { "type", "call" }, { "queryID", queryId }, { "objectID", objectId }, { "Params", values }, { "ParamsType", types } };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                var buffer = new byte[65536];
-                var text = new MemoryStream();
-                WebSocketReceiveResult result;
-                do
-                {
-                    var receive = _Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(receive.Wait(60000), "no reply from the launcher");
-                    result = receive.Result;
-                    text.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                var reply = new JsonParser(new StringReader(Encoding.UTF8.GetString(text.ToArray())), false).ParseObject();
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == queryId)
-                    return reply["answer"];
-            }
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
         }
     }
 

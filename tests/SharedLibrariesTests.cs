@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -37,17 +36,9 @@ namespace Tests
             Assert.True(NamedPipesDispatcher.StartServer(serverId));
             try
             {
-                var client = Process.Start(new ProcessStartInfo("csharp",
+                string output = StandIns.Run("csharp",
                     "-r:" + Path.Combine(Out, "Lib.dll") + " -r:" + Path.Combine(Out, "NamedPipe.dll") +
-                    " -e \"System.Console.OutputEncoding = System.Text.Encoding.UTF8; print(new NamedPipe.NamedPipesClient().Send(\\\"запрос\\\", 10000));\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    StandardOutputEncoding = Encoding.UTF8,
-                    WorkingDirectory = Out,
-                });
-                string output = client.StandardOutput.ReadToEnd();
-                client.WaitForExit();
+                    " -e \"System.Console.OutputEncoding = System.Text.Encoding.UTF8; print(new NamedPipe.NamedPipesClient().Send(\\\"запрос\\\", 10000));\"");
                 Assert.Equal("запрос", received);
                 Assert.Equal("ответ на запрос", output.Trim());
             }

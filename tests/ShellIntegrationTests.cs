@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -24,30 +23,10 @@ namespace Tests
             _Disk = disk;
         }
 
-        /// <summary>`mono out/program arguments` with MONO_IOMAP=all; its standard output.</summary>
-        internal static string Run(string program, string arguments)
-        {
-            var start = new ProcessStartInfo("mono", program + " " + arguments)
-            {
-                WorkingDirectory = LauncherFixture.Out,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardInput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process process = Process.Start(start))
-            {
-                process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
-        }
-
         /// <summary>The overlay icon the example host shows on the path.</summary>
         private static string Overlay(string path)
         {
-            return Run("ExplorerHost.exe", "\"" + path + "\"").Split('\n').Last(l => l.Length > 0).Split('\t')[1];
+            return StandIns.Run("mono", "ExplorerHost.exe \"" + path + "\"").Split('\n').Last(l => l.Length > 0).Split('\t')[1];
         }
 
         [Fact]
@@ -80,10 +59,10 @@ namespace Tests
             {
                 File.WriteAllText(Path.Combine(source, "f1.txt"), "one");
                 File.WriteAllText(Path.Combine(source, "f2.txt"), "two");
-                Run("GaldeRa.exe", string.Format("/sendto \"{0}\" \"{1}\" \"{2}\"", _Disk.SyncPath, Path.Combine(source, "f1.txt"), Path.Combine(source, "f2.txt")));
+                StandIns.Run("mono", string.Format("GaldeRa.exe /sendto \"{0}\" \"{1}\" \"{2}\"", _Disk.SyncPath, Path.Combine(source, "f1.txt"), Path.Combine(source, "f2.txt")));
                 string button = null;
-                Assert.True(DiskFixture.Wait(() => (button = Windows("Отправить").FirstOrDefault()) != null), "no send-to form");
-                Xdotool("mousemove --window " + button + " 10 10 click 1");
+                Assert.True(DiskFixture.Wait(() => (button = Desktop.Windows("Отправить").FirstOrDefault()) != null), "no send-to form");
+                Desktop.Xdotool("mousemove --window " + button + " 10 10 click 1");
                 Assert.True(DiskFixture.Wait(() => _Disk.ServerTree().ContainsKey("f1.txt") && _Disk.ServerTree().ContainsKey("f2.txt")), "f1, f2 did not reach the server");
                 Assert.Equal("two", File.ReadAllText(Path.Combine(_Disk.SyncPath, "f2.txt")));
             }
@@ -91,21 +70,6 @@ namespace Tests
             {
                 Directory.Delete(source, true);
             }
-        }
-
-        private static string Xdotool(string arguments)
-        {
-            var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = xdotool.StandardOutput.ReadToEnd();
-            xdotool.WaitForExit();
-            return output.Trim();
-        }
-
-        /// <summary>The windows with this name (getwindowname reads Mono's UTF-8 titles right).</summary>
-        private static string[] Windows(string title)
-        {
-            return Xdotool("search --name .").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Where(w => Xdotool("getwindowname " + w) == title).ToArray();
         }
     }
 
@@ -120,7 +84,7 @@ namespace Tests
         [Fact]
         public void NormeMexInstallsAndRemovesTheHandlers()
         {
-            string output = ShellIntegrationTests.Run("NormeMex.exe", "/i");
+            string output = StandIns.Run("mono", "NormeMex.exe /i");
             Assert.Contains("Skipped on this machine: Regasm \"" + Path.Combine(BaseIconOverlayHandler.DefaultPath, "TelnoLia.dll"), output);
             Assert.True(File.Exists(Path.Combine(BaseIconOverlayHandler.DefaultPath, "TelnoLia.dll")));
             using (var icon = new System.Drawing.Icon(Path.Combine(BaseIconOverlayHandler.DefaultPath, "complete.ico")))
@@ -128,7 +92,7 @@ namespace Tests
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CompleteKey))
                 Assert.Equal("{38015934-0143-4129-9397-035240e71954}", key.GetValue(""));
 
-            output = ShellIntegrationTests.Run("NormeMex.exe", "/u");
+            output = StandIns.Run("mono", "NormeMex.exe /u");
             Assert.Contains("Skipped on this machine: the context menu handler", output);
             Assert.False(Directory.Exists(BaseIconOverlayHandler.DefaultPath));
             Assert.Null(Registry.LocalMachine.OpenSubKey(CompleteKey));

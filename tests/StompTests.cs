@@ -1,16 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using Json;
 using Lib;
-using Plugin;
 using Xunit;
 
 namespace Tests
@@ -69,128 +64,27 @@ namespace Tests
         }
     }
 
-    /// <summary>
-    /// A page that calls plug-ins as plug-ins call each other (RequestSchema with the ParamsType of
-    /// Helpers.GetParameterType) and keeps the events it receives.
-    /// </summary>
-    public class EventPage : IDisposable
-    {
-        private readonly ClientWebSocket _Socket = new ClientWebSocket();
-        private readonly List<JsonObject> _Events = new List<JsonObject>();
-
-        public EventPage()
-        {
-            _Socket.ConnectAsync(new Uri("ws://127.0.0.1:8181"), CancellationToken.None).Wait(30000);
-        }
-
-        public string GetPlugin(string name)
-        {
-            return ((JsonObject)Call("", "getPlugin", name, "1.0.0.0", new JsonObject()))["objectID"].ToString();
-        }
-
-        public IJsonType Call(string objectId, string method, params object[] parameters)
-        {
-            var request = new RequestSchema
-            {
-                method = method,
-                type = "call",
-                queryID = Guid.NewGuid().ToString(),
-                objectID = objectId,
-                Params = parameters,
-                ParamsType = parameters.Select(p => (object)Helpers.GetParameterType(p)).ToArray(),
-            };
-            _Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.Serialize(request))), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            while (true)
-            {
-                JsonObject reply = Receive(60000);
-                Assert.NotNull(reply);
-                if (reply.ContainsKey("queryId") && reply["queryId"].ToString() == request.queryID)
-                    return reply["answer"];
-            }
-        }
-
-        /// <summary>
-        /// The eventInfo (strings unescaped) of the first event of this type whose field has the
-        /// value, taking it from the kept events; null if none comes within the time.
-        /// </summary>
-        public JsonObject WaitEvent(string eventType, string field, string value, int milliseconds = 60000)
-        {
-            var deadline = DateTime.Now.AddMilliseconds(milliseconds);
-            while (true)
-            {
-                foreach (JsonObject message in _Events)
-                {
-                    var info = (JsonObject)message["eventInfo"];
-                    if (message["eventType"].ToString() == eventType && info.ContainsKey(field) && Field(info, field) == value)
-                    {
-                        _Events.Remove(message);
-                        return info;
-                    }
-                }
-                int left = (int)(deadline - DateTime.Now).TotalMilliseconds;
-                if (left <= 0 || Receive(left) == null)
-                    return null;
-            }
-        }
-
-        public static string Field(JsonObject info, string field)
-        {
-            return Uri.UnescapeDataString(info[field].ToString());
-        }
-
-        private readonly byte[] _Buffer = new byte[65536];
-        private System.Threading.Tasks.Task<WebSocketReceiveResult> _Pending;
-        private readonly MemoryStream _Text = new MemoryStream();
-
-        /// <summary>The next message (an unfinished receive carries over to the next call); null after the time.</summary>
-        private JsonObject Receive(int milliseconds)
-        {
-            while (true)
-            {
-                if (_Pending == null)
-                    _Pending = _Socket.ReceiveAsync(new ArraySegment<byte>(_Buffer), CancellationToken.None);
-                if (!_Pending.Wait(milliseconds))
-                    return null;
-                WebSocketReceiveResult result = _Pending.Result;
-                _Pending = null;
-                _Text.Write(_Buffer, 0, result.Count);
-                if (!result.EndOfMessage)
-                    continue;
-                var message = new JsonParser(new StringReader(Encoding.UTF8.GetString(_Text.ToArray())), false).ParseObject();
-                _Text.SetLength(0);
-                if (message.ContainsKey("eventType"))
-                    _Events.Add(message);
-                return message;
-            }
-        }
-
-        public void Dispose()
-        {
-            _Socket.Dispose();
-        }
-    }
-
     [Collection("Launcher")]
     public class StompTests : IClassFixture<StompServersFixture>
     {
         private static readonly AccountID Stomper = new AccountID(3, StompServersFixture.Domain);
 
         /// <summary>Signs the third user in anew through AccountService; its SID.</summary>
-        private static string SignIn(EventPage page)
+        private static string SignIn(Page page)
         {
             string accounts = page.GetPlugin("AccountService");
             page.Call(accounts, "RemoveAccount", Stomper.ToString());
             page.Call(accounts, "AutentificateByPassword", StompServersFixture.Domain, "stomper", "secret", new JsonObject(), "stomp-signin");
             JsonObject updated = page.WaitEvent("account_updated", "GuiQueryID", "stomp-signin");
             Assert.NotNull(updated);
-            Assert.Equal(Stomper.ToString(), EventPage.Field(updated, "AccountID"));
-            return EventPage.Field(updated, "Sid");
+            Assert.Equal(Stomper.ToString(), Page.Field(updated, "AccountID"));
+            return Page.Field(updated, "Sid");
         }
 
         [Fact]
         public void PageGetsChannelMessagesAsEventsUntilItUnsubscribes()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string sid = SignIn(page);
                 string stomp = page.GetPlugin("StompService");
@@ -200,8 +94,8 @@ namespace Tests
                 StompServersFixture.PublishWhenSubscribed(hash, "stomptest.first", "{\"n\":1}");
                 JsonObject message = page.WaitEvent("stomptest.first", "AccountID", Stomper.ToString());
                 Assert.NotNull(message);
-                Assert.Equal("stomptest.first", EventPage.Field(message, "Channel"));
-                Assert.Equal("{\\\"n\\\":1}", EventPage.Field(message, "Message"));
+                Assert.Equal("stomptest.first", Page.Field(message, "Channel"));
+                Assert.Equal("{\\\"n\\\":1}", Page.Field(message, "Message"));
                 Assert.True(((JsonBoolean)page.Call(stomp, "CheckConnection", Stomper, sid)).Value);
 
                 page.Call(stomp, "Unsubscribe", Stomper, "stomptest.first", stomp);
@@ -239,7 +133,7 @@ namespace Tests
         [Fact]
         public void NotificationOnTheAccountChannelIsShownAndMarkedRead()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string hash = StompServersFixture.UserHash(SignIn(page));
                 string id = new Lib.Notifications.NotificationID(Stomper, Lib.Notifications.NotificationType.NotificationMessage, "stomptest-1", null).ToString();
@@ -259,7 +153,7 @@ namespace Tests
         {
             var refused = new AccountID(9, StompServersFixture.Domain);
             int logged = LogLength;
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string stomp = page.GetPlugin("StompService");
                 page.Call(stomp, "Subscribe", refused, StompServersFixture.RefusedSid, "stomptest.first", stomp);

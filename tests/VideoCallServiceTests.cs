@@ -40,7 +40,7 @@ namespace Tests
             // rather than reconnecting it (with the next tests' accounts) once the stand-in stops.
             try
             {
-                using (var page = new EventPage())
+                using (var page = new Page())
                     page.Call(page.GetPlugin("AccountService"), "RemoveAccount", new AccountID(4, StompServersFixture.Domain).ToString());
             }
             finally
@@ -63,19 +63,13 @@ namespace Tests
             for (int i = 0; i < 20 && count != expected; i++)
             {
                 Thread.Sleep(500);
-                var xdotool = Process.Start(new ProcessStartInfo("bash", "-c \"for w in $(xdotool search --onlyvisible --name ''); do xdotool getwindowgeometry $w; done\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                });
-                string output = xdotool.StandardOutput.ReadToEnd();
-                xdotool.WaitForExit();
+                string output = StandIns.Run("bash", "-c \"for w in $(xdotool search --onlyvisible --name ''); do xdotool getwindowgeometry $w; done\"");
                 count = Regex.Matches(output, "Geometry: " + size + "\\b").Count;
             }
             return count;
         }
 
-        private static JsonObject StartCall(EventPage page, string service, string html)
+        private static JsonObject StartCall(Page page, string service, string html)
         {
             return (JsonObject)page.Call(service, "StartCall", new JsonObject { { "html", html }, { "width", 301 }, { "height", 121 } });
         }
@@ -83,12 +77,12 @@ namespace Tests
         [Fact]
         public void StartCallShowsTheFormAndEndCallClosesIt()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string service = page.GetPlugin("VideoCallService");
                 JsonObject call = StartCall(page, service, "<b>" + Guid.NewGuid() + "</b>");
-                string id = EventPage.Field(call, "id");
-                Assert.Equal("VideoCallService_" + id, EventPage.Field(call, "channel"));
+                string id = Page.Field(call, "id");
+                Assert.Equal("VideoCallService_" + id, Page.Field(call, "channel"));
                 Assert.True(((JsonBoolean)call["owner"]).Value);
                 Assert.Equal(1, WaitWindows("301x121", 1));
 
@@ -100,11 +94,11 @@ namespace Tests
         [Fact]
         public void ClosedFormIsForgottenAfterAMinuteAndTheSameCallGetsANewOne()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string service = page.GetPlugin("VideoCallService");
                 string html = "<b>" + Guid.NewGuid() + "</b>";
-                string id = EventPage.Field(StartCall(page, service, html), "id");
+                string id = Page.Field(StartCall(page, service, html), "id");
                 page.Call(service, "EndCall", new JsonObject { { "id", id } });
                 Assert.False(((JsonBoolean)StartCall(page, service, html)["owner"]).Value);
 
@@ -118,14 +112,14 @@ namespace Tests
         /// Signs the fourth user in anew and pushes an invite on its channel; the get_markup that the
         /// plug-in posts to /webrtc/message (null if none comes within 30 s) and the user hash.
         /// </summary>
-        private static JsonObject Invite(EventPage page, out string hash)
+        private static JsonObject Invite(Page page, out string hash)
         {
             string accounts = page.GetPlugin("AccountService");
             page.Call(accounts, "RemoveAccount", Caller.ToString());
             page.Call(accounts, "AutentificateByPassword", StompServersFixture.Domain, "caller", "secret", new JsonObject { { "BrowserType", "chrome" } }, "videocall-signin");
             JsonObject updated = page.WaitEvent("account_updated", "GuiQueryID", "videocall-signin");
             Assert.NotNull(updated);
-            hash = StompServersFixture.UserHash(EventPage.Field(updated, "Sid"));
+            hash = StompServersFixture.UserHash(Page.Field(updated, "Sid"));
             int before = VideoCallServersFixture.Received("message").Count;
 
             StompServersFixture.PublishWhenSubscribed(hash, "videocall.common", "{\"_type\":\"invite\",\"_data\":{\"roomId\":\"room-1\"}}");
@@ -141,7 +135,7 @@ namespace Tests
         [Fact]
         public void InviteOnTheAccountChannelIsAnsweredWithGetMarkup()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string hash;
                 JsonObject message = Invite(page, out hash);
@@ -154,7 +148,7 @@ namespace Tests
         [Fact]
         public void MarkupOfTheInviteShowsTheCallFormAndCancelClosesIt()
         {
-            using (var page = new EventPage())
+            using (var page = new Page())
             {
                 string hash;
                 string requestId = ((JsonObject)Invite(page, out hash)["_data"])["_requestId"].ToString();
