@@ -293,16 +293,16 @@ namespace Tests
     /// </summary>
     public class HoldingPage : Page
     {
-        public readonly string PluginId;
+        private readonly string _PluginId;
 
         public HoldingPage(bool paramsType, string name, string version, JsonObject parameters) : base(paramsType)
         {
-            PluginId = GetPlugin(name, version, parameters);
+            _PluginId = GetPlugin(name, version, parameters);
         }
 
         public IJsonType Call(string method, params object[] parameters)
         {
-            return CallOn(PluginId, method, parameters);
+            return CallOn(_PluginId, method, parameters);
         }
 
         /// <summary>The answer's string, unescaped.</summary>
