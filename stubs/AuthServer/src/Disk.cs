@@ -4,11 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using HttpStandIn;
 using Json;
 using Lib.Records;
 
@@ -303,24 +303,17 @@ namespace AuthServer
         }
 
         /// <summary>A REST request under /disk/api/v1/ (user: by X-TORVOVIASessionID), or a change by another client under /!disk/ (user: by the sid cookie).</summary>
-        public void Serve(Stream stream, string verb, string target, Dictionary<string, string> headers, byte[] body, string user)
+        public void Serve(Request request, string user)
         {
+            string verb = request.Method;
+            Dictionary<string, string> headers = request.Headers;
+            byte[] body = request.Body;
             int status = 200;
             string answer = "{}";
             var extra = new Dictionary<string, string>();
             byte[] data = null;
             string value;
-            if (headers.TryGetValue("Content-Encoding", out value) && value == "gzip")
-            {
-                using (var gzip = new GZipStream(new MemoryStream(body), CompressionMode.Decompress))
-                using (var plain = new MemoryStream())
-                {
-                    gzip.CopyTo(plain);
-                    body = plain.ToArray();
-                }
-            }
-            string path = target.Split('?')[0];
-            string query = target.Contains("?") ? target.Substring(target.IndexOf('?') + 1) : "";
+            string path = request.Path;
             if (user == null)
             {
                 status = 401;
@@ -363,7 +356,7 @@ namespace AuthServer
                             _Uploads.Remove(id.Substring("upload/".Length));
                             string to = upload.Key.Split('?')[0].TrimEnd('/');
                             to = to.Substring(to.LastIndexOf('/') + 1);
-                            string name = Uri.UnescapeDataString(query.Split('&').First(p => p.StartsWith("name=")).Substring(5));
+                            string name = request.Query["name"];
                             if (tree.TryGetValue(to, out node) && !node.IsFolder)
                             {
                                 _Write(user, node, upload.Value.ToArray());
@@ -421,21 +414,11 @@ namespace AuthServer
                     }
                 }
             }
-            Console.WriteLine("{0} {1} -> {2}", verb, target, status);
+            Console.WriteLine("{0} {1} -> {2}", verb, request.Target, status);
 
-            data = data ?? Encoding.UTF8.GetBytes(answer);
-            var head = new StringBuilder();
-            head.AppendFormat("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\n", status, status < 300 ? "OK" : "Error",
-                extra.ContainsKey("X-OBJECT-FILENAME") ? "application/octet-stream" : "application/json; charset=utf-8", data.Length);
-            foreach (KeyValuePair<string, string> header in extra)
-            {
-                head.AppendFormat("{0}: {1}\r\n", header.Key, header.Key == "X-OBJECT-FILENAME" ? Uri.EscapeDataString(header.Value) : header.Value);
-            }
-            head.Append("\r\n");
-            byte[] headBytes = Encoding.UTF8.GetBytes(head.ToString());
-            stream.Write(headBytes, 0, headBytes.Length);
-            stream.Write(data, 0, data.Length);
-            stream.Flush();
+            request.Respond(status + (status < 300 ? " OK" : " Error"),
+                extra.ContainsKey("X-OBJECT-FILENAME") ? "application/octet-stream" : "application/json; charset=utf-8", data ?? Encoding.UTF8.GetBytes(answer),
+                extra.Select(h => h.Key + ": " + (h.Key == "X-OBJECT-FILENAME" ? Uri.EscapeDataString(h.Value) : h.Value)).ToArray());
         }
 
         /// <summary>sbisdisk.file-event on the user's channel (POST /publish of the STOMP stand-in), as TORVOVIADiskMonitor reads it.</summary>

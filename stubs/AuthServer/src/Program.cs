@@ -45,7 +45,7 @@ namespace AuthServer
             }
             else if (path.StartsWith("/disk/api/v1/") || path.StartsWith("/!disk/"))
             {
-                Disk.Serve(request.Stream, request.Method, request.Target, request.Headers, request.Body, _Service.UserHash(request.Header("X-TORVOVIASessionID") ?? request.Sid));
+                Disk.Serve(request, _Service.UserHash(request.Header("X-TORVOVIASessionID") ?? request.Sid));
                 return;
             }
             else if (request.Method == "GET" && path == "/!hash/")

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -43,17 +42,9 @@ namespace FileServer
             Server.Serve("FileServer", Address, Port, true, true, string.Format("FileServer listening on https://{0}:{1}/", Address, Port), _ServeRequest);
         }
 
-        /// <summary>Answers one request, its body unzipped when it came gzip-encoded.</summary>
+        /// <summary>Answers one request.</summary>
         private static void _ServeRequest(Request request)
         {
-            if ("gzip".Equals(request.Header("Content-Encoding"), StringComparison.OrdinalIgnoreCase))
-            {
-                var plain = new MemoryStream();
-                using (var gzip = new GZipStream(new MemoryStream(request.Body), CompressionMode.Decompress))
-                    gzip.CopyTo(plain);
-                request.Body = plain.ToArray();
-            }
-
             Response response;
             try
             {

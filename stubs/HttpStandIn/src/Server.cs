@@ -5,6 +5,7 @@
 // stand-in's handler, which answers on the request's stream.
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -85,7 +86,7 @@ namespace HttpStandIn
 
         /// <summary>
         /// One request: the head up to the empty line, "100 Continue" when it is expected, then the body
-        /// (Content-Length, or chunked); null if the client closed first.
+        /// (Content-Length, or chunked), unzipped when it came gzip-encoded; null if the client closed first.
         /// </summary>
         private static Request _Read(TcpClient client, Stream stream, bool keepAlive)
         {
@@ -139,6 +140,14 @@ namespace HttpStandIn
             else if (request.Header("Content-Length") != null && !_Copy(stream, body, int.Parse(request.Header("Content-Length"))))
             {
                 return null;
+            }
+            if ("gzip".Equals(request.Header("Content-Encoding"), StringComparison.OrdinalIgnoreCase))
+            {
+                var plain = new MemoryStream();
+                body.Position = 0;
+                using (var gzip = new GZipStream(body, CompressionMode.Decompress))
+                    gzip.CopyTo(plain);
+                body = plain;
             }
             request.Body = body.ToArray();
             return request;
