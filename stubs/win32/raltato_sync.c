@@ -48,15 +48,7 @@ typedef struct { int fd; shared_t *s; } sync_t;
 void *CreateFileMappingW(void *file, void *attributes, uint32_t protect, uint32_t sizeHigh,
                          uint32_t sizeLow, const uint16_t *name);
 void *OpenFileMappingW(uint32_t access, int inherit, const uint16_t *name);
-
-static void shm_name(const uint16_t *name, char *out, size_t size)
-{
-    size_t n = 0;
-    out[n++] = '/';
-    for (; *name && n + 1 < size; name++)
-        out[n++] = (*name == '/' || *name == '\\' || *name > 0x7e) ? '_' : (char)*name;
-    out[n] = 0;
-}
+void shm_name(const uint16_t *name, char *out, size_t size);
 
 static uint16_t *widen(const char *name, uint16_t *out, size_t size)
 {

@@ -24,7 +24,7 @@ static view_t *views;
 static pthread_mutex_t views_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* "/" followed by the UTF-16 name with path separators replaced, as shm_open wants it. */
-static void shm_name(const uint16_t *name, char *out, size_t size)
+void shm_name(const uint16_t *name, char *out, size_t size)
 {
     size_t n = 0;
     out[n++] = '/';
