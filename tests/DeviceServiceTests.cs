@@ -53,6 +53,11 @@ namespace Tests
                 Assert.Equal(70, Number((JsonObject)receipt["total"], "change"));
                 Assert.Equal("success", Run(page, kkm, "Virtual", "\"kkm_command\":\"PrintReport\",\"com_port\":1,\"report_type\":2")["result"].ToString());
                 Assert.Equal(130, Sum(page, kkm, "Virtual"));
+                // A position registered on its own: the answer is the request, which holds a "name".
+                Run(page, kkm, "Virtual", "\"kkm_command\":\"OpenCheck\",\"com_port\":1,\"paymentMethod\":0,\"isReturn\":false,\"addInfo\":[]");
+                JsonObject position = Run(page, kkm, "Virtual", "\"kkm_command\":\"SaleReturn\",\"com_port\":1,\"name\":\"Tea\",\"amount\":1,\"price\":40,\"discount\":0,\"discountType\":0,\"paymentMethod\":0");
+                Assert.Equal("success", position["result"].ToString());
+                Assert.Equal("success", Run(page, kkm, "Virtual", "\"kkm_command\":\"CloseCheck\",\"com_port\":1,\"paymentMethod\":0,\"cash\":40,\"sum\":40,\"discount\":0,\"discountType\":0,\"addInfo\":[]")["result"].ToString());
             }
         }
 

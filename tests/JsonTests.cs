@@ -66,6 +66,16 @@ namespace Tests
             Assert.Null(back.types);
         }
 
+        [Fact]
+        public void MetaSerializationLeavesAJsonObjectAsItIsAndListsEachObjectsOwnMethods()
+        {
+            var inOut = new JsonObject { { "name", "Bread" } };
+            string text = JsonConvert.SerializeWithMetaInf(new { type = "answer", answer = new { inner = 1, inOut } }, false);
+            Assert.Single(inOut);
+            Assert.Contains("\"name\":\"Bread\"", text);
+            Assert.DoesNotContain("get_type@0", text);
+        }
+
         [Theory]
         [InlineData("{\"a\":}")]
         [InlineData("{\"a\":1")]

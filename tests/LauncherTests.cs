@@ -368,6 +368,23 @@ namespace Tests
         }
 
         [Fact]
+        public void GlobalSettingsAnswerEveryTimeAndSaveTheScreenshotKeys()
+        {
+            using (var first = new Page())
+            using (var second = new Page())
+            {
+                var settings = (JsonObject)first.Call("", "getGlobalSettings");
+                var again = (JsonObject)second.Call("", "getGlobalSettings");
+                Assert.Equal("GlobalSettings", again["name"].ToString());
+                Assert.Equal(settings["UPDATE_URL"].ToString(), again["UPDATE_URL"].ToString());
+                first.Call("", "setGlobalSettings", new JsonObject { { "UPDATE_TIMEOUT", ((JsonNumber)settings["UPDATE_TIMEOUT"]).Value } });
+            }
+            var saved = (JsonObject)new JsonParser(new StringReader(File.ReadAllText(Path.Combine(LauncherFixture.Out, "settings.json"))), false).ParseObject()["SCREENSHOTSETTINGS"];
+            Assert.True(saved.ContainsKey("UseScreenshot"));
+            Assert.False(saved.ContainsKey("name"));
+        }
+
+        [Fact]
         public void NamedPipeCarriesTheSameCallsFromAnotherProcess()
         {
             string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csx");

@@ -94,10 +94,11 @@ namespace Tests
         }
 
         [Fact]
-        public void AnExtensionOffTheAdminLimitsListIsRefused()
+        public void AnInstalledExtensionOffTheAdminLimitsListIsRefused()
         {
+            Assert.True(Directory.Exists(Path.Combine(LauncherFixture.Out, "extensions", "CrossRequest-1.0.7.1")));
             using (var page = new Page())
-                Assert.Equal("PLUGIN_NOT_ALLOWED", ((JsonObject)page.Call("", "getPlugin", "NoSuchPlugin", "1.0.0.0", new JsonObject()))["errorType"].ToString());
+                Assert.Equal("PLUGIN_NOT_ALLOWED", ((JsonObject)page.Call("", "getPlugin", "CrossRequest", "1.0.0.0", new JsonObject()))["errorType"].ToString());
         }
     }
 }

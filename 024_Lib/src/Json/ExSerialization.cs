@@ -142,10 +142,12 @@ namespace Json
     {
       if (typeof(JsonObject).IsAssignableFrom(type))
       {
-        JsonObject jsonObj = (JsonObject)obj;
+        JsonObject jsonObj = new JsonObject();
+        foreach (KeyValuePair<string, IJsonType> item in (JsonObject)obj)
+          jsonObj.Add(item.Key, item.Value);
 
-        jsonObj.Add("type", "object");
-        jsonObj.Add("name", type.Name);
+        if (!jsonObj.ContainsKey("type")) jsonObj.Add("type", "object");
+        if (!jsonObj.ContainsKey("name")) jsonObj.Add("name", type.Name);
 
         StringBuilder sb = this.str;
 
@@ -155,6 +157,7 @@ namespace Json
         return;
       }
 
+      List<MethodInfo> outerPropMethods = propMethods;
       propMethods = new List<MethodInfo>();
 
       str.Append("{\"type\":\"object\",\"name\":\"");
@@ -164,6 +167,7 @@ namespace Json
       SerializeProperties(type, obj);
       SerializeFields(type, obj);
       SerializeMethods(type);
+      propMethods = outerPropMethods;
 
       if (str[str.Length - 1] == ',')
         str.Remove(str.Length - 1, 1);
