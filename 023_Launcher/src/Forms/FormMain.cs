@@ -694,7 +694,9 @@ namespace Launcher.Forms
                 {
                     // The file is copied into a new Bitmap, so the file handle is released when
                     // the using block ends. Keys are lowercased file names without the extension.
-                    using (var bmp = new Bitmap(fileName))
+                    // Opened as a stream: Mono's GDI+ opens a file name itself, without MONO_IOMAP.
+                    using (var stream = System.IO.File.OpenRead(fileName))
+                    using (var bmp = new Bitmap(stream))
                     {
                         Image img = new Bitmap(bmp);
                         string fileKey = System.IO.Path.GetFileNameWithoutExtension(fileName).ToLower();
