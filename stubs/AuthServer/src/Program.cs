@@ -1,5 +1,5 @@
 // Stand-in for the sites' sign-in service, written for this project: HTTPS (TcpListener + SslStream
-// with out/stubs/server.pfx) on the address that stubs/certs/hosts.txt gives torvovia.test, port 443.
+// with out/stubs/server.pfx) on the address that stubs/certs/hosts.txt gives torvovia.test (and inside.corp.example), port 443.
 // Usage: mono out/AuthServer.exe login:password [login:password ...] [cert:path=login ...] [--disk folder]
 using System;
 using System.Net;
