@@ -193,6 +193,43 @@ static class GatewayHost
             Answer("m3");
         }
 
+        /// <summary>
+        /// The work-status menu of the main window's status picture: an account on inside.corp.example
+        /// gets the statuses of WorkplaceService (the stand-in's statuses.json, "Работаю" current), a
+        /// click on "Удаленно" (id 3) sets it for the account, and the launcher reads it back with
+        /// GetSavedWorkplaceStatus for the picture.
+        /// </summary>
+        [Fact]
+        public void WorkStatusChosenInTheMenuIsReadBackForTheAccount()
+        {
+            string id = new AccountID(2, "inside.corp.example").ToString();
+            _Gateway.Call("addAccountByPassword", "{\"guiQueryID\":\"g2\",\"accountInfo\":{\"Domain\":\"inside.corp.example\",\"Login\":\"tester2\",\"Password\":\"secret2\",\"Options\":{}}}");
+            Assert.True(LogShows("Для аккаунта " + id + " получен статус: 1"), "no status shown for the account");
+
+            // The picture stands 6 px right of the caption (the user's name, or Портал for several
+            // accounts) and 2 px lower; the menu opens below it, one 22 px row a status.
+            _Gateway.Call("showMainWindow");
+            string caption = null;
+            for (int i = 0; i < 60 && caption == null; i++, Thread.Sleep(500))
+                caption = Desktop.Xdotool("search --onlyvisible --name .").Split('\n')
+                    .FirstOrDefault(w => w != "" && new[] { "tester2", "Портал" }.Contains(Desktop.Xdotool("getwindowname " + w)));
+            Assert.NotNull(caption);
+            int width = int.Parse(Regex.Match(Desktop.Xdotool("getwindowgeometry " + caption), @"Geometry: (\d+)x").Groups[1].Value);
+            Desktop.Xdotool("mousemove --window " + caption + " " + (width + 14) + " 10 click 1");
+            Thread.Sleep(1000);
+            Desktop.Xdotool("mousemove --window " + caption + " " + (width + 66) + " 76 click 1");
+
+            Assert.True(LogShows("Для аккаунта " + id + " получен статус: 3"), "the chosen status was not read back");
+        }
+
+        private bool LogShows(string line)
+        {
+            for (int i = 0; i < 120; i++, Thread.Sleep(500))
+                if (_Gateway.Log().Contains(line))
+                    return true;
+            return false;
+        }
+
         /// <summary>The answer with this queryId that ProcessAnswer got; waits for it.</summary>
         private IJsonType Answer(string queryId)
         {
