@@ -62,8 +62,11 @@ namespace Plugin.DeviceService.DevicesImpl.MightyHID
                 // Dispose release it separately.
                 SafeFileHandle handle = new SafeFileHandle(this.handle, false);
                 // A 0x20-byte buffer with isAsync true, matching the overlapped flag passed to
-                // CreateFile.
-                this._fileStream = new FileStream(dev.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0x20, true);
+                // CreateFile. Mono builds no stream over a handle it didn't open, so off Windows the
+                // stream opens the device path itself.
+                this._fileStream = Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? new FileStream(handle, FileAccess.ReadWrite, 0x20, true)
+                    : new FileStream(dev.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0x20, true);
             }
             catch
             {
