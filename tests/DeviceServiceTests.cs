@@ -7,7 +7,7 @@ namespace Tests
     /// <summary>
     /// DeviceService's fiscal registers (its sub-plugin Kkm) through the launcher: a receipt on the
     /// Virtual driver, on VikiPrint over the PiritLib stand-in and on Shtrikh over the DrvFR
-    /// stand-in, and the register's error for a check closed when none is open.
+    /// stand-in, a check cancelled, and the register's error for a check closed when none is open.
     /// </summary>
     [Collection("Launcher")]
     public class DeviceServiceTests
@@ -81,6 +81,19 @@ namespace Tests
                 double before = Sum(page, kkm, "Shtrikh");
                 Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
                 Assert.Equal(before + 130, Sum(page, kkm, "Shtrikh"));
+            }
+        }
+
+        [Fact]
+        public void ShtrikhCancelsACheckLeftOpenAndSellsAgain()
+        {
+            using (var page = new Page())
+            {
+                string kkm = Kkm(page);
+                // 100 in cash for a total of 130: the register refuses to close, the check stays open.
+                Assert.Equal("error", Run(page, kkm, "Shtrikh", Bill.Replace("\"cash\":200", "\"cash\":100"))["result"].ToString());
+                Assert.Equal("success", Run(page, kkm, "Shtrikh", "\"kkm_command\":\"CancelCheck\",\"com_port\":1")["result"].ToString());
+                Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
             }
         }
 

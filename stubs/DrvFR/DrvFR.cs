@@ -8,7 +8,8 @@
 // (session, open check and its sums, cash in the drawer, document counter, tables, clock) and
 // each command answers from it with the driver's result codes:
 //   0    no error
-//   -1   no connection (a command before Connect, or COM port number below 1)
+//   -1   no connection (COM port number below 1)
+// A command that comes before Connect connects first, as the driver does.
 //   69   the payments are less than the check's total
 //   70   not enough cash in the drawer
 //   74   a check is open, the operation is not possible
@@ -346,13 +347,13 @@ namespace AddIn
         }
 
         /// <summary>
-        /// Runs a command against the register's state, once connected; the status properties
-        /// follow the state after every command.
+        /// Runs a command against the register's state, connecting first if not connected; the
+        /// status properties follow the state after every command.
         /// </summary>
         private int Command(Func<int> command)
         {
-            if (!_Connected)
-                return Answer(NoConnection);
+            if (!_Connected && Connect() != 0)
+                return NoConnection;
             lock (Lock)
             {
                 int result = command();
