@@ -7,7 +7,8 @@ namespace Tests
     /// <summary>
     /// DeviceService's fiscal registers (its sub-plugin Kkm) through the launcher: a receipt on the
     /// Virtual driver, on VikiPrint over the PiritLib stand-in and on Shtrikh over the DrvFR
-    /// stand-in, a check cancelled, and the register's error for a check closed when none is open.
+    /// stand-in, a cash return, a check cancelled, and the register's error for a check closed when none
+    /// is open.
     /// </summary>
     [Collection("Launcher")]
     public class DeviceServiceTests
@@ -81,6 +82,19 @@ namespace Tests
                 double before = Sum(page, kkm, "Shtrikh");
                 Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
                 Assert.Equal(before + 130, Sum(page, kkm, "Shtrikh"));
+            }
+        }
+
+        [Fact]
+        public void CashReturnOnVirtualLowersItsSum()
+        {
+            using (var page = new Page())
+            {
+                string kkm = Kkm(page);
+                Run(page, kkm, "Virtual", Bill);
+                double before = Sum(page, kkm, "Virtual");
+                Assert.Equal("success", Run(page, kkm, "Virtual", Bill.Replace("\"isSale\":true", "\"isSale\":false"))["result"].ToString());
+                Assert.Equal(before - 130, Sum(page, kkm, "Virtual"));
             }
         }
 

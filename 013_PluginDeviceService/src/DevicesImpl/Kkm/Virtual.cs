@@ -163,14 +163,16 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 }
                 else
                 {
+                    // PrintBill passes a return's sum negative, a CloseCheck command positive.
+                    double returned = System.Math.Abs((double)sum);
                     if (!virtualReceipt.ContainsKey("sumForGet"))
                     {
-                        virtualReceipt.Add("sumForGet", (double)sum);
+                        virtualReceipt.Add("sumForGet", -returned);
                     }
                     else
                     {
                         JsonNumber oldSum = (JsonNumber)virtualReceipt["sumForGet"];
-                        virtualReceipt["sumForGet"] = new JsonNumber(oldSum.Value - (double)sum);
+                        virtualReceipt["sumForGet"] = new JsonNumber(oldSum.Value - returned);
                     }
                 }
 
