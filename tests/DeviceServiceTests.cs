@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Json;
 using Xunit;
 
@@ -7,8 +8,8 @@ namespace Tests
     /// <summary>
     /// DeviceService's fiscal registers (its sub-plugin Kkm) through the launcher: a receipt on the
     /// Virtual driver, on VikiPrint over the PiritLib stand-in and on Shtrikh over the DrvFR
-    /// stand-in, a cash return, a check cancelled, and the register's error for a check closed when none
-    /// is open.
+    /// stand-in, a cash return, a check cancelled, and the register's error for a check closed when
+    /// none is open; SilentPrint's barcode row through the CUPS stand-in.
     /// </summary>
     [Collection("Launcher")]
     public class DeviceServiceTests
@@ -108,6 +109,23 @@ namespace Tests
                 Assert.Equal("error", Run(page, kkm, "Shtrikh", Bill.Replace("\"cash\":200", "\"cash\":100"))["result"].ToString());
                 Assert.Equal("success", Run(page, kkm, "Shtrikh", "\"kkm_command\":\"CancelCheck\",\"com_port\":1")["result"].ToString());
                 Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
+            }
+        }
+
+        [Fact]
+        public void SilentPrintPrintsABarcodeRow()
+        {
+            string file = "/tmp/silentprint.out";
+            StandIns.Run("bash", Path.Combine(LauncherFixture.Out, "..", "stubs", "cups", "start.sh"));
+            File.WriteAllText(file, "");
+            using (var page = new Page())
+            {
+                string print = ((JsonObject)page.Call(page.GetPlugin("DeviceService"), "GetSubPlugin", "SilentPrint"))["objectID"].ToString();
+                Assert.Equal("success", page.Call(print, "Print", JsonConvert.Deserialize<JsonObject>("{\"printer_name\":\"SilentPrint\"}"),
+                    JsonConvert.Deserialize<JsonObject>("{\"rows\":[{\"text\":\"Receipt\"},{\"text\":\"4601234567890\",\"type\":\"barcode\"}]}")).ToString());
+                for (int i = 0; i < 100 && new FileInfo(file).Length == 0; i++)
+                    System.Threading.Thread.Sleep(200);
+                Assert.Contains("%!PS", File.ReadAllText(file));
             }
         }
 
