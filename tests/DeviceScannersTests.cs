@@ -132,5 +132,35 @@ namespace Tests
                 Directory.Delete(device, true);
             }
         }
+
+        [Fact]
+        public void HidScannerPulledOutClosesItsDevice()
+        {
+            // The device's path is one end of a pty pair: socat ending takes the other end away, and
+            // the read fails as it does on a device pulled out.
+            string device = "/tmp/hid/0c2e_0b62";
+            Directory.CreateDirectory(device);
+            try
+            {
+                using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + device + "/report pty,raw,echo=0,link=" + device + "/scanner"))
+                using (var page = new Page())
+                {
+                    for (int i = 0; i < 50 && !File.Exists(device + "/scanner"); i++)
+                        System.Threading.Thread.Sleep(100);
+                    string scanner = Sub(page, "BarcodeScanner");
+                    JsonObject ids = JsonConvert.Deserialize<JsonObject>("{\"vid\":3118,\"pid\":2914}");
+                    Assert.True(Result(page.Call(scanner, "AddDevice", ids)));
+                    System.Threading.Thread.Sleep(1000);
+                    socat.Kill();
+                    JsonObject closed = Event(page, "onDeviceClosed");
+                    Assert.Equal("2914", ((JsonObject)closed["device_info"])["pid"].ToString());
+                    page.Call(scanner, "RemoveDevice", ids);
+                }
+            }
+            finally
+            {
+                Directory.Delete(device, true);
+            }
+        }
     }
 }
