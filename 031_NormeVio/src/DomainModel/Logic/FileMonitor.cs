@@ -35,7 +35,7 @@ namespace NormeVio.DomainModel.Logic
                                        NotifyFilters.DirectoryName |
                                        NotifyFilters.Size |
                                        NotifyFilters.LastWrite |
-                                       NotifyFilters.LastAccess |
+                                       (Environment.OSVersion.Platform == PlatformID.Win32NT ? NotifyFilters.LastAccess : 0) |
                                        NotifyFilters.CreationTime |
                                        NotifyFilters.Security;
             returnValue.Filter = "*.*";
