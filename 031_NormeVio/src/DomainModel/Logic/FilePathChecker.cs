@@ -72,13 +72,14 @@ namespace NormeVio.DomainModel.Logic
         public bool AbsolutePathIsAllowed(string absolutePath)
         {
             // The lists hold the sync path followed by backslash-separated parts; a path under the
-            // sync path is put in that form (on Linux the system gives '/' between its parts).
+            // sync path is put in that form (on Linux the system gives '/' between its parts, and
+            // the root's '/' before a name there, so the names are matched after a backslash too).
             string relativePath = FileHelper.GetRelativePath(absolutePath, SyncPath, false);
             if (relativePath != absolutePath)
                 absolutePath = relativePath.GetAbsolutePath(SyncPath);
             absolutePath = absolutePath.EndsWith(@"\") ? absolutePath : absolutePath + @"\";
             bool isAllowed = false;
-            if (BlackList != null && BlackList.IsMatch(absolutePath))
+            if (BlackList != null && (BlackList.IsMatch(absolutePath) || BlackList.IsMatch(@"\" + relativePath)))
                 return false;
 
             if (WhiteList != null)
