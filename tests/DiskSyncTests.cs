@@ -187,5 +187,26 @@ namespace Tests
             Assert.Equal(before.GetString("Id"), after.GetString("Id"));
             Assert.Equal(before.GetDateTime("ModifyDate"), after.GetDateTime("ModifyDate"));
         }
+
+        /// <summary>The client's own reads of a file (its MD5) are no change: files added here stay complete.</summary>
+        [Fact]
+        public void FilesAddedLocallyStayCompleteAfterAMinute()
+        {
+            string[] files = { Path.Combine(_Disk.SyncPath, "stays.txt"), Path.Combine(_Disk.SyncPath, "Sub", "stays.txt") };
+            foreach (string file in files)
+                File.WriteAllText(file, "stays");
+            Assert.True(DiskFixture.Wait(() => files.All(f => ShellIntegrationTests.Overlay(f) == "complete.ico")), "not shown as complete");
+            Thread.Sleep(60000);
+            Assert.Equal(new[] { "complete.ico", "complete.ico" }, files.Select(ShellIntegrationTests.Overlay));
+        }
+
+        [Fact]
+        public void RefusedNameInTheRootIsNotUploaded()
+        {
+            File.WriteAllText(Path.Combine(_Disk.SyncPath, "desktop.ini"), "[.ShellClassInfo]");
+            File.WriteAllText(Path.Combine(_Disk.SyncPath, "after-ini.txt"), "after");
+            Assert.True(DiskFixture.Wait(() => _Disk.ServerTree().ContainsKey("after-ini.txt")));
+            Assert.Empty(_Disk.ServerTree().Keys.Where(k => k.EndsWith("desktop.ini")));
+        }
     }
 }

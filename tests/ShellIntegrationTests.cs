@@ -24,7 +24,7 @@ namespace Tests
         }
 
         /// <summary>The overlay icon the example host shows on the path.</summary>
-        private static string Overlay(string path)
+        internal static string Overlay(string path)
         {
             return StandIns.Run("mono", "ExplorerHost.exe \"" + path + "\"").Split('\n').Last(l => l.Length > 0).Split('\t')[1];
         }
