@@ -83,8 +83,11 @@ namespace GaldeRa
         installPath = (string)baseKey.GetValue("Path");
       }
 
-      // Returns true once the process starts; it does not wait for the launcher to be ready.
-      using (Process.Start(installPath + "\\Launcher.exe"))
+      // Returns true once the process starts; it does not wait for the launcher to be ready. Off
+      // Windows it runs on the runtime's copy named Launcher beside it, as the README starts it
+      // (Mono would run "installPath\Launcher.exe" with the backslash, from a folder without NormeVio).
+      using (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT ? Process.Start(installPath + "\\Launcher.exe")
+        : Process.Start(Path.Combine(installPath, "Launcher"), "\"" + Path.Combine(installPath, "Launcher.exe") + "\""))
       {
         result = true;
       }
