@@ -71,7 +71,10 @@ namespace NormeVio.DomainModel.Logic {
                     // The image is saved while the memory stream is still open, because GDI+ may
                     // need the source stream for the whole life of the Image.
                     using (Image img = Image.FromStream(memStream)) {
-                        img.Save(resultPath, imgFormat);
+                        // Through a FileStream, which MONO_IOMAP maps; libgdiplus would keep the
+                        // path's '\' in the file name.
+                        using (FileStream file = File.Create(resultPath))
+                            img.Save(file, imgFormat);
                         if (isNeedСopyToClipboard) {
                             // Clipboard.SetImage needs an STA thread and throws otherwise. That
                             // exception ends up in the catch below.
