@@ -42,7 +42,7 @@ namespace V8
         /// As through IDispatch, an error of the object reaches the caller inside a
         /// TargetInvocationException.
         /// </summary>
-        public object InvokeMember(string name, BindingFlags invokeAttr, Binder binder, object target, object[] args,
+        object IReflect.InvokeMember(string name, BindingFlags invokeAttr, Binder binder, object target, object[] args,
             ParameterModifier[] modifiers, CultureInfo culture, string[] namedParameters)
         {
             try
@@ -66,16 +66,16 @@ namespace V8
             }
         }
 
-        public Type UnderlyingSystemType { get { return GetType(); } }
-        public FieldInfo GetField(string name, BindingFlags bindingAttr) { return null; }
-        public FieldInfo[] GetFields(BindingFlags bindingAttr) { return new FieldInfo[0]; }
-        public MemberInfo[] GetMember(string name, BindingFlags bindingAttr) { return new MemberInfo[0]; }
-        public MemberInfo[] GetMembers(BindingFlags bindingAttr) { return new MemberInfo[0]; }
-        public MethodInfo GetMethod(string name, BindingFlags bindingAttr) { return null; }
-        public MethodInfo GetMethod(string name, BindingFlags bindingAttr, Binder binder, Type[] types, ParameterModifier[] modifiers) { return null; }
-        public MethodInfo[] GetMethods(BindingFlags bindingAttr) { return new MethodInfo[0]; }
-        public PropertyInfo[] GetProperties(BindingFlags bindingAttr) { return new PropertyInfo[0]; }
-        public PropertyInfo GetProperty(string name, BindingFlags bindingAttr) { return null; }
-        public PropertyInfo GetProperty(string name, BindingFlags bindingAttr, Binder binder, Type returnType, Type[] types, ParameterModifier[] modifiers) { return null; }
+        Type IReflect.UnderlyingSystemType { get { return GetType(); } }
+        FieldInfo IReflect.GetField(string name, BindingFlags bindingAttr) { return null; }
+        FieldInfo[] IReflect.GetFields(BindingFlags bindingAttr) { return new FieldInfo[0]; }
+        MemberInfo[] IReflect.GetMember(string name, BindingFlags bindingAttr) { return new MemberInfo[0]; }
+        MemberInfo[] IReflect.GetMembers(BindingFlags bindingAttr) { return new MemberInfo[0]; }
+        MethodInfo IReflect.GetMethod(string name, BindingFlags bindingAttr) { return null; }
+        MethodInfo IReflect.GetMethod(string name, BindingFlags bindingAttr, Binder binder, Type[] types, ParameterModifier[] modifiers) { return null; }
+        MethodInfo[] IReflect.GetMethods(BindingFlags bindingAttr) { return new MethodInfo[0]; }
+        PropertyInfo[] IReflect.GetProperties(BindingFlags bindingAttr) { return new PropertyInfo[0]; }
+        PropertyInfo IReflect.GetProperty(string name, BindingFlags bindingAttr) { return null; }
+        PropertyInfo IReflect.GetProperty(string name, BindingFlags bindingAttr, Binder binder, Type returnType, Type[] types, ParameterModifier[] modifiers) { return null; }
     }
 }
