@@ -145,10 +145,11 @@ namespace Plugin
             // Описываем возвращаемый объект
             JsonObject Result = new JsonObject();
             // Перебираем элементы
-            for (int i = 0; i < Items.Count - 1; i++)
+            for (int i = 0; i < Items.Count; i++)
             {
-            }   // for (int i = 0; i < Items.Count - 1; i++)
-            // The loop body is empty, so this always returns an empty object whatever the input.
+                // Пакет элемента под его идентификатором
+                Result.Add(((JsonObject)Items[i])["UID"].ToString(), getItemNomenclature((JsonObject)Items[i]));
+            }   // for (int i = 0; i < Items.Count; i++)
             return Result;
         }   // private IJsonType getItemsNomenclature(JsonArray Items)
 
