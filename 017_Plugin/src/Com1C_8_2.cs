@@ -541,8 +541,10 @@ namespace Plugin
  
         public void logout()
         {
-            // The session id is cleared first, so it is gone even if shutting down 1C throws.
+            // The session id and the user are cleared first, so they are gone even if shutting down 1C
+            // throws, and the next login signs in again.
             idSession = null;
+            userLogin = null;
             if (comApp != null)
             {
                 // The argument false asks 1C to shut down without prompting the user.

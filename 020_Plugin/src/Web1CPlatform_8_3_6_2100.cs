@@ -123,8 +123,8 @@ namespace Plugin
         {
             try
             {
-                // Sign-in happens only once per instance. Later calls return at once, even if they
-                // pass different credentials.
+                // Sign-in happens once until logout. Later calls return at once, even if they pass
+                // different credentials.
                 if (userLogin == null)
                 {
                     // <host:port>/<имя базы информационной базы на сервере можно задать любое>/e1cib/login
@@ -167,6 +167,7 @@ namespace Plugin
                 string url = string.Format("{0}{1}/e1cib/logout", this.url, this.locale);
                 string body = @"{ ""root"": {}}";
                 Request1C(true, url, null, body);
+                userLogin = null;
             }
             catch (Exception ex)
             {
