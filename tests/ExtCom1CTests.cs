@@ -20,10 +20,10 @@ namespace Tests
         /// <summary>
         /// A connection of ExtCom1C of that type, pointed at a fresh infobase, with the ini.
         /// </summary>
-        static string Connect(Page page, string type)
+        static string Connect(Page page, string type, string id = null)
         {
             string service = page.GetPlugin("ExtCom1C");
-            var param = new JsonObject { { "id", Guid.NewGuid().ToString() }, { "type", type } };
+            var param = new JsonObject { { "id", id ?? Guid.NewGuid().ToString() }, { "type", type } };
             string connection = ((JsonObject)page.Call(service, "getConnection", param))["objectID"].ToString();
             var info = new JsonObject { { "url", "File=\"/tmp/ib-" + Guid.NewGuid().ToString("N") + "\";" } };
             info.Add("ini", JsonConvert.Deserialize<JsonObject>(Ini));
@@ -41,8 +41,11 @@ namespace Tests
         {
             using (var page = new Page())
             {
-                string connection = Connect(page, "IntEngineCom1S82");
+                string id = Guid.NewGuid().ToString();
+                string connection = Connect(page, "IntEngineCom1S82", id);
                 Assert.Equal("object", ((JsonObject)page.Call(connection, "login", "Администратор", "admin"))["type"].ToString());
+                var again = new JsonObject { { "id", id }, { "type", "IntEngineCom1S82" } };
+                Assert.Equal(connection, ((JsonObject)page.Call(page.GetPlugin("ExtCom1C"), "getConnection", again))["objectID"].ToString());
                 Assert.Contains("\"confName\":\"УправлениеТорговлейСтенд\"", Text(page.Call(connection, "setSystemInfo")));
             }
         }
@@ -73,6 +76,11 @@ namespace Tests
                 Assert.Contains("РеализацияТоваровУслуг:5a0c41a0-0010-4c1e-8000-000000000001", answer);
                 Assert.Contains("Реализация товаров и услуг № 0001 от 01.12.2026 на сумму 1200.00", answer);
                 Assert.Contains("Реализация товаров и услуг № 0002 от 05.12.2026 на сумму 3540.50", answer);
+
+                page.Call(connection, "logout");
+                Assert.Equal("error", ((JsonObject)page.Call(connection, "login", "Администратор", "wrong"))["type"].ToString());
+                page.Call(connection, "login", "Администратор", "admin");
+                Assert.Contains("РеализацияТоваровУслуг:5a0c41a0-0010-4c1e-8000-000000000001", Text(page.Call(connection, "getListDocument", "Реализации", filter)));
             }
         }
 

@@ -113,6 +113,10 @@ namespace Tests
                 var lines = (JsonArray)((JsonObject)document["Товары"])["Строки"];
                 Assert.Equal(new[] { "Бумага А4", "Картридж" }, lines.Select(l => Text(((JsonObject)l)["Наименование"])));
                 page.Call(connection, "logout");
+
+                page.Call(connection, "login", "Администратор", "secret");
+                Assert.Equal(2, ((JsonArray)((JsonObject)page.Call(connection, "getListDocument", Document, filter))["d"]).Count);
+                page.Call(connection, "logout");
             }
         }
     }
