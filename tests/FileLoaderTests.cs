@@ -147,6 +147,13 @@ namespace Tests
                 Assert.StartsWith("https://files.example/cstorage/", url);
                 Assert.Equal(data, Get(url));
                 Assert.Equal("[]", Text(page.Call(id, "uploadToBigFileStorageInfo")));
+
+                // The same FileLoader then uploads it to the disk in parts.
+                request["targetURL"] = new JsonString("https://files.example/disk/api/v1/docs/");
+                page.Call(id, "uploadToTorvoviaDisk", JsonConvert.Serialize(request));
+                JsonObject uploaded = page.WaitEvent("uploadToTorvoviaDiskCompleteEvent", 120000);
+                Assert.NotNull(uploaded);
+                Assert.Equal(data, Get(Text(EventData(uploaded)[2])));
             }
         }
 

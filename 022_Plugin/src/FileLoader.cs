@@ -366,6 +366,7 @@ namespace Plugin
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 													break;
 												}
+												wex.Response.Close();
 											}
 											callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 											Log.WriteError("DelegateBigFileUploadInvoker request exception : " + wex.ToString());
@@ -431,6 +432,7 @@ namespace Plugin
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 												break;
 											}
+											wex.Response.Close();
 										}
 										callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 										Log.WriteError("DelegateBigFileUploadInvoker request exception : " + wex.ToString());
@@ -445,6 +447,7 @@ namespace Plugin
 									throw new Exception(msg);
 								}
 								file_upload_params.uploadFileID = response.Headers["X-Storage-Id"];
+								response.Close();
 							}
 
 							callJS("pluginsCallbackEvents", SEND_BIG_FILE_EVENT_NAME, new object[] { file_upload_params.uploadFileName, file_upload_params.uploadFileID, file_upload_guid.ToString() });
@@ -548,6 +551,7 @@ namespace Plugin
 											else
 											{
 												string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+												response.Close();
 												callJS("pluginsCallbackEvents", BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, strError, file_upload_guid.ToString() });
 												Log.WriteError("Ошибка: " + strError);
 											}
@@ -569,6 +573,7 @@ namespace Plugin
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 													break;
 												}
+												wex.Response.Close();
 											}
 											callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 											Log.WriteError("DelegateBigFileUploadInvokerV1 request exception : " + wex.ToString());
@@ -602,6 +607,7 @@ namespace Plugin
 											else
 											{
 												string strError = "Запрос вернул неожиданный ответ: " + httpResponse.StatusDescription + "(" + ((int)httpResponse.StatusCode) + ")";
+												httpResponse.Close();
 												callJS("pluginsCallbackEvents", BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, strError, file_upload_guid.ToString() });
 												Log.WriteError("Ошибка: " + strError);
 											}
@@ -623,6 +629,7 @@ namespace Plugin
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 													break;
 												}
+												wex.Response.Close();
 											}
 											callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 											Log.WriteError("Request exception : " + wex.ToString());
@@ -676,6 +683,7 @@ namespace Plugin
 																		+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 															break;
 														}
+														wex.Response.Close();
 													}
 													callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 													Log.WriteError("DelegateBigFileUploadInvokerV1 request exception : " + wex.ToString());
@@ -693,7 +701,11 @@ namespace Plugin
 												httpResponse.Close();
 											}
 											else
+											{
+												if (httpResponse != null)
+													httpResponse.Close();
 												break;
+											}
 										}
 									}
 
@@ -727,6 +739,7 @@ namespace Plugin
 												else
 												{
 													string strError = "Запрос вернул неожиданный ответ: " + httpResponse.StatusDescription + "(" + ((int)httpResponse.StatusCode) + ")";
+													httpResponse.Close();
 													callJS("pluginsCallbackEvents", BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, strError, file_upload_guid.ToString() });
 													Log.WriteError("Ошибка: " + strError);
 												}
@@ -748,6 +761,7 @@ namespace Plugin
 																	+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 														break;
 													}
+													wex.Response.Close();
 												}
 												callJS("pluginsCallbackEvents", SEND_BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, wex.Message, file_upload_guid.ToString() });
 												Log.WriteError("Request exception : " + wex.ToString());
@@ -1184,6 +1198,7 @@ namespace Plugin
 						else
 						{
 							string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+							response.Close();
 							callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { create_folder_params.uploadGuid.ToString(), create_folder_params.uploadName, strError });
 							Log.WriteError("Ошибка: " + strError);	// (CreatedFolderToTorvoviaDisk)
 							break;
@@ -1204,6 +1219,7 @@ namespace Plugin
 											+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 								break;
 							}
+							wex.Response.Close();
 						}
 						callJS("pluginsCallbackEvents", TORVOVIA_DISK_UPLOAD_ERROR, new object[] { create_folder_params.uploadGuid.ToString(), create_folder_params.uploadName, wex.Message });
 						Log.WriteError("Request exception : " + wex);	// (CreatedFolderToTorvoviaDisk)
@@ -1275,6 +1291,7 @@ namespace Plugin
 							else
 							{
 								string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+								response.Close();
 								callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, strError });
 								Log.WriteError("Ошибка: " + strError);	// (UploadOnceToTorvoviaDisk)
 								break;
@@ -1295,6 +1312,7 @@ namespace Plugin
 												+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 									break;
 								}
+								wex.Response.Close();
 							}
 
 							lock (((ICollection)_TorvoviaDiskUploadList).SyncRoot)
@@ -1374,6 +1392,7 @@ namespace Plugin
 							else
 							{
 								string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+								response.Close();
 								callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { update_file_params.uploadGuid.ToString(), update_file_params.uploadName, strError });
 								Log.WriteError("Ошибка: " + strError);	// (UpdateOnceToTorvoviaDisk)
 								break;
@@ -1394,6 +1413,7 @@ namespace Plugin
 												+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 									break;
 								}
+								wex.Response.Close();
 							}
 
 							lock (((ICollection)_TorvoviaDiskUploadList).SyncRoot)
@@ -1460,6 +1480,7 @@ namespace Plugin
 						else
 						{
 							string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+							response.Close();
 							callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, strError });
 							Log.WriteError("Ошибка: " + strError);	// (BeginUploadChunksToTorvoviaDisk)
 							break;
@@ -1480,6 +1501,7 @@ namespace Plugin
 											+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 								break;
 							}
+							wex.Response.Close();
 						}
 						callJS("pluginsCallbackEvents", TORVOVIA_DISK_UPLOAD_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, wex.Message });
 						Log.WriteError("Request exception : " + wex.ToString());	// (BeginUploadChunksToTorvoviaDisk)
@@ -1547,6 +1569,7 @@ namespace Plugin
 								else
 								{
 									string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+									response.Close();
 									callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, strError });
 									Log.WriteError("Ошибка: " + strError);  // (UploadChunksToTorvoviaDisk)
 									return false;
@@ -1568,6 +1591,7 @@ namespace Plugin
 													+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 										return false;
 									}
+									wex.Response.Close();
 								}
 								lock (((ICollection)_TorvoviaDiskUploadList).SyncRoot)
 								{
@@ -1619,6 +1643,7 @@ namespace Plugin
 						else
 						{
 							string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+							response.Close();
 							callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, strError });
 							Log.WriteError("Ошибка: " + strError);	// (EndUploadChunksToTorvoviaDisk)
 							break;
@@ -1639,6 +1664,7 @@ namespace Plugin
 											+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 								break;
 							}
+							wex.Response.Close();
 						}
 						callJS("pluginsCallbackEvents", TORVOVIA_DISK_UPLOAD_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, wex.Message });
 						Log.WriteError("Request exception : " + wex.ToString());	// (EndUploadChunksToTorvoviaDisk)
@@ -1681,6 +1707,7 @@ namespace Plugin
 						else
 						{
 							string strError = "Запрос вернул неожиданный ответ: " + response.StatusDescription + "(" + ((int)response.StatusCode) + ")";
+							response.Close();
 							callJS("pluginsCallbackEvents", TORVOVIA_DISK_FATAL_ERROR, new object[] { update_file_params.uploadGuid.ToString(), update_file_params.uploadName, strError });
 							Log.WriteError("Ошибка: " + strError);	// (EndUpdateChunksToTorvoviaDisk)
 							break;
@@ -1701,6 +1728,7 @@ namespace Plugin
 											+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
 								break;
 							}
+							wex.Response.Close();
 						}
 						callJS("pluginsCallbackEvents", TORVOVIA_DISK_UPLOAD_ERROR, new object[] { update_file_params.uploadGuid.ToString(), update_file_params.uploadName, wex.Message });
 						Log.WriteError("Request exception : " + wex.ToString());	// (EndUpdateChunksToTorvoviaDisk)
@@ -1782,6 +1810,11 @@ namespace Plugin
 						callJS("pluginsCallbackEvents", TORVOVIA_DISK_UPLOAD_ERROR, new object[] { upload_file_params.uploadGuid.ToString(), upload_file_params.uploadName, wex.Message });
 						Log.WriteError("Request exception : " + wex.ToString());	// (StatusUploadChunksToTorvoviaDisk)
 						Thread.Sleep(TORVOVIA_DISK_RETRY_PAUSE);
+					}
+					finally
+					{
+						if (response != null)
+							response.Close();
 					}
 				}
 
