@@ -225,7 +225,7 @@ namespace Lib.Net
     public Stream GetRequestStream(TimeSpan? maxWaitTimeSpan = null)
     {
       TorvoviaHttpRequestAsyncState hrasState = new TorvoviaHttpRequestAsyncState();
-      _HttpWebRequest.BeginGetRequestStream(_GetRequestStreamCallback, hrasState);
+      _Begin(() => _HttpWebRequest.BeginGetRequestStream(_GetRequestStreamCallback, hrasState));
       if (maxWaitTimeSpan == null)
         hrasState.Wait();
       else
@@ -242,7 +242,7 @@ namespace Lib.Net
     public WebResponse GetResponse(TimeSpan? maxWaitTimeSpan = null)
     {
       TorvoviaHttpRequestAsyncState hrasState = new TorvoviaHttpRequestAsyncState();
-      _HttpWebRequest.BeginGetResponse(_GetResponseCallback, hrasState);
+      _Begin(() => _HttpWebRequest.BeginGetResponse(_GetResponseCallback, hrasState));
       if (maxWaitTimeSpan == null)
         hrasState.Wait();
       else
@@ -250,6 +250,25 @@ namespace Lib.Net
       if (hrasState.Exception != null)
         throw hrasState.Exception;
       return hrasState.WebResponse;
+    }
+
+    /// <summary>
+    ///     Starts an asynchronous call without the caller's synchronization context: Mono's
+    ///     HttpWebRequest completes it through that context, and on a thread that has shown a form
+    ///     (a file dialog) it is WinForms', which nothing pumps while the caller waits for the callback.
+    /// </summary>
+    private static void _Begin(Action begin)
+    {
+      SynchronizationContext context = SynchronizationContext.Current;
+      SynchronizationContext.SetSynchronizationContext(null);
+      try
+      {
+        begin();
+      }
+      finally
+      {
+        SynchronizationContext.SetSynchronizationContext(context);
+      }
     }
 
     /// <summary>
