@@ -190,6 +190,15 @@ namespace Tests
                     Assert.NotNull(done);
                     Assert.Equal(saved, Text(EventData(done)[1]));
                     Assert.Equal(original, File.ReadAllBytes(saved));
+
+                    // The same FileLoader answers a second download (its thread has shown a dialog).
+                    string again = Path.Combine(_Dir, "again.txt");
+                    Task saveAgain = Task.Run(() => SaveAs(again));
+                    request["downloadID"] = new JsonString(container + "-2");
+                    Assert.True(((JsonBoolean)page.Call(id, "downloadFileAndDecrypt", request)).Value);
+                    saveAgain.Wait();
+                    Assert.NotNull(page.WaitEvent("downloadFileAndDecryptCompleteEvent", 60000));
+                    Assert.Equal(original, File.ReadAllBytes(again));
                 }
                 finally
                 {
