@@ -147,6 +147,13 @@ namespace Tests
                 Assert.StartsWith("https://files.example/cstorage/", url);
                 Assert.Equal(data, Get(url));
                 Assert.Equal("[]", Text(page.Call(id, "uploadToBigFileStorageInfo")));
+
+                // The same FileLoader then uploads it to the disk in parts.
+                request["targetURL"] = new JsonString("https://files.example/disk/api/v1/docs/");
+                page.Call(id, "uploadToTorvoviaDisk", JsonConvert.Serialize(request));
+                JsonObject uploaded = page.WaitEvent("uploadToTorvoviaDiskCompleteEvent", 120000);
+                Assert.NotNull(uploaded);
+                Assert.Equal(data, Get(Text(EventData(uploaded)[2])));
             }
         }
 
@@ -183,6 +190,15 @@ namespace Tests
                     Assert.NotNull(done);
                     Assert.Equal(saved, Text(EventData(done)[1]));
                     Assert.Equal(original, File.ReadAllBytes(saved));
+
+                    // The same FileLoader answers a second download (its thread has shown a dialog).
+                    string again = Path.Combine(_Dir, "again.txt");
+                    Task saveAgain = Task.Run(() => SaveAs(again));
+                    request["downloadID"] = new JsonString(container + "-2");
+                    Assert.True(((JsonBoolean)page.Call(id, "downloadFileAndDecrypt", request)).Value);
+                    saveAgain.Wait();
+                    Assert.NotNull(page.WaitEvent("downloadFileAndDecryptCompleteEvent", 60000));
+                    Assert.Equal(original, File.ReadAllBytes(again));
                 }
                 finally
                 {
