@@ -9,12 +9,11 @@
 // each command answers from it with the driver's result codes:
 //   0    no error
 //   -1   no connection (COM port number below 1)
-// A command that comes before Connect connects first, as the driver does.
 //   69   the payments are less than the check's total
 //   70   not enough cash in the drawer
 //   74   a check is open, the operation is not possible
 //   115  the command is not supported in this mode (no check open, wrong password)
-// Printing prints nothing.
+// A command that comes before Connect connects first, as the driver does. Printing prints nothing.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
