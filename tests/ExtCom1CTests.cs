@@ -78,6 +78,7 @@ namespace Tests
                 Assert.Contains("Реализация товаров и услуг № 0002 от 05.12.2026 на сумму 3540.50", answer);
 
                 page.Call(connection, "logout");
+                Assert.Equal("error", ((JsonObject)page.Call(connection, "getListDocument", "Реализации", filter))["type"].ToString());
                 Assert.Equal("error", ((JsonObject)page.Call(connection, "login", "Администратор", "wrong"))["type"].ToString());
                 page.Call(connection, "login", "Администратор", "admin");
                 Assert.Contains("РеализацияТоваровУслуг:5a0c41a0-0010-4c1e-8000-000000000001", Text(page.Call(connection, "getListDocument", "Реализации", filter)));

@@ -72,7 +72,8 @@ namespace V8
             if (Is(name, "NewObject", "НовыйОбъект")) return NewObject((string)Arg(args, 0), args.Skip(1).ToArray());
             if (Is(name, "String", "Строка")) return Presentation(Arg(args, 0));
             if (Is(name, "XMLString", "XMLСтрока")) return XDTOSerializer.XmlString(Arg(args, 0));
-            if (Is(name, "ЗавершитьРаботуСистемы", "Exit")) return null;
+            // Shutting down ends the session: a later call that needs the infobase fails.
+            if (Is(name, "ЗавершитьРаботуСистемы", "Exit")) { infobase = null; return null; }
             return base.CallMethod(name, args);
         }
 
