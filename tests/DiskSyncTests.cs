@@ -200,6 +200,22 @@ namespace Tests
             Assert.Equal(new[] { "complete.ico", "complete.ico" }, files.Select(ShellIntegrationTests.Overlay));
         }
 
+        /// <summary>The download is moved onto the synced file: no delete is seen, here or on the disk.</summary>
+        [Fact]
+        public void FileEditedByAnotherClientComesDownAndStays()
+        {
+            string local = Path.Combine(_Disk.SyncPath, "Sub", "edited.txt");
+            File.WriteAllText(local, "as it was");
+            Assert.True(DiskFixture.Wait(() => ShellIntegrationTests.Overlay(local) == "complete.ico"), "not uploaded");
+            // The client rereads its local tree 10 s after a sync completes and drops the events it holds then.
+            Thread.Sleep(15000);
+            _Disk.PutByAnotherClient("Sub/edited.txt", "edited there");
+            Assert.True(DiskFixture.Wait(() => File.Exists(local) && File.ReadAllText(local) == "edited there"), "the edit did not come");
+            Thread.Sleep(10000);
+            Assert.True(File.Exists(local), "deleted here");
+            Assert.Contains("Sub/edited.txt", _Disk.ServerTree().Keys);
+        }
+
         [Fact]
         public void RefusedNameInTheRootIsNotUploaded()
         {

@@ -32,15 +32,17 @@ namespace System.IO.LongPath
         }
 
         /// <summary>
-        /// Moves a file; a file already at the destination is replaced (callers move a rebuilt or
-        /// downloaded temp file onto the file it updates).
+        /// Moves a file; a file already at the destination is replaced in one step, as a rename over
+        /// it (callers move a rebuilt or downloaded temp file onto the file it updates, and the
+        /// watcher must see no delete of that file).
         /// </summary>
         public static void Move(string sourcePath, string destinationPath)
         {
             if (System.IO.File.Exists(destinationPath)
                 && !string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(destinationPath), StringComparison.Ordinal))
             {
-                System.IO.File.Delete(destinationPath);
+                System.IO.File.Replace(sourcePath, destinationPath, null);
+                return;
             }
             System.IO.File.Move(sourcePath, destinationPath);
         }
