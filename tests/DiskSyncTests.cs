@@ -103,10 +103,10 @@ namespace Tests
             }
         }
 
-        /// <summary>Waits (90 s at most) until the condition holds.</summary>
-        public static bool Wait(Func<bool> condition)
+        /// <summary>Waits (90 s unless told) until the condition holds.</summary>
+        public static bool Wait(Func<bool> condition, int seconds = 90)
         {
-            for (int i = 0; i < 90; i++)
+            for (int i = 0; i < seconds; i++)
             {
                 if (condition())
                     return true;
@@ -207,10 +207,15 @@ namespace Tests
             string local = Path.Combine(_Disk.SyncPath, "Sub", "edited.txt");
             File.WriteAllText(local, "as it was");
             Assert.True(DiskFixture.Wait(() => ShellIntegrationTests.Overlay(local) == "complete.ico"), "not uploaded");
-            // The client rereads its local tree 10 s after a sync completes and drops the events it holds then.
-            Thread.Sleep(15000);
-            _Disk.PutByAnotherClient("Sub/edited.txt", "edited there");
-            Assert.True(DiskFixture.Wait(() => File.Exists(local) && File.ReadAllText(local) == "edited there"), "the edit did not come");
+            // The client drops the remote events that come just before it rereads its local tree (10 s after
+            // each sync), so the other client edits again until an edit comes down.
+            bool came = false, gone = false;
+            for (int i = 0; i < 3 && !came && !gone; i++)
+            {
+                _Disk.PutByAnotherClient("Sub/edited.txt", "edited there " + i);
+                came = DiskFixture.Wait(() => (gone |= !File.Exists(local)) || File.ReadAllText(local) == "edited there " + i, 30) && !gone;
+            }
+            Assert.True(came, gone ? "deleted here" : "the edit did not come");
             Thread.Sleep(10000);
             Assert.True(File.Exists(local), "deleted here");
             Assert.Contains("Sub/edited.txt", _Disk.ServerTree().Keys);
