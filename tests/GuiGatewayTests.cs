@@ -204,7 +204,7 @@ static class GatewayHost
         {
             string id = new AccountID(2, "inside.corp.example").ToString();
             _Gateway.Call("addAccountByPassword", "{\"guiQueryID\":\"g2\",\"accountInfo\":{\"Domain\":\"inside.corp.example\",\"Login\":\"tester2\",\"Password\":\"secret2\",\"Options\":{}}}");
-            Assert.True(LogShows("Для аккаунта " + id + " получен статус: 1"), "no status shown for the account");
+            Assert.True(DiskFixture.Wait(() => _Gateway.Log().Contains("Для аккаунта " + id + " получен статус: 1"), 60), "no status shown for the account");
 
             // The picture stands 6 px right of the caption (the user's name, or Портал for several
             // accounts) and 2 px lower; the menu opens below it, one 22 px row a status.
@@ -219,15 +219,7 @@ static class GatewayHost
             Thread.Sleep(1000);
             Desktop.Xdotool("mousemove --window " + caption + " " + (width + 66) + " 76 click 1");
 
-            Assert.True(LogShows("Для аккаунта " + id + " получен статус: 3"), "the chosen status was not read back");
-        }
-
-        private bool LogShows(string line)
-        {
-            for (int i = 0; i < 120; i++, Thread.Sleep(500))
-                if (_Gateway.Log().Contains(line))
-                    return true;
-            return false;
+            Assert.True(DiskFixture.Wait(() => _Gateway.Log().Contains("Для аккаунта " + id + " получен статус: 3"), 60), "the chosen status was not read back");
         }
 
         /// <summary>The answer with this queryId that ProcessAnswer got; waits for it.</summary>
