@@ -552,9 +552,18 @@ namespace Plugin.AccountService
 				}
 
 				Log.WriteDebug("Добавление нового аккаунта " + account.AccountID + " по запросу " + guiQueryID + ".");
+				bool alreadyAdded;
 				lock (_Accounts)
 				{
-					_Accounts.Add(account.AccountID, account);
+					alreadyAdded = _Accounts.ContainsKey(account.AccountID);
+					if (!alreadyAdded)
+					{
+						_Accounts.Add(account.AccountID, account);
+					}
+				}
+				if (alreadyAdded)
+				{
+					return _AddAccount(account, accountAction, guiQueryID);
 				}
 
 				AddNewAccountResults addNewAccountResult = _AddNewAccount(account);
@@ -2047,11 +2056,15 @@ namespace Plugin.AccountService
 		/// </summary>
 		private void _ProcessReauthAsyncException(AccountID accountID)
 		{
-			if (_Accounts[accountID] == null)
+			ExtendedAccountInfo account;
+			lock (_Accounts)
 			{
-				return;
+				if (!_Accounts.TryGetValue(accountID, out account))
+				{
+					return;
+				}
 			}
-			if (_isBadAccountDataFIOAndBlVersion(_Accounts[accountID]))
+			if (_isBadAccountDataFIOAndBlVersion(account))
 			{
 				Log.WriteError("Не удалось переавторизовать аккаунт, аккаунт " + accountID +
 							   " будет удален из списка.");
@@ -2061,7 +2074,7 @@ namespace Plugin.AccountService
 			{
 				Log.WriteError("Не удалось переавторизовать аккаунт. У аккаунта " + accountID +
 							   " достаточно полей для отображения в GUI.");
-				_Accounts[accountID].IsProblemWithReauth = true;
+				account.IsProblemWithReauth = true;
 
 				_NotifyAboutBadSIDAndStillReauth(accountID);
 			}
