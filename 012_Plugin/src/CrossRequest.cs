@@ -47,7 +47,7 @@ namespace Plugin
             request.CookieContainer = new CookieContainer(splitCookie.Length);
             for (int i = 0; i < splitCookie.Length; i++)
             {
-                var splitValue = splitCookie[i].Split('=');
+                var splitValue = splitCookie[i].Split(new char[] { '=' }, 2);
                 if (splitValue.Length >= 2)
                     request.CookieContainer.Add(new Cookie(splitValue[0].Trim(), splitValue[1].Trim(), "/", request.RequestUri.Host));
             }
@@ -81,6 +81,12 @@ namespace Plugin
                         { "Данные", "" },
                         { "Ошибка", ex.Message }
                     }, false);               
+            }
+
+            if (response.ResponseUri == null || !_IsAllowedDomain(response.ResponseUri.AbsoluteUri))
+            {
+                response.Close();
+                throw new PluginException("В запросе указано запрещенное доменное имя", "CROSS_REQUEST_HOST_DENIED");
             }
 
             var responseObj = new JsonObject();
