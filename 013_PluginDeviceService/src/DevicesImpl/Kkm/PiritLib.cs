@@ -773,9 +773,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         public static int AddDiscount(int typeDiscount, string nameDiscount, decimal sum)
         {
             int i;
-            // Only type 0x00 is scaled by 1000: sum 12.5 gives 12500. Every other type, including
-            // 0x02, is scaled by 100: sum 12.34 gives 1234. Both casts truncate toward zero.
-            if (typeDiscount == 0x00)
+            // Types 0x00 and 0x02 are scaled by 1000: sum 12.5 gives 12500. Every other type
+            // is scaled by 100: sum 12.34 gives 1234. Both casts truncate toward zero.
+            if (typeDiscount == 0x00 || typeDiscount == 0x02)
                 i = (int)(sum * 1000);
             else
                 i = (int)(sum * 100);
@@ -800,9 +800,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         public static int AddMargin(int typeMargin, string nameMargin, decimal sum)
         {
             int i;
-            // Same scaling as AddDiscount: type 0x00 gives sum × 1000, and any other type gives
+            // Same scaling as AddDiscount: types 0x00 and 0x02 give sum × 1000, and any other type gives
             // sum × 100, truncated.
-            if (typeMargin == 0x00)
+            if (typeMargin == 0x00 || typeMargin == 0x02)
                 i = (int)(sum * 1000);
             else
                 i = (int)(sum * 100);
