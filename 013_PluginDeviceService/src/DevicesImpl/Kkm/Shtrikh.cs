@@ -356,6 +356,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                         {
                             return 1000002;
                         }
+                        DrvFR1.DiscountOnCheck = (double)absDiscount;
                         res = DrvFR1.DiscountOnSlipDocument();
                         if (res != ErrorProvider.OK)
                         {
@@ -1083,10 +1084,10 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                     break;
                 }
                 // The line is cut at the last space at or before index PrintWidth, or hard at
-                // PrintWidth if there is none. The space stays at the start of the next piece. For
+                // PrintWidth if there is none or it is the first character. The space stays at the start of the next piece. For
                 // example, width 10 and "abcd efghij klm" give "abcd", " efghij" and " klm".
                 int index = longString.LastIndexOf(' ', PrintWidth);
-                line = longString.Substring(0, index == -1 ? PrintWidth : index);
+                line = longString.Substring(0, index <= 0 ? PrintWidth : index);
                 lines.Add(line);
                 longString = longString.Remove(0, line.Length);
             } while (longString.Length != 0);
