@@ -102,8 +102,8 @@ namespace Plugin.DeviceService.DevicesImpl.MightyHID
         }
 
         /// <summary>
-        /// Blocks until the whole buffer is filled. A read that returns 0 adds nothing, so the loop
-        /// only ends once length bytes have arrived.
+        /// Blocks until the whole buffer is filled. A read that returns 0 means no more data can
+        /// arrive, so an EndOfStreamException is thrown instead of waiting.
         /// </summary>
         public void Read(byte[] data)
         {
@@ -112,6 +112,10 @@ namespace Plugin.DeviceService.DevicesImpl.MightyHID
             while (offset != length)
             {
                 int count = this._fileStream.Read(data, offset, length - offset);
+                if (count == 0)
+                {
+                    throw new EndOfStreamException();
+                }
                 offset += count;
             }
         }
