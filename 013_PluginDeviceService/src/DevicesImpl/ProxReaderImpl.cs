@@ -79,9 +79,9 @@ namespace Plugin.DeviceService.DevicesImpl
                 // text.
                 if (!String.IsNullOrEmpty(port))
                 {
-                    // If the port is the same as now, the reader is not reopened and the reply is
-                    // success.
-                    if (port != this.RdPortName)
+                    // If the port is the same as now and a reader handle is held, the reader is
+                    // not reopened and the reply is success.
+                    if (port != this.RdPortName || this.hRd == IntPtr.Zero)
                     {
                         if (this.RdPortName != String.Empty)
                         {
@@ -324,6 +324,7 @@ namespace Plugin.DeviceService.DevicesImpl
                         PostfixedLog(ErrorMsg(rtVal));
                         return ErrorMsg(rtVal);
                     }
+                    this.hRd = IntPtr.Zero;
                 }
 
                 PostfixedLog("ZRIntf.ZR_Finalyze()");
