@@ -297,6 +297,11 @@ namespace Plugin.DeviceService.DevicesImpl.RS232Scanner
             {
                 serialPort = (SerialPort)sender;
 
+                if (!serialPort.IsOpen)
+                {
+                    return;
+                }
+
                 s = serialPort.ReadExisting();
 
                 portName = serialPort.PortName;
@@ -305,12 +310,13 @@ namespace Plugin.DeviceService.DevicesImpl.RS232Scanner
             CodeBuffer += s;
 
             //если пришли последний символ строки, то формируем событие
-            if (CodeBuffer.Contains("\n") || CodeBuffer.Contains("\r"))
+            int lineEnd;
+            while ((lineEnd = CodeBuffer.IndexOfAny(new char[] { '\r', '\n' })) >= 0)
             {
-                // TrimEnd drops the trailing line break and spaces, e.g. "12345\r\n" gives
-                // "12345". The whole buffer is taken and then cleared.
-                string code = CodeBuffer.TrimEnd();
-                CodeBuffer = "";
+                // The text before the first line break is taken and TrimEnd drops trailing spaces,
+                // e.g. "12345\r\n" gives "12345". The rest stays in the buffer for the next pass.
+                string code = CodeBuffer.Substring(0, lineEnd).TrimEnd();
+                CodeBuffer = CodeBuffer.Substring(lineEnd + 1);
 
                 // A bare line break only resets the buffer and raises no event.
                 if (code != "")
