@@ -159,6 +159,8 @@ namespace Plugin.DeviceService.DevicesImpl
                                             // so the embedded barcode font is written to a new
                                             // temp file for each barcode row.
                                             string path = Path.GetTempFileName();
+                                            try
+                                            {
                                             byte[] buffer = Resources.IDAutomationHC39M_Free_Version;
                                             File.WriteAllBytes(path, buffer);
                                             using (PrivateFontCollection fonts = new PrivateFontCollection())
@@ -187,6 +189,17 @@ namespace Plugin.DeviceService.DevicesImpl
                                                 // Skips the plain-text drawing below, so a barcode
                                                 // row is drawn only once.
                                                 continue;
+                                            }
+                                            }
+                                            finally
+                                            {
+                                                try
+                                                {
+                                                    File.Delete(path);
+                                                }
+                                                catch (IOException)
+                                                {
+                                                }
                                             }
                                         }
                                         ef = e.Graphics.MeasureString(s, font, layoutRectangle.Size);
