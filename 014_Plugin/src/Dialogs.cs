@@ -160,9 +160,9 @@ namespace Plugin
 
         private void BringToFront() {
             // The form belongs to the picker thread; a call from any other thread is marshalled to
-            // it with Invoke.
+            // it with BeginInvoke.
             if (this.proxyWindowOpenFileDialog.InvokeRequired) {
-                this.proxyWindowOpenFileDialog.Invoke(new BringToFrontCallback(this.BringToFront));
+                this.proxyWindowOpenFileDialog.BeginInvoke(new BringToFrontCallback(this.BringToFront));
             }
             else {
                 // Setting TopMost on and straight off lifts the window above others once without
