@@ -31,7 +31,12 @@ namespace Plugin
                     if (((JsonObject)filter["filter"]).ContainsKey("Организация"))
                     {
                         string ИННОрганизации = ((JsonString)((JsonObject)((JsonObject)filter["filter"])["Организация"])["ИНН"]).Value;
-                        string КППОрганизации = ((JsonString)((JsonObject)((JsonObject)filter["filter"])["Организация"])["КПП"]).Value;
+                        IJsonType организацияКППТип = ((JsonObject)((JsonObject)filter["filter"])["Организация"])["КПП"];
+                        string КППОрганизации = "";
+                        if (организацияКППТип.GetType().Name == "JsonString")
+                        {
+                            КППОрганизации = ((JsonString)организацияКППТип).Value;
+                        }
                         string ТекстЗапросаОрганизация = "ВЫБРАТЬ Организации.Ссылка ИЗ Справочник.Организации КАК Организации ГДЕ (Организации.ИНН = &ИНН)";
                         dynamic ЗапросПоОрганизации = NewObject("Запрос");
                         ЗапросПоОрганизации.invoke("УстановитьПараметр", "ИНН", ИННОрганизации);
@@ -137,9 +142,9 @@ namespace Plugin
                     if (((JsonObject)filter["filter"]).ContainsKey("ДатаНачала"))
                     {
                         string датаНачалаВход = ((JsonObject)filter["filter"])["ДатаНачала"].ToString();
-                        // Only dates longer than 10 characters are parsed, read as yyyy-MM-dd at
+                        // Dates of at least 10 characters are parsed, read as yyyy-MM-dd at
                         // fixed positions. Shorter values leave the empty-date literal in place.
-                        if (датаНачалаВход.Length > 10)
+                        if (датаНачалаВход.Length >= 10)
                         {
                             ДатаНачал = "ДАТАВРЕМЯ(" + Convert.ToInt32(датаНачалаВход.Substring(0, 4)) + ", " + Convert.ToInt32(датаНачалаВход.Substring(5, 2)) + ", " + Convert.ToInt32(датаНачалаВход.Substring(8, 2)) + ", 0, 0, 0)";
                         }
@@ -147,7 +152,7 @@ namespace Plugin
                     if (((JsonObject)filter["filter"]).ContainsKey("ДатаКонца"))
                     {
                         string датаКонцаВход = ((JsonObject)filter["filter"])["ДатаКонца"].ToString();
-                        if (датаКонцаВход.Length > 10)
+                        if (датаКонцаВход.Length >= 10)
                         {
                             // The end date is widened to 23:59:59 so that documents from the whole
                             // last day are included.
