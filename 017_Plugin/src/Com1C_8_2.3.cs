@@ -104,10 +104,10 @@ namespace Plugin {
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
                         string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
                         int year, monthNumber, day;
-                        // Only values longer than 10 characters in yyyy-MM-dd… form are used. Day
-                        // and month are read from fixed positions. A bare 10-character date, or
-                        // any other layout, leaves the year-1 literal in place.
-                        if ((dateStart.Length > 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
+                        // Only values of at least 10 characters in yyyy-MM-dd… form are used. Day
+                        // and month are read from fixed positions. Any other layout leaves the
+                        // year-1 literal in place.
+                        if ((dateStart.Length >= 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
                             // A string such as "yyyy-MM-ddThh:mm:ss" becomes ДАТАВРЕМЯ(yyyy, M, d,
                             // 0, 0, 0). The start bound is the beginning of that day.
                             bd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
@@ -116,7 +116,7 @@ namespace Plugin {
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
                         string dateEnd = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаКонца"]);
                         int year, monthNumber, day;
-                        if ((dateEnd.Length > 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
+                        if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
                             // The end bound is the last second of the given day, so documents
                             // dated that day are included.
                             kd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
@@ -412,14 +412,14 @@ namespace Plugin {
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
                         string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
                         int year, monthNumber, day;
-                        if ((dateStart.Length > 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
+                        if ((dateStart.Length >= 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
                             bd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
                         }
                     }
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
                         string dateEnd = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаКонца"]);
                         int year, monthNumber, day;
-                        if ((dateEnd.Length > 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
+                        if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
                             kd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
                         }
                         nd = nd.Replace("&ДатаКон", kd);
