@@ -94,7 +94,7 @@ namespace Plugin
             // Сделаем двойные пробелы в одинарные
             string Name = Item["Name"].ToString().Replace("  ", " ");
             // Получаем массив
-            string[] FIO = (Name).Split(new string[] { " " }, StringSplitOptions.None);
+            string[] FIO = (Name).Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
             // Получаем ini-файл объекта
             JsonObject iniObj = ini.getIniByName(iniName);
             // Получаем последовательность расчетов
@@ -121,12 +121,11 @@ namespace Plugin
             // Получаем установленный элемент физического лица
             ComObject elemFiz = ComCash.Get(vResult["data"].ToString());
             // Инициализируем основные параметры
-            ItemWork.Add("Фамилия", FIO[0]);
-            // Name is split on single spaces after collapsing double spaces, so fewer than three
-            // words throws an index error here or on the next line, and extra words beyond the
-            // third are ignored.
-            ItemWork.Add("Имя", FIO[1]);
-            ItemWork.Add("Отчество", FIO[2]);
+            ItemWork.Add("Фамилия", FIO.Length > 0 ? FIO[0] : "");
+            // Name is split on spaces with empty parts dropped, so missing words are left
+            // empty, and extra words beyond the third are ignored.
+            ItemWork.Add("Имя", FIO.Length > 1 ? FIO[1] : "");
+            ItemWork.Add("Отчество", FIO.Length > 2 ? FIO[2] : "");
             // The external identifier is taken from the individual reached through the employee,
             // not from the employee record itself.
             ItemWork.Add("ВнешнийИдентификатор", comConn.invoke("String", elemFiz.invoke("УникальныйИдентификатор").Value).Value.ToString());
