@@ -27,7 +27,7 @@ namespace Plugin
                             ComObject ЛицевойСчет = ComCash.Get(((JsonObject)context["ЛицевойСчет"])["data"].ToString());
                             // Treasury accounts are formatted as "body, л/с code, name". All other
                             // accounts are formatted as "body (name, л/с code)".
-                            if (ЛицевойСчет.get("ТипЛицевогоСчета").Value == comConn.get("Перечисления").get("ТипыЛицевыхСчетов").get("Казначейский").Value)
+                            if (comConn.invoke("String", ЛицевойСчет.get("ТипЛицевогоСчета").Value).Value.ToString() == comConn.invoke("String", comConn.get("Перечисления").get("ТипыЛицевыхСчетов").get("Казначейский").Value).Value.ToString())
                                 result = РеквизитыЛицевогоСчета.get("КассовыйОрган").get("Наименование").Value.ToString() + ", л/с " +
                                          ЛицевойСчет.get("Код").Value.ToString() + ", " + context["Наименование"].ToString();
                             else
@@ -149,7 +149,7 @@ namespace Plugin
                 query = "ВЫБРАТЬ РАЗРЕШЕННЫЕ "+
                                 "ДоговорыКонтрагентов.Ссылка "+
                             "ИЗ "+
-                                "Cправочник.ДоговорыКонтрагентов КАК ДоговорыКонтрагентов "+
+                                "Справочник.ДоговорыКонтрагентов КАК ДоговорыКонтрагентов "+
                             "ГДЕ ДоговорыКонтрагентов.Дата = &Дата И ДоговорыКонтрагентов.Номер = &Номер "+
                                "И ДоговорыКонтрагентов.Организация = &ОрганизацияДоговора "+
                                "И ДоговорыКонтрагентов.Владелец = &ВладелецДоговора";
@@ -158,7 +158,7 @@ namespace Plugin
                 запрос.set("Текст", query);
                 запрос.invoke("УстановитьПараметр", "ВладелецДоговора", ВладелецДоговора.Value); //ВладелецДоговора - это контрагент
                 запрос.invoke("УстановитьПараметр", "ОрганизацияДоговора", ОрганизацияДоговора.Value); //Организация - это организация
-                запрос.invoke("УстановитьПараметр", "Дата", ДатаДоговора);
+                запрос.invoke("УстановитьПараметр", "Дата", DateTime.ParseExact(ДатаДоговора, "dd.MM.yyyy", null));
                 запрос.invoke("УстановитьПараметр", "Номер", НомерДоговора);
                 
                 // The first match whose value is a COM object is returned. Rows holding any other
@@ -293,7 +293,7 @@ namespace Plugin
 
             // An empty package reference means a plain unit was chosen, so one unit per place is
             // returned. Otherwise the package's own coefficient is returned.
-            if (Упаковка.Value == ПустаяСсылкаУпаковка.Value)
+            if ((bool)Упаковка.invoke("Пустая").Value)
                 return (JsonString)"1";
 
             ЕдиницаИзмерения = Упаковка.get("ЕдиницаИзмерения");
@@ -307,7 +307,7 @@ namespace Plugin
             ComObject ЕдиницаИзмерения = new ComObject();
 
             //Если выбрали меру из справочника, то в упаковке пусто. ед.измерения берем из реквизита номенклатуры
-            if (Упаковка.Value == ПустаяСсылкаУпаковка.Value)
+            if ((bool)Упаковка.invoke("Пустая").Value)
             {
                 ComObject Номенклатура = ComCash.Get(((JsonObject)((JsonObject)context)["Номенклатура"])["data"].ToString());
                 ЕдиницаИзмерения = Номенклатура.get("ЕдиницаИзмерения");
@@ -327,7 +327,7 @@ namespace Plugin
             ComObject ЕдиницаИзмерения = new ComObject();
 
             //Если выбрали меру из справочника, то в упаковке пусто. ед.измерения берем из реквизита номенклатуры
-            if (Упаковка.Value == ПустаяСсылкаУпаковка.Value)
+            if ((bool)Упаковка.invoke("Пустая").Value)
             {
                 ComObject Номенклатура = ComCash.Get(((JsonObject)((JsonObject)context)["Номенклатура"])["data"].ToString());
                 ЕдиницаИзмерения = Номенклатура.get("ЕдиницаИзмерения");
