@@ -59,6 +59,9 @@ namespace Plugin
             // even when "type" differs.
             string IdMonitor = param["id"].ToString();
 
+            lock (lockObject)
+            {
+
             //Если пришла команда на запуск новой сессии возвращает существующий экземпляр
             if (dictConnection.ContainsKey(IdMonitor))
             {
@@ -85,6 +88,7 @@ namespace Plugin
 
                 // An unknown type throws, and nothing is added to the dictionary.
                 throw new PluginException(String.Format("Вызываемая система не поддерживается ({0})", type), "");
+            }
             }
         }
 
@@ -120,6 +124,7 @@ namespace Plugin
                 {
                     // Освобождаем управляемые ресурсы
                     // Убираем все старые сессии
+                    isDisposed = true;
                     CheckTimeout();
                 }
 
@@ -145,6 +150,8 @@ namespace Plugin
         /// </summary>
         private void CheckTimeout()
         {
+            lock (lockObject)
+            {
             // Copy the keys first, because removing from a Dictionary while enumerating it throws
             // InvalidOperationException.
             var keyLst = new List<string>(dictConnection.Keys);
@@ -163,6 +170,7 @@ namespace Plugin
                         dictConnection.Remove(key);
                     }
                 }
+            }
             }
         }
     }
