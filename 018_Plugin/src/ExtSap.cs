@@ -83,6 +83,7 @@ namespace Plugin
                     // Set before CheckTimeout so every IExtSystems connection is disposed and
                     // removed, not only expired ones.
                     isDisposed = true;
+                    checker.Dispose();
                     CheckTimeout();
 
                 }
