@@ -348,10 +348,10 @@ namespace Plugin
         // добавить параметры
         public Json.IJsonType addParam(Json.IJsonType param)
         {
-            // Replaces the settings of every ini named in param. For each ini, the old rows are
-            // first deleted in SAP, one call per ini. All new rows are collected into a single
-            // IT_SETTINGS table and sent in one ADD call at the end. If that call fails, the
-            // deletes have already run.
+            // Replaces the settings of every ini named in param. All new rows are first collected
+            // into a single IT_SETTINGS table. Then, for each ini, the old rows are deleted in SAP,
+            // one call per ini, and the new rows are sent in one ADD call at the end. If that call
+            // fails, the deletes have already run.
             try
             {
                 RfcRepository repo = rfcDest.Repository;
@@ -368,12 +368,14 @@ namespace Plugin
                 // вызов делается для каждого ини отдельно
                 foreach (string iniName in ((Json.JsonObject)param).Keys)
                 {
+                    // добавление параметров в таблицу
+                    convertIniToParamTable(iniName, 1, 1, ((Json.JsonObject)param)[iniName], itSettings, lsmParam);
+                }
+                foreach (string iniName in ((Json.JsonObject)param).Keys)
+                {
                     // сохраняемые параметры
                     func.SetValue("IV_INI_NAME", iniName);
                     func.Invoke(rfcDest);
-
-                    // добавление параметров в таблицу
-                    convertIniToParamTable(iniName, 1, 1, ((Json.JsonObject)param)[iniName], itSettings, lsmParam);
                 }
                 funcp.Invoke(rfcDest);
 
