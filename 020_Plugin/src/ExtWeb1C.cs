@@ -56,6 +56,8 @@ namespace Plugin
         /// <returns></returns>
         public ISBISPlugin getConnection(JsonObject param)
         {
+            lock (this.lockObject)
+            {
             // The id is the only cache key, so a second call with the same id but a different url
             // or ini gets the cached connection unchanged.
             string id = ((IJsonType)param["id"]).ToString();
@@ -82,6 +84,7 @@ namespace Plugin
             this.dictConnection.Add(id, l);
 
             return dictConnection[id];
+            }
         }
 
         /// <summary>
@@ -203,6 +206,8 @@ namespace Plugin
 
         private void CheckTimeout()
         {
+            lock (this.lockObject)
+            {
             // Copies the keys first because entries are removed while iterating.
             List<string> dictKey = new List<string>(this.dictConnection.Keys);
             IExtSystems api;
@@ -219,6 +224,7 @@ namespace Plugin
                         this.dictConnection.Remove(i);
                     }
                 }
+            }
             }
         }
     }
