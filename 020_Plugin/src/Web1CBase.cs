@@ -134,6 +134,7 @@ namespace Plugin
                 // Stays 0 for GET and for an empty body; it is reset to the byte count, not the
                 // character count, once there is a body.
                 Http.ContentLength = 0;
+                byte[] requestData = null;
                 if (requestDataString != null)
                 {
                     // Turns the quoted "undefined" string back into a bare token before the body
@@ -141,12 +142,8 @@ namespace Plugin
                     requestDataString = requestDataString.Replace("\"undefined\"", "undefined");
                     if (String.IsNullOrEmpty(requestDataString) == false)
                     {
-                        byte[] requestData = Encoding.UTF8.GetBytes(requestDataString);
+                        requestData = Encoding.UTF8.GetBytes(requestDataString);
                         Http.ContentLength = requestData.Length;
-                        using (Stream stream = Http.GetRequestStream())
-                        {
-                            stream.Write(requestData, 0, requestData.Length);
-                        }
                     }
                 }
                 //лок нужен, чтобы подставлять в http хедер уникальный id, иначе если два одновременных запроса, то они оба получат одну сессию, иначе выкинут ошибку в 1с, типа сессия занята
@@ -156,6 +153,13 @@ namespace Plugin
                     // distinct sync number on this connection.
                     this.headers_pragma++;
                     Http.Headers.Add("Pragma", String.Format("sync={0}", headers_pragma));
+                    if (requestData != null)
+                    {
+                        using (Stream stream = Http.GetRequestStream())
+                        {
+                            stream.Write(requestData, 0, requestData.Length);
+                        }
+                    }
                     using (HttpWebResponse response = Http.GetResponse() as HttpWebResponse)
                     {
                         // Keeps cookies from every response so later requests reuse the same
