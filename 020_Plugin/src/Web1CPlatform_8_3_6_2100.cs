@@ -49,12 +49,20 @@ namespace Plugin
 
         /// <summary>
         /// The finalizer signs out only if a sign-in answer was stored. Any exception from logout
-        /// escapes from the finalizer thread.
+        /// is ignored on the finalizer thread.
         /// </summary>
         ~Web1CPlatform_8_3_6_2100()
         {
             if (user != null)
-                logout();
+            {
+                try
+                {
+                    logout();
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
 
         /// <summary>
@@ -209,17 +217,17 @@ namespace Plugin
                     if (((JsonObject)filter["filter"]).ContainsKey("ДатаНачала"))
                     {
                         string date = ((JsonObject)filter["filter"])["ДатаНачала"].ToString();
-                        // Only values longer than the 10-character date part are accepted. Only
+                        // Only values of at least the 10-character date part are accepted. Only
                         // the date is kept, and the time is forced to midnight. Shorter values
                         // leave the zero date in place.
-                        if (date.Length > 10)
+                        if (date.Length >= 10)
                             dateStart = String.Format("{0}T00:00:00", date.Substring(0,10)); 
                     }
                     // ДатаКонца
                     if (((JsonObject)filter["filter"]).ContainsKey("ДатаКонца"))
                     {
                         string date = ((JsonObject)filter["filter"])["ДатаКонца"].ToString();
-                        if (date.Length > 10)
+                        if (date.Length >= 10)
                             dateEnd = String.Format("{0}T00:00:00", date.Substring(0,10));;
                     }
                 }
@@ -510,7 +518,7 @@ namespace Plugin
                             }
                             key = item[key].ToString();
                             // Пропустить кнопку удалить
-                            if (checkDelete && key.LastIndexOf("Удалить",0,1)>-1) {
+                            if (checkDelete && key.StartsWith("Удалить")) {
                                 continue;
                             }
                             paramType           = (JsonObject)item["type"];
@@ -534,7 +542,7 @@ namespace Plugin
                                     description = itemRow[description].ToString();
 
                                     // Пропустить кнопку удалить
-                                    if (checkDelete && description.LastIndexOf("Удалить",0,1)>-1) 
+                                    if (checkDelete && description.StartsWith("Удалить")) 
                                     {
                                         continue;
                                     }
@@ -556,8 +564,8 @@ namespace Plugin
                             dataId++;
                         }
 
-                    if (checkDelete && dataId - 1 != countParam)
-                        throw new Exception(string.Format("getDescrForm({0}) -> количество параметров описания не соответствует данным {1}/{2}",nameForm,dataId-1,countParam));
+                    if (checkDelete && dataId != countParam)
+                        throw new Exception(string.Format("getDescrForm({0}) -> количество параметров описания не соответствует данным {1}/{2}",nameForm,dataId,countParam));
 
                         // The description is stored only after all counts have been checked. A
                         // failure leaves nothing cached, so the next call retries.
@@ -1827,7 +1835,7 @@ namespace Plugin
                         if (resultObj.ContainsKey("ТаблДок_ДокументОснование"))
                         {
                             resultObj = (JsonObject)resultObj["ТаблДок_ДокументОснование"];
-                            resultArray = calcRelatedDoc(resultObj, cacheDoc);
+                            resultArray.Add(calcRelatedDoc(resultObj, cacheDoc)[0]);
                         }
                     }
                 }
