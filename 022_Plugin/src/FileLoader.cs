@@ -364,7 +364,7 @@ namespace Plugin
 													Log.WriteError("DelegateBigFileUploadInvoker ошибка: (" + ((Dictionary<string, IJsonType>)refErrorNodeJson)["error"] + ")"
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["message"] + "("
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
-													break;
+													goto uploadCleanup;
 												}
 												wex.Response.Close();
 											}
@@ -430,7 +430,7 @@ namespace Plugin
 												Log.WriteError("DelegateBigFileUploadInvokerV1 ошибка: (" + ((Dictionary<string, IJsonType>)refErrorNodeJson)["error"] + ")"
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["message"] + "("
 																+ ((Dictionary<string, IJsonType>)refErrorNodeJson)["details"] + ")");
-												break;
+												goto uploadCleanup;
 											}
 											wex.Response.Close();
 										}
@@ -466,6 +466,7 @@ namespace Plugin
 							callJS("pluginsCallbackEvents", BIG_FILE_ERROR_NAME, new object[] { file_upload_params.uploadFileName, e.Message, file_upload_guid.ToString() });
 							Log.WriteError("Exception : " + e.ToString());
 						}
+						uploadCleanup:
 						if (File.Exists(tmpFile))
 							Helpers.DeleteFile(tmpFile);
 						lock (((ICollection)_FileUploadList).SyncRoot)
@@ -1943,10 +1944,12 @@ namespace Plugin
 					}
 					catch (PluginException pluginException)
 					{
+						_RemoveDownloadingFromTheList(refParams.downloadID);
 						throw pluginException;
 					}
 					catch (Exception ex)
 					{
+						_RemoveDownloadingFromTheList(refParams.downloadID);
 						Log.WriteError(String.Format("Hе удалось получить имя файла: downloadID = {0}; objectName = {1}; objectID = {2}; ошибка: {3}", refParams.downloadID, refParams.objectName, refParams.objectID, ex.ToString()));
 						throw new PluginException($"Не удалось получить сведений о запрашиваемом файле. Возможно он удален или перемещен.", ex, "FILE_DOWNLOAD_EXCEPTION");
 					}
@@ -1963,10 +1966,12 @@ namespace Plugin
 					}
 					catch (PluginException pluginException)
 					{
+						_RemoveDownloadingFromTheList(refParams.downloadID);
 						throw pluginException;
 					}
 					catch (Exception ex)
 					{
+						_RemoveDownloadingFromTheList(refParams.downloadID);
 						Log.WriteError($"Ошибка получения сертификата для расшифровки файла downloadID = {refParams.downloadID}; objectName = {refParams.objectName}; objectID = {refParams.objectID}, ошибка: {ex.ToString()}");
 						throw new Exception("Ошибка загрузки сертификата");
 					}
@@ -1974,7 +1979,10 @@ namespace Plugin
 					// Выбор пути сохранения
 					string saveFilePath = _SaveFileDialog(refParams.rootFolder, info.FileName);
 					if (string.IsNullOrEmpty(saveFilePath))
+					{
+						_RemoveDownloadingFromTheList(refParams.downloadID);
 						return false;
+					}
 					refParams.rootFolder = Path.GetDirectoryName(saveFilePath);
 
 					// Кодируем и конкатенируем строку для получения файла
@@ -2002,6 +2010,7 @@ namespace Plugin
 							catch (Exception ex)
 							{
 								_RemoveDownloadingFromTheList(refParams.downloadID);
+								_DeleteTempFiles(filePath);
 								callJS("pluginsCallbackEvents", DOWNLOAD_FILE_ERROR_EVENT_NAME, new object[] { info.DownloadID, info.FileName, DOWNLOAD_FILE_ERROR_TYPE_DOWNLOAD, ex.Message });
 								Log.WriteError(String.Format("Ошибка загрузки файла downloadID = {0}; objectName = {1}; objectID = {2}, ошибка: {3}", refParams.downloadID, refParams.objectName, refParams.objectID, ex.ToString()));
 								return;
@@ -2025,6 +2034,7 @@ namespace Plugin
 								catch (Exception ex)
 								{
 									_RemoveDownloadingFromTheList(refParams.downloadID);
+									_DeleteTempFiles(filePath, filePathTmp);
 									callJS("pluginsCallbackEvents", DOWNLOAD_FILE_ERROR_EVENT_NAME, new object[] { refParams.downloadID, info.FileName, DOWNLOAD_FILE_ERROR_TYPE_DECRYPT, ex.Message });
 									Log.WriteError(String.Format("Ошибка расшифровки файла downloadID = {0}; objectName = {1}; objectID = {2}, ошибка: {3}", refParams.downloadID, refParams.objectName, refParams.objectID, ex));
 									return;
@@ -2063,6 +2073,10 @@ namespace Plugin
 							{
 								callJS("pluginsCallbackEvents", DOWNLOAD_FILE_ERROR_EVENT_NAME, new object[] { refParams.downloadID, info.FileName, DOWNLOAD_FILE_ERROR_TYPE_UNZIP, ex.Message });
 								Log.WriteError(String.Format("Ошибка распаковки zip-архива downloadID = {0}; objectNam = {1}; objectID = {2}, ошибка: {3}", refParams.downloadID, refParams.objectName, refParams.objectID, ex));
+							}
+							finally
+							{
+								_DeleteTempFiles(filePath, filePathTmp);
 							}
 
 							GC.Collect();
@@ -2264,6 +2278,22 @@ namespace Plugin
 					catch { }
 				}
 				return string.Empty;
+			}
+
+			private static void _DeleteTempFiles(params string[] paths)
+			{
+				foreach (string path in paths)
+				{
+					try
+					{
+						if (File.Exists(path))
+							File.Delete(path);
+					}
+					catch (Exception e)
+					{
+						Log.WriteError(e.ToString());
+					}
+				}
 			}
 
 			private void _RemoveDownloadingFromTheList(string guid)
