@@ -112,6 +112,12 @@ namespace Launcher.Core
         private readonly object _syncObject = new object();
 
         /// <summary>
+        /// Файл ограничений существовал, но не был прочитан
+        /// </summary>
+        [NonSerialized]
+        private bool _loadFailed;
+
+        /// <summary>
         /// Доступен ли СБИС Диск
         /// </summary>
         public bool TorvoviaDiskEnabled;
@@ -139,10 +145,10 @@ namespace Launcher.Core
         /// </summary>
         public void Dispose()
         {
-            // Writes the current state back, but only when the file is already there, so a session
-            // that started with no file leaves none behind. The finalizer also comes here, so this
-            // can run on the finalizer thread.
-            if (File.Exists(AdminLimitsFilePath))
+            // Writes the current state back, but only when the file is already there and was read
+            // at load, so a session that started with no file leaves none behind. The finalizer also
+            // comes here, so this can run on the finalizer thread.
+            if (!_loadFailed && File.Exists(AdminLimitsFilePath))
             {
                 Save();
             }
@@ -297,7 +303,7 @@ namespace Launcher.Core
                 if ((jsonFile.Length == 0) || (jsonFile[0] != '{'))
                 {
                     Log.WriteError("Не удалось загрузить белый список расширений из файла. Файл пуст или в неправильном формате. Считаем, что ограничений нет.");
-                    return new AdminLimits(new string[0], new string[0], false);
+                    return new AdminLimits(new string[0], new string[0], false) { _loadFailed = true };
                 }
                 else
                 {
@@ -314,7 +320,7 @@ namespace Launcher.Core
             catch (Exception ex)
             {
                 Log.WriteError("Не удалось загрузить белый список расширений из файла. Считаем, что ограничений нет. Описание ошибки: \r\n" + ex);
-                return new AdminLimits(new string[0], new string[0], false);
+                return new AdminLimits(new string[0], new string[0], false) { _loadFailed = File.Exists(AdminLimitsFilePath) };
             }
         }
         #endregion
