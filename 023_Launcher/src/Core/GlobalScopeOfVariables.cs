@@ -123,6 +123,7 @@ namespace Launcher.Core
                 return;
             }
 
+            lock (((System.Collections.ICollection)_Enviroments).SyncRoot)
             lock (_Owners)
             {
                 if (!_Owners.ContainsKey(ownerId))
