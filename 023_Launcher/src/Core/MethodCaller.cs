@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 using Json;
 
@@ -157,7 +158,7 @@ namespace Launcher.Core
             {
                 // Unwraps the reflection wrapper so callers catch the invoked method's own
                 // exception.
-                throw ex.GetBaseException();
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
             }
 
             return returnValue;
