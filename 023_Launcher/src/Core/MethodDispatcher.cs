@@ -452,6 +452,11 @@ namespace Launcher.Core
                             RaiseEvent(parameters.Info, "messageDequeued", new Object[] { parameters.Info.QueryID });
                         }
 
+                        lock (((System.Collections.ICollection)_Threads).SyncRoot)
+                        {
+                            _Threads[Thread.CurrentThread].Parameters = parameters;
+                        }
+
                         // Stores the owner in a named slot for this thread, so code in the
                         // callback can read it.
                         Thread.SetData(Thread.GetNamedDataSlot("RequestOwner"), parameters.Info.OwnerInfo.OwnerID);
