@@ -6,7 +6,7 @@ namespace Launcher.Core
 {
 	/// <summary>
 	/// Matches synchronous requests to their answers by query id. A record is created by whichever
-	/// Put call comes first. The dictionary has no locking.
+	/// Put call comes first. Every access to the dictionary is made under a lock.
 	/// </summary>
 	public static class SyncRequestAssistant
 	{
@@ -31,79 +31,103 @@ namespace Launcher.Core
 		{
 			// An answer may arrive before the event is stored, so every Put creates the record if
 			// it is missing.
-			if (!queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				queryInfo[queryId] = new QueryInfo();
+				if (!queryInfo.ContainsKey(queryId))
+				{
+					queryInfo[queryId] = new QueryInfo();
+				}
+				queryInfo[queryId].queryEvent = evnt;
 			}
-			queryInfo[queryId].queryEvent = evnt;
 		}
 
 		//возвращает объект синхронизации для запроса
 		public static AutoResetEvent GetEvent(String queryId)
 		{
-			if (queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				return queryInfo[queryId].queryEvent;
+				if (queryInfo.ContainsKey(queryId))
+				{
+					return queryInfo[queryId].queryEvent;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		//записывает ответ сервера для запроса
 		public static void PutResult(String queryId, String answer)
 		{
-			if (!queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				queryInfo[queryId] = new QueryInfo();
+				if (!queryInfo.ContainsKey(queryId))
+				{
+					queryInfo[queryId] = new QueryInfo();
+				}
+				queryInfo[queryId].queryAnswer = answer;
 			}
-			queryInfo[queryId].queryAnswer = answer;
 		}
 
 		//возвращает ответ сервера для запроса
 		public static String GetResult(String queryId)
 		{
-			if (queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				return queryInfo[queryId].queryAnswer;
+				if (queryInfo.ContainsKey(queryId))
+				{
+					return queryInfo[queryId].queryAnswer;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		//записывает информацию об ошибке для запроса
 		public static void PutError(String queryId, String errorText, String errorType)
 		{
-			if (!queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				queryInfo[queryId] = new QueryInfo();
+				if (!queryInfo.ContainsKey(queryId))
+				{
+					queryInfo[queryId] = new QueryInfo();
+				}
+				queryInfo[queryId].errorText = errorText;
+				queryInfo[queryId].errorType = errorType;
 			}
-			queryInfo[queryId].errorText = errorText;
-			queryInfo[queryId].errorType = errorType;
 		}
 
 		//возвращает текст ошибки для запроса
 		public static String GetErrorText(String queryId)
 		{
-			if (queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				return queryInfo[queryId].errorText;
+				if (queryInfo.ContainsKey(queryId))
+				{
+					return queryInfo[queryId].errorText;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		//возвращает тип ошибки для запроса
 		public static String GetErrorType(String queryId)
 		{
-			if (queryInfo.ContainsKey(queryId))
+			lock (queryInfo)
 			{
-				return queryInfo[queryId].errorType;
+				if (queryInfo.ContainsKey(queryId))
+				{
+					return queryInfo[queryId].errorType;
+				}
+				return null;
 			}
-			return null;
 		}
 
 		//удаляет запись о запросе
 		public static bool RemoveRecord(String queryId)
 		{
 			// Returns false when the id is unknown or was already removed.
-			return queryInfo.Remove(queryId);
+			lock (queryInfo)
+			{
+				return queryInfo.Remove(queryId);
+			}
 		}
 
 	}
