@@ -322,8 +322,8 @@ namespace Launcher.Forms
                 case AccountAction.AccountOptionsUpdated:
                 case AccountAction.AccountSidUpdated:
                     jsonForGui.Add("isAccountUpdated", true);
-                    // Update replies carry the "already added" text, with isAccountUpdated true.
-                    jsonForGui.Add("textForGUIIfAccountUpdated", ACCOUNT_ALREADY_EXIST);
+                    // Update replies carry the "data updated" text, with isAccountUpdated true.
+                    jsonForGui.Add("textForGUIIfAccountUpdated", ACCOUNT_UPDATED);
                     break;
                 case AccountAction.AccountCreated:
                     jsonForGui.Add("isAccountUpdated", false);
