@@ -222,7 +222,10 @@ namespace Launcher.Forms.NormeVioForms
                 Location = oldLocation;
 
                 // По умолчанию сбрасывается скролл.
-				webBrowser.Document.InvokeScript("scrollUpdate");
+                if (DocumentLoaded)
+                {
+                    webBrowser.Document.InvokeScript("scrollUpdate");
+                }
 
                 if (FormShow != null)
                 {
