@@ -115,11 +115,20 @@ namespace Launcher.Forms.NormeVioForms {
 			if (type == TypeStatePublicLink.SaveScreenshot) {
 				this.autoClose = true;
 				this.headerPanel.CaptionText = SCREENSHOT_TO_CLIPBOARD;
-				this.webBrowser.DocumentCompleted += (sender, e) => {
+				if (this.webBrowser.ReadyState == WebBrowserReadyState.Complete) {
 					Invoke(new EventHandler((n, m) => {
 						this.webBrowser.Document.InvokeScript("updateStatePublicLink", new object[] {type, fileName});
 					}));
-				};
+				} else {
+					WebBrowserDocumentCompletedEventHandler handler = null;
+					handler = (sender, e) => {
+						this.webBrowser.DocumentCompleted -= handler;
+						Invoke(new EventHandler((n, m) => {
+							this.webBrowser.Document.InvokeScript("updateStatePublicLink", new object[] {type, fileName});
+						}));
+					};
+					this.webBrowser.DocumentCompleted += handler;
+				}
 				return;
 			}
 
