@@ -110,8 +110,8 @@ namespace Launcher.Forms.NormeVioForms
                 Opacity = 1;
                 TransparencyKey = Color.Empty;
             };
-            // Every handler hooked onto the gateway here is unhooked again in Close; keep both
-            // lists in step.
+            // Every handler hooked onto the gateway here is unhooked again in Close and in the
+            // FormClosed handler; keep the lists in step.
             _guiGateway.OnUpdateTransparencyKey += UpdateTransparencyKey;
             CloseScreenshot += () =>
             {
@@ -136,6 +136,13 @@ namespace Launcher.Forms.NormeVioForms
             };
             _guiGateway.OnSaveScreenshot += showAccount;
             this.Shown += Screenshot_Shown;
+            this.FormClosed += (s, e) =>
+            {
+                screenshot = null;
+                _guiGateway.OnSaveScreenshot -= showAccount;
+                _guiGateway.OnUpdateTransparencyKey -= UpdateTransparencyKey;
+                _guiGateway.OnCloseScreenshot -= CloseScreenshot;
+            };
         }
         /// <summary>
         /// После ApplicationForm.instance.Activate()
@@ -254,11 +261,12 @@ namespace Launcher.Forms.NormeVioForms
 
         void Screenshot_KeyDown(object sender, KeyEventArgs e)
         {
-            // Any key closes the window while no capture is ready. Escape asks the page to close
-            // instead of closing the form here.
+            // Any key closes the window while no capture is ready. Once one is ready, Escape asks
+            // the page to close instead of closing the form here.
             if (!isScreenReady)
             {
                 this.Close();
+                return;
             }
             if (e.KeyCode == Keys.Escape)
             {
