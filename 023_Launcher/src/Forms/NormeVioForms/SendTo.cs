@@ -146,7 +146,15 @@ namespace Launcher.Forms.NormeVioForms
             var result = new JsonObject();
             // A folder with subfolders is marked as having children and not yet loaded, so the
             // page can ask for them later.
-            var isLock = directoryInfo.GetDirectories().Length != 0;
+            var isLock = false;
+            try
+            {
+                isLock = directoryInfo.GetDirectories().Length != 0;
+            }
+            catch (Exception ex)
+            {
+                Log.WriteError($"object - {directoryInfo.FullName} : error - {ex.ToString()}");
+            }
 
             // Id 1 is the first element built, which on the first load is the opened folder; it
             // takes the fixed root caption and counts as already loaded.
