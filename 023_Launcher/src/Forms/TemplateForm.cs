@@ -115,7 +115,7 @@ namespace Launcher.Forms
             // Zoom is only changed on scaled displays; at 100% the page is left as it is.
             if (scalePercent != 100)
             {
-                webBrowser.Zoom((int)(scalePercent * scale));
+                webBrowser.Zoom(scalePercent);
             }
         }
 
