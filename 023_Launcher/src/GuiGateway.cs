@@ -1326,7 +1326,7 @@ namespace Launcher
                         if (cert_data == null)
                         {
                             Log.WriteError("Ошибка при получении сертификата. Нет файла сертификата.");
-                            break;
+                            continue;
                         }
 
                         rec.Add("Файл", cert_data, StringFieldType.FieldBinary);
@@ -2306,7 +2306,7 @@ namespace Launcher
 
         internal string OnTorvoviaDiskPublicLink(JsonObject eventInfo)
         {
-            Guid publicLinkPresenterID = default(Guid);
+            Guid publicLinkPresenterID = Guid.NewGuid();
             _MainForm.BeginInvoke(new EventHandler((e, m) =>
                                                    TORVOVIAPluginGlobalContext.Instance.ApplicationController.Run<PublicLinkPresenter, string, bool, string>(eventInfo["path"].ToString(), false, publicLinkPresenterID.ToString())));
             return publicLinkPresenterID.ToString();
