@@ -169,9 +169,11 @@ namespace Launcher
 		}
 		private string _GetIconIDForUser(string accountID, string iconLink)
 		{
-			// The ID depends only on the link, so the same icon is shared between accounts. For
-			// example, the MD5 of the link is written as 32 lowercase hex characters.
-			return string.Format("{0}", _GetMD5FromString(iconLink.ToString()));
+			// For absolute links the ID depends only on the link, so the same icon is shared between
+			// accounts; relative links also include the account, since each resolves against its own server.
+			// For example, the MD5 of the key is written as 32 lowercase hex characters.
+			string key = new Uri(iconLink, UriKind.RelativeOrAbsolute).IsAbsoluteUri ? iconLink : accountID + "/" + iconLink;
+			return string.Format("{0}", _GetMD5FromString(key));
 		}
 	}
 }
