@@ -150,13 +150,12 @@ namespace Lib
             }
             catch (Exception ex)
             {
-                // A failed append deletes the existing archive and writes a fresh one containing
-                // only this group. Files packed earlier for that day are lost from the archive. A
-                // failed create is rethrown to the caller.
+                // A failed append keeps the existing archive and writes this group to a fresh
+                // archive under the first free numbered name. A failed create is rethrown to the
+                // caller.
                 if (append)
                 {
-                    File.Delete(destinationPath);
-                    _ZippingFiles(destinationPath, filesList, false);
+                    _ZippingFiles(_GetPath(destinationPath, 0, File.Exists), filesList, false);
                 }
                 else
                 {
