@@ -336,9 +336,9 @@ namespace Launcher
 
             int initialFailedCount = testBridge.FailedSelfCheckResults.Count;
 
-            // The policy port is checked only if at least one of the two main ports passed, and
+            // The policy port is checked only if both main ports passed, and
             // success requires that check to add no new failure.
-            if (initialFailedCount < 2)
+            if (initialFailedCount == 0)
             {
                 testBridge.CheckTcpPort(FlashPolicyListener.POLICY_LISTENER_PORT, false);
                 if (initialFailedCount == testBridge.FailedSelfCheckResults.Count)
