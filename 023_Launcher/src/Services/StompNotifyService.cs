@@ -396,9 +396,9 @@ namespace Launcher.Services
                     }
                 }
 
-                // The channel keeps the case the server sent, so a channel like ...Edited would
-                // not be marked as edited. The NC handler lower-cases first.
-                bool isEdited = channel.EndsWith("edited");
+                // The channel keeps the case the server sent, so it is lower-cased before the
+                // check, as in the NC handler.
+                bool isEdited = channel.ToLower().EndsWith("edited");
 
                 NotificationReceived(this, new StompNotificationEventArgs(notification, badge, isEdited));
             }
