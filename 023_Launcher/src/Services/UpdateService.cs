@@ -445,7 +445,7 @@ namespace Launcher.Services {
                 this._IsCheckUpdateInProgress = false;
                 this._IsDownloadingUpdateInProgress = false;
 
-                if(!this.IsFirstCheckCompleted && !this._IsApplicationExiting) {
+                if(!this.IsFirstCheckCompleted && !this._IsApplicationExiting && Program.Dispatcher != null) {
                     Program.Dispatcher.RaiseEvent(Program.InstallID, "first_check_update_completed", new JsonObject(), null);
                     this.IsFirstCheckCompleted = true;
                 }
