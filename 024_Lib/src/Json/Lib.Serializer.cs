@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
+using System.Globalization;
 using Lib;
 
 namespace Json {
@@ -239,9 +240,8 @@ namespace Json {
       /// <param name="source">Json объект, который надо десериализовать</param>
       /// <returns>Десериализованный объект</returns>
       private object Deserialize (Type type, JsonNumber source) {
-         // The number is rendered invariantly and then parsed with the current culture; on a
-         // culture with a comma decimal separator, "1.5" fails to convert to double.
-         return Convert.ChangeType (source.ToString (), type);
+         // The number is rendered invariantly and then parsed with the invariant culture.
+         return Convert.ChangeType (source.ToString (), type, CultureInfo.InvariantCulture);
       }
 
       /// <summary>
