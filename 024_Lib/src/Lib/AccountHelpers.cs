@@ -180,7 +180,7 @@ namespace Lib
           Log.WriteDebug("WebResponse в WebException отсутствует либо статус-код не InternalServerError");
           return String.Empty;
         }
-        Encoding encoding = Encoding.GetEncoding(httpResponse.CharacterSet);
+        Encoding encoding = String.IsNullOrEmpty(httpResponse.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(httpResponse.CharacterSet);
         String responseContent;
         using (StreamReader sr = new StreamReader(httpResponse.GetResponseStream(),
                                                       encoding))
