@@ -202,9 +202,9 @@ namespace Lib
         {
             _AttachedThreadInputAction(() => {
                 BringWindowToTop(hwnd);
-                // A minimized window is only reordered by BringWindowToTop, so it is also shown.
+                // A minimized window is only reordered by BringWindowToTop, so it is also restored.
                 if (IsIconic(hwnd)) {
-                    ShowWindow(hwnd, 5u); // SW_SHOW
+                    ShowWindow(hwnd, 9u); // SW_RESTORE
                 }
             });
         }
