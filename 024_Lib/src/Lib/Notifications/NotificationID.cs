@@ -50,7 +50,7 @@ namespace Lib.Notifications
 				{ "AccountID", AccountID.ToString() },
 				{ "NotificationType", NotificationType.ToString() },
 				{ "ThemeID", ThemeID },
-				{ "BLObjectID", Uri.EscapeDataString(BLObjectID) },
+				{ "BLObjectID", Uri.EscapeDataString(BLObjectID ?? String.Empty) },
 			}, false);
 		}
 
