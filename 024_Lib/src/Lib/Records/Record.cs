@@ -48,13 +48,16 @@ namespace Lib.Records
         {
             get
             {
-                return this._Fields[key];
+                return this.Get(key);
             }
             set
             {
                 // Setting an existing key throws instead of replacing it, because Add is used
                 // rather than the dictionary indexer.
-                this._Fields.Add(key, value);
+                lock (Sync)
+                {
+                    this._Fields.Add(key, value);
+                }
             }
         }
         #endregion Public properties
@@ -157,7 +160,10 @@ namespace Lib.Records
 
         public Field Get(string fieldName)
         {
-            return this._Fields[fieldName];
+            lock (Sync)
+            {
+                return this._Fields[fieldName];
+            }
         }
 
         public string GetString(string fieldName)
@@ -203,39 +209,39 @@ namespace Lib.Records
         {
             // The value is held as long. Without overflow checking, values outside the int range
             // lose their high bits, so 4294967297 becomes 1.
-            return (int)((FieldInteger)this._Fields[fieldName]).Value;
+            return (int)((FieldInteger)this.Get(fieldName)).Value;
         }
 
         public long GetInt64(string fieldName)
         {
-            return ((FieldInteger)this._Fields[fieldName]).Value;
+            return ((FieldInteger)this.Get(fieldName)).Value;
         }
 
         public bool GetBoolean(string fieldName)
         {
-            return ((FieldLogical)this._Fields[fieldName]).Value;
+            return ((FieldLogical)this.Get(fieldName)).Value;
         }
 
 
         public System.DateTime? GetDateTime(string fieldName)
         {
-            return ((FieldDateTime)this._Fields[fieldName]).Value;
+            return ((FieldDateTime)this.Get(fieldName)).Value;
         }
 
         public IJsonType GetJson(string fieldName)
         {
-            return ((FieldUnknownJson)this._Fields[fieldName]).Value;
+            return ((FieldUnknownJson)this.Get(fieldName)).Value;
         }
 
         public Record GetRecord(string fieldName)
         {
-            return (Record)this._Fields[fieldName];
+            return (Record)this.Get(fieldName);
         }
 
 
         public RecordSet GetRecordSet(string fieldName)
         {
-            return (RecordSet)this._Fields[fieldName];
+            return (RecordSet)this.Get(fieldName);
         }
 
         #endregion Public functions
