@@ -101,14 +101,15 @@ namespace Lib.Records
                     if (_Descriptions.Count <= 0)
                     {
                         // Создадим описание
+                        var newDescriptions = new List<FieldDescription>();
                         foreach (string fieldName in record.Keys)
                         {
-                            // Because the description list is filled before the row is added, a
-                            // failure partway leaves descriptions with no row. The next call then
-                            // treats the table as non-empty.
-                            _Descriptions.Add(new RecordSet.FieldDescription(fieldName, record[fieldName].FieldTypeName));
+                            // Descriptions are collected locally and kept only once every field
+                            // has converted, so a failure partway leaves the table empty.
+                            newDescriptions.Add(new RecordSet.FieldDescription(fieldName, record[fieldName].FieldTypeName));
                             newRow.Add(record[fieldName].ToJson());
                         }
+                        _Descriptions.AddRange(newDescriptions);
                     }// Пустая таблица
                     else
                     {
