@@ -188,7 +188,7 @@ namespace Lib.Upload
             }
             else
             {
-                string mt = Helpers.GetMimeType(fileParameter.FileName);
+                string mt = Helpers.GetMimeType(fileParameter.FileName ?? string.Empty);
                 if (!string.IsNullOrEmpty(mt))
                 {
                     mimeType = mt;
@@ -200,7 +200,7 @@ namespace Lib.Upload
             // Data must be seekable and at position zero so the declared length equals the bytes
             // copied below.
             request.ContentLength = fileParameter.Data.Length;
-            headers.Add(string.Format("Content-Disposition: inline; filename=\"" + Uri.EscapeDataString(fileParameter.FileName) + "\"\r\n"));
+            headers.Add(string.Format("Content-Disposition: inline; filename=\"" + Uri.EscapeDataString(fileParameter.FileName ?? string.Empty) + "\"\r\n"));
 
             using (Stream rs = request.GetRequestStream())
             {
