@@ -131,6 +131,7 @@ namespace RaltaTo
             if (Lst.Count == 0)
             {
                 Unsubscribe(ev);
+                Subscibers.Remove(ev);
                 string msg_2 = "Unsubscribe last account. Event name \"" + ev + "\".";
                 Log.WriteDebug(msg_2);
             }
@@ -208,6 +209,10 @@ namespace RaltaTo
                             string sid = ReadString(reader);
                             if (al.Length == 0 || sid.Length == 0)
                             {
+                                for (int j = reader.ReadInt32(); j != 0; j--)
+                                {
+                                    ReadString(reader);
+                                }
                                 continue;
                             }
                             else
@@ -577,7 +582,7 @@ namespace RaltaTo
                         try
                         {
                             Monitor.Enter(SubscibersMut, ref lockTaken2);
-                            foreach (KeyValuePair<string, List<AccIdSid>> kv in Subscibers)
+                            foreach (KeyValuePair<string, List<AccIdSid>> kv in new List<KeyValuePair<string, List<AccIdSid>>>(Subscibers))
                             {
                                 foreach (AccIdSid Value in kv.Value.ToArray())
                                 {
