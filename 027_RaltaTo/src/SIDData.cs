@@ -60,13 +60,13 @@ namespace RaltaTo
                 bool Res;
                 Res = false;
                 IntPtr map = IntPtr.Zero;
+                if (NamedFile == IntPtr.Zero)
+                {
+                    Log.WriteWarning("Shared file is not opened!");
+                    return false;
+                }
                 try
                 {
-                    if (NamedFile == IntPtr.Zero)
-                    {
-                        Log.WriteWarning("Shared file is not opened!");
-                        return false;
-                    }
                     NamedMutex.WaitOne();
                     map = InterProcess.MapViewOfFile(NamedFile, InterProcess.FILE_MAP_ALL_ACCESS, 0u, 0u, RaltaTo.DefaultFileSize);
                     byte* ptr = (byte*)(void*)map;
