@@ -1129,6 +1129,9 @@ namespace Plugin
             }
             var comment_ = Marshal.ReadIntPtr(pcomment);
             String comment = Marshal.PtrToStringUni(comment_);
+            Aids.C_FreePtr(comment_);
+            Marshal.FreeHGlobal(signed_data);
+            Marshal.FreeHGlobal(pcomment);
             return comment;
         }
 
