@@ -4,9 +4,7 @@ using System.Collections.Generic;
 namespace DormeTro
 {
     /// <summary>
-    /// Process-wide cache keyed by string. Writers and readers take LockObject, but the first
-    /// ContainsKey test in the add, update, remove and get methods runs outside the lock, so each
-    /// re-checks inside it.
+    /// Process-wide cache keyed by string. Writers and readers hold LockObject throughout.
     /// </summary>
     public static class CacheHelper
     {
@@ -82,6 +80,8 @@ namespace DormeTro
         {
             bool isAddedToDictionary = false;
 
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
 
@@ -97,6 +97,7 @@ namespace DormeTro
                     isAddedToDictionary = true;
                 }
             }
+            }
             return isAddedToDictionary;
         }
 
@@ -108,6 +109,8 @@ namespace DormeTro
         {
             bool isAddedToDictionary = false;
 
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
                 UpdateValueByKey(key, data);
@@ -125,6 +128,7 @@ namespace DormeTro
                     isAddedToDictionary = true;
                 }
             }
+            }
             return isAddedToDictionary;
 
         }
@@ -137,6 +141,8 @@ namespace DormeTro
         public static bool UpdateValueByKey(string key, object data)
         {
             bool result = false;
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
                 lock (LockObject)
@@ -155,6 +161,7 @@ namespace DormeTro
                     result = true;
                 }
             }
+            }
             return result;
         }
 
@@ -163,6 +170,8 @@ namespace DormeTro
         /// </summary>
         public static object RemoveCacheItemByKey(string key)
         {
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
                 lock (LockObject)
@@ -173,6 +182,7 @@ namespace DormeTro
                     }
 
                 }
+            }
             }
             return false;
         }
@@ -186,6 +196,8 @@ namespace DormeTro
 
             bool is_expired = true;
 
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
                 lock (LockObject)
@@ -196,6 +208,7 @@ namespace DormeTro
                     }
                 }
             }
+            }
             return is_expired;
         }
 
@@ -205,6 +218,8 @@ namespace DormeTro
         public static object GetCacheItemByKey(string key)
         {
 
+            lock (LockObject)
+            {
             if (dictionaryWithCacheItems.ContainsKey(key))
             {
                 lock (LockObject)
@@ -221,6 +236,7 @@ namespace DormeTro
                     }
 
                 }
+            }
             }
             return null;
         }
