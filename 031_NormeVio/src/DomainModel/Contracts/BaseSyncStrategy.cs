@@ -559,15 +559,15 @@ namespace NormeVio.DomainModel.Contracts
                     skipEvents.Add(new FileMonitorEventArgs
                     {
                         ActionType = item.FileObjectType == NormeVio.DomainModel.Models.FileSystemObjectType.File ? FileMonitorActionType.AddFile : FileMonitorActionType.AddFolder,
-                        NameBefore = item.Name,
-                        RelativePathBefore = item.RelativePath.Replace(source.RelativePath, destination.RelativePath)
+                        NameAfter = item.Name,
+                        RelativePathAfter = item.RelativePath.Replace(source.RelativePath, destination.RelativePath)
                     });
 
                     skipEvents.Add(new FileMonitorEventArgs
                     {
                         ActionType = item.FileObjectType == NormeVio.DomainModel.Models.FileSystemObjectType.File ? FileMonitorActionType.ChangeFile : FileMonitorActionType.ChangeFolder,
-                        NameBefore = item.Name,
-                        RelativePathBefore = item.RelativePath.Replace(source.RelativePath, destination.RelativePath),
+                        NameAfter = item.Name,
+                        RelativePathAfter = item.RelativePath.Replace(source.RelativePath, destination.RelativePath),
                     });
                 }
             }
