@@ -546,7 +546,24 @@ namespace NormeVio.DomainModel.Data
         /// <returns></returns>
         private bool VersionConflict(string valueInDB)
         {
-            return String.Compare(GetCurrentDBVersion(), valueInDB) < 0;
+            return CompareVersions(GetCurrentDBVersion(), valueInDB) < 0;
+        }
+
+        /// <summary>
+        /// Сравнить версии по числовым частям (разделители '.' и '_')
+        /// </summary>
+        internal static int CompareVersions(string left, string right)
+        {
+            var l = (left ?? string.Empty).Split('.', '_');
+            var r = (right ?? string.Empty).Split('.', '_');
+            for (int i = 0; i < Math.Max(l.Length, r.Length); i++)
+            {
+                long a = 0, b = 0;
+                if (i < l.Length) long.TryParse(l[i], out a);
+                if (i < r.Length) long.TryParse(r[i], out b);
+                if (a != b) return a.CompareTo(b);
+            }
+            return 0;
         }
 
         /// <summary>
@@ -710,9 +727,9 @@ namespace NormeVio.DomainModel.Data
         public bool NeedToConvert(string valueInDB)
         {
             var currentVersion = GetCurrentDBVersion();
-            // Same string comparison as VersionConflict; true when the client's file version sorts
-            // after the stored one, and the database is then migrated instead of rebuilt.
-            return String.Compare(currentVersion, valueInDB) > 0;
+            // Same version comparison as VersionConflict; true when the client's file version is
+            // newer than the stored one, and the database is then migrated instead of rebuilt.
+            return CompareVersions(currentVersion, valueInDB) > 0;
         }
 
         /// <summary>
@@ -813,7 +830,7 @@ namespace NormeVio.DomainModel.Data
                 var scriptVersions = LastSyncRepository.GetMigrateScriptVersions();
 
                 // выбрать из найденных в проекте ресурсов только те которые подходят по версии и потом их сортировать
-                scriptVersions = scriptVersions.FindAll((c) => { return String.Compare(c, modifiedCurrentVersionOfDB) > 0; });
+                scriptVersions = scriptVersions.FindAll((c) => { return CompareVersions(c, modifiedCurrentVersionOfDB) > 0; });
                 if (scriptVersions != null)
                 {
                     // пробежаться сортируя как версии!!!

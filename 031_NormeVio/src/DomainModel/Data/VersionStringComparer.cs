@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace NormeVio.DomainModel.Data
 {
     /// <summary>
-    /// Orders strings by ordinal-free culture comparison, optionally reversed; equal strings stay 0
+    /// Orders version strings by their numeric parts, optionally reversed; equal versions stay 0
     /// in both directions.
     /// </summary>
     public class VersionStringComparer : IComparer<string>
@@ -15,9 +15,7 @@ namespace NormeVio.DomainModel.Data
         }
         public int Compare(string x, string y)
         {
-            // String.Compare uses the current culture, so "1.10" vs "1.9" compares by characters,
-            // not numerically.
-            int compareResult = String.Compare(x, y);
+            int compareResult = LastSyncRepository.CompareVersions(x, y);
             if (compareResult > 0)
             {
                 return OrderByDesc ? -1 : 1;
