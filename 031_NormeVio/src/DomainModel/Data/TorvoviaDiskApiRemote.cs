@@ -460,7 +460,7 @@ namespace NormeVio.DomainModel.Data
             string name = FileHelper.GetNameOfFileOrFoderByPath(sourceRelativePath);
 
             if (!string.IsNullOrEmpty(name) && 
-                !string.IsNullOrEmpty(parentRelativePath) && 
+                parentRelativePath != null && 
                 !string.IsNullOrEmpty(UUIDOfCopy))
             {
                 lock (lockObject)//Из разных потоков пытаемсф одновременно обновить словарь
@@ -518,7 +518,7 @@ namespace NormeVio.DomainModel.Data
             // server move succeeded.
             string newParentPath = GetRelativePathByID(destinationID);
 
-            if (!string.IsNullOrEmpty(newParentPath))
+            if (newParentPath != null)
             {
                 foreach (string id in IDs)
                 {
@@ -1694,6 +1694,8 @@ namespace NormeVio.DomainModel.Data
 
             using (var performanceLogger = new PerformanceLogger("TorvoviaDiskApiRemote.UpdateFile - вызов REST PUT на " + file_Url))
             {
+                byte[] streamBytes = null;
+
                 string result = MakeRequest("UpdateFile",
                                         () =>
                                         {
@@ -1723,20 +1725,26 @@ namespace NormeVio.DomainModel.Data
                                             }
 
 
-                                            long fileStreamLength = stream.Length;
-                                            using (BinaryReader br = new BinaryReader(stream))
+                                            if (streamBytes == null)
                                             {
-                                                // The whole stream is buffered in memory. The (int)
-                                                // cast limits this to streams under 2 GB.
-                                                bytes = br.ReadBytes((int)fileStreamLength);
-                                            }
+                                                long fileStreamLength = stream.Length;
+                                                using (BinaryReader br = new BinaryReader(stream))
+                                                {
+                                                    // The whole stream is buffered in memory. The (int)
+                                                    // cast limits this to streams under 2 GB.
+                                                    bytes = br.ReadBytes((int)fileStreamLength);
+                                                }
 
-                                            // If fewer bytes are read than the stream length, the
-                                            // call fails rather than sending a truncated body.
-                                            if ((bytes == null && fileStreamLength > 0) || (bytes != null && bytes.LongLength != fileStreamLength))
-                                            {
-                                                throw new Exception("Ошибка! Не удалось прочесть данные из потока");
+                                                // If fewer bytes are read than the stream length, the
+                                                // call fails rather than sending a truncated body.
+                                                if ((bytes == null && fileStreamLength > 0) || (bytes != null && bytes.LongLength != fileStreamLength))
+                                                {
+                                                    throw new Exception("Ошибка! Не удалось прочесть данные из потока");
+                                                }
+
+                                                streamBytes = bytes;
                                             }
+                                            bytes = streamBytes;
                                             
                                             request.ContentLength = bytes != null ? bytes.LongLength : 0;
                                             request.ContentType = string.IsNullOrEmpty(mimeType) ? "application/octet-stream" : mimeType;
