@@ -19,14 +19,13 @@ namespace NormeVio.DomainModel.Logic.Common
             // -1 in the stored offset or size means no block, so that side stays null.
             if (storedDiffItem.LocalOffset != -1 && storedDiffItem.LocalSize != -1)
             {
-                // The cast to int drops the high bits of a stored value above the int range before
-                // it is widened back to long.
-                this.LocalDiff = new DiffBlock((long)(int)storedDiffItem.LocalOffset, (long)(int)storedDiffItem.LocalSize);
+                // The stored values are taken as long, so the full range is kept.
+                this.LocalDiff = new DiffBlock((long)storedDiffItem.LocalOffset, (long)storedDiffItem.LocalSize);
             }
 
             if (storedDiffItem.RemoteOffset != -1 && storedDiffItem.RemoteSize != -1)
             {
-                this.RemoteDiff = new DiffBlock((long)(int)storedDiffItem.RemoteOffset, (long)(int)storedDiffItem.RemoteSize);
+                this.RemoteDiff = new DiffBlock((long)storedDiffItem.RemoteOffset, (long)storedDiffItem.RemoteSize);
             }
         }
         
