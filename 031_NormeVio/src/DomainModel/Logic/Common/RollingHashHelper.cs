@@ -50,6 +50,7 @@ namespace NormeVio.DomainModel.Logic.Common
             do
             {
                 byte[] firstBlock = new byte[blockSize];
+                fileStream.Seek(offsetLocal, SeekOrigin.Begin);
                 fileStream.Read(firstBlock, 0, firstBlock.Length);
 
                 var hashCodeAsByteArray = adler32.ComputeHash(firstBlock);
@@ -64,6 +65,7 @@ namespace NormeVio.DomainModel.Logic.Common
                     byte[] lastBlock = new byte[fileLength - offsetLocal];
                     if (lastBlock.Length != 0)
                     {
+                        fileStream.Seek(offsetLocal, SeekOrigin.Begin);
                         fileStream.Read(lastBlock, 0, lastBlock.Length);
                         hashCodeAsByteArray = adler32.ComputeHash(lastBlock);
                         hashCode = BitConverter.ToUInt32(hashCodeAsByteArray, 0);
@@ -167,7 +169,7 @@ namespace NormeVio.DomainModel.Logic.Common
                     // recomputed, dropping the leaving byte and adding the entering one.
                     offsetLocal++;
 
-                    if (offsetLocal + blockSize <= fileLength - 1)
+                    if (offsetLocal + blockSize <= fileLength)
                     {
                         // allData holds two blocks starting one byte before the window, so index
                         // currentPosition is the leaving byte and currentPosition + blockSize the
