@@ -97,8 +97,8 @@ namespace NormeVio.DomainModel.Logic
             // and a name with no dot yields an empty extension.
             var splittedFileName = sourceFileName.Split('.');
             var fileExtension = ""; // file extension
-            // With a single segment there is no extension, but line 85 still appends "." + "".
-            // "README" therefore ends with a bare dot.
+            // With a single segment there is no extension, and no dot is appended below.
+            // "README" therefore ends with the timestamp.
             if (splittedFileName.Length >= 2)
                 fileExtension = splittedFileName[splittedFileName.Length - 1];
             // Falls back to the template without a machine name, so an unusable or long host name
@@ -108,7 +108,7 @@ namespace NormeVio.DomainModel.Logic
 
             // The whole source name, extension included, is kept as {0}. The extension in {3} is
             // appended again after the timestamp so the copy keeps its file type.
-            return string.Format(template, sourceFileName, machineName, Timestamp(value), "." + fileExtension);
+            return string.Format(template, sourceFileName, machineName, Timestamp(value), fileExtension.Length > 0 ? "." + fileExtension : "");
         }
 
         /// <summary>
@@ -1331,7 +1331,7 @@ namespace NormeVio.DomainModel.Logic
             {
                 // Chooses which side of the descendants to inspect, from the link type.
                 var checkRemote = item.SyncTaskType == SyncTaskType.RenameFolderInRemoteSystem ||
-                                  item.SyncTaskType == SyncTaskType.CopyFileInRemoteSystem ||
+                                  item.SyncTaskType == SyncTaskType.CopyFolderInRemoteSystem ||
                                   item.SyncTaskType == SyncTaskType.MoveFolderInRemoteSystem;
                 LSRTreeNode badNode = null;
                 var visitor = new BaseVisitor();
