@@ -141,9 +141,9 @@ namespace NormeVio.DomainModel.Logic
             BaseVisitor visitor = new BaseVisitor();
             visitor.BeforeVisitNodeHandler = delegate(TreeNode currentNode, int level, TreeNode startVisitNode)
             {
-                // Direct cast: every visited node must carry a non-null LSRTreeNode, or the visit
-                // throws.
-                LSRTreeNode tempLsrTreeNode = ((LSRTreeNode)currentNode.Data);
+                // Nodes that carry no LSRTreeNode are skipped.
+                LSRTreeNode tempLsrTreeNode = (currentNode.Data as LSRTreeNode);
+                if (tempLsrTreeNode == null) { return; }
 
                 tempLsrTreeNode.IsBrokenNode = true;
                 tempLsrTreeNode.SynchronizationIsAllowed = synchronizationIsAllowed;
