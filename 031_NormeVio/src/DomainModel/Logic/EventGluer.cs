@@ -322,19 +322,19 @@ namespace NormeVio.DomainModel.Logic
                         // это адресат
                         List<SyncTaskType> toFind = eventArgs.NodeType == LSRNodeType.Local ?
                             new List<SyncTaskType> { 
-                                SyncTaskType.MoveFileInRemoteSystem,
-                                SyncTaskType.MoveFolderInRemoteSystem,
-                                SyncTaskType.RenameFileInRemoteSystem,
-                                SyncTaskType.RenameFolderInRemoteSystem } :
-                            new List<SyncTaskType> { 
                                 SyncTaskType.MoveFileInLocalSystem,
                                 SyncTaskType.MoveFolderInLocalSystem,
                                 SyncTaskType.RenameFileInLocalSystem,
-                                SyncTaskType.RenameFolderInLocalSystem };
+                                SyncTaskType.RenameFolderInLocalSystem } :
+                            new List<SyncTaskType> { 
+                                SyncTaskType.MoveFileInRemoteSystem,
+                                SyncTaskType.MoveFolderInRemoteSystem,
+                                SyncTaskType.RenameFileInRemoteSystem,
+                                SyncTaskType.RenameFolderInRemoteSystem };
                         
                         // Looks for an earlier move or rename on the same side whose destination
-                        // is the current source. Local events match the "...InRemoteSystem" task
-                        // types and remote events match the "...InLocalSystem" ones.
+                        // is the current source. Local events match the "...InLocalSystem" task
+                        // types and remote events match the "...InRemoteSystem" ones.
                         List<LinkedNodes> list = FindLinkedNodesByDestionation(tree, toFind, eventArgs.RelativePathBefore);
                         // When such a pair exists, its first node, seen from the opposite side, is
                         // used as the start of the new link. Repeated moves collapse this way.
@@ -696,12 +696,8 @@ namespace NormeVio.DomainModel.Logic
                     // new path is added as a fresh node.
                     if (nodeInTree != null && nodeInTree[eventArgs.NodeType] != null && nodeInTree[LSRTreeNode.GetOppositeType(eventArgs.NodeType)] != null)
                     {
-                        // копируем мета информацию
-                        FileSystemObjectMetaData copiedValue = nodeInTree[eventArgs.NodeType];
-                        copiedValue.Name = eventArgs.NameAfter;
-                        copiedValue.RelativePath = eventArgs.RelativePathAfter;
-
-                        tree.AddValueToNode(copiedValue, eventArgs.NodeType);
+                        // мета информацию копии получаем от провайдера по новому пути
+                        AddNewNode(eventArgs.RelativePathAfter, eventArgs.NodeType, tree);
 
                         // находим узел и назначаем ему "тень" файла/папки
                         LSRTreeNode addedValue = GetNodeFromLSRTree(eventArgs.RelativePathAfter, tree);
