@@ -391,7 +391,7 @@ namespace NormeVio.DomainModel.Logic
             ref FileSystemObjectMetaData after, System.IO.Stream stream)
         {
             if (!IsInit
-                || before == null
+                || after == null
                 || stream == null)
             {
                 return -1;
