@@ -30,8 +30,8 @@ namespace NormeVio.DomainModel.Logic.InvokedMethods
         }
 
         /// <summary>
-        /// Matching is a case-insensitive substring test, not a prefix test, so the sync path may
-        /// appear anywhere in the given path. The first match wins, but the loop goes on so that
+        /// Matching is a case-insensitive prefix test on whole folder names, so the path must be
+        /// the sync path or lie beneath it. The first match wins, but the loop goes on so that
         /// allSyncPaths gets every account's path, null or empty ones included.
         /// </summary>
         public static bool IsSyncFileObject(string path, JsonArray allSyncPaths, out SynchronizationContext findedContext)
@@ -47,7 +47,7 @@ namespace NormeVio.DomainModel.Logic.InvokedMethods
                 {
                     allSyncPaths.Add(resultContext.SyncPath);
 
-                    if (!result && !string.IsNullOrEmpty(resultContext.SyncPath) && path.ToLower().Contains(resultContext.SyncPath.ToLower()))
+                    if (!result && !string.IsNullOrEmpty(resultContext.SyncPath) && IsPathUnder(path, resultContext.SyncPath))
                     {
                         findedContext = resultContext;
                         result = true;
@@ -55,6 +55,14 @@ namespace NormeVio.DomainModel.Logic.InvokedMethods
                 }
             }
             return result;
+        }
+
+        private static bool IsPathUnder(string path, string syncPath)
+        {
+            string root = syncPath.TrimEnd('\\', '/');
+            if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                return false;
+            return path.Length == root.Length || path[root.Length] == '\\' || path[root.Length] == '/';
         }
 
     }
