@@ -227,7 +227,7 @@ namespace NormeVio.DomainModel.Logic
         public List<LSRTreeNode> UnsynchronizedNodes
         {
             // A copy is returned so that callers can iterate it without holding SyncRoot.
-            get { return new List<LSRTreeNode>(_dicOfUnsynchronizedNodes.Values); }
+            get { lock (SyncRoot) { return new List<LSRTreeNode>(_dicOfUnsynchronizedNodes.Values); } }
         }
 
         /// <summary>
@@ -364,9 +364,11 @@ namespace NormeVio.DomainModel.Logic
                     else
                     {
                         // When the parent is missing, the folder chain is rebuilt for this type,
-                        // but the new node is not attached to any parent here. It is only
-                        // registered in the dictionary.
+                        // and the new node is attached to the rebuilt parent, or parked under
+                        // ROOT if that parent is still missing.
                         RecoverParents(node.ParentNodeID, type);
+                        parent = FindByID(node.ParentNodeID) ?? ROOT;
+                        parent.AddChildNode(tn);
                     }
 
                     // TotalSize grows by this node's size only on first registration. Repeated
