@@ -102,8 +102,8 @@ namespace NormeVio.DomainModel.Logic
 				var destinationNode = linkedNodes[linkedNodes.Count - 1];
 
 				// Finds an ancestor that is read-only by effective rights and also lacks real
-				// Write. The ancestor test is a prefix match on the parent's ID.
-				LSRTreeNode readOnlyNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && destinationNode.ParentNodeID.StartsWith(c.NodeID));
+				// Write. The ancestor test is a prefix match on the parent's ID that ends at a backslash.
+				LSRTreeNode readOnlyNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && (destinationNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
 
 				if (readOnlyNode != null)
 				{
@@ -141,7 +141,7 @@ namespace NormeVio.DomainModel.Logic
 					{
 						var sourseNode = linkedNodes[0];
 
-						var readOnlySourceNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && sourseNode.ParentNodeID.StartsWith(c.NodeID));
+						var readOnlySourceNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && (sourseNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
 
 						if (readOnlySourceNode != null)
 						{
@@ -164,7 +164,7 @@ namespace NormeVio.DomainModel.Logic
 					{
 						// An upload into any shared ancestor is refused, even one with Write
 						// rights.
-						var sharedNode = tree.GetNodeByPredicate(c => c.IsShared && destinationNode.ParentNodeID.StartsWith(c.NodeID));
+						var sharedNode = tree.GetNodeByPredicate(c => c.IsShared && (destinationNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
 
 						if (sharedNode != null)
 						{
