@@ -330,7 +330,7 @@ namespace NormeVio.DomainModel.Logic
                 {
                     needToCheckDirectories.Add(directory);
                 }
-                else
+                else if (System.IO.LongPath.Directory.Exists(directory))
                     IsSubDirsContainsSyncInfoFolder(directory, ref needToCheckDirectories);
             }
         }
