@@ -313,7 +313,7 @@ namespace NormeVio.DomainModel.Logic
             {
                 LogWriter.Instance.Write(string.Format("Поток '{0}' был принудительно остановлен...", GetThreadName()), LogType.Critical);
                 status = SyncTaskStatus.Aborted;
-                Exit = true;
+                if (thread == Thread.CurrentThread) Exit = true;
             }
             catch (TORVOVIADiskConflictException ex)
             {
