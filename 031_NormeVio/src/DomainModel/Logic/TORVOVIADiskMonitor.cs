@@ -260,7 +260,7 @@ namespace NormeVio.DomainModel.Logic
                     if (parentId == COMMON_DOCS_PARENTID ||  rootId != MYDOCS_AS_ROOTID)
                     {
                         //с полного диска только события с Моих документов
-                        return;
+                        continue;
                     }
 
                     if (bStreamFormalizedFile)
