@@ -1149,7 +1149,7 @@ namespace NormeVio.DomainModel.Logic
             {
                 result = ChunkUploadFileFromStream(ref fileInfo, stream);
             }
-            return 0;
+            return result;
         }
 
         
