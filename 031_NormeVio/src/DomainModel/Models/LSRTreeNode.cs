@@ -912,6 +912,7 @@ namespace NormeVio.DomainModel.Models
             if (RemoteAndSyncNodesAreSimilar && Sync != null)
             {
                 Remote = Sync.Clone() as FileSystemObjectMetaData;
+                RemoteAndSyncNodesAreSimilar = false;
             }
 
             if (isLikeSync && newLocalValue != null)
