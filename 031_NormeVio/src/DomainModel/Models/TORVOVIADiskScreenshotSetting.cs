@@ -149,8 +149,8 @@ namespace NormeVio.DomainModel.Models
             List<ModifierKeysAndKeys> hotKeys_ = new List<ModifierKeysAndKeys>();
             if (UseFullScreen)
             {
-                // ParseHotKey splits the text at once, so a null string here throws instead of
-                // being skipped. The JSON constructor can leave it null.
+                // ParseHotKey returns null for a null string, so it is skipped. The JSON
+                // constructor can leave it null.
                 ModifierKeysAndKeys hotKey = ParseHotKey(FullScreen, ScreenTypes.FullScreen);
                 if (hotKey != null)
                 {
@@ -200,6 +200,8 @@ namespace NormeVio.DomainModel.Models
         private ModifierKeysAndKeys ParseHotKey(string hotKeyString, ScreenTypes screenTypes)
         {
             string str = hotKeyString;
+            if (str == null)
+                return null;
             // Every part before the last is a modifier, and the last part is the key.
             // "Ctrl+Shift+A" gives modifiers Control|Shift and key A.
             string[] temp = str.Split('+');
