@@ -104,14 +104,13 @@ namespace NormeVio.DomainModel.Models
         /// <param name="account"></param>
         public void SetAccounts(TORVOVIADiskAccountInfo account, List<TORVOVIADiskAccountInfo> accounts)
         {
-            // The loop variable is not used in the body. Every pass looks up the single account
-            // argument and copies its NameLink.
+            // Every pass looks up the listed account by Domain and UUID and copies its NameLink.
             foreach (TORVOVIADiskAccountInfo info in accounts)
             {
-                TORVOVIADiskSettingsAccountInfo settingAccount = SettingsAccounts.Find(c => c.Domain == account.Domain && c.UUID == account.UUID);
+                TORVOVIADiskSettingsAccountInfo settingAccount = SettingsAccounts.Find(c => c.Domain == info.Domain && c.UUID == info.UUID);
                 if (settingAccount != null)
                 {
-                    settingAccount.NameLink = account.NameLink;
+                    settingAccount.NameLink = info.NameLink;
                 }
             }
         }
