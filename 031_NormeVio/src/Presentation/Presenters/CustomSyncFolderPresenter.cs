@@ -157,7 +157,7 @@ namespace NormeVio.Presentation.Presenters
         private void UploadSettingThread() {
             try {
                 var accountID = _account.TORVOVIADiskAccountID();
-                NormeVio.DomainModel.Models.SynchronizationContext context = TORVOVIAPluginGlobalContext.Instance.DicTORVOVIADiskAccountIDToSyncContexts[accountID];
+                NormeVio.DomainModel.Models.SynchronizationContext context = TORVOVIAPluginGlobalContext.Instance.DicTORVOVIADiskAccountIDToSyncContexts.ContainsKey(accountID) ? TORVOVIAPluginGlobalContext.Instance.DicTORVOVIADiskAccountIDToSyncContexts[accountID] : null;
                 ArrayList defaultBlackList = new ArrayList();
                 ArrayList unSyncFolders = new ArrayList();
                 if (context != null && context.FilePathChecker != null) {
@@ -272,7 +272,7 @@ namespace NormeVio.Presentation.Presenters
             foreach (object item in tempArray) {
                 // A folder is unchecked when its path starts with any black-listed folder, which
                 // also covers subfolders of an unsynced folder.
-                if ((folderPath + "\\" + directoryInfo.relative_path).StartsWith(item.ToString())) {
+                if ((folderPath + "\\" + directoryInfo.relative_path).StartsWith(item.ToString() + "\\")) {
                     flag = false;
                 }
             }
