@@ -375,6 +375,7 @@ namespace NormeVio.Presentation.Presenters
                     using (Image image = Image.FromFile(path))
                     {
                         System.Drawing.Image thumb = image.GetThumbnailImage(image.Width, image.Height, null, IntPtr.Zero);
+                        thumb.Dispose();
                         // Larger images are cropped to a centred square of the shorter side, then
                         // scaled. For example 100x60 gives the section (20,0,60,60).
                         if (image.Width > 32 || image.Height > 32)
