@@ -65,6 +65,7 @@ namespace NormeVio.Screenshot
             // Frees the id first so the same screenshot type can be rebound to a new key
             // combination.
             UnregisterHotKey(_window.Handle, (int)screenType);
+            KeyToType.RemoveAll(x => x.screenType == screenType);
             KeyToType.Add(new KeyScreenType { key = key, modifier = modifier, screenType = screenType });
 
             // Returns false when Windows refuses the combination, for example when another program
