@@ -47,6 +47,8 @@ namespace Stomp {
         /// successful WebSocket open, so a later fallback starts again from zero.
         /// </summary>
         private int _countOfReconnectAttempts = 0;
+        // Увеличивается при каждом вызове Open и Close, чтобы отложенные попытки подключения видели смену цикла
+        private volatile int _connectionCycle = 0;
         private System.Uri _Url;
         private String _Sid;
         private object _SendSync = new object(); // Для синхронизации отправки в SockJS Stomp
@@ -141,6 +143,7 @@ namespace Stomp {
             State = SocketState.SocketConnecting;
 
             _countOfReconnectAttempts = 0;
+            _connectionCycle++;
             Thread ConnectThread = new Thread(_OpenThreadFunc);
             ConnectThread.Name = "SockJsSocket Open";
             ConnectThread.IsBackground = true;
@@ -154,6 +157,7 @@ namespace Stomp {
         /// </summary>
         public void Close()
         {
+            _connectionCycle++;
             try
             {
                 // If Dispose has already run, the timer is null here. The exception this throws is
@@ -172,6 +176,11 @@ namespace Stomp {
                 {
                     State = SocketState.SocketClosed;
                     Closed(this, new EventArgs());
+                }
+                else
+                {
+                    // Нет ни сокета, ни клиента (попытки подключения ещё идут): цикл остановлен, значит сокет закрыт и Open сможет начать заново
+                    State = SocketState.SocketClosed;
                 }
             }
             catch(Exception ex)
@@ -304,12 +313,15 @@ namespace Stomp {
             _WebSocketOpeningStage = OpeningStage.Initial;
             _Protocol = SockJSSocketProtocol.WebSocket;
             WebSocketInitResult initSocketRes = WebSocketInitResult.Fail;
+            int cycle = _connectionCycle;
             while (_countOfReconnectAttempts < _MAX_COUNT_ATTEMPTS_BEFORE_SWITCH_PROTOCOL)
             {
                 // No wait before the first attempt. Each later attempt waits 60 s, so five
                 // failures take about four minutes before the fallback.
                 if (_countOfReconnectAttempts > 0)
                     Thread.Sleep(_CONNECT_RETRY_INTERVAL);
+                if (cycle != _connectionCycle)
+                    return;
 
                 Log.WriteDebug(string.Format("{0} ({1}) Попытка № {2} подключения через WebSocket", _Url, _Protocol, _countOfReconnectAttempts + 1));
                 initSocketRes = _InitWebSocket();
@@ -323,6 +335,8 @@ namespace Stomp {
                     return;
 
                 _countOfReconnectAttempts++;
+                if (cycle != _connectionCycle)
+                    return;
                 State = SocketState.SocketConnecting;
             }
 
@@ -953,7 +967,10 @@ namespace Stomp {
                     {
                         Log.WriteDebug(string.Format("{0} ({1}) Ошибка WebSocket. Начало переподключения будет через минуту.", _Url, _Protocol));
                         //Не надо спамить в контакт, лучше подождать минуту.
+                        int cycle = _connectionCycle;
                         System.Threading.Thread.Sleep(_CONNECT_RETRY_INTERVAL);
+                        if (cycle != _connectionCycle)
+                            return;
                         _OpenThreadFunc();
                     }
                 }
