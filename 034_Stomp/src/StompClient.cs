@@ -201,13 +201,12 @@ namespace Stomp {
             try {
                 lock(_Handlers) {
                     foreach (var handlers in _Handlers) {
-                        foreach (StompMessageHandler h in handlers.Value) {
+                        foreach (StompMessageHandler h in handlers.Value.ToList()) {
                             if (h == handler) {
-                                // Removes the handler only from the first event list that holds it
-                                // and then returns; the nested Un call takes the same lock again,
-                                // which is allowed because the lock is reentrant.
+                                // Removes the handler from every event list that holds it; the list
+                                // is copied so the nested Un call may change it, and that call takes
+                                // the same lock again, which is allowed because the lock is reentrant.
                                 Un(handlers.Key, handler);
-                                return;	// к этому моменту handlers уже будет другим, выходим из цикла
                             }
                         }
                     }
@@ -324,9 +323,14 @@ namespace Stomp {
             }
             catch {
                   // If socket setup fails, the client reports a close so listeners see the
-                  // failure, but no reconnect timer is started from here.
-                  _Socket.Close();
+                  // failure, and a reconnect timer is started unless the account is unauthorized.
+                  if (_Socket != null) {
+                      _Socket.Close();
+                  }
                   Closed.Invoke(this, null);
+                  if (!IsUnauthorized) {
+                      _ReopenAssistant.Start(StompClientReopenReason.CloseEventReason);
+                  }
             }
         }
         private void _Subscribe() {
@@ -419,9 +423,10 @@ namespace Stomp {
 
             List<StompMessageHandler> handlers = null;
             lock(_Handlers) {
-                // Lookup is exact, while On lower-cases keys, so an event type that arrives with
-                // upper-case letters finds no per-event handlers.
-                _Handlers.TryGetValue(eventType, out handlers);
+                // On lower-cases keys, so the event type is lower-cased for the lookup as well; the
+                // list is copied under the lock.
+                _Handlers.TryGetValue(eventType.ToLower(), out handlers);
+                if (handlers != null) { handlers = handlers.ToList(); }
             }
 
             if (handlers == null && _AnyMessageHandler == null) { return; }
@@ -436,8 +441,8 @@ namespace Stomp {
 
             if (handlers != null) {
                 Log.WriteDebug("(" + _AccountID + ") Fire event " + eventType + " for " + handlers.Count + " handlers");
-                // The handler list is walked outside the lock, so adding or removing a handler for
-                // this event during dispatch on another thread can make the foreach throw.
+                // A copy of the handler list is walked outside the lock, so adding or removing a
+                // handler for this event during dispatch does not disturb the foreach.
                 foreach (var handler in handlers) {
                     handler(this, args);
                 }
