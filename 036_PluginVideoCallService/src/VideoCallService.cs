@@ -192,9 +192,14 @@ namespace Plugin.VideoCallService
 
                 // Если уже есть listner для такого аккаунта
                 MeetingServerListener oldListener;
-                // This lookup runs without the lock, so two updates that arrive close together can
+                // The lock is released after this lookup, so two updates that arrive close together can
                 // both reach AddListener for the same account.
-                if (_Listeners.TryGetValue(AccountId, out oldListener))
+                bool found;
+                lock (_Listeners)
+                {
+                    found = _Listeners.TryGetValue(AccountId, out oldListener);
+                }
+                if (found)
                 {
                     // И поменялся Sid или Гуид или браузер
                     if (!oldListener.Sid.Equals(Sid) || !oldListener.Uuid.Equals(Uuid) || !oldListener.Browser.Equals(Browser))
@@ -259,6 +264,8 @@ namespace Plugin.VideoCallService
             Thread thread = new Thread(() =>
             {
                     MeetingServerListener listener;
+                    try
+                    {
                     lock (_Listeners)
                     {
                         try
@@ -302,13 +309,18 @@ namespace Plugin.VideoCallService
                         }
                         catch (Exception e) { Log.WriteError(e.ToString()); }
                     }
+                    }
+                    catch (ThreadInterruptedException) { Log.WriteDebug("Поток создания MeetingServerListener-a прерван"); }
                 });
                 
                 thread.IsBackground = true;
                 thread.Name = "MeetingServerListener";
-                // This write to _Threads happens outside the lock, and Add throws if a creation
-                // thread is already recorded for this account.
-                _Threads.Add(AccountId, thread);
+                // This write to _Threads happens under the lock and replaces any creation
+                // thread already recorded for this account.
+                lock (_Listeners)
+                {
+                    _Threads[AccountId] = thread;
+                }
                 Log.WriteDebug("Стартуем поток создания MeetingServerListener-a");
                 thread.Start();
         }
