@@ -88,6 +88,12 @@ namespace Tests
                 double before = Sum(page, kkm, "Shtrikh");
                 Assert.Equal("success", Run(page, kkm, "Shtrikh", Bill)["result"].ToString());
                 Assert.Equal(before + 130, Sum(page, kkm, "Shtrikh"));
+                // A name whose only space comes before a word longer than the line, and 10 % off
+                // the whole check.
+                before = Sum(page, kkm, "Shtrikh");
+                string longNameAndDiscount = Bill.Replace("\"discount\":0", "\"discount\":-10").Replace("Bread", "Bread " + new string('x', 60));
+                Assert.Equal("success", Run(page, kkm, "Shtrikh", longNameAndDiscount)["result"].ToString());
+                Assert.Equal(before + 117, Sum(page, kkm, "Shtrikh"));
             }
         }
 
