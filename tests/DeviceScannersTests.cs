@@ -103,6 +103,13 @@ namespace Tests
                 Assert.Equal("007,12345", Card(page, "onCardInserted"));
                 File.Delete(reader + "/card");
                 Assert.Equal("007,12345", Card(page, "onCardRemoved"));
+                // A port with no reader fails, a second time too; the first port then opens again.
+                Assert.NotEqual("success", ((JsonObject)page.Call(prox, "Subscribe", "COM99"))["result"].ToString());
+                Assert.NotEqual("success", ((JsonObject)page.Call(prox, "Subscribe", "COM99"))["result"].ToString());
+                Assert.Equal("success", ((JsonObject)page.Call(prox, "Subscribe", "COM13"))["result"].ToString());
+                File.WriteAllText(reader + "/card", "7,12345");
+                Assert.Equal("007,12345", Card(page, "onCardInserted"));
+                File.Delete(reader + "/card");
             }
         }
 
