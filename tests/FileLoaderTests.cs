@@ -154,6 +154,13 @@ namespace Tests
                 JsonObject uploaded = page.WaitEvent("uploadToTorvoviaDiskCompleteEvent", 120000);
                 Assert.NotNull(uploaded);
                 Assert.Equal(data, Get(Text(EventData(uploaded)[2])));
+
+                // Without a session the storage refuses the chunks: the error comes, and no success.
+                request["targetURL"] = new JsonString("files.example");
+                request["XSBISSessionID"] = new JsonString("");
+                page.Call(id, "uploadToBigFileStorage", JsonConvert.Serialize(request));
+                Assert.NotNull(page.WaitEvent("uploadToBigFileError", 60000));
+                Assert.Null(page.WaitEvent("uploadToBigFileStorageEvent", 30000));
             }
         }
 
@@ -219,6 +226,11 @@ namespace Tests
                     { "XSBISSessionID", Sid }, { "rootFolder", _Dir }, { "certContainerName", "any" }
                 };
                 var answer = (JsonObject)page.Call(id, "downloadFileAndDecrypt", request);
+                Assert.Equal("FILE_DOWNLOAD_EXCEPTION", answer["errorType"].ToString());
+                // A site that can't be reached: the plug-in's own error wraps the network one.
+                request["downloadID"] = new JsonString(Guid.NewGuid().ToString());
+                request["targetUrl"] = new JsonString("https://localhost:9/");
+                answer = (JsonObject)page.Call(id, "downloadFileAndDecrypt", request);
                 Assert.Equal("FILE_DOWNLOAD_EXCEPTION", answer["errorType"].ToString());
             }
         }
