@@ -1084,8 +1084,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                     break;
                 }
                 // The line is cut at the last space at or before index PrintWidth, or hard at
-                // PrintWidth if there is none or it is the first character. The space stays at the start of the next piece. For
-                // example, width 10 and "abcd efghij klm" give "abcd", " efghij" and " klm".
+                // PrintWidth if there is none or it is the first character. The space stays at the
+                // start of the next piece. For example, width 10 and "abcd efghij klm" give "abcd",
+                // " efghij" and " klm".
                 int index = longString.LastIndexOf(' ', PrintWidth);
                 line = longString.Substring(0, index <= 0 ? PrintWidth : index);
                 lines.Add(line);
