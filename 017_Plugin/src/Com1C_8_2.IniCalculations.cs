@@ -6,7 +6,7 @@ namespace Plugin {
     using Lib;
 
     /// <summary>
-    /// The ini calculations that the other pieces call: values worked out from ini nodes (calcSource,
+    /// The ini calculations that the rest of Com1C_8_2 calls: values worked out from ini nodes (calcSource,
     /// calcElement, calcTablDoc, calculateValue), the nodes of an ini by name, and the search and
     /// creation of 1C objects for setDocument.
     /// </summary>

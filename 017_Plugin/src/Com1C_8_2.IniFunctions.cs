@@ -6,7 +6,7 @@ using Json;
 
 #region Документация
 /*
-Файл Com1C_8_2.cs
+Файл Com1C_8_2.IniFunctions.cs
 */
 #endregion
 
