@@ -13,25 +13,25 @@ namespace Plugin {
             ComObject Select;
             ComObject Result;
             bool orgFind;
-            int pSize;
+            int pageSize;
             double page;
             string INN;
             string query;
-            string nd;
-            string bd;
-            string kd;
-            ComObject e;
+            string queryText;
+            string startDateLiteral;
+            string endDateLiteral;
+            ComObject xdtoFactory;
             ComObject XDTOSerializer;
             double first;
             double docCount;
-            double a1;
-            double m;
-            double query0;
+            double pagesExact;
+            double fullPages;
+            double pagesBefore;
             int num;
             Records.RecordSet RetVal;
-            Records.Record ob1;
+            Records.Record documentRecord;
             DateTime DataDoc;
-            string r;
+            string documentDateText;
             string folder;
             DateTime startPeriod;
             DateTime endPeriod;
@@ -45,13 +45,13 @@ namespace Plugin {
             Records.RecordSet DocAppsRecordSet;
             Records.Record DocAppsRecord;
             string appID;
-            string u;
+            string attachmentUuid;
             Json.IJsonType RetValFunction;
             try {
                 LastRequestDate = DateTime.UtcNow;
                 Ref = new ComObject();
                 orgFind = false;
-                pSize = 10;
+                pageSize = 10;
                 page = 1;
                 try {
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("Организация")) {
@@ -94,13 +94,13 @@ namespace Plugin {
                     // Page size defaults to 10. The value is converted through its string form, so
                     // it must be an integer.
                     if (((Json.JsonObject)(filter)).ContainsKey("РазмерСтраницы")) {
-                        pSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
+                        pageSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
                     }
                     Query = NewObject(new object[] {
                             "Запрос"});
-                    nd = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
-                    bd = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
-                    kd = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
+                    queryText = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
+                    startDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
+                    endDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
                         string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
                         int year, monthNumber, day;
@@ -110,7 +110,7 @@ namespace Plugin {
                         if ((dateStart.Length >= 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
                             // A string such as "yyyy-MM-ddThh:mm:ss" becomes ДАТАВРЕМЯ(yyyy, M, d,
                             // 0, 0, 0). The start bound is the beginning of that day.
-                            bd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
+                            startDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
                         }
                     }
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
@@ -119,12 +119,12 @@ namespace Plugin {
                         if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
                             // The end bound is the last second of the given day, so documents
                             // dated that day are included.
-                            kd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
+                            endDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
                         }
                         // &ДатаКон is replaced in the text only when ДатаКонца is present.
                         // Otherwise it stays a query parameter, and the "filled" flag tells the
                         // query to ignore it.
-                        nd = nd.Replace("&ДатаКон", kd);
+                        queryText = queryText.Replace("&ДатаКон", endDateLiteral);
                         Query.invoke("УстановитьПараметр", new object[] {
                                 "ЗначениеДатаКонЗаполнено",
                                 true});
@@ -139,7 +139,7 @@ namespace Plugin {
                     }
                     // &ДатаНач is always substituted. Without ДатаНачала it becomes the year-1
                     // literal, so no lower bound applies in practice.
-                    nd = nd.Replace("&ДатаНач", bd);
+                    queryText = queryText.Replace("&ДатаНач", startDateLiteral);
                     if (((Json.JsonObject)(filter)).ContainsKey("Страница")) {
                         page = ((Json.JsonNumber)(filter["Страница"])).Value;
                     }
@@ -147,14 +147,14 @@ namespace Plugin {
                         // Splices a ПЕРВЫЕ clause into the configured query text. The text keeps
                         // its first 19 characters and resumes from the 21st, so the character at
                         // index 19 is replaced. The query text is therefore expected to start with
-                        // a fixed prefix of exactly that length. With pSize 10 and page 2 this
+                        // a fixed prefix of exactly that length. With pageSize 10 and page 2 this
                         // limits the query to 21 rows, which is enough to reach rows 11–20 of the
                         // requested page.
-                        nd = (nd.Substring(0, 19) + " ПЕРВЫЕ " + ((pSize * page) + 1) + " " + nd.Substring(20));
+                        queryText = (queryText.Substring(0, 19) + " ПЕРВЫЕ " + ((pageSize * page) + 1) + " " + queryText.Substring(20));
                     }
-                    nd = nd.Replace("&Ответственный", "Значение(Справочник.Пользователи.ПустаяСсылка)");
+                    queryText = queryText.Replace("&Ответственный", "Значение(Справочник.Пользователи.ПустаяСсылка)");
                     Query.set("Текст", new object[] {
-                            nd});
+                            queryText});
                     Query.invoke("УстановитьПараметр", new object[] {
                             "ТекущаяОрганизация",
                             Ref.Value});
@@ -183,39 +183,39 @@ namespace Plugin {
                 catch (Exception Exception) {
                     throw new PluginException(string.Format("Выполняем запрос -> {0}.", Exception.Message), Exception.InnerException, "");
                 }
-                e = NewObject(new object[] {
+                xdtoFactory = NewObject(new object[] {
                         "XDTOFactory"});
                 XDTOSerializer = NewObject(new object[] {
                         "XDTOSerializer",
-                        e.Value});
+                        xdtoFactory.Value});
                 // Page 0 selects the last page. The result is collapsed by Документ to count
-                // distinct documents. With 25 documents and pSize 10: a1 = 2.5, page = 3, first =
-                // 21. With 20 documents: a1 = 2, page = 2, first = 11. With no documents, first
+                // distinct documents. With 25 documents and pageSize 10: pagesExact = 2.5, page = 3, first =
+                // 21. With 20 documents: pagesExact = 2, page = 2, first = 11. With no documents, first
                 // becomes -9, so every row passes the num >= first check.
                 if ((page == 0)) {
                     ComObject ValueTable = Result.invoke("Выгрузить", new object[0]);
                     ValueTable.invoke("Свернуть", new object[] {
                             "Документ"});
                     docCount = ((double)(ValueTable.invoke("Count", new object[0]).Value));
-                    a1 = (docCount / pSize);
-                    m = System.Math.Floor(a1);
-                    if ((a1 == m)) {
-                        page = m;
-                        query0 = (a1 - 1);
+                    pagesExact = (docCount / pageSize);
+                    fullPages = System.Math.Floor(pagesExact);
+                    if ((pagesExact == fullPages)) {
+                        page = fullPages;
+                        pagesBefore = (pagesExact - 1);
                     }
                     else {
-                        page = (m + 1);
-                        query0 = m;
+                        page = (fullPages + 1);
+                        pagesBefore = fullPages;
                     }
-                    first = ((query0 * pSize) 
+                    first = ((pagesBefore * pageSize) 
                                 + 1);
                 }
                 else {
                     // For an explicit page, first is the 1-based number of the first document on
-                    // that page. Page 3 with pSize 10 gives first = 21.
-                    first = (((page - 1) * pSize) 
+                    // that page. Page 3 with pageSize 10 gives first = 21.
+                    first = (((page - 1) * pageSize) 
                                 + 1);
-                    docCount = (page * pSize);
+                    docCount = (page * pageSize);
                 }
                 num = 0;
                 RetVal = new Records.RecordSet();
@@ -223,13 +223,13 @@ namespace Plugin {
                 // before first are skipped but still counted.
                 while ((bool)Select.invoke("СледующийПоЗначениюПоля", new object[] {
                                 "Документ"}).Value) {
-                    ob1 = new Records.Record();
+                    documentRecord = new Records.Record();
                     //Фильтрация по количеству
                     num = (num + 1);
                     if ((num >= first)) {
                         Records.StringFieldType t = new Records.StringFieldType();
                         DataDoc = ((System.DateTime)(Select.get("ДатаДокумента", new object[0]).Value));
-                        r = DataDoc.ToString("dd.MM.yyyy");
+                        documentDateText = DataDoc.ToString("dd.MM.yyyy");
                         folder = "";
                         startPeriod = new System.DateTime();
                         endPeriod = new System.DateTime();
@@ -284,23 +284,23 @@ namespace Plugin {
                             //Формирование подтабличных записей
                             Select.get("Приложение", new object[0]);
                             if ((Convert.IsDBNull(Select.get("Приложение", new object[0]).Value) == false)) {
-                                u = XDTOSerializer.invoke("XMLString", new object[] {
+                                attachmentUuid = XDTOSerializer.invoke("XMLString", new object[] {
                                             Select.get("Приложение", new object[0]).invoke("УникальныйИдентификатор", new object[0]).Value}).Value.ToString();
-                                appID = (Select.get("Приложение", new object[0]).invoke("Метаданные", new object[0]).get("Имя", new object[0]).Value.ToString() + (":" + u));
+                                appID = (Select.get("Приложение", new object[0]).invoke("Метаданные", new object[0]).get("Имя", new object[0]).Value.ToString() + (":" + attachmentUuid));
                                 // Attachment identifiers are built by Uid.uid from "Type:uuid" and
                                 // the uuid, not by the raw "Type:uuid" used for documents.
-                                DocAppsRecord.Add("Идентификатор", Uid.uid(appID, u).ToString(), t);
+                                DocAppsRecord.Add("Идентификатор", Uid.uid(appID, attachmentUuid).ToString(), t);
                                 DocAppsRecordSet.AddRecord(DocAppsRecord);
                             }
                         }
-                        ob1.Add("Идентификатор", documentID, t);
-                        ob1.Add("Дата", r, t);
-                        ob1.Add("НаименованиеОтчета", reportName, t);
-                        ob1.Add("ОтчетныйПериод", folder, t);
-                        ob1.Add("Организация", organization, t);
-                        ob1.Add("НомерПачки", packageSize, t);
-                        ob1.Add("Вложения", DocAppsRecordSet);
-                        RetVal.AddRecord(ob1);
+                        documentRecord.Add("Идентификатор", documentID, t);
+                        documentRecord.Add("Дата", documentDateText, t);
+                        documentRecord.Add("НаименованиеОтчета", reportName, t);
+                        documentRecord.Add("ОтчетныйПериод", folder, t);
+                        documentRecord.Add("Организация", organization, t);
+                        documentRecord.Add("НомерПачки", packageSize, t);
+                        documentRecord.Add("Вложения", DocAppsRecordSet);
+                        RetVal.AddRecord(documentRecord);
                     }
                 }
                 Query.Dispose();
@@ -326,25 +326,25 @@ namespace Plugin {
             bool counterFind;
             ComObject SelectOrg;
             bool orgFind;
-            int pSize;
+            int pageSize;
             double page;
             string INN;
             string query;
-            string nd;
-            string bd;
-            string kd;
-            ComObject e;
+            string queryText;
+            string startDateLiteral;
+            string endDateLiteral;
+            ComObject xdtoFactory;
             ComObject XDTOSerializer;
             double first;
             double docCount;
-            double a1;
-            double m;
-            double query0;
+            double pagesExact;
+            double fullPages;
+            double pagesBefore;
             int num;
             Records.RecordSet RetVal;
-            Records.Record ob1;
+            Records.Record documentRecord;
             DateTime DataDoc;
-            string r;
+            string documentDateText;
             string NameDoc;
             string documentID;
             string reportType;
@@ -356,7 +356,7 @@ namespace Plugin {
             Records.RecordSet DocAppsRecordSet;
             Records.Record DocAppsRecord;
             string appID;
-            string u;
+            string attachmentUuid;
             Json.IJsonType RetValFunction;
             try {
                 LastRequestDate = DateTime.UtcNow;
@@ -364,7 +364,7 @@ namespace Plugin {
                 counterFind = false;
                 SelectOrg = new ComObject();
                 orgFind = false;
-                pSize = 10;
+                pageSize = 10;
                 page = 1;
                 try {
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("Организация")) {
@@ -402,27 +402,27 @@ namespace Plugin {
                 }
                 try {
                     if (((Json.JsonObject)(filter)).ContainsKey("РазмерСтраницы")) {
-                        pSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
+                        pageSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
                     }
                     Query = NewObject(new object[] {
                             "Запрос"});
-                    nd = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
-                    bd = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
-                    kd = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
+                    queryText = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
+                    startDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
+                    endDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
                         string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
                         int year, monthNumber, day;
                         if ((dateStart.Length >= 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
-                            bd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
+                            startDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
                         }
                     }
                     if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
                         string dateEnd = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаКонца"]);
                         int year, monthNumber, day;
                         if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
-                            kd = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
+                            endDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
                         }
-                        nd = nd.Replace("&ДатаКон", kd);
+                        queryText = queryText.Replace("&ДатаКон", endDateLiteral);
                         Query.invoke("УстановитьПараметр", new object[] {
                                 "ЗначениеДатаКонЗаполнено",
                                 true});
@@ -435,18 +435,18 @@ namespace Plugin {
                                 "ЗначениеДатаКонЗаполнено",
                                 false});
                     }
-                    nd = nd.Replace("&ДатаНач", bd);
+                    queryText = queryText.Replace("&ДатаНач", startDateLiteral);
                     if (((Json.JsonObject)(filter)).ContainsKey("Страница")) {
                         page = ((Json.JsonNumber)(filter["Страница"])).Value;
                     }
                     if ((page != 0)) {
                         // Same ПЕРВЫЕ splice as in getListDocumentPFR. It keeps 19 leading
-                        // characters, drops one, and limits the query to pSize * page + 1 rows.
-                        nd = (nd.Substring(0, 19) + " ПЕРВЫЕ " + ((pSize * page) + 1) + " " + nd.Substring(20));
+                        // characters, drops one, and limits the query to pageSize * page + 1 rows.
+                        queryText = (queryText.Substring(0, 19) + " ПЕРВЫЕ " + ((pageSize * page) + 1) + " " + queryText.Substring(20));
                     }
-                    nd = nd.Replace("&Ответственный", "Значение(Справочник.Пользователи.ПустаяСсылка)");
+                    queryText = queryText.Replace("&Ответственный", "Значение(Справочник.Пользователи.ПустаяСсылка)");
                     Query.set("Текст", new object[] {
-                            nd});
+                            queryText});
                     Query.invoke("УстановитьПараметр", new object[] {
                             "Контрагент",
                             Ref.Value});
@@ -482,36 +482,36 @@ namespace Plugin {
                 catch (Exception Exception) {
                     throw new PluginException(string.Format("Выполняем запрос -> {0}.", Exception.Message), Exception.InnerException, "");
                 }
-                e = NewObject(new object[] {
+                xdtoFactory = NewObject(new object[] {
                         "XDTOFactory"});
                 XDTOSerializer = NewObject(new object[] {
                         "XDTOSerializer",
-                        e.Value});
+                        xdtoFactory.Value});
                 // Page 0 means the last page, computed exactly as in getListDocumentPFR. For
-                // example, 25 documents with pSize 10 gives first = 21; 20 documents gives first =
+                // example, 25 documents with pageSize 10 gives first = 21; 20 documents gives first =
                 // 11.
                 if ((page == 0)) {
                     ComObject ValueTable = Result.invoke("Выгрузить", new object[0]);
                     ValueTable.invoke("Свернуть", new object[] {
                             "Документ"});
                     docCount = ((double)(ValueTable.invoke("Count", new object[0]).Value));
-                    a1 = (docCount / pSize);
-                    m = System.Math.Floor(a1);
-                    if ((a1 == m)) {
-                        page = m;
-                        query0 = (a1 - 1);
+                    pagesExact = (docCount / pageSize);
+                    fullPages = System.Math.Floor(pagesExact);
+                    if ((pagesExact == fullPages)) {
+                        page = fullPages;
+                        pagesBefore = (pagesExact - 1);
                     }
                     else {
-                        page = (m + 1);
-                        query0 = m;
+                        page = (fullPages + 1);
+                        pagesBefore = fullPages;
                     }
-                    first = ((query0 * pSize) 
+                    first = ((pagesBefore * pageSize) 
                                 + 1);
                 }
                 else {
-                    first = (((page - 1) * pSize) 
+                    first = (((page - 1) * pageSize) 
                                 + 1);
-                    docCount = (page * pSize);
+                    docCount = (page * pageSize);
                 }
                 num = 0;
                 RetVal = new Records.RecordSet();
@@ -519,13 +519,13 @@ namespace Plugin {
                 // counted but produce no record.
                 while ((bool)Select.invoke("СледующийПоЗначениюПоля", new object[] {
                                 "Документ"}).Value) {
-                    ob1 = new Records.Record();
+                    documentRecord = new Records.Record();
                     //Фильтрация по количеству
                     num = (num + 1);
                     if ((num >= first)) {
                         Records.StringFieldType t = new Records.StringFieldType();
                         DataDoc = ((System.DateTime)(Select.get("ДатаДокумента", new object[0]).Value));
-                        r = DataDoc.ToString("dd.MM.yyyy");
+                        documentDateText = DataDoc.ToString("dd.MM.yyyy");
                         NameDoc = Select.get("Документ", new object[0]).invoke("Метаданные", new object[0]).get("Имя", new object[0]).Value.ToString();
                         documentID = (NameDoc + (":" + XDTOSerializer.invoke("XMLString", new object[] {
                                         Select.get("Документ", new object[0]).invoke("УникальныйИдентификатор", new object[0]).Value}).Value.ToString()));
@@ -549,22 +549,22 @@ namespace Plugin {
                             //Формирование подтабличных записей
                             Select.get("Приложение", new object[0]);
                             if ((Convert.IsDBNull(Select.get("Приложение", new object[0]).Value) == false)) {
-                                u = XDTOSerializer.invoke("XMLString", new object[] {
+                                attachmentUuid = XDTOSerializer.invoke("XMLString", new object[] {
                                             Select.get("Приложение", new object[0]).invoke("УникальныйИдентификатор", new object[0]).Value}).Value.ToString();
-                                appID = (Select.get("Приложение", new object[0]).invoke("Метаданные", new object[0]).get("Имя", new object[0]).Value.ToString() + (":" + u));
-                                DocAppsRecord.Add("Идентификатор", Uid.uid(appID, u).ToString(), t);
+                                appID = (Select.get("Приложение", new object[0]).invoke("Метаданные", new object[0]).get("Имя", new object[0]).Value.ToString() + (":" + attachmentUuid));
+                                DocAppsRecord.Add("Идентификатор", Uid.uid(appID, attachmentUuid).ToString(), t);
                                 DocAppsRecordSet.AddRecord(DocAppsRecord);
                             }
                         }
-                        ob1.Add("Идентификатор", documentID, t);
-                        ob1.Add("Дата", r, t);
-                        ob1.Add("Тип", NameDoc, t);
-                        ob1.Add("НаименованиеОтчета", reportType, t);
-                        ob1.Add("ОтчетныйПериод", folder, t);
-                        ob1.Add("Организация", organization, t);
-                        ob1.Add("КодНалоговогоОргана", taxAuthorityCode, t);
-                        ob1.Add("Вложения", DocAppsRecordSet);
-                        RetVal.AddRecord(ob1);
+                        documentRecord.Add("Идентификатор", documentID, t);
+                        documentRecord.Add("Дата", documentDateText, t);
+                        documentRecord.Add("Тип", NameDoc, t);
+                        documentRecord.Add("НаименованиеОтчета", reportType, t);
+                        documentRecord.Add("ОтчетныйПериод", folder, t);
+                        documentRecord.Add("Организация", organization, t);
+                        documentRecord.Add("КодНалоговогоОргана", taxAuthorityCode, t);
+                        documentRecord.Add("Вложения", DocAppsRecordSet);
+                        RetVal.AddRecord(documentRecord);
                     }
                 }
                 Query.Dispose();
