@@ -129,9 +129,9 @@ namespace Plugin
                 dynamic Запрос;
                 try
                 {
-                    if (((JsonObject)filter).ContainsKey("РазмерСтраницы"))
+                    if (filter.ContainsKey("РазмерСтраницы"))
                     {
-                        ЧислоСтрок = Convert.ToInt32(((JsonObject)filter)["РазмерСтраницы"].ToString());
+                        ЧислоСтрок = Convert.ToInt32(filter["РазмерСтраницы"].ToString());
                     }
                     Запрос = NewObject("Запрос");
 
@@ -171,9 +171,9 @@ namespace Plugin
                     // The start date is always substituted, as the empty date when no start date
                     // is given, so the query text never keeps the placeholder.
                     ТекстЗапроса = ТекстЗапроса.Replace("&ДатаНач", ДатаНачал); ;
-                    if (((JsonObject)filter).ContainsKey("Страница"))
+                    if (filter.ContainsKey("Страница"))
                     {
-                        Страница = (int)((JsonNumber)((JsonObject)filter)["Страница"]).Value;
+                        Страница = (int)((JsonNumber)filter["Страница"]).Value;
                     }
 
                     // Page 0 means "last page": no row limit is set, and the page number is worked

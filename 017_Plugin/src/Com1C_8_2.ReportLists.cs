@@ -54,9 +54,9 @@ namespace Plugin {
                 pageSize = 10;
                 page = 1;
                 try {
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("Организация")) {
-                        INN = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"]))["ИНН"]).Value;
-                        string КПП = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"]))["КПП"]).Value;
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("Организация")) {
+                        INN = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"])["ИНН"]).Value;
+                        string КПП = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"])["КПП"]).Value;
                         // КПП is appended to the filter only when it is non-empty, so an empty КПП
                         // matches any branch with that ИНН.
                         query = "ВЫБРАТЬ Организации.Ссылка ИЗ Справочник.Организации КАК Организации ГДЕ (Организации.ИНН = &ИНН)";
@@ -93,16 +93,16 @@ namespace Plugin {
                 try {
                     // Page size defaults to 10. The value is converted through its string form, so
                     // it must be an integer.
-                    if (((Json.JsonObject)(filter)).ContainsKey("РазмерСтраницы")) {
-                        pageSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
+                    if (filter.ContainsKey("РазмерСтраницы")) {
+                        pageSize = Convert.ToInt32(System.Convert.ToString(filter["РазмерСтраницы"]));
                     }
                     Query = NewObject(new object[] {
                             "Запрос"});
                     queryText = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
                     startDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
                     endDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
-                        string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("ДатаНачала")) {
+                        string dateStart = System.Convert.ToString(((Json.JsonObject)filter["filter"])["ДатаНачала"]);
                         int year, monthNumber, day;
                         // Only values of at least 10 characters in yyyy-MM-dd… form are used. Day
                         // and month are read from fixed positions. Any other layout leaves the
@@ -113,8 +113,8 @@ namespace Plugin {
                             startDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
                         }
                     }
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
-                        string dateEnd = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаКонца"]);
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("ДатаКонца")) {
+                        string dateEnd = System.Convert.ToString(((Json.JsonObject)filter["filter"])["ДатаКонца"]);
                         int year, monthNumber, day;
                         if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
                             // The end bound is the last second of the given day, so documents
@@ -140,7 +140,7 @@ namespace Plugin {
                     // &ДатаНач is always substituted. Without ДатаНачала it becomes the year-1
                     // literal, so no lower bound applies in practice.
                     queryText = queryText.Replace("&ДатаНач", startDateLiteral);
-                    if (((Json.JsonObject)(filter)).ContainsKey("Страница")) {
+                    if (filter.ContainsKey("Страница")) {
                         page = ((Json.JsonNumber)(filter["Страница"])).Value;
                     }
                     if ((page != 0)) {
@@ -367,9 +367,9 @@ namespace Plugin {
                 pageSize = 10;
                 page = 1;
                 try {
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("Организация")) {
-                        INN = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"]))["ИНН"]).Value;
-                        string КПП = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"]))["КПП"]).Value;
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("Организация")) {
+                        INN = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"])["ИНН"]).Value;
+                        string КПП = ((Json.JsonString)((Json.JsonObject)((Json.JsonObject)filter["filter"])["Организация"])["КПП"]).Value;
                         query = "ВЫБРАТЬ Организации.Ссылка ИЗ Справочник.Организации КАК Организации ГДЕ (Организации.ИНН = &ИНН)";
                         Query = NewObject(new object[] {
                                 "Запрос"});
@@ -401,23 +401,23 @@ namespace Plugin {
                     throw new PluginException(string.Format("Поиск организации-> {0}.", Exception.Message), Exception.InnerException, "");
                 }
                 try {
-                    if (((Json.JsonObject)(filter)).ContainsKey("РазмерСтраницы")) {
-                        pageSize = Convert.ToInt32(System.Convert.ToString(((Json.JsonObject)(filter))["РазмерСтраницы"]));
+                    if (filter.ContainsKey("РазмерСтраницы")) {
+                        pageSize = Convert.ToInt32(System.Convert.ToString(filter["РазмерСтраницы"]));
                     }
                     Query = NewObject(new object[] {
                             "Запрос"});
                     queryText = ini.calcTorvoviaParam(iniName, "ЗапросСпискаДокументов");
                     startDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
                     endDateLiteral = "ДАТАВРЕМЯ(1, 1, 1, 0, 0, 0)";
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаНачала")) {
-                        string dateStart = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаНачала"]);
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("ДатаНачала")) {
+                        string dateStart = System.Convert.ToString(((Json.JsonObject)filter["filter"])["ДатаНачала"]);
                         int year, monthNumber, day;
                         if ((dateStart.Length >= 10) && int.TryParse(dateStart.Substring(0, 4), out year) && int.TryParse(dateStart.Substring(5, 2), out monthNumber) && int.TryParse(dateStart.Substring(8, 2), out day)) {
                             startDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 0, 0, 0)", year, monthNumber, day);
                         }
                     }
-                    if (((Json.JsonObject)((Json.JsonObject)filter["filter"])).ContainsKey("ДатаКонца")) {
-                        string dateEnd = System.Convert.ToString(((Json.JsonObject)((Json.JsonObject)filter["filter"]))["ДатаКонца"]);
+                    if (((Json.JsonObject)filter["filter"]).ContainsKey("ДатаКонца")) {
+                        string dateEnd = System.Convert.ToString(((Json.JsonObject)filter["filter"])["ДатаКонца"]);
                         int year, monthNumber, day;
                         if ((dateEnd.Length >= 10) && int.TryParse(dateEnd.Substring(0, 4), out year) && int.TryParse(dateEnd.Substring(5, 2), out monthNumber) && int.TryParse(dateEnd.Substring(8, 2), out day)) {
                             endDateLiteral = string.Format("ДАТАВРЕМЯ({0}, {1}, {2}, 23, 59, 59)", year, monthNumber, day);
@@ -436,7 +436,7 @@ namespace Plugin {
                                 false});
                     }
                     queryText = queryText.Replace("&ДатаНач", startDateLiteral);
-                    if (((Json.JsonObject)(filter)).ContainsKey("Страница")) {
+                    if (filter.ContainsKey("Страница")) {
                         page = ((Json.JsonNumber)(filter["Страница"])).Value;
                     }
                     if ((page != 0)) {
