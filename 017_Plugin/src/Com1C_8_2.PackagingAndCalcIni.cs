@@ -287,7 +287,7 @@ namespace Plugin
 
         public Json.IJsonType ОпределитьКоличествоВОдномМесте(Json.JsonObject context)
         {
-            ComObject Упаковка = ComCash.Get(((JsonObject)((JsonObject)context)["Упаковка"])["data"].ToString());
+            ComObject Упаковка = ComCash.Get(((JsonObject)context["Упаковка"])["data"].ToString());
             ComObject ПустаяСсылкаУпаковка = comConn.get("Справочники").get("УпаковкиНоменклатуры").invoke("ПустаяСсылка");           
             ComObject ЕдиницаИзмерения = new ComObject();
 
@@ -302,14 +302,14 @@ namespace Plugin
 
         public Json.IJsonType ОпределитьНазваниеУпаковки(Json.JsonObject context)
         {
-            ComObject Упаковка = ComCash.Get(((JsonObject)((JsonObject)context)["Упаковка"])["data"].ToString());
+            ComObject Упаковка = ComCash.Get(((JsonObject)context["Упаковка"])["data"].ToString());
             ComObject ПустаяСсылкаУпаковка = comConn.get("Справочники").get("УпаковкиНоменклатуры").invoke("ПустаяСсылка");
             ComObject ЕдиницаИзмерения = new ComObject();
 
             //Если выбрали меру из справочника, то в упаковке пусто. ед.измерения берем из реквизита номенклатуры
             if ((bool)Упаковка.invoke("Пустая").Value)
             {
-                ComObject Номенклатура = ComCash.Get(((JsonObject)((JsonObject)context)["Номенклатура"])["data"].ToString());
+                ComObject Номенклатура = ComCash.Get(((JsonObject)context["Номенклатура"])["data"].ToString());
                 ЕдиницаИзмерения = Номенклатура.get("ЕдиницаИзмерения");
             }
             else
@@ -322,14 +322,14 @@ namespace Plugin
 
         public Json.IJsonType ОпределитьНазваниеУпаковкиУТ11_2(Json.JsonObject context)
         {
-            ComObject Упаковка = ComCash.Get(((JsonObject)((JsonObject)context)["Упаковка"])["data"].ToString());
+            ComObject Упаковка = ComCash.Get(((JsonObject)context["Упаковка"])["data"].ToString());
             ComObject ПустаяСсылкаУпаковка = comConn.get("Справочники").get("УпаковкиЕдиницыИзмерения").invoke("ПустаяСсылка");
             ComObject ЕдиницаИзмерения = new ComObject();
 
             //Если выбрали меру из справочника, то в упаковке пусто. ед.измерения берем из реквизита номенклатуры
             if ((bool)Упаковка.invoke("Пустая").Value)
             {
-                ComObject Номенклатура = ComCash.Get(((JsonObject)((JsonObject)context)["Номенклатура"])["data"].ToString());
+                ComObject Номенклатура = ComCash.Get(((JsonObject)context["Номенклатура"])["data"].ToString());
                 ЕдиницаИзмерения = Номенклатура.get("ЕдиницаИзмерения");
             }
             else
@@ -342,29 +342,29 @@ namespace Plugin
         {
             string ВесИспользовать = null;
             if (context.ContainsKey("ВесИспользовать"))
-                ВесИспользовать = ( (JsonObject)context)["ВесИспользовать"].ToString();
+                ВесИспользовать = context["ВесИспользовать"].ToString();
                         
             // Weight is used only when the flag text is exactly "True". In every other case the
             // weight is 0.
-            if (ВесИспользовать != null && ВесИспользовать.ToString() == "True")
+            if (ВесИспользовать != null && ВесИспользовать == "True")
             {
-                double ВесЧислитель = (double)(JsonNumber)((JsonObject)context)["ВесЧислитель"];
-                double ВесЗнаменатель = (double)(JsonNumber)((JsonObject)context)["ВесЗнаменатель"];
+                double ВесЧислитель = (double)(JsonNumber)context["ВесЧислитель"];
+                double ВесЗнаменатель = (double)(JsonNumber)context["ВесЗнаменатель"];
 
                 // A zero denominator returns the numerator unchanged instead of dividing by zero.
                 // For example, 3/0 gives 3, while 3/2 gives 1.5.
                 if (ВесЗнаменатель == 0)
-                    return (JsonNumber)(double)ВесЧислитель;
+                    return (JsonNumber)ВесЧислитель;
 
                 double ВесНоменклатуры = ВесЧислитель / ВесЗнаменатель;
-                return (JsonNumber)(double)ВесНоменклатуры;
+                return (JsonNumber)ВесНоменклатуры;
             }
             return (JsonNumber)0;
         }
 
         public Json.IJsonType ОпределитьМассуБруттоУТ11_2(Json.JsonObject context)
         {
-            ComObject ЕдиницаИзмеренияВеса = ComCash.Get(((JsonObject)((JsonObject)context)["ЕдиницаИзмеренияВеса"])["data"].ToString());
+            ComObject ЕдиницаИзмеренияВеса = ComCash.Get(((JsonObject)context["ЕдиницаИзмеренияВеса"])["data"].ToString());
             // Without a weight unit the gross mass is 0.
             if (ЕдиницаИзмеренияВеса.Value == null)
                 return (JsonNumber)0;
@@ -401,7 +401,7 @@ namespace Plugin
 
         public Json.IJsonType ОпределитьМассуНеттоУТ11_2(Json.JsonObject context)
         {
-            ComObject ЕдиницаИзмеренияВеса = ComCash.Get(((JsonObject)((JsonObject)context)["ЕдиницаИзмеренияВеса"])["data"].ToString());             
+            ComObject ЕдиницаИзмеренияВеса = ComCash.Get(((JsonObject)context["ЕдиницаИзмеренияВеса"])["data"].ToString());             
             if (ЕдиницаИзмеренияВеса.Value == null)
                 return (JsonNumber)0;
 
@@ -418,7 +418,7 @@ namespace Plugin
             double ВесНоменклатуры = (double)(JsonNumber)ОпределитьВесНоменклатурыУТ11_2(context);
             // Net mass is the quantity times the per-unit weight. For example, 4 times 1.5 gives
             // 6.
-            return (JsonNumber)(double)(Количество * ВесНоменклатуры);
+            return (JsonNumber)(Количество * ВесНоменклатуры);
         }
 
         /// <summary>
