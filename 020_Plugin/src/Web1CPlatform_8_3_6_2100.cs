@@ -1491,11 +1491,11 @@ namespace Plugin
                 {
                     // Найден объект справочник или документ (их общий признак: data и formId)
                     case "Документ":
-                        jsonResult.Add("data",      ((JsonObject)dataDoc)["data"]);
-                        jsonResult.Add("formId",    ((JsonObject)dataDoc)["formId"]);
+                        jsonResult.Add("data",      dataDoc["data"]);
+                        jsonResult.Add("formId",    dataDoc["formId"]);
                         // The form description must already be cached under the document's form
                         // id. getFormObject does this when the form is loaded.
-                        jsonResult.Add("descr",     formDescr.get(((JsonString)((JsonObject)dataDoc)["formId"]).Value));
+                        jsonResult.Add("descr",     formDescr.get(((JsonString)dataDoc["formId"]).Value));
                         jsonResult.Add("type",      parts[1]);
                         return jsonResult;
 
