@@ -319,7 +319,7 @@ namespace Plugin
                         // array.
                         if (count == 0)
                             jsonAtt = getAttachment(iniName, uid, attachmentName, true);
-                        else ((Json.JsonArray)((Json.JsonObject)jsonAtt)["Вложение"]).Add(getAttachment(iniName, uid, attachmentName, false));
+                        else ((Json.JsonArray)jsonAtt["Вложение"]).Add(getAttachment(iniName, uid, attachmentName, false));
                         count++;
                     }
                 }
