@@ -331,8 +331,8 @@ namespace Launcher
         {
             SelfCheck testBridge = new SelfCheck();
 
-            testBridge.CheckTcpPort(8181, false);
-            testBridge.CheckTcpPort(8484, false);
+            testBridge.CheckTcpPort(WebSocketListener.WEB_SOCKET_PORT, false);
+            testBridge.CheckTcpPort(WebSocketListener.SECURE_WEB_SOCKET_PORT, false);
 
             int initialFailedCount = testBridge.FailedSelfCheckResults.Count;
 

@@ -40,7 +40,7 @@ namespace Launcher
         /// The named mutex is in the Global namespace, so it is shared across terminal sessions and
         /// identifies the owner of the standard port 8181.
         /// </summary>
-        private readonly static String WEB_SOCKET_MUTEX = "Global\\Torvovia30Plugin_" + 8181;
+        private readonly static String WEB_SOCKET_MUTEX = "Global\\Torvovia30Plugin_" + WebSocketListener.WEB_SOCKET_PORT;
 
         public readonly static Int32 IEXPLORER_MIN_MAJOR_VERSION = 8;
 
@@ -467,7 +467,7 @@ namespace Launcher
 
             bool isFirstInstance = false;
 
-            int workingPort = 8181;
+            int workingPort = WebSocketListener.WEB_SOCKET_PORT;
 
             using (LauncherService.CreateGatewaySocketMutex(
                 WEB_SOCKET_MUTEX,
@@ -506,11 +506,11 @@ namespace Launcher
                 // Any port other than 8181 means the standard ports were not free, so this process
                 // listens on the alternate pair. On 8181 it takes the master role, which also
                 // includes the Flash policy listener.
-                if (8181 != workingPort)
+                if (WebSocketListener.WEB_SOCKET_PORT != workingPort)
                 {
                     // The secure port keeps the same offset from 8484 as the plain port has from
                     // 8181. For example, working port 8183 gives secure port 8486.
-                    int secure_port = 8484 + workingPort - 8181;
+                    int secure_port = WebSocketListener.SECURE_WEB_SOCKET_PORT + workingPort - WebSocketListener.WEB_SOCKET_PORT;
                     _CreateListeners(workingPort, secure_port);
                 }
                 else
@@ -758,8 +758,8 @@ namespace Launcher
 
             // The master pair is fixed at 8181 (plain) and 8484 (secure), the same base values
             // used in Main.
-            _CreateListeners(8181,
-                8484);
+            _CreateListeners(WebSocketListener.WEB_SOCKET_PORT,
+                WebSocketListener.SECURE_WEB_SOCKET_PORT);
 
         }
 
