@@ -1625,10 +1625,9 @@ namespace NormeVio.DomainModel.Models
 
         private void Sleep()
         {
-            // The values are milliseconds despite the name: 200 ms when idle (Complete or Error),
-            // otherwise 100 ms.
-            int sleepTimeSec = _syncStatus == SyncStatus.Complete || _syncStatus == SyncStatus.Error ? 200 : 100;
-            Thread.Sleep(sleepTimeSec);
+            // 200 ms when idle (Complete or Error), otherwise 100 ms.
+            int sleepTimeMs = _syncStatus == SyncStatus.Complete || _syncStatus == SyncStatus.Error ? 200 : 100;
+            Thread.Sleep(sleepTimeMs);
         }
 
         private void TryReInitLSRTree(ref ReInitState reInitState, ref DateTime dateOfLastReadLSRTree)
