@@ -467,12 +467,10 @@ namespace NormeVio.DomainModel.Logic
 
             try
             {
-                // Despite the variable name, this is the stored relative path whose last segment
-                // is used as the name.
-                string uuidSourceObject = _syncProvider.GetRelativePath(uuidCompleteObject, true);
-                if (!string.IsNullOrEmpty(uuidSourceObject))
+                string sourceRelativePath = _syncProvider.GetRelativePath(uuidCompleteObject, true);
+                if (!string.IsNullOrEmpty(sourceRelativePath))
                 {
-                    var nameOfObject = FileHelper.GetNameOfFileOrFoderByPath(uuidSourceObject);
+                    var nameOfObject = FileHelper.GetNameOfFileOrFoderByPath(sourceRelativePath);
                     if (!string.IsNullOrEmpty(nameOfObject))
                     {
                         return nameOfObject;
