@@ -304,7 +304,7 @@ namespace NormeVio.DomainModel.Logic
             } while (parentDir != null);
 
             // Only after no ancestor matched are all subfolders searched recursively.
-            IsSubDirsContainsSyncInfoFolder(dir, ref checkedDirs);
+            CollectSyncInfoFolders(dir, ref checkedDirs);
             return checkedDirs.Count > 0;
         }
 
@@ -312,7 +312,7 @@ namespace NormeVio.DomainModel.Logic
         /// Recursion does not descend into special folders, but does descend into matching sync
         /// folders, so one entry may be added twice.
         /// </summary>
-        private void IsSubDirsContainsSyncInfoFolder(string dir, ref List<string> needToCheckDirectories)
+        private void CollectSyncInfoFolders(string dir, ref List<string> needToCheckDirectories)
         {
             if(needToCheckDirectories == null)
                 needToCheckDirectories =  new List<string>();
@@ -331,7 +331,7 @@ namespace NormeVio.DomainModel.Logic
                     needToCheckDirectories.Add(directory);
                 }
                 else if (System.IO.LongPath.Directory.Exists(directory))
-                    IsSubDirsContainsSyncInfoFolder(directory, ref needToCheckDirectories);
+                    CollectSyncInfoFolders(directory, ref needToCheckDirectories);
             }
         }
     }
