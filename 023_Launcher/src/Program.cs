@@ -620,7 +620,7 @@ namespace Launcher
         }
         #endregion
 
-        #region Проверка 1 была ли запущена программа ранее
+        #region Проверка была ли запущена программа ранее
 
         /// <summary>
         /// Returns true only when hasfirstrun is missing. An empty, unreadable or non-GUID file
