@@ -872,10 +872,10 @@ namespace Plugin.AccountService
                             currentSid = _AuthentificateByPassword(url, login, password);
                             Log.WriteDebug(new AccountID(currentSid.UserId, url).ToString());
                         }
-                        catch (AccountErrorException baee)
+                        catch (AccountErrorException accountException)
                         {
-                            Log.WriteDebug("Исключение: " + baee);
-                            _RaiseAccountErrorEvent(baee.ExceptionType, guiQueryID);
+                            Log.WriteDebug("Исключение: " + accountException);
+                            _RaiseAccountErrorEvent(accountException.ExceptionType, guiQueryID);
                             return;
                         }
                         catch (Exception e)
@@ -923,10 +923,10 @@ namespace Plugin.AccountService
 								_AuthentificateByCertificate(url, certContainerName, out currentSid);
 								Log.WriteDebug(new AccountID(currentSid.UserId, url).ToString());
 							}
-							catch (AccountErrorException baee)
+							catch (AccountErrorException accountException)
 							{
-								Log.WriteDebug("Исключение: " + baee);
-								_RaiseAccountErrorEvent(baee.ExceptionType, guiQueryID);
+								Log.WriteDebug("Исключение: " + accountException);
+								_RaiseAccountErrorEvent(accountException.ExceptionType, guiQueryID);
 								return;
 							}
 							catch (Exception e)
@@ -1335,9 +1335,9 @@ namespace Plugin.AccountService
 				}
 				throw new AccountErrorException(AccountErrorExceptionType.OtherException, "Ошибка при аутентификации по паролю: в ответе не найден  SID.");
 			}
-			catch (BLObjectException blo)
+			catch (BLObjectException blException)
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadLoginPassword, "Метод бизнес логики аутентификации по паролю вернул ошибку: " + blo.BlErrorMessage);
+				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadLoginPassword, "Метод бизнес логики аутентификации по паролю вернул ошибку: " + blException.BlErrorMessage);
 			}
 			catch (AccountErrorException e)
 			{
@@ -1349,9 +1349,9 @@ namespace Plugin.AccountService
 				Log.WriteError("ошибка аутентификации по паролю: " +  ex.ToString());
 				throw ex;
 			}
-			catch (Exception baex)
+			catch (Exception e)
 			{
-				var ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Ошибка при выполнении аутентификации по паролю.", baex);
+				var ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Ошибка при выполнении аутентификации по паролю.", e);
 				throw ex;
 			}
 		}
@@ -1394,13 +1394,13 @@ namespace Plugin.AccountService
 					Log.WriteError("ошибка аутентификации по сертификату: " + ex.ToString());
 					throw ex;
 				}
-				catch (BLObjectException blo)
+				catch (BLObjectException blException)
 				{
-					throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadCertificate, "Метод бизнес логики аутентификации по сертификату вернул ошибку: " + blo.BlErrorMessage);
+					throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadCertificate, "Метод бизнес логики аутентификации по сертификату вернул ошибку: " + blException.BlErrorMessage);
 				}
-				catch (Exception baex)
+				catch (Exception e)
 				{
-					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Не обработанная ошибка  при выполнении аутентификации по сертификату.", baex);
+					AccountErrorException ex = new AccountErrorException(AccountErrorExceptionType.OtherException, "Не обработанная ошибка  при выполнении аутентификации по сертификату.", e);
 					Log.WriteError("ошибка аутентификации по сертификату: " + ex.ToString());
 					throw ex;
 				}
@@ -1900,10 +1900,10 @@ namespace Plugin.AccountService
 				// кидаем, чтобы принудительно переавторизоваться.
 				throw;
 			}
-			catch (BLObjectException blo)
+			catch (BLObjectException blException)
 			{
-				Log.WriteError("Ошибка от БЛ при получении уникального ключа аутентификации: " + blo);
-				throw blo;
+				Log.WriteError("Ошибка от БЛ при получении уникального ключа аутентификации: " + blException);
+				throw blException;
 			}
 			catch (WebException we)
 			{
@@ -2187,10 +2187,10 @@ namespace Plugin.AccountService
 						return ReauthResults.GotNewSID;
 					}
 				}
-				catch (AccountErrorException aaex)
+				catch (AccountErrorException accountException)
 				{
-					Log.WriteError("Для аккаунта " + accountID + " произошло исключение типа: " + aaex.ExceptionType);
-					switch (aaex.ExceptionType)
+					Log.WriteError("Для аккаунта " + accountID + " произошло исключение типа: " + accountException.ExceptionType);
+					switch (accountException.ExceptionType)
 					{
 						case AccountErrorExceptionType.BLResponseBadUak:
 							lock (_Accounts)
@@ -2215,7 +2215,7 @@ namespace Plugin.AccountService
 							return ReauthResults.ErrorAccessDeniedByIP;
 						default:
 							{				
-								Log.WriteError("Ошибка переаутентификации (accountID = " + accountID + "): " + aaex);
+								Log.WriteError("Ошибка переаутентификации (accountID = " + accountID + "): " + accountException);
 							}
 							break;
 					}
@@ -2333,9 +2333,9 @@ namespace Plugin.AccountService
 
 				return true;
 			}
-			catch (BLObjectException blo)
+			catch (BLObjectException blException)
 			{
-				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadUak, blo.Message);//удаляем только UAK
+				throw new AccountErrorException(AccountErrorExceptionType.BLResponseBadUak, blException.Message);//удаляем только UAK
 
 			}
 			catch (WebException wex)
