@@ -420,13 +420,13 @@ namespace Launcher.Core
         /// <returns></returns>
         private Type _Load(String extensionPath, ref ExtensionInfo pi)
         {            
-            Assembly asmb;
+            Assembly assembly;
             try
             {
                 Log.WriteDebug("Start loading assembly");
                 // LoadFile needs an absolute path, and it loads the file even if an assembly with
                 // the same identity is already loaded.
-                asmb = Assembly.LoadFile(extensionPath);
+                assembly = Assembly.LoadFile(extensionPath);
     
             }
             catch (Exception e)
@@ -441,7 +441,7 @@ namespace Launcher.Core
             Type type = null;
             // Looks for a type whose name matches the plugin name first, then falls back to the
             // first plugin type found.
-            foreach (Type t in asmb.GetExportedTypes())
+            foreach (Type t in assembly.GetExportedTypes())
             {                 
                 //находим тип, реализующий интерфейс IPlugin и имеющий имя равное имени файла
                 if (typeof(ISBISPlugin).IsAssignableFrom(t) && t.Name.Equals(pi.Name))
@@ -457,7 +457,7 @@ namespace Launcher.Core
                 //могут отличаться, важно чтобы в плагине был хотя бы один 
                 //класс, наследующий ISBISPlugin, иначе что мы вообще отсюда
                 //запускаем?
-                foreach (Type t in asmb.GetExportedTypes())
+                foreach (Type t in assembly.GetExportedTypes())
                 {
                     if (typeof(ISBISPlugin).IsAssignableFrom(t))
                     {
