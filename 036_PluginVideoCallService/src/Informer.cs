@@ -79,7 +79,7 @@ namespace Plugin.VideoCallService
 
                 //Создаем форму и показываем ее
                 ManualResetEvent onCreate = new ManualResetEvent(false);
-                Thread mshowForm = new Thread(() =>
+                Thread showFormThread = new Thread(() =>
                 {
                     InformerForm form = null;
                     try
@@ -101,11 +101,11 @@ namespace Plugin.VideoCallService
                     catch (Exception e) { Lib.Log.WriteError("Informer Show. " + e); }
                 });
 
-                mshowForm.Name = "Informer ShowDialog";
+                showFormThread.Name = "Informer ShowDialog";
                 // Windows Forms dialogs need an STA thread, and ShowDialog runs its own message
                 // loop there.
-                mshowForm.SetApartmentState(ApartmentState.STA);
-                mshowForm.Start();
+                showFormThread.SetApartmentState(ApartmentState.STA);
+                showFormThread.Start();
                 // Waits at most 2.5 seconds for the form to be created; after that the entry is
                 // checked.
                 onCreate.WaitOne(2500);
@@ -113,8 +113,8 @@ namespace Plugin.VideoCallService
                 if (!forms.ContainsKey(configuration.Hash) || (forms.ContainsKey(configuration.Hash) && forms[configuration.Hash].form == null))
                 {
                     //Не получилось создать форму - завершаем поток и запускаем все с начала
-                    mshowForm.Interrupt();
-                    mshowForm.Join(1000);
+                    showFormThread.Interrupt();
+                    showFormThread.Join(1000);
                     if (forms.ContainsKey(configuration.Hash))
                         forms.Remove(configuration.Hash);   
                 }
