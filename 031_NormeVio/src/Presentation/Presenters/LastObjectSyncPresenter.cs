@@ -24,10 +24,9 @@ namespace NormeVio.Presentation.Presenters
     public class LastObjectSyncPresenter : BasePresenter<ILastObjectSync, String, List<Object>>
     {
         /// <summary>
-        /// Despite the name this is milliseconds, passed straight to Timer.Interval: a 2 second
-        /// refresh.
+        /// Passed straight to Timer.Interval: a 2 second refresh.
         /// </summary>
-        public const int TIMER_INTERVAL_IN_SEC = 2000;
+        public const int TIMER_INTERVAL_IN_MILSEC = 2000;
         /// <summary>
         /// Cached icons live 4000 ms, twice the refresh interval, so they survive about one
         /// refresh.
@@ -58,7 +57,7 @@ namespace NormeVio.Presentation.Presenters
 
                 timer = new System.Timers.Timer();
                 timer.Elapsed += new ElapsedEventHandler(OnTimerElapsed);
-                timer.Interval = TIMER_INTERVAL_IN_SEC;
+                timer.Interval = TIMER_INTERVAL_IN_MILSEC;
             }
 
         }
