@@ -324,17 +324,17 @@ namespace Plugin
 							{
 								file_upload_params.refFileToSendStream = refFileToSend;
 								int bytesRead = 0;
-								byte[] buffer = new byte[10 * 1024 * 1024];
+								byte[] buffer = new byte[MAX_SIZE_BIG_FILE_CHUNK];
 
 								file_upload_params.uploadFileLengthZip = refFileToSend.Length;
-								while ((bytesRead = refFileToSend.Read(buffer, 0, 10 * 1024 * 1024)) > 0 || file_upload_params.uploadFileChunks.Count == 0)
+								while ((bytesRead = refFileToSend.Read(buffer, 0, MAX_SIZE_BIG_FILE_CHUNK)) > 0 || file_upload_params.uploadFileChunks.Count == 0)
 								{
 									HttpWebResponse response = null;
 									while (true)
 									{
 										TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl);
 										request.Method = "PUT";
-										request.Timeout = 3 * 60 * 1000;
+										request.Timeout = TIMEOUT_SEND_BIG_FILE;
 										request.Headers.Add("X-TORVOVIASessionID: " + request_params.XSBISSessionID);
 										request.Headers.Add("Content-Disposition: attachment;filename*=UTF-8''" + strEscapeFileName);
 										request.Headers.Add("X-TORVOVIA-META-FILENAME: " + strOriginalFileName);
@@ -401,7 +401,7 @@ namespace Plugin
 								{
 									TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl.ToString() + "?manifest=put");
 									request.Method = "PUT";
-									request.Timeout = 3 * 60 * 1000;
+									request.Timeout = TIMEOUT_SEND_BIG_FILE;
 									request.Headers.Add("X-TORVOVIASessionID: " + request_params.XSBISSessionID);
 									request.Headers.Add("Content-Disposition: attachment;filename*=UTF-8''" + strEscapeFileName);
 									request.Headers.Add("X-TORVOVIA-META-FILENAME: " + strOriginalFileName);
@@ -513,19 +513,19 @@ namespace Plugin
 							using (FileStream refFileToSend = File.Open(file_upload_params.uploadFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 							{
 								int bytesRead = 0;
-								byte[] buffer = new byte[10 * 1024 * 1024];
+								byte[] buffer = new byte[MAX_SIZE_BIG_FILE_CHUNK];
 
 								file_upload_params.uploadFileLengthZip = refFileToSend.Length;
 								// Если длина загружаемого файла меньше 10 мб отправляем цельным блоком
-								if (file_upload_params.uploadFileLengthZip < 10L * 1024 * 1024)
+								if (file_upload_params.uploadFileLengthZip < MAX_SIZE_BIG_FILE_CHUNK)
 								{
 									HttpWebResponse response = null;
-									bytesRead = refFileToSend.Read(buffer, 0, 10 * 1024 * 1024);
+									bytesRead = refFileToSend.Read(buffer, 0, MAX_SIZE_BIG_FILE_CHUNK);
 									while (true)
 									{
 										TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl);
 										request.Method = "POST";
-										request.Timeout = 3 * 60 * 1000;
+										request.Timeout = TIMEOUT_SEND_BIG_FILE;
 										request.SendChunked = true;
 										request.AllowWriteStreamBuffering = false;
 										request.Headers.Add($"X-TORVOVIASessionID: {request_params.XSBISSessionID}");
@@ -590,7 +590,7 @@ namespace Plugin
 									{
 										TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl);
 										request.Method = "GET";
-										request.Timeout = 3 * 60 * 1000;
+										request.Timeout = TIMEOUT_SEND_BIG_FILE;
 										request.Headers.Add($"X-TORVOVIASessionID: {request_params.XSBISSessionID}");
 										request.Headers.Add("Content-Disposition: attachment;filename*=UTF-8''" + strEscapeFileName);
 										string guessMimeType = Helpers.GetMimeType(file_upload_params.uploadFileName);
@@ -641,14 +641,14 @@ namespace Plugin
 									if (!string.IsNullOrEmpty(file_upload_params.uploadFileID)) // Если получен корректный путь файла
 									{
 										file_upload_params.uploadUrl = new Uri(file_upload_params.uploadFileID);
-										while ((bytesRead = refFileToSend.Read(buffer, 0, 10 * 1024 * 1024)) > 0)
+										while ((bytesRead = refFileToSend.Read(buffer, 0, MAX_SIZE_BIG_FILE_CHUNK)) > 0)
 										{
 											while (true)
 											{
 												httpResponse = null;
 												TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl);
 												request.Method = "PUT";
-												request.Timeout = 3 * 60 * 1000;
+												request.Timeout = TIMEOUT_SEND_BIG_FILE;
 												request.SendChunked = true;
 												request.AllowWriteStreamBuffering = false;
 												request.Headers.Add($"X-TORVOVIASessionID: {request_params.XSBISSessionID}");
@@ -723,7 +723,7 @@ namespace Plugin
 										{
 											TorvoviaHttpRequest request = TorvoviaHttpRequest.Create(file_upload_params.uploadUrl);
 											request.Method = "POST";
-											request.Timeout = 3 * 60 * 1000;
+											request.Timeout = TIMEOUT_SEND_BIG_FILE;
 											request.Headers.Add($"X-TORVOVIASessionID: {request_params.XSBISSessionID}");
 											request.ContentLength = 0;
 											try
