@@ -251,8 +251,7 @@ namespace Plugin
 			{
 				RequestParams args = JsonConvert.Deserialize<RequestParams>(requestParams);
 
-				int code = FileUpload.uploadPUT(args.targetURL, args.fileName, args.XSBISSessionID);
-				return code;
+				return FileUpload.uploadPUT(args.targetURL, args.fileName, args.XSBISSessionID);
 			}
 
 			/// <summary>
