@@ -83,7 +83,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
             int oldPassword = DrvFR1.Password;
             // The caller's password is swapped out only for this table write and restored whatever
             // WriteTable returns, because every later command runs under the restored value.
-            DrvFR1.Password = 30;
+            DrvFR1.Password = SysAdminPassword;
             DrvFR1.TableNumber = 1;
             DrvFR1.RowNumber = 1;
             DrvFR1.FieldNumber = 2;
@@ -698,7 +698,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         protected override int GetRegNumber(out string regNumber)
         {
             // This command runs under password 30, which stays set on the driver afterwards.
-            DrvFR1.Password = 30;
+            DrvFR1.Password = SysAdminPassword;
             int res = DrvFR1.GetLongSerialNumberAndLongRNM();
             // Result 115 from the device is reported as 1000020 instead of the device code.
             if (res == 115)
@@ -751,7 +751,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
             // The previous password is restored only when all four rows are read. An early return
             // leaves password 30 set.
             int password = DrvFR1.Password;
-            DrvFR1.Password = 30;
+            DrvFR1.Password = SysAdminPassword;
             // В таблице 5, ряды 1-4, поле 1 содержатся наименования форм оплат
             DrvFR1.TableNumber = 5;
             DrvFR1.FieldNumber = 1;
