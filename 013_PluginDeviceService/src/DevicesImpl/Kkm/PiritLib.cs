@@ -892,7 +892,7 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 case (9600): rate = BaudRate.Rate_9600; break;
                 case (19200): rate = BaudRate.Rate_19200; break;
                 case (38400): rate = BaudRate.Rate_38400; break;
-                case (57600): rate = BaudRate.DefaultRate; break;
+                case (DefaultSpeed): rate = BaudRate.DefaultRate; break;
                 case (115200): rate = BaudRate.Rate_115200; break;
                 // An unlisted speed, for example 14400, is sent as the default-rate index instead
                 // of failing.
