@@ -67,16 +67,16 @@ namespace Plugin.DeviceService.DevicesImpl
         {
             lock (this.padLock)
             {
-                string str2 = ((JsonString)Settings["printer_name"]).Value;
-                string[] strArray = this.PrintersOfThisWP();
-                if (strArray.Length <= 0)
+                string printerName = ((JsonString)Settings["printer_name"]).Value;
+                string[] installedPrinters = this.PrintersOfThisWP();
+                if (installedPrinters.Length <= 0)
                 {
                     // The returned messages are in Russian and go back to the host as they are.
                     return "Нет принтеров на этом компьютере";
                 }
-                if (!((IList<string>)strArray).Contains(str2))
+                if (!((IList<string>)installedPrinters).Contains(printerName))
                 {
-                    return ("Принтер \"" + str2 + "\" не установлен на этом компьютере");
+                    return ("Принтер \"" + printerName + "\" не установлен на этом компьютере");
                 }
                 try
                 {
@@ -107,8 +107,8 @@ namespace Plugin.DeviceService.DevicesImpl
                         rightOffset = 0f;
                     }
                     PrintDocument pd = new PrintDocument();
-                    Log.WriteInfo(string.Concat(new object[] { "Changing printer at thread ", Thread.CurrentThread.ManagedThreadId, " to printer ", str2, ". DEVICE_SERVICE" }));
-                    pd.PrinterSettings.PrinterName = str2;
+                    Log.WriteInfo(string.Concat(new object[] { "Changing printer at thread ", Thread.CurrentThread.ManagedThreadId, " to printer ", printerName, ". DEVICE_SERVICE" }));
+                    pd.PrinterSettings.PrinterName = printerName;
                     Log.WriteInfo("Printer at thread " + Thread.CurrentThread.ManagedThreadId + " changed. DEVICE_SERVICE");
                     // Rows are read before printing starts, so a malformed rows value fails in the
                     // outer catch before anything reaches the printer.
@@ -124,24 +124,24 @@ namespace Plugin.DeviceService.DevicesImpl
                         {
                             using (SolidBrush brush = new SolidBrush(Color.Black))
                             {
-                                foreach (JsonObject obj3 in rows)
+                                foreach (JsonObject row in rows)
                                 {
-                                    string str;
-                                    if (obj3.ContainsKey("align"))
+                                    string align;
+                                    if (row.ContainsKey("align"))
                                     {
-                                        str = obj3["align"].ToString();
+                                        align = row["align"].ToString();
                                     }
                                     else
                                     {
-                                        str = string.Empty;
+                                        align = string.Empty;
                                     }
-                                    format.Alignment = alignment(str);
+                                    format.Alignment = alignment(align);
                                     // text is required; a row without it throws, and printing
                                     // stops through the catch in Print.
-                                    string s = obj3["text"].ToString();
+                                    string text = row["text"].ToString();
                                     try
                                     {
-                                        number = (JsonNumber)obj3["fontSize"];
+                                        number = (JsonNumber)row["fontSize"];
                                         fontSize = (float)number.Value;
                                     }
                                     catch (Exception)
@@ -152,8 +152,8 @@ namespace Plugin.DeviceService.DevicesImpl
                                     }
                                     using (Font font = new Font("Arial", fontSize))
                                     {
-                                        SizeF ef;
-                                        if (obj3.ContainsKey("type") && (((JsonString)obj3["type"]).Value == "barcode"))
+                                        SizeF textSize;
+                                        if (row.ContainsKey("type") && (((JsonString)row["type"]).Value == "barcode"))
                                         {
                                             // A PrivateFontCollection loads from a file path here,
                                             // so the embedded barcode font is written to a new
@@ -166,24 +166,24 @@ namespace Plugin.DeviceService.DevicesImpl
                                             using (PrivateFontCollection fonts = new PrivateFontCollection())
                                             {
                                                 fonts.AddFontFile(path);
-                                                if (!obj3.ContainsKey("fontSize"))
+                                                if (!row.ContainsKey("fontSize"))
                                                 {
                                                     fontSize = 12f;
                                                 }
-                                                using (Font font2 = new Font(fonts.Families[0], fontSize))
+                                                using (Font barcodeFont = new Font(fonts.Families[0], fontSize))
                                                 {
                                                     // Code 39 needs an asterisk start and stop character
                                                     // around the data, so "123" is printed as "*123*".
-                                                    s = string.Format("*{0}*", s);
-                                                    ef = e.Graphics.MeasureString(s, font2, layoutRectangle.Size);
-                                                    e.Graphics.DrawString(s, font2, brush, layoutRectangle, format);
+                                                    text = string.Format("*{0}*", text);
+                                                    textSize = e.Graphics.MeasureString(text, barcodeFont, layoutRectangle.Size);
+                                                    e.Graphics.DrawString(text, barcodeFont, brush, layoutRectangle, format);
                                                     // keepLine true leaves the cursor on the same line,
                                                     // so the next row can overlap this one, for example
                                                     // text aligned left and right on one line.
-                                                    if (!obj3.ContainsKey("keepLine") || !bool.Parse(obj3["keepLine"].ToString()))
+                                                    if (!row.ContainsKey("keepLine") || !bool.Parse(row["keepLine"].ToString()))
                                                     {
                                                         PointF location = layoutRectangle.Location;
-                                                        layoutRectangle.Location = new PointF(location.X, layoutRectangle.Location.Y + ef.Height);
+                                                        layoutRectangle.Location = new PointF(location.X, layoutRectangle.Location.Y + textSize.Height);
                                                     }
                                                 }
                                                 // Skips the plain-text drawing below, so a barcode
@@ -202,12 +202,12 @@ namespace Plugin.DeviceService.DevicesImpl
                                                 }
                                             }
                                         }
-                                        ef = e.Graphics.MeasureString(s, font, layoutRectangle.Size);
-                                        e.Graphics.DrawString(s, font, brush, layoutRectangle, format);
-                                        if (!obj3.ContainsKey("keepLine") || !bool.Parse(obj3["keepLine"].ToString()))
+                                        textSize = e.Graphics.MeasureString(text, font, layoutRectangle.Size);
+                                        e.Graphics.DrawString(text, font, brush, layoutRectangle, format);
+                                        if (!row.ContainsKey("keepLine") || !bool.Parse(row["keepLine"].ToString()))
                                         {
-                                            PointF tf2 = layoutRectangle.Location;
-                                            layoutRectangle.Location = new PointF(tf2.X, layoutRectangle.Location.Y + ef.Height);
+                                            PointF location = layoutRectangle.Location;
+                                            layoutRectangle.Location = new PointF(location.X, layoutRectangle.Location.Y + textSize.Height);
                                         }
                                     }
                                 }
