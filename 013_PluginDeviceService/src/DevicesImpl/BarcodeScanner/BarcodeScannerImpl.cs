@@ -45,18 +45,18 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
         /// </summary>
         internal bool AddBarcodeDeviceSupport(int vid, int pid)
         {
-            bool flag = false;
+            bool added = false;
             // Values are cast to ushort, so only the low 16 bits of vid and pid are kept.
             SupportedDeviceInfo item = new SupportedDeviceInfo((ushort) vid, (ushort) pid);
-            bool flag2 = this.DeviceSupported(vid, pid);
+            bool alreadySupported = this.DeviceSupported(vid, pid);
             bool lockTaken = false;
             try
             {
                 Monitor.Enter(this.SupportedDevices, ref lockTaken);
-                if (!flag2)
+                if (!alreadySupported)
                 {
                     this.SupportedDevices.Add(item);
-                    flag = true;
+                    added = true;
                 }
             }
             finally
@@ -66,7 +66,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     Monitor.Exit(this.SupportedDevices);
                 }
             }
-            return flag;
+            return added;
         }
 
         /// <summary>
@@ -115,9 +115,9 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
             int num = 0;
             lock (this.LockUSBHIDBarcodeThreadsList)
             {
-                foreach (USBHIDBarcodeThreadClass class2 in this.USBHIDBarcodeThreads)
+                foreach (USBHIDBarcodeThreadClass readerThread in this.USBHIDBarcodeThreads)
                 {
-                    Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo deviceHidInfo = class2.GetDeviceHidInfo();
+                    Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo deviceHidInfo = readerThread.GetDeviceHidInfo();
                     if (((ushort) deviceHidInfo.Vid == vid) && ((ushort) deviceHidInfo.Pid == pid))
                     {
                         num++;
@@ -140,16 +140,16 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
             {
                 list = new List<USBHIDBarcodeThreadClass>(this.USBHIDBarcodeThreads);
             }
-            foreach (USBHIDBarcodeThreadClass class2 in list)
+            foreach (USBHIDBarcodeThreadClass readerThread in list)
             {
-                Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo deviceHidInfo = class2.GetDeviceHidInfo();
+                Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo deviceHidInfo = readerThread.GetDeviceHidInfo();
                 if ((vid == (ushort) deviceHidInfo.Vid) && (pid == (ushort) deviceHidInfo.Pid))
                 {
-                    class2.Stop();
+                    readerThread.Stop();
                     // Handlers are detached after Stop, so events raised while stopping can still
                     // reach this class.
-                    class2.BarcodeEvent -= new BarcodeDelegate(this.BarcodeHandler);
-                    class2.USBProcessStoppedEvent -= new USBHIDBarcodeThreadClass.USBProcessStoppedDelegate(this.USBProcessStoppedHandler);
+                    readerThread.BarcodeEvent -= new BarcodeDelegate(this.BarcodeHandler);
+                    readerThread.USBProcessStoppedEvent -= new USBHIDBarcodeThreadClass.USBProcessStoppedDelegate(this.USBProcessStoppedHandler);
                     num++;
                 }
             }
@@ -158,7 +158,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
 
         internal bool DeviceSupported(int vid, int pid)
         {
-            bool flag = false;
+            bool supported = false;
             bool lockTaken = false;
             try
             {
@@ -167,7 +167,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                 {
                     if ((info.Vid == (ushort) vid) && (info.Pid == (ushort) pid))
                     {
-                        flag = true;
+                        supported = true;
                         break;
                     }
                 }
@@ -179,7 +179,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     Monitor.Exit(this.SupportedDevices);
                 }
             }
-            return flag;
+            return supported;
         }
 
         public void Dispose()
@@ -228,9 +228,9 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
             List<Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo> list = new List<Plugin.DeviceService.DevicesImpl.MightyHID.HIDInfo>();
             lock (this.LockUSBHIDBarcodeThreadsList)
             {
-                foreach (USBHIDBarcodeThreadClass class2 in this.USBHIDBarcodeThreads)
+                foreach (USBHIDBarcodeThreadClass readerThread in this.USBHIDBarcodeThreads)
                 {
-                    list.Add(class2.GetDeviceHidInfo());
+                    list.Add(readerThread.GetDeviceHidInfo());
                 }
             }
             return list;
@@ -264,7 +264,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
 
         internal bool RemoveBarcodeDeviceSupport(int vid, int pid)
         {
-            bool flag = false;
+            bool removed = false;
             bool lockTaken = false;
             try
             {
@@ -281,7 +281,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     }
                     else
                     {
-                        flag = true;
+                        removed = true;
                     }
                 }
             }
@@ -292,7 +292,7 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     Monitor.Exit(this.SupportedDevices);
                 }
             }
-            return flag;
+            return removed;
         }
 
         /// <summary>
@@ -315,9 +315,9 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     Monitor.Exit(this.LockUSBHIDBarcodeThreadsList);
                 }
             }
-            foreach (USBHIDBarcodeThreadClass class2 in list)
+            foreach (USBHIDBarcodeThreadClass readerThread in list)
             {
-                class2.Stop();
+                readerThread.Stop();
             }
             lockTaken = false;
             try
@@ -353,9 +353,9 @@ namespace Plugin.DeviceService.DevicesImpl.BarcodeScanner
                     Monitor.Exit(this.LockUSBHIDBarcodeThreadsList);
                 }
             }
-            foreach (USBHIDBarcodeThreadClass class2 in list)
+            foreach (USBHIDBarcodeThreadClass readerThread in list)
             {
-                class2.Stop();
+                readerThread.Stop();
             }
         }
 
