@@ -129,25 +129,25 @@ namespace Plugin.DeviceService.DevicesImpl.MightyHID
         {
             int length = buffer.Length;
             Array.Clear(buffer, 0, length);
-            int num2 = 0;
+            int bytesRead = 0;
             try
             {
-                num2 = this._fileStream.Read(buffer, 0, length);
+                bytesRead = this._fileStream.Read(buffer, 0, length);
             }
             catch (Exception exception)
             {
                 if (exception is OperationCanceledException)
                 {
-                    num2 = 0;
+                    bytesRead = 0;
                     buffer.Initialize();
                 }
                 if (exception is IOException)
                 {
-                    num2 = -1;
+                    bytesRead = -1;
                     buffer.Initialize();
                 }
             }
-            return num2;
+            return bytesRead;
         }
     }
 }
