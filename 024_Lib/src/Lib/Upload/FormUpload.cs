@@ -64,18 +64,18 @@ namespace Lib.Upload
 
             long contentLength = 0;
 
-            // Despite its name, this flag becomes true after the first part, so the CRLF separator
+            // Becomes true after the first part, so the CRLF separator
             // goes between parts, never before the first one.
-            bool isFirst = false;
+            bool needsSeparator = false;
             foreach (KeyValuePair<string, object> param in postParameters)
             {
-                if (isFirst)
+                if (needsSeparator)
                 {
                     // Counted in bytes, not characters, because UTF-8 keys and values can take
                     // several bytes per character.
                     contentLength += encoding.GetByteCount("\r\n");
                 }
-                isFirst = true;
+                needsSeparator = true;
 
                 if (param.Value is FileParameter)
                 {
@@ -106,15 +106,15 @@ namespace Lib.Upload
             using (Stream rs = request.GetRequestStream())
             {
                 // Reset so the second pass reproduces the separator pattern of the counting pass.
-                isFirst = false;
+                needsSeparator = false;
                 foreach (KeyValuePair<string, object> param in postParameters)
                 {
-                    if (isFirst)
+                    if (needsSeparator)
                     {
                         rs.Write(encoding.GetBytes("\r\n"), 0, encoding.GetByteCount("\r\n"));
                     }
 
-                    isFirst = true;
+                    needsSeparator = true;
 
                     if (param.Value is FileParameter)
                     {
