@@ -402,8 +402,7 @@ namespace Lib
             {
                 // Copies the secret into a managed string, which cannot be wiped afterwards; only
                 // the unmanaged BSTR is zeroed.
-                string str = Marshal.PtrToStringUni(intPtr);
-                return str;
+                return Marshal.PtrToStringUni(intPtr);
             }
             finally
             {
