@@ -47,23 +47,17 @@ namespace Plugin.DeviceService
         /// </summary>
         public JsonObject Subscribe(String port)
         {
-            JsonObject ret = _proxReaderImpl.Subscribe(port);
-
-            return ret;
+            return _proxReaderImpl.Subscribe(port);
         }
 
         public JsonObject Unsubscribe()
         {
-            JsonObject ret = _proxReaderImpl.Unsubscribe();
-
-            return ret;
+            return _proxReaderImpl.Unsubscribe();
         }
 
         public JsonObject FindReader(String port)
         {
-            JsonObject ret = _proxReaderImpl.FindReader(port);
-            
-            return ret;
+            return _proxReaderImpl.FindReader(port);
         }
 
         /// <summary>
