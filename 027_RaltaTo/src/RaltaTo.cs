@@ -147,27 +147,27 @@ namespace RaltaTo
                 aiSid = new AccIdSid();
                 aiSid.AccId = sd.AccId;
                 aiSid.Sid_ = sd.Sid_;
-                List<string> Nolonger;
-                Nolonger = new List<string>();
+                List<string> noLongerWanted;
+                noLongerWanted = new List<string>();
                 foreach (List<AccIdSid> Lst in Subscibers.Values)
                 {
                     if (Lst.Contains(aiSid))
                     {
-                        Nolonger.Add(Subscibers.Keys[Subscibers.IndexOfValue(Lst)]);
+                        noLongerWanted.Add(Subscibers.Keys[Subscibers.IndexOfValue(Lst)]);
                     }
                 }
                 foreach (string ev in sd.Events)
                 {
-                    if (Nolonger.IndexOf(ev) == -1)
+                    if (noLongerWanted.IndexOf(ev) == -1)
                     {
                         SubscibeNoBlock(sd, ev);
                     }
                     else
                     {
-                        Nolonger.Remove(ev);
+                        noLongerWanted.Remove(ev);
                     }
                 }
-                foreach (string rev in Nolonger)
+                foreach (string rev in noLongerWanted)
                 {
                     UnSubscibeNoBlock(sd, rev);
                 }
