@@ -44,7 +44,7 @@ namespace RaltaTo
 
         private Thread UpdateThrd;
 
-        private Thread NEThrd;
+        private Thread NotificationEmulatorThrd;
 
         private bool Exit;
 
@@ -539,9 +539,9 @@ namespace RaltaTo
             UpdateThrd.Start();
             if (DebugData != null && DebugData != "")
             {
-                NEThrd = new Thread(NotificationEmulator);
-                NEThrd.IsBackground = true;
-                NEThrd.Start();
+                NotificationEmulatorThrd = new Thread(NotificationEmulator);
+                NotificationEmulatorThrd.IsBackground = true;
+                NotificationEmulatorThrd.Start();
             }
         }
 
@@ -633,10 +633,10 @@ namespace RaltaTo
                         UpdateThrd.Interrupt();
                         UpdateThrd.Join();
                     }
-                    if (NEThrd != null)
+                    if (NotificationEmulatorThrd != null)
                     {
-                        NEThrd.Interrupt();
-                        NEThrd.Join();
+                        NotificationEmulatorThrd.Interrupt();
+                        NotificationEmulatorThrd.Join();
                     }
                 }
                 catch (Exception ex)
