@@ -103,7 +103,7 @@ namespace NormeVio.DomainModel.Logic
 
 				// Finds an ancestor that is read-only by effective rights and also lacks real
 				// Write. The ancestor test is a prefix match on the parent's ID that ends at a backslash.
-				LSRTreeNode readOnlyNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && (destinationNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
+				LSRTreeNode readOnlyNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && IsSameOrUnder(destinationNode.ParentNodeID, c.NodeID));
 
 				if (readOnlyNode != null)
 				{
@@ -141,7 +141,7 @@ namespace NormeVio.DomainModel.Logic
 					{
 						var sourseNode = linkedNodes[0];
 
-						var readOnlySourceNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && (sourseNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
+						var readOnlySourceNode = tree.GetNodeByPredicate(c => IsReadOnly(c) && (c.RealRightsType & AccessRightType.Write) != AccessRightType.Write && IsSameOrUnder(sourseNode.ParentNodeID, c.NodeID));
 
 						if (readOnlySourceNode != null)
 						{
@@ -164,7 +164,7 @@ namespace NormeVio.DomainModel.Logic
 					{
 						// An upload into any shared ancestor is refused, even one with Write
 						// rights.
-						var sharedNode = tree.GetNodeByPredicate(c => c.IsShared && (destinationNode.ParentNodeID + "\\").StartsWith(c.NodeID.TrimEnd('\\') + "\\"));
+						var sharedNode = tree.GetNodeByPredicate(c => c.IsShared && IsSameOrUnder(destinationNode.ParentNodeID, c.NodeID));
 
 						if (sharedNode != null)
 						{
@@ -183,6 +183,14 @@ namespace NormeVio.DomainModel.Logic
 			}
 
 			return string.IsNullOrEmpty(errorMessage);
+		}
+
+		/// <summary>
+		/// The node is the folder itself or lies beneath it; a folder id may end in a backslash or not.
+		/// </summary>
+		private static bool IsSameOrUnder(string nodeId, string folderId)
+		{
+			return (nodeId + "\\").StartsWith(folderId.TrimEnd('\\') + "\\");
 		}
 	}
 }
