@@ -2286,7 +2286,7 @@ namespace Plugin
 					try
 					{
 						if (File.Exists(path))
-							File.Delete(path);
+							Helpers.DeleteFile(path);
 					}
 					catch (Exception e)
 					{
