@@ -532,12 +532,12 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
       {
         var item = qds[i];
         string curStr;
-        // Integer items become uppercase hex without padding, e.g. 10 gives "A", not "0A"; string
-        // items are only upper-cased and appended as is.
+        // Integer items become two-digit uppercase hex, e.g. 10 gives "0A"; string items are only
+        // upper-cased and appended as is.
         if (item.JsonTypeCode == JsonTypeCode.Number)
         {
           var curInt = (int)((JsonNumber)item).Value;
-          curStr = curInt.ToString("X");
+          curStr = curInt.ToString("X2");
         }
         else
         {
