@@ -75,6 +75,13 @@ namespace Tests
                 Assert.True(receipt.ContainsKey("check_number"));
                 Assert.Equal("success", Run(page, kkm, "VikiPrint", "\"kkm_command\":\"PrintReport\",\"com_port\":1,\"report_type\":2")["result"].ToString());
                 Assert.Equal(before + 130, Sum(page, kkm, "VikiPrint"));
+                // 10 % off a check of 5, and a markup of 200 on a check of 130: neither is capped
+                // at the check's sum, and the cash pays them.
+                before = Sum(page, kkm, "VikiPrint");
+                Assert.Equal("success", Run(page, kkm, "VikiPrint", Bill.Replace("\"discount\":0", "\"discount\":-10").Replace("\"Price\":50", "\"Price\":2").Replace("\"Price\":30", "\"Price\":1"))["result"].ToString());
+                Assert.Equal(before + 4.5, Sum(page, kkm, "VikiPrint"));
+                Assert.Equal("success", Run(page, kkm, "VikiPrint", Bill.Replace("\"discount\":0,\"discountType\":0", "\"discount\":200,\"discountType\":1").Replace("\"cash\":200", "\"cash\":400"))["result"].ToString());
+                Assert.Equal(before + 334.5, Sum(page, kkm, "VikiPrint"));
             }
         }
 

@@ -293,10 +293,11 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
                 JsonString sumReceiptJString = (JsonString)countersOfCurrentDoc["sum_receipt"];
                 CultureInfo provider = CultureInfo.InvariantCulture;
                 decimal sumReceiptdecimal = Decimal.Parse(sumReceiptJString.Value, provider);
-                // The discount is capped at the current receipt sum, and cash is set to 0. For
-                // example, a discount of 150 on a 120 receipt becomes 120, and the receipt is
-                // closed with no cash payment when the method is cash (0).
-                if (absDiscount > sumReceiptdecimal)
+                // A discount in money (types 1 and 3) is capped at the current receipt sum, and cash
+                // is set to 0. For example, a discount of 150 on a 120 receipt becomes 120, and the
+                // receipt is closed with no cash payment when the method is cash (0). Percentages
+                // (types 0 and 2) and markups are not capped.
+                if (discount < 0.0m && discountType != 0x00 && discountType != 0x02 && absDiscount > sumReceiptdecimal)
                 {
                     absDiscount = sumReceiptdecimal;
                     cash = 0.0m;
