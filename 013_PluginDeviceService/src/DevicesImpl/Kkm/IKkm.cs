@@ -941,9 +941,8 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
         errorCode = CanOpenDocument(out tmpCanOpen, out description);
         if (errorCode != 0)
         {
-          // On failure tmpCanOpen may still be null, in which case .Value throws before the error
-          // is returned.
-          InOut.Add("can_open_doc", tmpCanOpen.Value);
+          // On failure tmpCanOpen may still be null; then the document is reported as not openable.
+          InOut.Add("can_open_doc", tmpCanOpen ?? false);
           InOut.Add("unability_reason", "Не удалось \r\nопределить возможность открытия документа на ККМ");
           return errorCode;
         }
