@@ -74,6 +74,14 @@ namespace Tests
             Assert.Single(inOut);
             Assert.Contains("\"name\":\"Bread\"", text);
             Assert.DoesNotContain("get_type@0", text);
+            // A number keeps its decimal point whatever the culture of the thread.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
+            try { text = JsonConvert.SerializeWithMetaInf(new { price = 2.5, sum = 10.25m }, false); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            JsonObject back = new JsonParser(new StringReader(text), false).ParseObject();
+            Assert.Equal(2.5, ((JsonNumber)back["price"]).Value);
+            Assert.Equal(10.25, ((JsonNumber)back["sum"]).Value);
         }
 
         [Theory]

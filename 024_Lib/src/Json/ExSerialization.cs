@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -87,7 +88,7 @@ namespace Json
 
     private void SerializeNumber(object obj)
     {
-      str.Append(obj.ToString());
+      str.Append(Convert.ToString(obj, CultureInfo.InvariantCulture));
     }
 
     private void SerializeBool(object obj)
