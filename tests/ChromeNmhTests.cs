@@ -103,6 +103,16 @@ namespace Tests
                 Assert.Equal(Environment.MachineName, Uri.UnescapeDataString(host.Call(1, id, "getMachineName").ToString()));
                 host.Send(1, "disconnect", "");
                 Assert.Equal("disconnect", host.Receive()["cmd"].ToString());
+                // Two tabs still waiting for a server's handshake both close on one disconnect for every tab.
+                var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silent.Start();
+                host.Send(3, "connect", "ws://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+                host.Send(4, "connect", "ws://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+                System.Threading.Thread.Sleep(2000);
+                host.Send(-1, "disconnect", "");
+                Assert.Equal("disconnect", host.Receive()["cmd"].ToString());
+                Assert.Equal("disconnect", host.Receive()["cmd"].ToString());
+                silent.Stop();
                 Assert.True(host.ExitsWhenInputCloses());
             }
         }

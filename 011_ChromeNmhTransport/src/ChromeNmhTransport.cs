@@ -109,29 +109,36 @@ namespace ChromeNmhTransport
             s.tab_id = tab_id;
             s.id = id;
             s.ws = ws;
-            sessionList.Add(s);
+            lock (sessionList)
+                sessionList.Add(s);
         }
 
         private void RemoveSession(session s)
         {
-            sessionList.Remove(s);
+            lock (sessionList)
+                sessionList.Remove(s);
         }
 
         private session GetSession(int tab_id, int id)
         {
-            return sessionList.Find(s => s.tab_id == tab_id && s.id == id);
+            lock (sessionList)
+                return sessionList.Find(s => s.tab_id == tab_id && s.id == id);
         }
 
         private session GetSession(WebSocket ws)
         {
-            return sessionList.Find(s => s.ws == ws);
+            lock (sessionList)
+                return sessionList.Find(s => s.ws == ws);
         }
 
         private void ForeachSession(int tab_id, int id, Action<session> handler)
         {
-            // The handler must not add or remove sessions, or the enumeration throws; closing is
-            // expected to remove the session later, through the closed callback.
-            foreach (session s in sessionList)
+            // Socket callbacks add and remove sessions on other threads, and a close can remove
+            // its session at once, so the loop runs over a copy of the list.
+            session[] sessions;
+            lock (sessionList)
+                sessions = sessionList.ToArray();
+            foreach (session s in sessions)
             {
                 // A tab_id or id of -1 acts as a wildcard, so disconnect or message with -1
                 // reaches every matching session.
