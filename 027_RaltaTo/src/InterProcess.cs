@@ -28,12 +28,12 @@ namespace RaltaTo
             private bool bInheritHandle;
         }
 
-        public static uint INVALID_HANDLE_VALUE = 0xffffffff;
+        public static IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
         public static uint FILE_MAP_ALL_ACCESS = 0xf001f;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern IntPtr CreateFileMapping(uint hFile, IntPtr lpFileMappingAttributes, FileMapProtection flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
+        public static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpFileMappingAttributes, FileMapProtection flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
 
         [DllImport("Kernel32.dll")]
         public static extern IntPtr OpenFileMapping(uint dwDesiredAccess, bool bInheritHandle, string lpName);
