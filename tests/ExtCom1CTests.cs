@@ -60,7 +60,7 @@ namespace Tests
                 Assert.Equal("error", error["type"].ToString());
                 string answer = Text(error);
                 Assert.Contains("Ошибка подключения ComConnector: Идентификация пользователя не выполнена", answer);
-                Assert.Contains("Ошибка подключения Application: Идентификация пользователя не выполнена", answer);
+                Assert.Contains("Ошибка подключения Application: Соединение не установлено", answer);
             }
         }
 

@@ -109,6 +109,7 @@ namespace Plugin
                 if (!res)
                 {
                     comApp = null;
+                    throw new PluginException("Соединение не установлено", "");
                 }
                 else
                 {

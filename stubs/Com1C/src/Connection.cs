@@ -100,7 +100,8 @@ namespace V8
     }
 
     /// <summary>
-    /// The desktop application: Connect opens the infobase on the same object (true), or fails.
+    /// The desktop application: Connect opens the infobase on the same object (true), or gives false
+    /// for a user it cannot identify.
     /// </summary>
     public class Application : Connection
     {
@@ -114,7 +115,8 @@ namespace V8
             {
                 Dictionary<string, string> parameters = Infobase.ParseConnectionString((string)Arg(args, 0));
                 Infobase opened = Infobase.Open(parameters);
-                opened.CheckUser(parameters);
+                // As 1C's application, a user it cannot identify gives false, not an error.
+                try { opened.CheckUser(parameters); } catch (COMException) { return false; }
                 infobase = opened;
                 return true;
             }
