@@ -61,6 +61,10 @@ namespace Tests
                 string answer = Text(error);
                 Assert.Contains("Ошибка подключения ComConnector: Идентификация пользователя не выполнена", answer);
                 Assert.Contains("Ошибка подключения Application: Соединение не установлено", answer);
+
+                string application = Connect(page, "IntEngineCom1S83");
+                page.Call(application, "setConnectionInfo", new JsonObject { { "comConnName", "V83.Application" } });
+                Assert.Equal("error", ((JsonObject)page.Call(application, "login", "Администратор", "wrong"))["type"].ToString());
             }
         }
 

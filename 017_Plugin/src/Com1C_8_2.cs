@@ -191,6 +191,7 @@ namespace Plugin
                             if (!res)
                             {
                                 comConn = null;
+                                throw new PluginException("Соединение не установлено", "");
                             }
                         }
  
