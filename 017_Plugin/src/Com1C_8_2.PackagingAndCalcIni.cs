@@ -452,8 +452,9 @@ namespace Plugin
                     JsonObject obj = (JsonObject)parent;
                     foreach (string k in obj.Keys)
                     {
-                        // The document list entry is not treated as an ini element.
-                        if (k != "СписокДокументов")
+                        // The document list entry, and the Имя of a nested group, are not
+                        // treated as ini elements.
+                        if (k != "СписокДокументов" && k != "Имя")
                         {                            
                             JsonObject ob = (Json.JsonObject)obj[k];                            
                             IJsonType jt;
@@ -482,9 +483,10 @@ namespace Plugin
                             }
                             else
                             {
-                                // Array entries without "Значение" are treated as nested groups
-                                // and calculated recursively from the original base context.
-                                calcIni(k, ob, dataDoc, BaseContext, cacheDoc);
+                                // Array entries without "Значение" are treated as nested groups,
+                                // calculated recursively from the original base context into the
+                                // result under their Имя.
+                                result.Add(k, calcIni(k, ob, dataDoc, BaseContext, cacheDoc));
                             }    
                         }
                     }
