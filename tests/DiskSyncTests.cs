@@ -221,6 +221,19 @@ namespace Tests
             Assert.Contains("Sub/edited.txt", _Disk.ServerTree().Keys);
         }
 
+        /// <summary>A file changed here inside a folder shared on the disk is refused (PermissionController), not uploaded.</summary>
+        [Fact]
+        public void FileChangedInASharedFolderIsNotUploaded()
+        {
+            string local = Path.Combine(_Disk.SyncPath, "Shared", "s.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
+            File.WriteAllText(local, "as it was");
+            Assert.True(DiskFixture.Wait(() => ShellIntegrationTests.Overlay(local) == "complete.ico"), "not uploaded");
+            _Disk.Rpc("FileSD.ResetPublicAccessRight", new JsonObject { { "FileId", _Disk.ServerTree()["Shared/"].GetString("Id") }, { "Rights", 1 } });
+            _Disk.Restart(() => File.WriteAllText(local, "changed here"));
+            Assert.False(DiskFixture.Wait(() => _Disk.ServerTree()["Shared/s.txt"].GetInteger("Size") != 9, 45), "uploaded");
+        }
+
         [Fact]
         public void RefusedNameInTheRootIsNotUploaded()
         {

@@ -50,7 +50,7 @@ namespace NormeVio.DomainModel.Contracts
             }
             if (string.IsNullOrEmpty(error))
             {
-                PermissionController.IsValidSharedNodes(SyncTaskEnvironment, linkedNodes, tree, error);
+                PermissionController.IsValidSharedNodes(SyncTaskEnvironment, linkedNodes, tree, ref error);
             }
 
             if (!String.IsNullOrEmpty(error))

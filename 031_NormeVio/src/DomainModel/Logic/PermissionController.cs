@@ -88,7 +88,7 @@ namespace NormeVio.DomainModel.Logic
 		/// <param name="tree">Дерево</param>
 		/// <param name="errorMessage">Сообщение об ошибке</param>
 		/// <returns>Валидность синхронизации linkedNodes</returns>
-		public static bool IsValidSharedNodes(SyncTaskEnvironment syncTaskEnvironment, LinkedNodes linkedNodes, LSRTree tree, string errorMessage)
+		public static bool IsValidSharedNodes(SyncTaskEnvironment syncTaskEnvironment, LinkedNodes linkedNodes, LSRTree tree, ref string errorMessage)
 		{
 			// Checks run only when no error has come in and the task writes to the remote side.
 			// Otherwise the result just reflects the incoming message.
