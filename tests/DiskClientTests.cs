@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using NormeVio.Common;
@@ -54,6 +55,19 @@ namespace Tests
             File.WriteAllText(path, "The quick brown fox jumps over the lazy dog", Encoding.ASCII);
             Assert.Equal("9e107d9d372bb6826bd81d3542a419d6", FileHelper.GetMd5Hash(path));
             Assert.Null(FileHelper.GetMd5Hash(path + ".missing"));
+        }
+
+        [Fact]
+        public void TreeBuilderHangsAChildListedBeforeItsParentUnderThatParent()
+        {
+            var builder = new TreeBuilder(new List<BaseTreeNode>
+            {
+                new BaseTreeNode { NodeID = @"Docs\a.txt", ParentNodeID = @"Docs\" },
+                new BaseTreeNode { NodeID = @"Gone\b.txt", ParentNodeID = @"Gone\" },
+                new BaseTreeNode { NodeID = @"Docs\", ParentNodeID = "" },
+            });
+            Assert.Same(builder.FindByID(@"Docs\"), builder.FindByID(@"Docs\a.txt").Parent);
+            Assert.Null(builder.FindByID(@"Gone\b.txt").Parent.Data);
         }
 
         [Theory]

@@ -80,8 +80,9 @@ namespace NormeVio.DomainModel.Logic
 				{
 					// A missing parent gets a placeholder under the root; it is fixed up if that
 					// parent appears later in the list.
-					parent = new TreeNode(nextItem.ParentNodeID, tempRoot.NodeID);
+					parent = new TreeNode(nextItem.ParentNodeID, tempRoot.NodeID, null);
 					tempRoot.AddChildNode(parent);
+					DictionaryOfAllNodes[parent.NodeID] = parent;
 				}
 
 				prev = node;
