@@ -70,6 +70,14 @@ namespace Tests
             Assert.Null(builder.FindByID(@"Gone\b.txt").Parent.Data);
         }
 
+        [Fact]
+        public void TreeBuilderWithoutNodesIndexesNothing()
+        {
+            var builder = new TreeBuilder();
+            builder.MakeIndexesInTree();
+            Assert.Null(builder.FindByLeftRight(0, int.MaxValue));
+        }
+
         [Theory]
         [InlineData("NormeMex.exe", "'/i'")]
         [InlineData("GaldeRa.exe", "'/i'")]

@@ -123,7 +123,7 @@ namespace NormeVio.DomainModel.Logic
 		/// </summary>
 		public virtual void MakeIndexesInTree()
 		{
-			if (DictionaryOfAllNodes != null)
+			if (DictionaryOfAllNodes != null && ROOT != null)
 			{
 				int startValue = 0;
 				AllIndexedNodes = new List<TreeNode>();
