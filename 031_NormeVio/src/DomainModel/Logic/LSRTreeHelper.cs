@@ -80,6 +80,7 @@ namespace NormeVio.DomainModel.Logic
                             // The node is added before recursing, so a folder always precedes its
                             // contents in the tree.
                             tree.AddValueToNode(fileMetaData, nodeType);
+                            fullSize += fileMetaData.Size;
 
                             if (fileMetaData.FileObjectType == Models.FileSystemObjectType.Folder)
                             {
