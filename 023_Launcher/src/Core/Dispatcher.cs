@@ -653,11 +653,11 @@ namespace Launcher.Core
             {
                 DispatcherExtension source = _GetExtensions().Find(e => e.Caller.Id.ToString() == objId || e.Caller.ContainsInnerExtension(new Guid(objId)));
                 targets = source == null ? new List<string>()
-                    : source.Owners.Values.Where(o => o.Type == ExtensionOwnerType.OwnerTypeSocket).Select(o => o.OwnerID).ToList();
+                    : _GetSocketOwners(source);
             }
             targets = targets.SelectMany(t => _GetExtensions().Where(e => e.Caller.Id.ToString() == t)
-                .Select(e => e.Owners.Values.Where(o => o.Type == ExtensionOwnerType.OwnerTypeSocket).Select(o => o.OwnerID))
-                .DefaultIfEmpty(new[] { t }).First()).Distinct().ToList();
+                .Select(e => _GetSocketOwners(e))
+                .DefaultIfEmpty(new List<string> { t }).First()).Distinct().ToList();
             if (targets.Count == 0)
                 return;
             // Сериализация с метаинформацией дописывает поля в объект, поэтому пишется копия.
@@ -667,6 +667,18 @@ namespace Launcher.Core
                 Guid socketId;
                 if (Guid.TryParse(target, out socketId))
                     _SendToSocket(socketId, message);
+            }
+        }
+
+        /// <summary>
+        /// Страницы-владельцы расширения; владельцы добавляются и уходят из других потоков, поэтому
+        /// список читается под той же блокировкой.
+        /// </summary>
+        private static List<string> _GetSocketOwners(DispatcherExtension extension)
+        {
+            lock (((ICollection)extension.Owners).SyncRoot)
+            {
+                return extension.Owners.Values.Where(o => o.Type == ExtensionOwnerType.OwnerTypeSocket).Select(o => o.OwnerID).ToList();
             }
         }
 
