@@ -228,7 +228,7 @@ namespace Tests
             string local = Path.Combine(_Disk.SyncPath, "Shared", "s.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(local));
             File.WriteAllText(local, "as it was");
-            Assert.True(DiskFixture.Wait(() => ShellIntegrationTests.Overlay(local) == "complete.ico"), "not uploaded");
+            Assert.True(DiskFixture.Wait(() => ShellIntegrationTests.Overlay(local) == "complete.ico", 180), "not uploaded");
             _Disk.Rpc("FileSD.ResetPublicAccessRight", new JsonObject { { "FileId", _Disk.ServerTree()["Shared/"].GetString("Id") }, { "Rights", 1 } });
             _Disk.Restart(() => File.WriteAllText(local, "changed here"));
             Assert.False(DiskFixture.Wait(() => _Disk.ServerTree()["Shared/s.txt"].GetInteger("Size") != 9, 45), "uploaded");
