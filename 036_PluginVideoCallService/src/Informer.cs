@@ -79,6 +79,7 @@ namespace Plugin.VideoCallService
 
                 //Создаем форму и показываем ее
                 ManualResetEvent onCreate = new ManualResetEvent(false);
+                Exception createError = null;
                 Thread showFormThread = new Thread(() =>
                 {
                     InformerForm form = null;
@@ -91,7 +92,7 @@ namespace Plugin.VideoCallService
                         // touch forms until onCreate is set.
                         forms.Add(configuration.Hash, new FormStat(form));
                     }
-                    catch (Exception e) { Lib.Log.WriteError("Informer Show. " + e); }
+                    catch (Exception e) { createError = e; Lib.Log.WriteError("Informer Show. " + e); }
                     finally { onCreate.Set(); }
 
                     try
@@ -118,6 +119,10 @@ namespace Plugin.VideoCallService
                     if (forms.ContainsKey(configuration.Hash))
                         forms.Remove(configuration.Hash);   
                 }
+                // A form whose constructor threw would throw again, so it is not tried anew: the
+                // caller gets no form.
+                if (createError != null)
+                    return new FormInfo(true, null, configuration.Hash);
                 if (!forms.ContainsKey(configuration.Hash))
                     return Show(parameters);
 
