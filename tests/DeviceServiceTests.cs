@@ -60,6 +60,8 @@ namespace Tests
                 JsonObject position = Run(page, kkm, "Virtual", "\"kkm_command\":\"SaleReturn\",\"com_port\":1,\"name\":\"Tea\",\"amount\":1,\"price\":40,\"discount\":0,\"discountType\":0,\"paymentMethod\":0");
                 Assert.Equal("success", position["result"].ToString());
                 Assert.Equal("success", Run(page, kkm, "Virtual", "\"kkm_command\":\"CloseCheck\",\"com_port\":1,\"paymentMethod\":0,\"cash\":40,\"sum\":40,\"discount\":0,\"discountType\":0,\"addInfo\":[]")["result"].ToString());
+                // The next receipt holds its own positions only.
+                Assert.Equal(2, ((JsonArray)((JsonObject)Run(page, kkm, "Virtual", Bill)["virtualReceipt"])["positions"]).Count);
             }
         }
 

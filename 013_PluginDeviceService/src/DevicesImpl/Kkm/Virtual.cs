@@ -384,6 +384,9 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
 
         private void OpenBill(int orderNum, bool isReturn)
         {
+            // A new receipt starts with no positions and no time.
+            virtualReceipt.Remove("positions");
+            virtualReceipt.Remove("dateTime");
             if (!virtualReceipt.ContainsKey("lastOper"))
             {
                 virtualReceipt.Add("lastOper", isReturn ? "return" : "sale");
@@ -405,8 +408,8 @@ namespace Plugin.DeviceService.DevicesImpl.Kkm
 
         private void PrintPosition(string name, double absAmount, decimal price, decimal discount, int discountType)
         {
-            // A new array is used only for the first position; after that, positions are appended
-            // to the stored array.
+            // A new array is used only for the first position of a receipt; after that, positions
+            // are appended to the stored array.
             JsonArray positions = new JsonArray();
             JsonObject position = new JsonObject();
             position.Add("name", name);
