@@ -80,6 +80,9 @@ namespace Tests
             {
                 Assert.True(page.Bool("scan"));
                 Assert.True(page.Bool("deleteScan", "1"));
+                // The last page goes by the name getScanFiles gives it.
+                Assert.True(page.Bool("scan"));
+                Assert.True(page.Bool("deleteScan", "currentScan"));
                 string path = page.Text("upload", "page");
                 Assert.Equal("pack.zip", Path.GetFileName(path));
                 using (ZipArchive zip = ZipFile.OpenRead(path))

@@ -259,9 +259,10 @@ namespace Plugin.Scanner
         {
             int id = -1;
 
-            // A null string converts to 0. After RemoveAt, later pages shift down one, so IDs from
-            // an earlier getScanFiles call no longer match.
-            id = Convert.ToInt32(strId);
+            // "currentScan" is the last page, as getScanFiles names it. A null string converts to
+            // 0. After RemoveAt, later pages shift down one, so IDs from an earlier getScanFiles
+            // call no longer match.
+            id = (strId == "currentScan") ? (hdib_list.Count - 1) : Convert.ToInt32(strId);
 
             if (id >= 0 && id < hdib_list.Count)
             {
