@@ -74,6 +74,8 @@ namespace Tests
             Assert.Single(inOut);
             Assert.Contains("\"name\":\"Bread\"", text);
             Assert.DoesNotContain("get_type@0", text);
+            // A property with an index, such as StringBuilder's Chars, is left out of the values.
+            Assert.Contains("\"Length\":2", JsonConvert.SerializeWithMetaInf(new { text = new System.Text.StringBuilder("ab") }, false));
             // A number keeps its decimal point whatever the culture of the thread.
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");

@@ -197,7 +197,8 @@ namespace Json
 
       foreach (PropertyInfo prop in props)
       {
-        if (prop.CanRead)
+        // An indexer has no value of its own to write.
+        if (prop.CanRead && prop.GetIndexParameters().Length == 0)
         {
           str.Append('"');
           str.Append(prop.Name);
