@@ -376,14 +376,15 @@ namespace Plugin
                 {
                     try
                     {
-                        // A failure while writing a value is caught here and does not stop the
-                        // other properties or documents.
+                        // A failure while writing a value is passed on, so setStatusDocument
+                        // reports it instead of true.
                         record1.set("Значение", new object[] { value });
                         record.invoke("Записать");
                     }
                     catch (Exception e)
                     {
                         string error = e.Message;
+                        throw;
                     }
                 }
             }
