@@ -554,9 +554,9 @@ namespace Plugin
                 comApp.invoke("ЗавершитьРаботуСистемы", new object[] { false } );
                 comApp.Dispose();
             }
-            // After an application login, comConn holds the same object as comApp, so the shutdown
-            // and Dispose run on it a second time.
-            if (comConn != null)
+            // After an application login, comConn holds the same object as comApp, which is shut
+            // down and disposed above already.
+            if (comConn != null && comConn != comApp)
             {
                 comConn.invoke("ЗавершитьРаботуСистемы", new object[] { false } );
                 comConn.Dispose();
