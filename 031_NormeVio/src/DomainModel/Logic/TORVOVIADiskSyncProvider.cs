@@ -1303,11 +1303,11 @@ namespace NormeVio.DomainModel.Logic
             if (offset.HasValue && offset.Value != 0 && fileInfo.Size >= 0 && fileInfo.Size >= offset.Value)
             {
                 if (fileInfo.Size == offset.Value)
-                    range = new Range((Int32)(fileInfo.Size - 1),
-                                      (Int32)(fileInfo.Size - 1));
+                    range = new Range(fileInfo.Size - 1,
+                                      fileInfo.Size - 1);
                 else
-                    range = new Range((Int32)offset.Value,
-                                      (Int32)(fileInfo.Size - 1));
+                    range = new Range(offset.Value,
+                                      fileInfo.Size - 1);
             }
             else
                 range = null;
