@@ -140,7 +140,8 @@ namespace Plugin.EGAIS
 		}
 
 		public override string ToString () {
-			return this._xml.ToString ();
+			// A document built from a list's url and id has no xml reader.
+			return this._xml == null ? this.Url : this._xml.ToString ();
 		}
 	}
 	public class Egais : ISBISPlugin
