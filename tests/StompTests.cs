@@ -106,11 +106,11 @@ namespace Tests
             }
         }
 
-        /// <summary>What the launcher has written to its log since the length given, once it holds the text (30 s at most).</summary>
-        private static string WaitLog(int from, string text)
+        /// <summary>What the launcher has written to its log since the length given, once it holds the text (30 s unless told).</summary>
+        private static string WaitLog(int from, string text, int seconds = 30)
         {
             string written = "";
-            for (int i = 0; i < 30 && !written.Contains(text); i++)
+            for (int i = 0; i < seconds && !written.Contains(text); i++)
             {
                 Thread.Sleep(1000);
                 // A new day starts a new log file, shorter than where the old one was read from.
@@ -139,9 +139,16 @@ namespace Tests
                 string id = new Lib.Notifications.NotificationID(Stomper, Lib.Notifications.NotificationType.NotificationMessage, "stomptest-1", null).ToString();
                 int logged = LogLength;
 
-                StompServersFixture.PublishWhenSubscribed(hash, "notificationcenter.new",
-                    "{\"GUID\":\"stomptest-1\",\"Type\":3,\"Count\":1,\"Text\":\"Hello\",\"Date\":\"2026-01-02T03:04:05+03:00\",\"Params\":\"{}\"}");
-                Assert.Contains("Уведомление " + id + " добавлено", WaitLog(logged, "Уведомление " + id + " добавлено"));
+                // The session of the previous sign-in may still be closing on the server and take a
+                // message that its client no longer reads: push until the launcher shows it.
+                string added = "Уведомление " + id + " добавлено", written = "";
+                for (int i = 0; i < 20 && !written.Contains(added); i++)
+                {
+                    StompServersFixture.Publish(hash, "notificationcenter.new",
+                        "{\"GUID\":\"stomptest-1\",\"Type\":3,\"Count\":1,\"Text\":\"Hello\",\"Date\":\"2026-01-02T03:04:05+03:00\",\"Params\":\"{}\"}");
+                    written = WaitLog(logged, added, 3);
+                }
+                Assert.Contains(added, written);
 
                 StompServersFixture.Publish(hash, "notification.message.read", "{\"GUID\":\"stomptest-1\",\"Type\":3}");
                 Assert.Contains("Уведомление " + id + " снято", WaitLog(logged, "Уведомление " + id + " снято"));
