@@ -50,11 +50,19 @@ namespace Tests
             }
         }
 
-        /// <summary>Pushes until the channel's subscription is there (the client subscribes after it connects).</summary>
-        public static void PublishWhenSubscribed(string channel, string eventType, string message)
+        /// <summary>
+        /// Pushes until the channel's subscription is there (the client subscribes after it connects)
+        /// and, when arrived is given, until it holds within 5 s: the session of a previous sign-in may
+        /// still be closing on the server and take the message unread.
+        /// </summary>
+        public static void PublishWhenSubscribed(string channel, string eventType, string message, Func<bool> arrived = null)
         {
-            for (int i = 0; i < 60 && Publish(channel, eventType, message) == 0; i++)
+            for (int i = 0; i < 60; i++)
+            {
+                if (Publish(channel, eventType, message) > 0 && (arrived == null || DiskFixture.Wait(arrived, 5)))
+                    return;
                 Thread.Sleep(1000);
+            }
         }
 
         public void Dispose()
@@ -106,18 +114,24 @@ namespace Tests
             }
         }
 
-        /// <summary>What the launcher has written to its log since the length given, once it holds the text (30 s unless told).</summary>
-        private static string WaitLog(int from, string text, int seconds = 30)
+        /// <summary>What the launcher has written to its log since the length given, once it holds the text (30 s at most).</summary>
+        private static string WaitLog(int from, string text)
         {
             string written = "";
-            for (int i = 0; i < seconds && !written.Contains(text); i++)
+            for (int i = 0; i < 30 && !written.Contains(text); i++)
             {
                 Thread.Sleep(1000);
-                // A new day starts a new log file, shorter than where the old one was read from.
-                string log = File.ReadAllText(LogFile);
-                written = log.Length >= from ? log.Substring(from) : log;
+                written = LogSince(from);
             }
             return written;
+        }
+
+        /// <summary>What the launcher has written to its log since the length given.</summary>
+        private static string LogSince(int from)
+        {
+            // A new day starts a new log file, shorter than where the old one was read from.
+            string log = File.ReadAllText(LogFile);
+            return log.Length >= from ? log.Substring(from) : log;
         }
 
         private static string LogFile
@@ -139,16 +153,11 @@ namespace Tests
                 string id = new Lib.Notifications.NotificationID(Stomper, Lib.Notifications.NotificationType.NotificationMessage, "stomptest-1", null).ToString();
                 int logged = LogLength;
 
-                // The session of the previous sign-in may still be closing on the server and take a
-                // message that its client no longer reads: push until the launcher shows it.
-                string added = "Уведомление " + id + " добавлено", written = "";
-                for (int i = 0; i < 20 && !written.Contains(added); i++)
-                {
-                    StompServersFixture.Publish(hash, "notificationcenter.new",
-                        "{\"GUID\":\"stomptest-1\",\"Type\":3,\"Count\":1,\"Text\":\"Hello\",\"Date\":\"2026-01-02T03:04:05+03:00\",\"Params\":\"{}\"}");
-                    written = WaitLog(logged, added, 3);
-                }
-                Assert.Contains(added, written);
+                string added = "Уведомление " + id + " добавлено";
+                StompServersFixture.PublishWhenSubscribed(hash, "notificationcenter.new",
+                    "{\"GUID\":\"stomptest-1\",\"Type\":3,\"Count\":1,\"Text\":\"Hello\",\"Date\":\"2026-01-02T03:04:05+03:00\",\"Params\":\"{}\"}",
+                    () => LogSince(logged).Contains(added));
+                Assert.Contains(added, WaitLog(logged, added));
 
                 StompServersFixture.Publish(hash, "notification.message.read", "{\"GUID\":\"stomptest-1\",\"Type\":3}");
                 Assert.Contains("Уведомление " + id + " снято", WaitLog(logged, "Уведомление " + id + " снято"));

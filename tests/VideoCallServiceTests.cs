@@ -122,13 +122,11 @@ namespace Tests
             hash = StompServersFixture.UserHash(Page.Field(updated, "Sid"));
             int before = VideoCallServersFixture.Received("message").Count;
 
+            StompServersFixture.PublishWhenSubscribed(hash, "videocall.common", "{\"_type\":\"invite\",\"_data\":{\"roomId\":\"room-1\"}}",
+                () => VideoCallServersFixture.Received("message").Count > before);
             JsonArray received = VideoCallServersFixture.Received("message");
             for (int i = 0; i < 30 && received.Count == before; i++)
             {
-                // The session of the previous sign-in may still be closing on the server and take the
-                // invite unread: it is pushed again while nothing comes.
-                if (i % 5 == 0)
-                    StompServersFixture.PublishWhenSubscribed(hash, "videocall.common", "{\"_type\":\"invite\",\"_data\":{\"roomId\":\"room-1\"}}");
                 Thread.Sleep(1000);
                 received = VideoCallServersFixture.Received("message");
             }
